@@ -1,0 +1,13 @@
+/*
+ * Declares SaveSettings with a default body that returns false.
+ */
+namespace DalnoLia.Settings
+{
+    internal interface ViewModel
+    {
+        public virtual bool SaveSettings()
+        {
+            return false;
+        }
+    }
+}
