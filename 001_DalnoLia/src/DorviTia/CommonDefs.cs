@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace DorviTia
 {
-    public class CommonDefs
+    public partial class CommonDefs
     {
         //must be the same as registry event filter
         public enum eRW_EventTypes

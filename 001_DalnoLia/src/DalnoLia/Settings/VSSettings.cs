@@ -98,7 +98,7 @@ namespace DalnoLia.Settings
     /// Shared process-wide statics. The mutex and event fields stay null until InitSettings assigns
     /// them.
     /// </summary>
-    public static class VSSettings
+    public static partial class VSSettings
     {
 
         /// <summary>
@@ -314,76 +314,6 @@ namespace DalnoLia.Settings
         public const string VAL_FONT_SIZE = "Font Size";
         public static long DEF_FONT_SIZE = 0;
 
-
-        /// <summary>
-        /// Must run before the mutex and event fields are used. The mutexes are created only while
-        /// their field is null, so a second call keeps the first handles. The event fields are
-        /// reassigned on every call.
-        /// </summary>
-        public static void InitSettings()
-        {
-                                            
-            // The fallback makes the folder relative to the running executable whenever the
-            // per-user path came out empty.
-            if (settingsDirPath.Length == 0)
-            {        
-                settingsDirPath = System.AppDomain.CurrentDomain.BaseDirectory;
-            }
-
-            if (mutexBackup == null)
-            {
-                // With initiallyOwned set to false, creating the handle does not take the lock, so
-                // callers must use WaitOne and ReleaseMutex themselves. If another process already
-                // created a mutex with this name, this call opens that one.
-                mutexBackup = new Mutex(false, strBackupMutexID);
-            }
-
-            if (mutexBackupFile==null)
-            {
-                mutexBackupFile = new Mutex(false, strBackupFileMutexID);
-
-            }
-                              
-            if (mutexRegScanner == null)
-            {
-                mutexRegScanner = new Mutex(false, strRegScannerMutexID);
-            }
-
-            if (mutexRegistryWatcherFiles == null)
-            {
-                mutexRegistryWatcherFiles = new Mutex(false, strRegistryWatcherFilesMutex);
-            }
-
-            if (mutexRegistryWatcherExportTasks == null)
-            {
-                mutexRegistryWatcherExportTasks = new Mutex(false, strRegistryWatcherExportTasksMutex);
-            }
-
-            EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
-            EventWaitHandleSecurity sec = new EventWaitHandleSecurity();
-           
-            sec.AddAccessRule(rule);
-
-
-           // The Global\ prefix puts each event in the machine-wide kernel namespace, so processes
-           // in different sessions reach the same object. With AutoReset, each Set releases one
-           // waiter and then clears, so two listeners on one event compete for each signal.
-           evBackupsChanged = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\RRCevBackupsChanged");
-                   
-            evWatchedChanged = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\RRCevWatchedChanged");
-            evWatcherStop = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\evWatcherStop");
-            evWatchedRegChanged = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\RRCevWatchedRegChanged");
-            evExportTasksChanged = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\RRCevExportTasksChanged");
-            evWatchedPauseChanged = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\RRCevevWatchedPauseChanged");
-            evAppClosing = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\evAppClosing");
-            evAppOpening = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\evAppOpening");
-            evAutoCleansChanged = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\RRCevAutoCleansChanged");
-            evAutoBackupsChanged = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\RRCevAutoBackupsChanged");                 
-
-            // InitLinks uses none of the handles above; it only reads the links through
-            // VSGetSettings.
-            Links.InitLinks();
-        }
 
         /// <summary>
         /// Removes one value from a category. Empty names, a missing category key, an absent value

@@ -1,0 +1,8 @@
+#!/bin/bash
+# Builds every project that the tests reference, then runs the xunit tests under Mono.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/DalnoLia.Tests/DalnoLia.Tests.csproj -c Release -nologo -v q
+runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console" -path '*tools/net48/xunit.console.exe' | head -n 1)
+cd "${ArtifactsRoot:-artifacts/}bin/DalnoLia.Tests/Release/net48"
+mono "$runner" DalnoLia.Tests.dll -noshadow -parallel none
