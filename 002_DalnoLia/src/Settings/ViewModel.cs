@@ -5,9 +5,6 @@ namespace DalnoLia.Settings
 {
     internal interface ViewModel
     {
-        public virtual bool SaveSettings()
-        {
-            return false;
-        }
+        bool SaveSettings();
     }
 }

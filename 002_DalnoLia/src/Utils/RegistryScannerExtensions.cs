@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Microsoft.Win32;
 using DorviTia.Utilities;
 using DalnoLia.Utils;
+using static DalnoLia.Utils.Utils;
 using static DalnoLia.App;
 using DorviTia.Misc;
 
