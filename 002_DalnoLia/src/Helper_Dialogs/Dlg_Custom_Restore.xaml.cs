@@ -163,7 +163,7 @@ namespace DalnoLia.Helper_Dialogs
         {
             // The user hives are loaded before any entry is written back, presumably so per-user
             // paths can be reached. They are unloaded again after the loop, in this order.
-            List<string> listHives = Utils.Utils.LoadAllUserHives();
+            List<string> listHives = Utils.Utils.VSLoadAllUserHives();
             foreach (var item in backupData.listCompletedOperations)
             {
                 // Only ticked top-level entries are passed on. Their children are not visited
@@ -173,7 +173,7 @@ namespace DalnoLia.Helper_Dialogs
                     Utils.Utils.VSRestoreRegItem(item, true);
                 }
             }
-            Utils.Utils.UnloadHives(listHives);
+            Utils.Utils.VSUnLoadHives(listHives);
 
             Dlg_MessageBoxSuccess dlg = new Dlg_MessageBoxSuccess((string)Application.Current.Resources["Item(s) Restored!"]);
             dlg.Owner = Application.Current.MainWindow;

@@ -731,7 +731,7 @@ namespace DalnoLia.Helper_Dialogs
                 // been tried.
                 if (pageParent.registryScanner.bScanForAllUsers)
                 {
-                    users = Utils.Utils.LoadAllUserHives();
+                    users = Utils.Utils.VSLoadAllUserHives();
                 }
 
                 var listDeleted = new List<RegistryGridItem>();
@@ -778,7 +778,7 @@ namespace DalnoLia.Helper_Dialogs
 
                 if (pageParent.registryScanner.bScanForAllUsers)
                 {
-                    Utils.Utils.UnloadHives(users);
+                    Utils.Utils.VSUnLoadHives(users);
                 }
 
 
