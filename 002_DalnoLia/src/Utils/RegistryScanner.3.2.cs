@@ -13,6 +13,7 @@ using System.Linq;
 
 using WF = System.Windows.Forms;
 
+using static DalnoLia.Utils.Utils;
 namespace DalnoLia.Utils
 {
     public partial class RegistryScanner

@@ -1,47 +1,11 @@
 using System.Collections.Generic;
 using Microsoft.Win32;
 
+using static DalnoLia.Utils.Utils;
 namespace DalnoLia.Utils
 {
     public partial class RegistryScanner
     {
-        public enum ScanModes
-        {
-            /// <summary>
-            /// Custom has the value -1 so it stays outside the range of the numbered presets.
-            /// </summary>
-            esmCustom = -1, //Custom selected scan categories;
-            esmSafe = 0,  //the scan mode registry types preset
-            esmModerate = 1,//the scan mode registry types preset
-            esmAdvanced = 2,//the scan mode registry types preset
-            esmForced = 3   //the scan mode registry types preset
-        }
-
-        public enum ScanCategories
-        {
-            escMissing_Shared_Dlls = 0,
-            escNot_Used_Shared_Dlls = 1,
-            escInvalid_MSI_paths = 2,
-            escCOM_and_ActiveX_missing_compomnents = 3,
-            escMost_Recently_used_and_history_lists = 4,
-            escUnused_file_extensions = 5,
-            escInvalid_Firewall_Rules = 6,
-            escEmpty_keys = 7,
-            escInvalid_applications_paths = 8,
-            escInvalid_Class_keys_items = 9,
-            escInvalid_Run_at_Windows_Start_up_items = 10,
-            escIncludeList = 11,
-            escInvalid_Cache_entries = 12,
-            escInvalid_Context_Menu_Commnads = 13,
-            escInvalid_Windows_Services = 14,
-            escInvalid_System_settings_items = 15,
-            escInvalid_Uninstaller_Data = 16,
-            /// <summary>
-            /// Undefined sits after the last real category, so real categories run from 0 to 16.
-            /// </summary>
-            escUndefined = 17
-        }
-
         public enum AutoTaskPeriods
         {
             atpUndefined = 0,

@@ -16,6 +16,7 @@ using DalnoLia.Utils;
 using System.Drawing.Imaging;
 using System.Threading.Tasks;
 
+using static DalnoLia.Utils.Utils;
 namespace DalnoLia.Utils
 {
     public partial class RegistryScanner

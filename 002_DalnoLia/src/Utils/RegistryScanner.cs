@@ -172,6 +172,7 @@ namespace DalnoLia.Utils
         public void CancelScan()
         {
             bCancelScan = true;
+            bStopWork = true;
         }
         /// <summary>
         /// Runs one full scan and returns the items found, or null if CancelScan was called during
@@ -197,6 +198,9 @@ namespace DalnoLia.Utils
             // Reset so that a cancel left over from a previous scan does not abort this one;
             // CancelScan is the only other writer of this flag.
             bCancelScan = false;
+            bStopWork = false;
+            // Reset for each run so no state from the last scan carries over into this one.
+            bQuickScanChecked = false;
             WHiveSearchCancelled = false;
             long lVal;
             // The setting is read as a number: 1 turns the exclusion on, and any other value,
@@ -227,10 +231,12 @@ namespace DalnoLia.Utils
             if (lVal == 1)
             {
                 bExcludeWindowsDefaults = true;
+                bExcpludeWindowsDefaults = true;
             }
             else
             {
                 bExcludeWindowsDefaults = false;
+                bExcpludeWindowsDefaults = false;
             }
 
 

@@ -71,14 +71,6 @@ public partial class RegistryScanner
         scanItems.Clear();
     }
 
-    private void ScanAppPaths(List<RegistryGridItem> listItems)
-    {
-        List<RegistryGridItem> scanItems = new();
-        SearchAppPaths(Registry.LocalMachine.VSOpenKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths", false, true), scanItems, false, -1, null, true);
-        FillListItems(scanItems, listItems);
-        scanItems.Clear();
-    }
-
     private void ScanHtmlHelp(List<RegistryGridItem> listItems)
     {
         List<RegistryGridItem> scanItems = new();
