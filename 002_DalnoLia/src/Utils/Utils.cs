@@ -30,23 +30,23 @@ namespace DalnoLia.Utils
             public const string VALUE_SEPARATOR = " | ";
             public enum InstallerTypes { eitWin32, eitWin64, eitWin64_6432 }
 
-            public string Name = "";
-            public string Value = "";
-            public string strRegKeyPath = "";
-            public string strValueName = "";
-            public string strType = "";
-            public string strTypeResName = "";
-            public string strDescription = "";
-            public string strDescriptionResName = "";
-            public bool bChecked;
-            public bool bIsKey;
-            public bool bCheckedExcInc;
-            public bool bIncludeSubkeys;
-            public RegistryValueKind valueKind = RegistryValueKind.Unknown;
-            public CommonDefs.eRW_ValueDataTypes valueKindEx;
-            public object objValueNative;
-            public object objValueNativeMultiSz;
-            public List<RegistryGridItem> listChildren;
+            public string Name { get; set; } = "";
+            public string Value { get; set; } = "";
+            public string strRegKeyPath { get; set; } = "";
+            public string strValueName { get; set; } = "";
+            public string strType { get; set; } = "";
+            public string strTypeResName { get; set; } = "";
+            public string strDescription { get; set; } = "";
+            public string strDescriptionResName { get; set; } = "";
+            public bool bChecked { get; set; }
+            public bool bIsKey { get; set; }
+            public bool bCheckedExcInc { get; set; }
+            public bool bIncludeSubkeys { get; set; }
+            public RegistryValueKind valueKind { get; set; } = RegistryValueKind.Unknown;
+            public CommonDefs.eRW_ValueDataTypes valueKindEx { get; set; }
+            public object objValueNative { get; set; }
+            public object objValueNativeMultiSz { get; set; }
+            public List<RegistryGridItem> listChildren { get; set; }
 
             public RegistryKey GetRoot() => Utils.GetRoot(strRegKeyPath);
             public string GetPathWithoutRoot() => GetPathWithoutRootFromString(strRegKeyPath);
