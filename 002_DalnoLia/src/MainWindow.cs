@@ -1,0 +1,67 @@
+using System.Windows;
+using System.Windows.Controls;
+using DalnoLia.MainPages;
+using DalnoLia.Settings;
+
+namespace DalnoLia
+{
+    /// <summary>
+    /// The main window: it hosts the registry cleaner page and opens the options window.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private Utils.Utils.WindowStatus windowStatus;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            CheckProActivation();
+            frameMain.Content = new Page_Registry_Cleaner();
+        }
+
+        /// <summary>
+        /// The licence state: PRO only for an activation that the licence check confirmed and
+        /// that has days left.
+        /// </summary>
+        public void CheckProActivation()
+        {
+            Utils.Utils.IsPROactivated = Utils.Utils.bIsActivated && Utils.Utils.nLicenseDays > 0;
+            Utils.Utils.IsFreeVersion = !Utils.Utils.IsPROactivated;
+        }
+
+        /// <summary>Opens the options window on its General page, or on Registry Cleaner.</summary>
+        public bool? ShowOptionsWindow(bool bShowGeneralTab = true)
+        {
+            return ShowOptions(bShowGeneralTab ? typeof(Page_Options_General) : typeof(Page_Options_Cleaner));
+        }
+
+        public bool? ShowBackupOptionsWindow()
+        {
+            return ShowOptions(typeof(Page_Options_Backup));
+        }
+
+        private bool? ShowOptions(System.Type page)
+        {
+            var w = new MainOptionsWindow { Owner = this };
+            w.SetActivePage(page);
+            Effect = new System.Windows.Media.Effects.BlurEffect();
+            bool? bRet = w.ShowDialog();
+            Effect = null;
+            return bRet;
+        }
+
+        public void MinimizeAndSaveWindowStatus()
+        {
+            if (WindowState == WindowState.Minimized) return;
+            windowStatus = new Utils.Utils.WindowStatus(this);
+            WindowState = WindowState.Minimized;
+        }
+
+        public void RestoreAndLoadWindowStatus()
+        {
+            if (windowStatus == null) return;
+            windowStatus.Restore(this);
+            windowStatus = null;
+        }
+    }
+}
