@@ -266,7 +266,7 @@ public class App : Application
 		_contentLoaded = true;
 
 		this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
-		System.Uri resourceLocater = new System.Uri("/Dorrilix Registry Cleaner;component/app.xaml", System.UriKind.Relative);
+		System.Uri resourceLocater = new System.Uri("/DalnoLia;component/app.xaml", System.UriKind.Relative);
 		System.Windows.Application.LoadComponent(this, resourceLocater);
 	}
 
