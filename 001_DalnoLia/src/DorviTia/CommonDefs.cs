@@ -76,7 +76,9 @@ namespace DorviTia
             ResourceList = 8,
             FullResourceDescriptor = 9,
             ResourceRequirementsList = 10,
-            QWord = 11
+            QWord = 11,
+            // No registry type recorded.
+            RT_UNKNOWN = -1
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace DalnoLia.Utils
             public bool bCheckedExcInc { get; set; }
             public bool bIncludeSubkeys { get; set; }
             public RegistryValueKind valueKind { get; set; } = RegistryValueKind.Unknown;
-            public CommonDefs.eRW_ValueDataTypes valueKindEx { get; set; }
+            public CommonDefs.eRW_ValueDataTypes valueKindEx { get; set; } = CommonDefs.eRW_ValueDataTypes.RT_UNKNOWN;
             public object objValueNative { get; set; }
             public object objValueNativeMultiSz { get; set; }
             public List<RegistryGridItem> listChildren { get; set; }
