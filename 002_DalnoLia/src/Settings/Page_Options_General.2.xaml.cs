@@ -25,199 +25,14 @@ namespace DalnoLia.Settings
     /// <summary>
     /// Interaction logic for Page_Options_General.xaml
     /// </summary>
-    public partial class Page_Options_General : System.Windows.Controls.Page, IOptionsPage
+    public partial class Page_Options_General : Page, WindowBase, IOptionsPage
     {
-        public MainOptionsWindow mainOptionsWindow;
-        bool bIsLoaded = false;
-
-        List<LangDescriptions> langs = new List<LangDescriptions>();
-        string _setting_lang = "";
-
         string LastCustomFolder = "";
 
-        public Page_Options_General()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
-        /// Loaded fires again each time the page is shown; only the first time reads the settings.
-        /// On later loads, resetting DataContext forces the custom folder binding to re-validate so
-        /// the error state is shown.
+        /// Writes every option and returns true when the language or the background service setting
+        /// changed.
         /// </summary>
-        private void Options_General_Loaded(object sender, RoutedEventArgs a)
-        {
-            if (bIsLoaded == true)
-            {
-                if (ErrorsInOptions.Instance.HasErrors)
-                {
-                    object tmpVal = txtCustomFolder.DataContext;
-                    txtCustomFolder.DataContext = null;
-                    txtCustomFolder.DataContext = tmpVal;
-                }
-                return;
-            }
-            bIsLoaded = true;
-            long temp;
-            string stemp;
-
-            LoadLanguages();
-            VSSettings.VSGetSettings("General\\", "Check For Update", out temp, VSSettings.DEF_CHECK_FOR_UPDATE);
-            if (temp == (long)1) cbCheckForUpdate.IsChecked = true;
-
-            VSSettings.VSGetSettings("General\\", "Auto update", out temp, VSSettings.DEF_AUTO_UPDATE);
-            // Auto update implies checking for updates, so the check box is forced on and locked,
-            // as in AutoUpdateUnchecked.
-            if (temp == (long)1)
-            {
-                cbCheckForUpdate.IsChecked = true;
-                cbCheckForUpdate.IsEnabled = false;
-                cbAutoUpdate.IsChecked = true;
-            }
-            // Applied after the stored value, so the free version always shows auto update off and
-            // disabled whatever is saved.
-            if (DalnoLia.Utils.Utils.IsFreeVersion)
-            {
-                cbAutoUpdate.IsChecked = false;
-                cbAutoUpdate.IsEnabled = false;
-                imgRWpro.Visibility = Visibility.Visible;
-            }
-
-            VSSettings.VSGetSettings("General\\", "Skip Warning Dialog", out temp, VSSettings.DEF_SKIP_WARNING);
-            if (temp == (long)1) cbSkipWarnnings.IsChecked = true;
-
-            cbUseCustomFolder.Visibility = Visibility.Visible;
-            VSSettings.VSGetSettings("General\\", "Use custom data storage folder", out temp, 0);
-            if (temp == (long)1) cbUseCustomFolder.IsChecked = true;
-            VSSettings.VSGetSettings("General\\", "Custom folder", out stemp, DalnoLia.Utils.Utils.portDataRootDef);
-            // Each path box takes the next number from the shared counter so its errors can be
-            // told apart in ErrorsInOptions.
-            txtCustomFolder.DataContext = new PathTextBoxViewModel(ErrorsInOptions.nCurrentOption++, stemp);
-            txtCustomFolder.Text = stemp;
-            LastCustomFolder = stemp;
-            panelDisableBGService.Visibility = Visibility.Hidden;
-        }
-
-        /// <summary>
-        /// Builds the language list from the .xaml files in the language folder. Files that fail to
-        /// parse or lack _Language or _Translator are skipped. If none load, an English file is
-        /// written from the built-in dictionary and English is selected and stored.
-        /// </summary>
-        void LoadLanguages()
-        {
-            langs.Clear();
-
-            if (System.IO.Directory.Exists(DalnoLia.Utils.Utils.strLangDirPath) == true)
-            {
-                string[] files = System.IO.Directory.GetFiles(DalnoLia.Utils.Utils.strLangDirPath);
-
-                foreach (string langDefinitionFile in files)
-                {
-                    string langNameTmp = System.IO.Path.GetFileNameWithoutExtension(langDefinitionFile);
-                    ResourceDictionary langDefinition = new ResourceDictionary(); ;
-                    var fileInfo = new FileInfo(langDefinitionFile);
-                    // Read-only is cleared on each file, presumably so it can later be edited in
-                    // the translation editor.
-                    fileInfo.IsReadOnly = false;
-                    FileStream fs2 = null;
-                    ParserContext pc = new System.Windows.Markup.ParserContext();
-
-                    pc.XmlnsDictionary.Add("", "http://schemas.microsoft.com/winfx/2006/xaml/presentation");
-                    pc.XmlnsDictionary.Add("x", "http://schemas.microsoft.com/winfx/2006/xaml");
-                    try
-                    {
-                        fs2 = new FileStream(langDefinitionFile, System.IO.FileMode.Open);
-                        String sKeyValueList;
-                        using (StreamReader sr = new StreamReader(fs2))
-                        {
-                            sKeyValueList = sr.ReadToEnd();
-                        }
-                        langDefinition = (ResourceDictionary)XamlReader.Load(new MemoryStream(Encoding.UTF8.GetBytes(sKeyValueList)), pc);
-
-                        // strName is the lower-cased file name, not the _Language display text,
-                        // and it is used below to find the file again.
-                        langs.Add(new LangDescriptions(langNameTmp.ToLower(), langDefinition["_Language"].ToString(), langDefinition["_Translator"].ToString()));
-                    }
-                    catch (Exception e)
-                    {
-                        continue;
-                    }
-                    finally
-                    {
-                        if (fs2 != null)
-                            fs2.Close();
-                    }
-                }
-            }
-
-            if (langs.Count > 0)
-            {
-                comboLang.ItemsSource = langs;
-            }
-            else
-            {
-                //	English is the default lang
-                ResourceDictionary langDefinition = new ResourceDictionary();
-                langDefinition.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
-
-                if (!System.IO.Directory.Exists(DalnoLia.Utils.Utils.strLangDirPath))
-                {
-                    System.IO.Directory.CreateDirectory(DalnoLia.Utils.Utils.strLangDirPath);
-                }
-                string strFullLangDefPath = DalnoLia.Utils.Utils.strLangDirPath + "English.xaml";
-                try
-                {
-                    using (StreamWriter sw = new StreamWriter(strFullLangDefPath, false))
-                    {
-                        sw.WriteLine("<ResourceDictionary  xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" ");
-                        sw.WriteLine("        xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" ");
-                        sw.WriteLine("         xmlns:system=\"clr-namespace:System;assembly=mscorlib\">");
-                        sw.WriteLine("");
-
-                        foreach (string lkey in langDefinition.Keys)
-                        {
-                            sw.Write("<system:String x:Key=\"");
-                            // Only quotes in keys are escaped; values are written verbatim.
-                            sw.Write(lkey.Replace("\"", "&quot;") + "\">");
-                            sw.Write((string)langDefinition[lkey] + "</system:String>\r\n");
-                        }
-
-                        sw.WriteLine("</ResourceDictionary>");
-                    }
-
-                }
-                catch (Exception e)
-                {
-
-                }
-
-                langs.Add(new LangDescriptions("English", "English", "VS Dorrilix Group"));
-                comboLang.ItemsSource = langs;
-                comboLang.SelectedIndex = 0;
-                VSSettings.VSSetSettings("General\\", "Language", "English");
-            }
-
-            comboLang.Items.Refresh();
-            string temp;
-            VSSettings.VSGetSettings("General\\", "Language", out temp, VSSettings.DEF_LANGUAGE);
-            // Matching ignores case because strName is lower-cased while the stored setting may
-            // not be.
-            temp = temp.ToLower();
-            foreach (LangDescriptions lang in comboLang.ItemsSource)
-            {
-                if (lang.strName.ToLower().CompareTo(temp) == 0)
-                {
-                    comboLang.SelectedItem = lang;
-                    // The translator shown comes from the active application resources, not from
-                    // the matched file.
-                    txtTransalator.Text = (string)Application.Current.Resources["Translator:"] + " " + (string)Application.Current.Resources["_Translator"];
-                    break;
-                }
-            }
-            // Throws if no item matched the stored language and none was selected.
-            _setting_lang = ((LangDescriptions)comboLang.SelectedItem).strName;
-        }
-
         public virtual bool SaveSettings()
         {
             bool retVal = false;
@@ -238,6 +53,44 @@ namespace DalnoLia.Settings
 
             if (cbSkipWarnnings.IsChecked == true) VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 1);
             else VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 0);
+
+            long tmp_val;
+
+            // Compares against the stored value rather than the box's state at load, so service
+            // work runs only when the setting actually flips; a stored value other than 0 or 1
+            // matches neither branch.
+            VSSettings.VSGetSettings("General\\", "Disable background service", out tmp_val, VSSettings.DEF_DISABLE_BACKGOUND_SERVICE);
+
+            if (tmp_val == 0)
+            {
+                if (cbDisableBackgroundService.IsChecked == true)
+                {
+                    VSSettings.VSSetSettings("General\\", "Disable background service", 1);
+                    retVal = true;
+                    Utils.Utils.DeleteTaskForRRCAutorun();
+                    Utils.Utils.StopRRCsrv();
+                    // Opens the General key for writing; DeleteValue with false does not throw
+                    // when RRcUpdInPrg is absent, and ?. skips the call if the key could not be
+                    // opened.
+                    RegistryKey? rkGeneral = Utils.Utils.VSOpenKey(Registry.CurrentUser, "Software\\VS Dorrilix Group\\Dorrilix Registry Cleaner\\General", true, true);
+                    rkGeneral?.DeleteValue("RRcUpdInPrg", false);
+                }
+            }
+            else if(tmp_val == 1)
+            {
+                if (cbDisableBackgroundService.IsChecked == false)
+                {
+                    VSSettings.VSSetSettings("General\\", "Disable background service", 0);
+                    retVal = true;
+                    // The service is started and its autorun task recreated only in the paid
+                    // edition.
+                    if(!Utils.Utils.IsFreeVersion)
+                    {
+                        Utils.Utils.StartRRCifNotRunning();
+                        Utils.Utils.CreateTaskForRRCAutorun();
+                    }
+                }
+            }
 
 
             // With the checkbox cleared, the target falls back to the default root, so clearing it
@@ -403,65 +256,10 @@ namespace DalnoLia.Settings
 
             // Returns true only when the chosen language differs from the one read at load,
             // telling the caller the language changed.
-            if (selectedLanguage.Length > 0 && selectedLanguage.CompareTo(_setting_lang) != 0)
+            if (selectedLanguage.Length > 0 && selectedLanguage.CompareTo(_initLanguage) != 0)
                 retVal = true;
 
             return retVal;
-        }
-
-        private void AutoUpdateUnchecked(object sender, RoutedEventArgs a)
-        {
-            if (cbAutoUpdate.IsChecked == true)
-            {
-                cbCheckForUpdate.IsChecked = true;
-                cbCheckForUpdate.IsEnabled = false;
-            }
-            else
-            {
-                cbCheckForUpdate.IsEnabled = true;
-            }
-        }
-
-        /// <summary>
-        /// Reloads the chosen language file only to show its translator; the language itself is
-        /// applied on save.
-        /// </summary>
-        private void ComboLang_SelectionChanged(object sender, SelectionChangedEventArgs a)
-        {
-            if (comboLang.SelectedItem == null)
-                return;
-            ResourceDictionary langDefinition = new ResourceDictionary();
-            string langDefinitionFile = DalnoLia.Utils.Utils.strLangDirPath + ((LangDescriptions)comboLang.SelectedItem).strName + ".xaml";
-            FileStream fs = null;
-            try
-            {
-                fs = new FileStream(langDefinitionFile, System.IO.FileMode.Open);
-                ParserContext pc = new System.Windows.Markup.ParserContext();
-                pc.XmlnsDictionary.Add("", "http://schemas.microsoft.com/winfx/2006/xaml/presentation");
-                pc.XmlnsDictionary.Add("x", "http://schemas.microsoft.com/winfx/2006/xaml");
-
-                String sKeyValueList;
-                using (StreamReader sr = new StreamReader(fs))
-                {
-                    sKeyValueList = sr.ReadToEnd();
-                }
-                langDefinition = (ResourceDictionary)XamlReader.Load(new MemoryStream(Encoding.UTF8.GetBytes(sKeyValueList)), pc);
-                txtTransalator.Text = (string)Application.Current.Resources["Translator:"] + " " + langDefinition["_Translator"].ToString();
-            }
-            catch (Exception a2)
-            {
-            }
-            finally
-            {
-                if (fs != null)
-                    fs.Close();
-            }
-        }
-
-        private void btnTranslateClicked(object sender, RoutedEventArgs a)
-        {
-            Helper_Dialogs.Dlg_Translate langTranslation = new Helper_Dialogs.Dlg_Translate(((LangDescriptions)comboLang.SelectedItem).strName + ".xaml");
-            langTranslation.Show();
         }
 
         private void cbUseCustomFolder_Checked(object sender, RoutedEventArgs a)
@@ -470,97 +268,6 @@ namespace DalnoLia.Settings
             // Checking the box resets the path to the default root, discarding what was typed
             // before.
             txtCustomFolder.Text = DalnoLia.Utils.Utils.portDataRootDef;
-        }
-
-        private void cbUseCustomFolder_Unchecked(object sender, RoutedEventArgs a)
-        {
-            panelCustomFolderPort.Visibility = Visibility.Collapsed;
-        }
-
-        private void BtnBrowse_Click(object sender, RoutedEventArgs a)
-        {
-            System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog();
-            dlg.InitialDirectory = this.txtCustomFolder.Text;
-
-            if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                this.txtCustomFolder.Text = dlg.SelectedPath + "\\";
-        }
-
-
-        private void DisableBGServiceChecked(object sender, RoutedEventArgs e)
-        {
-            long prevValue;
-            VSSettings.VSGetSettings("General\\", "Disable background service", out prevValue, VSSettings.DEF_DISABLE_BACKGOUND_SERVICE);
-            // The warning dialog is shown only on a change from the stored enabled state, not each
-            // time the box is rechecked.
-            if (prevValue == 0)
-            {
-                Helper_Dialogs.Dlg_MessageBox dlg = new Helper_Dialogs.Dlg_MessageBox((string)Application.Current.Resources["While the background service is disabled, the following features will not function: Auto Clean, Auto Backup, Registry Watcher."], SystemIcons.Warning, true, false, false, true, false);
-                dlg.Owner = mainOptionsWindow;
-                mainOptionsWindow.Effect = new BlurEffect();
-                dlg.ShowDialog();
-                if (Application.Current != null)
-                    mainOptionsWindow.Effect = null;
-            }
-
-            imgWarning.Visibility = Visibility.Visible;
-        }
-
-        private void DisableBGServiceUnChecked(object sender, RoutedEventArgs e)
-        {
-            imgWarning.Visibility = Visibility.Collapsed;
-        }
-
-        private void btnWarning_Click(object sender, RoutedEventArgs e)
-        {
-            var senderButton = sender as Button;
-            if (senderButton == null) return;
-
-            Border PopupCanvas = new Border();
-            PopupCanvas.CornerRadius = new CornerRadius(7);
-            PopupCanvas.BorderThickness = new Thickness(3);
-            PopupCanvas.Background = (SolidColorBrush)Application.Current.Resources["colorHover"];
-            PopupCanvas.BorderBrush = (SolidColorBrush)Application.Current.Resources["colorHover"];
-
-            WrapPanel panel = new WrapPanel();
-
-            panel.Orientation = Orientation.Vertical;
-            PopupCanvas.Child = panel;
-            panel.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0, 0, 0, 0));
-            TextBlock tbTitle = new TextBlock();
-            tbTitle.Margin = new Thickness(10);
-            tbTitle.Padding = new Thickness(5, 2, 5, 2);
-            tbTitle.Text = (string)Application.Current.Resources["Warning!"];
-            tbTitle.Background = null;
-            tbTitle.Foreground = (SolidColorBrush)Application.Current.Resources["colorFG"]; ;
-            tbTitle.MaxWidth = 400;
-            tbTitle.TextWrapping = TextWrapping.Wrap;
-            tbTitle.FontWeight = FontWeights.Bold;
-            TextBlock tbContent = new TextBlock();
-            tbContent.Margin = new Thickness(10, 0, 10, 10);
-            tbContent.Padding = new Thickness(5, 2, 5, 2);
-            tbContent.Text = (string)Application.Current.Resources["While the background service is disabled, the following features will not function: Auto Clean, Auto Backup, Registry Watcher."];
-            tbContent.Background = null;
-            tbContent.Foreground = (SolidColorBrush)Application.Current.Resources["colorFG"]; ;
-            tbContent.MaxWidth = 400;
-            tbContent.TextWrapping = TextWrapping.Wrap;
-
-            // A single shared popup is used; any open one is closed before it is replaced.
-            if (DalnoLia.Utils.Utils.popupWindow != null)
-                DalnoLia.Utils.Utils.popupWindow.IsOpen = false;
-            DalnoLia.Utils.Utils.popupWindow = new Popup();
-            DalnoLia.Utils.Utils.popupWindow.AllowsTransparency = true;
-
-            panel.Children.Add(tbTitle);
-            panel.Children.Add(tbContent);
-
-            DalnoLia.Utils.Utils.popupWindow.Child = PopupCanvas;
-            DalnoLia.Utils.Utils.popupWindow.PlacementTarget = senderButton;
-            // StaysOpen false closes the popup on the next click outside it.
-            DalnoLia.Utils.Utils.popupWindow.StaysOpen = false;
-            DalnoLia.Utils.Utils.popupWindow.IsOpen = true;
-            // Marked handled so this click does not bubble to parent handlers.
-            e.Handled = true;
         }
     }
 }

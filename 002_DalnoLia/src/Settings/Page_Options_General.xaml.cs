@@ -25,7 +25,7 @@ using System.Windows.Media;
 
 namespace DalnoLia.Settings
 {
-    public partial class Page_Options_General : Page, WindowBase
+    public partial class Page_Options_General : Page, WindowBase, IOptionsPage
     {
         /// <summary>
         /// The confirmation dialog in cbDisableBackgroundService_Checked is owned by and blurs this
@@ -111,6 +111,17 @@ namespace DalnoLia.Settings
             {
                 cbSkipWarnnings.IsChecked = true;
             }
+
+            string stemp;
+            cbUseCustomFolder.Visibility = Visibility.Visible;
+            VSSettings.VSGetSettings("General\\", "Use custom data storage folder", out tmp_val, 0);
+            if (tmp_val == (long)1) cbUseCustomFolder.IsChecked = true;
+            VSSettings.VSGetSettings("General\\", "Custom folder", out stemp, DalnoLia.Utils.Utils.portDataRootDef);
+            // Each path box takes the next number from the shared counter so its errors can be
+            // told apart in ErrorsInOptions.
+            txtCustomFolder.DataContext = new PathTextBoxViewModel(ErrorsInOptions.nCurrentOption++, stemp);
+            txtCustomFolder.Text = stemp;
+            LastCustomFolder = stemp;
 
             // The free edition hides the whole background service row and never reads its stored
             // value.
@@ -264,99 +275,6 @@ namespace DalnoLia.Settings
         }
 
         /// <summary>
-        /// Writes every option and returns true when the language or the background service setting
-        /// changed.
-        /// </summary>
-        public virtual bool SaveSettings()
-        {
-            bool restart = false;
-
-            var languageFileName = "";
-
-            if (comboLang.SelectedItem != null)
-            {
-                languageFileName = ((LangDescriptions)comboLang.SelectedItem).strName;
-                VSSettings.VSSetSettings("General\\", "Language", languageFileName);
-                // Applies the chosen dictionary at once, not only on the next start.
-                Utils.Utils.SetLanguageDictionary(languageFileName);
-            }
-
-            if (cbCheckForUpdate.IsChecked == true)
-            {
-                VSSettings.VSSetSettings("General\\", "Check For Update", 1);
-            }
-            else
-            {
-                VSSettings.VSSetSettings("General\\", "Check For Update", 0);
-            }
-
-            if (cbAutoUpdate.IsChecked == true)
-            {
-                VSSettings.VSSetSettings("General\\", "Auto update", 1);
-            }
-            else
-            {
-                VSSettings.VSSetSettings("General\\", "Auto update", 0);
-            }
-
-            if (cbSkipWarnnings.IsChecked == true)
-            {
-                VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 1);
-            }
-            else
-            {
-                VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 0);
-            }
-
-            long tmp_val;
-
-            // Compares against the stored value rather than the box's state at load, so service
-            // work runs only when the setting actually flips; a stored value other than 0 or 1
-            // matches neither branch.
-            VSSettings.VSGetSettings("General\\", "Disable background service", out tmp_val, VSSettings.DEF_DISABLE_BACKGOUND_SERVICE);
-
-            if (tmp_val == 0)
-            {
-                if (cbDisableBackgroundService.IsChecked == true)
-                {
-                    VSSettings.VSSetSettings("General\\", "Disable background service", 1);
-                    restart = true;
-                    Utils.Utils.DeleteTaskForRRCAutorun();
-                    Utils.Utils.StopRRCsrv();
-                    // Opens the General key for writing; DeleteValue with false does not throw
-                    // when RRcUpdInPrg is absent, and ?. skips the call if the key could not be
-                    // opened.
-                    RegistryKey? rkGeneral = Utils.Utils.VSOpenKey(Registry.CurrentUser, "Software\\VS Dorrilix Group\\Dorrilix Registry Cleaner\\General", true, true);
-                    rkGeneral?.DeleteValue("RRcUpdInPrg", false);
-                }
-            }
-            else if(tmp_val == 1)
-            {
-                if (cbDisableBackgroundService.IsChecked == false)
-                {
-                    VSSettings.VSSetSettings("General\\", "Disable background service", 0);
-                    restart = true;
-                    // The service is started and its autorun task recreated only in the paid
-                    // edition.
-                    if(!Utils.Utils.IsFreeVersion)
-                    {
-                        Utils.Utils.StartRRCifNotRunning();
-                        Utils.Utils.CreateTaskForRRCAutorun();
-                    }
-                }
-            }
-
-            // An ordinal comparison against the name captured at load, so any different selection,
-            // even one differing only in case, returns true.
-            if(!string.IsNullOrEmpty(languageFileName) && languageFileName.CompareTo(_initLanguage) != 0)
-            {
-                return true;
-            }
-
-            return restart;
-        }
-
-        /// <summary>
         /// Keeps the update-check box checked and locked while auto update is on, and unlocks it
         /// without unchecking when auto update is turned off.
         /// </summary>
@@ -425,11 +343,6 @@ namespace DalnoLia.Settings
         private void btnTranslate_Click(object sender, RoutedEventArgs e)
         {
             new Dlg_Translate(((LangDescriptions)comboLang.SelectedItem).strName + ".xaml").Show();
-        }
-
-        private void cbUseCustomFolder_Checked(object sender, RoutedEventArgs e)
-        {
-            panelCustomFolderPort.Visibility = Visibility.Visible;
         }
 
         private void cbUseCustomFolder_Unchecked(object sender, RoutedEventArgs e)
