@@ -6,7 +6,7 @@ using DalnoLia.Settings;
 namespace DalnoLia
 {
     /// <summary>
-    /// The main window: it hosts the registry cleaner page and opens the options window.
+    /// The main window: it hosts the registry cleaner, backup center and registry watcher pages and opens the options window.
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -17,6 +17,8 @@ namespace DalnoLia
             InitializeComponent();
             CheckProActivation();
             frameMain.Content = new Page_Registry_Cleaner();
+            frameBackup.Content = new Page_Backup_Center();
+            frameWatcher.Content = new Page_Registry_Watcher();
         }
 
         /// <summary>

@@ -231,7 +231,7 @@ namespace DalnoLia
                 // such as "HKEY_LOCAL_MACHINE\HARDWARE"; every such child except SOFTWARE and
                 // SYSTEM loses partial backup, and deeper keys keep what they inherit.
                 if (bCanCreatePartialBackup == true && item.strRootName.CompareTo("HKEY_LOCAL_MACHINE") == 0
-                        && item.strFullPath.Split("\\").Length == 2 && strName.CompareTo("SOFTWARE") != 0 && strName.CompareTo("SYSTEM") != 0)
+                        && item.strFullPath.Split('\\').Length == 2 && strName.CompareTo("SOFTWARE") != 0 && strName.CompareTo("SYSTEM") != 0)
                 {
                     item.bCanCreatePartialBackup = false;
                 }
@@ -424,7 +424,7 @@ namespace DalnoLia
                 ctrlTree.ItemsSource = null;
             }
 
-            string[] arraySplit = strPath.Split("\\");
+            string[] arraySplit = strPath.Split('\\');
             root.IsExpanded = true;
             var tmpNode = root;
 

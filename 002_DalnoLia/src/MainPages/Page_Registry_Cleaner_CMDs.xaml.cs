@@ -175,12 +175,12 @@ namespace DalnoLia.MainPages
             }
             catch
             {
-                Dlg_MessageBox w = new Dlg_MessageBox(
+                Dlg_MessageBox dlgMsg = new Dlg_MessageBox(
                     (String)Application.Current.Resources["Could not access the path. Please make sure it is valid and accessible."],
                     System.Drawing.SystemIcons.Warning, false, false, false, true, false);
-                w.Owner = Application.Current.MainWindow;
+                dlgMsg.Owner = Application.Current.MainWindow;
                 Application.Current.MainWindow.Effect = new BlurEffect();
-                w.ShowDialog();
+                dlgMsg.ShowDialog();
                 Application.Current.MainWindow.Effect = null;
 
                 ((MainWindow)Application.Current.MainWindow).ShowBackupOptionsWindow();

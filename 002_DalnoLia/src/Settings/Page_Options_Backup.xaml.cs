@@ -335,7 +335,7 @@ namespace DalnoLia.Settings
         {
             System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog();
 
-            dlg.InitialDirectory = txtBackupFolder.Text;
+            dlg.SelectedPath = txtBackupFolder.Text;
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 txtBackupFolder.Text = dlg.SelectedPath;

@@ -355,7 +355,7 @@ namespace DalnoLia.Settings
             // Starts at the folder typed in the box; a chosen path is stored with a trailing
             // backslash.
             var folderBrowser = new System.Windows.Forms.FolderBrowserDialog();
-            folderBrowser.InitialDirectory = txtCustomFolder.Text;
+            folderBrowser.SelectedPath = txtCustomFolder.Text;
             if (folderBrowser.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 txtCustomFolder.Text = folderBrowser.SelectedPath + "\\";

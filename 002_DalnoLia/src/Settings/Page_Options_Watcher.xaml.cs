@@ -280,7 +280,7 @@ namespace DalnoLia.Settings
 
             // The dialog opens at the current path; on OK the chosen path goes into the text box,
             // and the binding validates it again.
-            fbDlg.InitialDirectory = txtRWFolder.Text;
+            fbDlg.SelectedPath = txtRWFolder.Text;
             if (fbDlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 txtRWFolder.Text = fbDlg.SelectedPath;

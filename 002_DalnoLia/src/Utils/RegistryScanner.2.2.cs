@@ -20,7 +20,7 @@ namespace DalnoLia.Utils
         /// </summary>
         private void ___addResultToList(List<RegistryGridItem> arLocalResults, List<RegistryGridItem> listItems)
         {
-            if (er)
+            if (bCancelScan)
             {
                 return;
             }
@@ -53,8 +53,8 @@ namespace DalnoLia.Utils
                         continue;
                     }
 
-                    // The whitelist only applies while eu is set. The exclude list always applies.
-                    if (eu && WhiteLists.IsInWhitelist(ri))
+                    // The whitelist only applies while bExcludeWindowsDefaults is set. The exclude list always applies.
+                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(ri))
                     {
                         continue;
                     }

@@ -4,7 +4,7 @@
  * children through VSGetSubKeyNames and VSOpenKey. It then tests value data or key names with
  * IsInvalidPath, with list lookups, or by checking whether matching Classes keys exist under HKLM
  * and HKCU. Findings that stand for a whole key get bIsKey set and go through AddWholeKey before
- * they are added; value-level findings keep their value name. Every loop returns early whenever et
+ * they are added; value-level findings keep their value name. Every loop returns early whenever bCancelScan
  * is true, and the depth-limited recursive searches restore their depth counter after each child.
  * Only ExtractInvalidItemsToList and SearchSharedDLLs filter through the exclusion list and
  * whitelist; the other searches add every hit they find.
@@ -33,15 +33,15 @@ namespace DalnoLia.Utils
         /// <summary>
         /// Copies each item of origList into listItems after giving it a display name, a type and a
         /// description. Items that match the exclusion list are dropped, and so are items on the
-        /// whitelist when ew is true. Example: key path "HKEY_LOCAL_MACHINE\SOFTWARE\Foo" with
+        /// whitelist when bExcludeWindowsDefaults is true. Example: key path "HKEY_LOCAL_MACHINE\SOFTWARE\Foo" with
         /// value name "Bar" gets the name "HKEY_LOCAL_MACHINE\SOFTWARE\Foo | Bar"; with an empty
         /// value name, the name is the key path alone. Every item gets the same COM/ActiveX type
         /// and description, whichever search produced it.
         /// </summary>
         private void ExtractInvalidItemsToList(List<RegistryGridItem> origList, List<RegistryGridItem> listItems)
         {
-            // Nothing is copied when et is true, so listItems is left exactly as passed in.
-            if (et)
+            // Nothing is copied when bCancelScan is true, so listItems is left exactly as passed in.
+            if (bCancelScan)
                 return;
 
             for (int i = 0; i < origList.Count; i++)
@@ -73,7 +73,7 @@ namespace DalnoLia.Utils
                     if (IsItemInList(listExcludeList, item, true))
                         continue;
 
-                    if (ew && WhiteLists.IsInWhitelist(item))
+                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                     {
                         continue;
                     }
@@ -102,12 +102,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
 
                 RegistryKey subKey = VSOpenKey(root, subKeyName, false);
@@ -122,7 +122,7 @@ namespace DalnoLia.Utils
 
                     foreach (string subValueName in subKey.GetValueNames())
                     {
-                        if (et)
+                        if (bCancelScan)
                             return;
 
                         if (bCheckValueNames)
@@ -133,7 +133,7 @@ namespace DalnoLia.Utils
                             // A value name is tested only if IsValidPath accepts it; the path that
                             // IsInvalidPath returns in sRetPath is stored as both the item's path
                             // and its value.
-                            if (IsValidPath(sValToCheckForPath) && IsInvalidPath(sValToCheckForPath, out sRetPath, ev, out ey))
+                            if (IsValidPath(sValToCheckForPath) && IsInvalidPath(sValToCheckForPath, out sRetPath, listLogicalDrives, out bScanFlag))
                             {
                                 RegistryGridItem itemToAdd = new RegistryGridItem();
                                 itemToAdd.strOnlyPath = sRetPath;
@@ -161,7 +161,7 @@ namespace DalnoLia.Utils
                             string strToCheck4InvalidPath = stripInvalidCharsFromRegistryStr(valueString);
 
                             string sOutPath = "";
-                            if (IsInvalidPath(strToCheck4InvalidPath, out sOutPath, ev, out ey))
+                            if (IsInvalidPath(strToCheck4InvalidPath, out sOutPath, listLogicalDrives, out bScanFlag))
                             {
                                 RegistryGridItem itemToAdd = new RegistryGridItem();
                                 itemToAdd.strRegKeyPath = regRootKey.Name;
@@ -202,21 +202,21 @@ namespace DalnoLia.Utils
         /// "Missing Shared Files" findings. Otherwise, in custom scan mode with that category
         /// enabled, a name whose DWORD data is 0 becomes a "Not Used Shared Files" finding. Each
         /// finding is a single value, not a whole key. It is dropped if it matches the exclusion
-        /// list, or the whitelist when ew is true.
+        /// list, or the whitelist when bExcludeWindowsDefaults is true.
         /// </summary>
         public void SearchSharedDLLs(RegistryKey root, List<string> arValueNamesToContain, List<RegistryGridItem> arResults)
         {
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             bool bIsNetwork = false;
 
             foreach (string subValueName in root.GetValueNames())
             {
-                if (et)
+                if (bCancelScan)
                     return;
 
                 string sPath = subValueName;
@@ -225,7 +225,7 @@ namespace DalnoLia.Utils
                 // IsInvalidPath.
                 string sOutPath = subValueName;
 
-                if (IsInvalidPath(sPath, out sOutPath, ev, out bIsNetwork))
+                if (IsInvalidPath(sPath, out sOutPath, listLogicalDrives, out bIsNetwork))
                 {
                     if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escMissing_Shared_Dlls] || scanMode >= default(ScanModes))
                     {
@@ -246,7 +246,7 @@ namespace DalnoLia.Utils
                         itemToAdd.valueKind = RegistryValueKind.DWord;
                         itemToAdd.objValueNative = root.GetValue(subValueName);
 
-                        if (!IsItemInList(listExcludeList, itemToAdd, true) && (ew == false || WhiteLists.IsInWhitelist(itemToAdd) == false))
+                        if (!IsItemInList(listExcludeList, itemToAdd, true) && (bExcludeWindowsDefaults == false || WhiteLists.IsInWhitelist(itemToAdd) == false))
                         {
                             arResults.Add(itemToAdd);
                         }
@@ -279,7 +279,7 @@ namespace DalnoLia.Utils
 
                                 if (IsItemInList(listExcludeList, itemToAdd, true) == false)
                                 {
-                                    if (ew == false || WhiteLists.IsInWhitelist(itemToAdd) == false)
+                                    if (bExcludeWindowsDefaults == false || WhiteLists.IsInWhitelist(itemToAdd) == false)
                                         arResults.Add(itemToAdd);
                                 }
                             }
@@ -302,14 +302,14 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             try
             {
                 foreach (string subValueName in root.GetValueNames())
                 {
-                    if (et)
+                    if (bCancelScan)
                         return;
 
                     // Only plain String data is read here; ExpandString rule values are not
@@ -365,7 +365,7 @@ namespace DalnoLia.Utils
 
                                         string sOutPath = "";
 
-                                        if (IsInvalidPath(itemDataFullPath, out sOutPath, ev, out ey))
+                                        if (IsInvalidPath(itemDataFullPath, out sOutPath, listLogicalDrives, out bScanFlag))
                                         {
                                             RegistryGridItem itemToAdd = new RegistryGridItem();
                                             // The finding is the single rule value: strValueName
@@ -445,12 +445,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
                 try
                 {
@@ -590,12 +590,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
                 try
                 {
@@ -680,12 +680,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
                 try
                 {
@@ -723,12 +723,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
 
                 RegistryKey subKey = VSOpenKey(root, subKeyName, false);
@@ -795,12 +795,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
 
                 // When subKey is null, a name match is not reported and no recursion follows.
@@ -851,12 +851,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
 
                 RegistryKey subKey = VSOpenKey(root, subKeyName, false);
@@ -865,7 +865,7 @@ namespace DalnoLia.Utils
                 {
                     foreach (string subValueName in subKey.GetValueNames())
                     {
-                        if (et)
+                        if (bCancelScan)
                             return;
 
                         if (subKey.GetValueKind(subValueName) == RegistryValueKind.String || subKey.GetValueKind(subValueName) == RegistryValueKind.ExpandString)
@@ -914,7 +914,7 @@ namespace DalnoLia.Utils
 
                                 string sOutPath = "";
 
-                                if (IsInvalidPath(itemName, out sOutPath, ev, out ey))
+                                if (IsInvalidPath(itemName, out sOutPath, listLogicalDrives, out bScanFlag))
                                 {
                                     RegistryGridItem itemToAdd = new RegistryGridItem();
                                     itemToAdd.strRegKeyPath = subKey.Name;
@@ -986,12 +986,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
 
                 RegistryKey subKey = VSOpenKey(root, subKeyName + subItems, false);//ex. HKEY_CLASSES_ROOT\batfile\ShellEx\ContextMenuHandlers\{1d27f844-3a1f-4410-85ac-14651078412d}
@@ -1056,12 +1056,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))//ex. HKEY_CLASSES_ROOT\batfile
             {
-                if (et)
+                if (bCancelScan)
                     return;
 
                 RegistryKey subKey = VSOpenKey(root, subKeyName, false);
@@ -1091,7 +1091,7 @@ namespace DalnoLia.Utils
 
                                 string sOutPath = "";
 
-                                if (stringVal != null && IsInvalidPath(stringVal, out sOutPath, ev, out ey))
+                                if (stringVal != null && IsInvalidPath(stringVal, out sOutPath, listLogicalDrives, out bScanFlag))
                                 {
                                     // The verb key is reopened so the finding is rooted one level
                                     // above command.
@@ -1128,12 +1128,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (et)
+            if (bCancelScan)
                 return;
 
             foreach (string subKeyName in VSGetSubKeyNames(root))
             {
-                if (et)
+                if (bCancelScan)
                     return;
 
                 RegistryKey subKey = VSOpenKey(root, subKeyName, false);
@@ -1145,7 +1145,7 @@ namespace DalnoLia.Utils
 
                     foreach (string subValueName in subKey.GetValueNames())
                     {
-                        if (et)
+                        if (bCancelScan)
                             return;
 
                         if (bCheckValueNames)

@@ -31,7 +31,7 @@ namespace DalnoLia.Utils
             if (root == null)
                 return false;
 
-            if (this.er)
+            if (this.bCancelScan)
                 return false;
 
             foreach (string strSubKey in Utils.VSGetSubKeyNames(root))
@@ -46,7 +46,7 @@ namespace DalnoLia.Utils
                     if (listAddedIDs == null) listAddedIDs = new List<string>();
                 }
 
-                if (this.er)
+                if (this.bCancelScan)
                     return false;
 
                 // At the top level every subkey is a CLSID and is never filtered. Only the nested
@@ -75,7 +75,7 @@ namespace DalnoLia.Utils
 
                         foreach (string strValueName in regSubKey.GetValueNames())
                         {
-                            if (this.er)
+                            if (this.bCancelScan)
                                 return false;
 
                             // Only String and ExpandString values are checked for paths.
@@ -85,9 +85,9 @@ namespace DalnoLia.Utils
                             {
                                 string strValue = stripInvalidCharsFromRegistryStr((string)regSubKey.GetValue(strValueName, "", RegistryValueOptions.DoNotExpandEnvironmentNames));
                                 string strOnlyPath;
-                                // this.ew is overwritten on every value checked, so it only holds
+                                // this.bScanFlag is overwritten on every value checked, so it only holds
                                 // the result of the most recent call.
-                                bool IsPathInvalid = Utils.IsInvalidPath(strValue, out strOnlyPath, this.et, out this.ew);
+                                bool IsPathInvalid = Utils.IsInvalidPath(strValue, out strOnlyPath, this.listLogicalDrives, out this.bScanFlag);
                                 if (IsPathInvalid)
                                 {
                                     // Even when a value's path looks invalid, the key is kept if
@@ -152,7 +152,7 @@ namespace DalnoLia.Utils
                                         // The item is still added to arResults when it is
                                         // whitelisted. Only the follow-up collection of the CLSID
                                         // id and its linked entries is skipped.
-                                        if (this.eu)
+                                        if (this.bExcludeWindowsDefaults)
                                             if (WhiteLists.IsInWhitelist(itemCLSID))
                                                 bWhiteListToSkip = true;
 
@@ -395,7 +395,7 @@ namespace DalnoLia.Utils
 
         /// <summary>
         /// Adds each direct subkey of regKey with its whole tree, and each value of regKey, as
-        /// separate items. Entries found in listExcludeList, or in the whitelist when this.eu is
+        /// separate items. Entries found in listExcludeList, or in the whitelist when this.bExcludeWindowsDefaults is
         /// set, are left out.
         /// </summary>
         public void AddAllSubItems(RegistryKey regKey, List<Utils.RegistryGridItem> listResults)
@@ -416,7 +416,7 @@ namespace DalnoLia.Utils
 
                     if (!Utils.IsItemInList(listExcludeList, itemCLSID))
                     {
-                        if (!this.eu || !WhiteLists.IsInWhitelist(itemCLSID))
+                        if (!this.bExcludeWindowsDefaults || !WhiteLists.IsInWhitelist(itemCLSID))
                         {
                             this.AddWholeKey(regSubKey, itemCLSID);
                             listResults.Add(itemCLSID);
@@ -435,7 +435,7 @@ namespace DalnoLia.Utils
 
                 if (!Utils.IsItemInList(listExcludeList, itemCLSID))
                 {
-                    if (!this.eu || !WhiteLists.IsInWhitelist(itemCLSID))
+                    if (!this.bExcludeWindowsDefaults || !WhiteLists.IsInWhitelist(itemCLSID))
                     {
                         itemCLSID.FormatAndSaveValueData(regKey);
                         listResults.Add(itemCLSID);
@@ -447,16 +447,17 @@ namespace DalnoLia.Utils
         /// <summary>
         /// Fills objGridItem.listChildren with one item per value, then one item per subkey. Each
         /// subkey item is filled the same way, recursively. Values always come before subkeys at
-        /// each level. This returns early when this.er is set, so a tree can be left partly filled.
+        /// each level. This returns early when this.bCancelScan is set, so a tree can be left partly filled.
         /// </summary>
         public void AddWholeKey(RegistryKey regKey, Utils.RegistryGridItem objGridItem)
         {
             if (regKey == null)
                 return;
 
-            if (this.er)
+            if (this.bCancelScan)
                 return;
 
+            objGridItem.listChildren ??= new List<Utils.RegistryGridItem>();
             foreach (string strValueName in regKey.GetValueNames())
             {
                 Utils.RegistryGridItem childItem = new Utils.RegistryGridItem();
@@ -511,12 +512,12 @@ namespace DalnoLia.Utils
             if (root == null)
                 return;
 
-            if (this.er)
+            if (this.bCancelScan)
                 return;
 
             foreach (string strSubKey in Utils.VSGetSubKeyNames(root))
             {
-                if (this.er)
+                if (this.bCancelScan)
                     return;
 
                 RegistryKey regSubKey = Utils.VSOpenKey(root, strSubKey);
@@ -598,7 +599,7 @@ namespace DalnoLia.Utils
             if (regRootKey == null)
                 return false;
 
-            if (this.er)
+            if (this.bCancelScan)
                 return false;
 
             //view root key's values first
@@ -611,7 +612,7 @@ namespace DalnoLia.Utils
                     bool bCheckWhiteLists = false;
                     // A fresh local receives the out flag here, so this check does not change any
                     // field.
-                    if (!Utils.IsInvalidPath(strValue, out strOnlyPath, this.et, out bCheckWhiteLists))
+                    if (!Utils.IsInvalidPath(strValue, out strOnlyPath, this.listLogicalDrives, out bCheckWhiteLists))
                         if (bCheckWhiteLists)
                             return true;
                 }
@@ -619,7 +620,7 @@ namespace DalnoLia.Utils
 
             foreach (string strSubKey in Utils.VSGetSubKeyNames(regRootKey))
             {
-                if (this.er)
+                if (this.bCancelScan)
                     return false;
 
                 var regSubKey = Utils.VSOpenKey(regRootKey, strSubKey);
@@ -662,7 +663,7 @@ namespace DalnoLia.Utils
             if (!bMatchCase)
                 strSearchTermLocal = strSearchTermLocal.ToLower();
 
-            if (this.er)
+            if (this.bCancelScan)
                 return;
 
             // Keys are skipped by name. The name is lowercased before the lookup, so entries in
@@ -731,7 +732,7 @@ namespace DalnoLia.Utils
                             {
                                 string strValueName = asValues[ii];
 
-                                if (this.er)
+                                if (this.bCancelScan)
                                     return;
 
                                 if (bCheckValueName)
@@ -896,7 +897,7 @@ namespace DalnoLia.Utils
 
                     string strValueName = asValues[i];
                     {
-                        if (this.er)
+                        if (this.bCancelScan)
                             return;
 
                         if (bCheckValueName)
@@ -1051,7 +1052,7 @@ namespace DalnoLia.Utils
                                 ii < asSubKeys.Length && ii < ((iTemp + 1) * nSubKeysPerThreadTemp); ii++)
                             {
                                 string strSubKey = asSubKeys[ii];
-                                if (this.er)
+                                if (this.bCancelScan)
                                     return;
 
                                 try
@@ -1134,7 +1135,7 @@ namespace DalnoLia.Utils
 
                     string strSubKey = asSubKeys[i];
                     {
-                        if (this.er)
+                        if (this.bCancelScan)
                             return;
 
                         try
@@ -1187,7 +1188,7 @@ namespace DalnoLia.Utils
                 }
             }
 
-            if (this.er)
+            if (this.bCancelScan)
                 return;
         }
     }

@@ -33,6 +33,7 @@ namespace DalnoLia.Utils
             public string strSize = "";
             public long lgSize;
             public bool bIsFullBackup;
+            public bool bIsAutoAfterClean;
             public List<RegistryGridItem> listCompletedOperations = new();
 
             /// <summary>Drops the characters that XML can't hold from the texts the user typed.</summary>
@@ -110,6 +111,10 @@ namespace DalnoLia.Utils
         }
 
         public static string GetDateString(DateTime dt) => dt.ToString("yyyy-MM-dd");
+        public static string GetShortDateString(DateTime dt) => dt.ToString(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
+
+        /// <summary>Default data folder (backups, watcher logs) when no custom folder is set.</summary>
+        public static string portDataRootDef = appDirPath;
 
         public static string VSGetTempPath() => Path.GetTempPath();
         public static string VSGetTempFileName() => Path.GetTempFileName();

@@ -34,6 +34,7 @@ namespace DalnoLia.Utils
             public string Value { get; set; } = "";
             public string strRegKeyPath { get; set; } = "";
             public string strValueName { get; set; } = "";
+            public string strOnlyPath { get; set; } = "";
             public string strType { get; set; } = "";
             public string strTypeResName { get; set; } = "";
             public string strDescription { get; set; } = "";
@@ -87,7 +88,7 @@ namespace DalnoLia.Utils
         }
 
         /// <summary>Opens subKey under root; gives null where it is missing or can't be opened.</summary>
-        public static RegistryKey VSOpenKey(this RegistryKey root, string subKey, bool writable = false, bool bSilent = false)
+        public static RegistryKey VSOpenKey(RegistryKey root, string subKey, bool writable = false, bool bSilent = false)
         {
             if (root == null) return null;
             try
@@ -121,5 +122,14 @@ namespace DalnoLia.Utils
             dic.Source = new Uri(file, UriKind.Absolute);
             Application.Current.Resources.MergedDictionaries.Add(dic);
         }
+    }
+
+    /// <summary>
+    /// Lets VSOpenKey be called on a key, as in Registry.Users.VSOpenKey(path). It is kept apart from
+    /// Utils so that "using static" callers can still call Utils.VSOpenKey(key, path) by plain name.
+    /// </summary>
+    public static class RegistryKeyExt
+    {
+        public static RegistryKey VSOpenKey(this RegistryKey root, string subKey, bool writable = false, bool bSilent = false) => Utils.VSOpenKey(root, subKey, writable, bSilent);
     }
 }
