@@ -17,8 +17,9 @@ namespace DalnoLia.Utils
     public static partial class Utils
     {
         public static Popup popupWindow;
-        public static bool bLowResolution = SystemParameters.PrimaryScreenHeight < 800;
-        public static WF.Screen currentScreen = WF.Screen.PrimaryScreen;
+        public static bool bLowResolution => SystemParameters.PrimaryScreenHeight < 800;
+        public static WF.Screen currentScreen { get => screen ??= WF.Screen.PrimaryScreen; set => screen = value; }
+        private static WF.Screen screen;
         public static UIData uiData = new();
         public static bool bSaveUIData = true;
 
