@@ -42,7 +42,7 @@ namespace DalnoLia.MainPages
         {
             listBackups.Items.Clear();
             foreach (var bgi in LoadBackups(null))
-                listBackups.Items.Add(new ListBoxItem { Content = bgi.strName + " - " + bgi.strType + " - " + bgi.strDateCreated + " " + bgi.strTimeCreated, Tag = bgi });
+                listBackups.Items.Add(new ListBoxItem { Content = bgi.strName + " - " + Application.Current.Resources[bgi.strTypeResName] + " - " + bgi.strDateCreated + " " + bgi.strTimeCreated, Tag = bgi });
         }
 
         private bool? ShowDialog(Window dlg)

@@ -33,7 +33,6 @@ namespace DalnoLia.CompletedOperations
                 strTypeResName = "Partial",
                 listCompletedOperations = new(listOperations)
             };
-            bm.strType = (string)System.Windows.Application.Current?.Resources[bm.strTypeResName] ?? bm.strTypeResName;
             bm.VerifyStringsForXML();
             var list = Utils.Utils.LoadBackups(null);
             list.Add(bm);

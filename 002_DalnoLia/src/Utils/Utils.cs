@@ -118,6 +118,11 @@ namespace DalnoLia.Utils
         {
             string file = strLangDirPath + language + ".xaml";
             if (string.IsNullOrEmpty(language) || language == VSSettings.DEF_LANGUAGE || !File.Exists(file)) return;
+            AddLanguageDictionary(file);
+        }
+
+        private static void AddLanguageDictionary(string file)
+        {
             ResourceDictionary dic = new();
             dic.Source = new Uri(file, UriKind.Absolute);
             Application.Current.Resources.MergedDictionaries.Add(dic);
