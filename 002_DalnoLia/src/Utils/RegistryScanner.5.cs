@@ -215,7 +215,7 @@ namespace DalnoLia.Utils
                 List<RegistryGridItem> listTemp = new List<RegistryGridItem>();
 
                 RegistryKey rkContentTypes = VSOpenKey(Registry.CurrentUser, @"SOFTWARE\Classes\MIME\Database\Content Type", false);
-                SearchRecursiveForString(rkContentTypes, "", listTemp, typeOfSearch: ScanCategories.escUnused_file_extensions);
+                SearchRecursiveForString(rkContentTypes, "", listTemp, category: ScanCategories.escUnused_file_extensions);
 
                 FillUnsedFileExtensions(listTemp, listItems);
             }

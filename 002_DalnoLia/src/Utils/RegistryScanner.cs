@@ -307,7 +307,7 @@ namespace DalnoLia.Utils
                     // so custom mode starts ScanEmptyKeys only when escEmpty_keys is set.
                     if (scanMode != ScanModes.esmCustom || dictCustomScanCategories[ScanCategories.escEmpty_keys])
                     {
-                        listScanThreadsList.Add(ScanEmptyKeys(listItems));
+                        listScanThreadsList.Add(ScanEmptyKeysThreads(listItems));
                     }
                 }
 

@@ -16,7 +16,9 @@ namespace DalnoLia.Utils
     /// </summary>
     public static partial class Utils
     {
-        public static Popup popupWindow;
+        // Kept in its own class so that Utils loads where WPF is missing.
+        public static Popup popupWindow { get => PopupHolder.popup; set => PopupHolder.popup = value; }
+        private static class PopupHolder { public static Popup popup; }
         public static bool bLowResolution => SystemParameters.PrimaryScreenHeight < 800;
         public static WF.Screen currentScreen { get => screen ??= WF.Screen.PrimaryScreen; set => screen = value; }
         private static WF.Screen screen;

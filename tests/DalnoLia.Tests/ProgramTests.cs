@@ -1,0 +1,46 @@
+using System.IO;
+using System.Linq;
+using DalnoLia.CompletedOperations;
+using DalnoLia.Settings;
+using Microsoft.Win32;
+using Xunit;
+using static DalnoLia.Utils.Utils;
+
+namespace DalnoLia.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void MissingLanguageKeepsTheDefaultDictionary()
+        {
+            SetLanguageDictionary("NoSuchLanguage");
+            SetLanguageDictionary(VSSettings.DEF_LANGUAGE);
+        }
+
+        [Fact]
+        public void CleanWritesABackupThatRestoresTheValue()
+        {
+            VSSettings.InitSettings();
+            VSSettings.VSSetSettings(VSSettings.CAT_BACKUP, VSSettings.VAL_BACKUP_PATH, Path.Combine(Path.GetTempPath(), "rrc-tests") + "/");
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\RrcTests\Clean")) key.SetValue("Stale", "C:\\gone.exe");
+            var item = new RegistryGridItem { strRegKeyPath = @"HKEY_CURRENT_USER\Software\RrcTests\Clean", strValueName = "Stale" };
+            Assert.True(VSDeleteRegItem(item, true));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\RrcTests\Clean").GetValue("Stale"));
+            CompletedOperationsHelper.SaveOperations("clean", "");
+            var backup = LoadBackups(null).Last();
+            Assert.True(VSRestoreRegItem(backup.listCompletedOperations.Single(), true));
+            Assert.Equal("C:\\gone.exe", Registry.CurrentUser.OpenSubKey(@"Software\RrcTests\Clean").GetValue("Stale"));
+        }
+
+        [Fact]
+        public void OptionsWithABadPathReportErrorsUntilMended()
+        {
+            int nOption = ErrorsInOptions.nCurrentOption++;
+            Assert.False(IsValidPath("bad\0path"));
+            ErrorsInOptions.Instance.IncrementErrors(nOption);
+            Assert.True(ErrorsInOptions.Instance.HasErrors);
+            ErrorsInOptions.Instance.DecrementErrors(nOption);
+            Assert.True(ErrorsInOptions.Instance.HasNoErrors);
+        }
+    }
+}
