@@ -33,6 +33,8 @@ namespace DalnoLia.Utils
         public static DateTime LicenseExpirationDate = DateTime.MinValue;
 
         public const string RRCSRV_NAME = "RRCsrv";
+        /// <summary>Held by a running watcher, so the portable updater waits for it to end.</summary>
+        public static readonly System.Threading.Mutex mutexRRCsrvPortable = new System.Threading.Mutex(false, RRCSRV_NAME + "Portable");
 
         /// <summary>The main window's place, kept between starts.</summary>
         public class UIData
