@@ -77,6 +77,18 @@ namespace DorviTia
             FullResourceDescriptor = 9,
             ResourceRequirementsList = 10,
             QWord = 11,
+            // The names the registry watcher reads the driver's type codes under.
+            eRW_GEN_BINARY_SHELL = None,
+            eRW_STRING = String,
+            eRW_EXPAND_STRING = ExpandableString,
+            eRW_BINARY = Binary,
+            eRW_UINT32 = DWord,
+            eRW_UINT32_BIG_ENDIAN = DWordBigEndian,
+            eRW_STRING_LINK = Link,
+            eRW_MULTI_STRING = MultiString,
+            eRW_BINARY_RESOURCE_LIST = ResourceList,
+            eRW_BINARY_ALIAS = FullResourceDescriptor,
+            eRW_UINT64 = QWord,
             // No registry type recorded.
             RT_UNKNOWN = -1
         }

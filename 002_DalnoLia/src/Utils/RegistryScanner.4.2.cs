@@ -11,7 +11,11 @@ namespace DalnoLia.Utils
             atpUndefined = 0,
             atpDaily = 1,
             atpWeekly = 2,
-            atpMonthly = 3
+            atpMonthly = 3,
+            // The names the notification dialogs read.
+            Daily = atpDaily,
+            Weekly = atpWeekly,
+            Monthly = atpMonthly
         }
 
 #pragma warning disable CA1416 // Validate platform compatibility
