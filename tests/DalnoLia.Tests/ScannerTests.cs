@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using DalnoLia.Settings;
 using DalnoLia.Utils;
 using Microsoft.Win32;
 using Xunit;
@@ -7,10 +9,50 @@ using static DalnoLia.Utils.Utils;
 
 namespace DalnoLia.Tests
 {
-    // ScanRegistry itself reads WPF resources, which Mono lacks, so the searches that its
-    // launchers run are tested with the arguments the scanner passes.
     public class ScannerTests
     {
+        private static RegistryScanner CustomScanner(params RegistryScanner.ScanCategories[] categories)
+        {
+            VSSettings.InitSettings();
+            VSSettings.VSSetSettings("Cleaner\\", "Exclude Windows defaults", 1);
+            // Mono lists no "C:\" drive: paths on it would count as external and be left out.
+            VSSettings.VSSetSettings("Cleaner\\", "Exclude paths from external drives", 0);
+            var scanner = new RegistryScanner { scanMode = RegistryScanner.ScanModes.esmCustom };
+            foreach (RegistryScanner.ScanCategories c in System.Enum.GetValues(typeof(RegistryScanner.ScanCategories)))
+                scanner.dictCustomScanCategories[c] = categories.Contains(c);
+            return scanner;
+        }
+
+        [Fact]
+        public void ScanFindsPlantedEntriesOfTwoCategoriesAndLeavesWhitelistedOnes()
+        {
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                run.SetValue("RrcGone", @"C:\RrcNowhere\gone.exe");
+            Plant(@"SOFTWARE\RrcEmpty");
+            Plant(@"SOFTWARE\ChangeTracker");
+
+            var found = CustomScanner(RegistryScanner.ScanCategories.escInvalid_Run_at_Windows_Start_up_items, RegistryScanner.ScanCategories.escEmpty_keys).ScanRegistry();
+
+            Assert.Equal("Invalid Run at Windows Start-up items", Assert.Single(found, i => i.strValueName == "RrcGone").strTypeResName);
+            Assert.Equal("Empty keys", Assert.Single(found, i => i.Name.EndsWith(@"\RrcEmpty", System.StringComparison.OrdinalIgnoreCase)).strTypeResName);
+            Assert.DoesNotContain(found, i => i.Name.EndsWith(@"\ChangeTracker", System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void CancelledScanReturnsNothing()
+        {
+            RegistryScanner scanner = CustomScanner(RegistryScanner.ScanCategories.escEmpty_keys);
+            List<RegistryGridItem> found = new List<RegistryGridItem>();
+            var thread = new Thread(() => found = scanner.ScanRegistry());
+            thread.Start();
+            while (thread.IsAlive)
+            {
+                scanner.CancelScan();
+                Thread.Sleep(1);
+            }
+            Assert.Null(found);
+        }
+
         private static RegistryKey Plant(string path, params (string name, string data)[] values)
         {
             Registry.CurrentUser.DeleteSubKeyTree(path, false);
