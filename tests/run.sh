@@ -3,9 +3,11 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/DalnoLia.Tests/DalnoLia.Tests.csproj -c Release -nologo -v q
-# Mono has no WPF: the tests run beside a stand-in PresentationFramework (tests/WpfStandIn).
-dotnet build tests/WpfStandIn/WpfStandIn.csproj -c Release -nologo -v q
-cp "${ArtifactsRoot:-artifacts/}bin/WpfStandIn/Release/net48/PresentationFramework.dll" "${ArtifactsRoot:-artifacts/}bin/DalnoLia.Tests/Release/net48/"
+# Mono has no WPF: the tests run beside stand-ins of two of its assemblies (tests/WpfStandIn).
+for wpf in PresentationFramework PresentationCore; do
+  dotnet build tests/WpfStandIn/$wpf/$wpf.csproj -c Release -nologo -v q
+  cp "${ArtifactsRoot:-artifacts/}bin/$wpf/Release/net48/$wpf.dll" "${ArtifactsRoot:-artifacts/}bin/DalnoLia.Tests/Release/net48/"
+done
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console" -path '*tools/net48/xunit.console.exe' | head -n 1)
 cd "${ArtifactsRoot:-artifacts/}bin/DalnoLia.Tests/Release/net48"
 mono "$runner" DalnoLia.Tests.dll -noshadow -parallel none

@@ -42,5 +42,21 @@ namespace DalnoLia.Tests
             ErrorsInOptions.Instance.DecrementErrors(nOption);
             Assert.True(ErrorsInOptions.Instance.HasNoErrors);
         }
+
+        [Fact]
+        public void TreeNodeListsTheSubkeysOfItsKey()
+        {
+            VSSettings.InitSettings();
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\RrcTests\Tree", false);
+            Registry.CurrentUser.CreateSubKey(@"Software\RrcTests\Tree\Leaf");
+            Registry.CurrentUser.CreateSubKey(@"Software\RrcTests\Tree\Branch\Twig");
+            var node = new TreeNode { regRoot = Registry.CurrentUser, strKeyPath = @"Software\RrcTests\Tree" };
+            node.Load();
+            Assert.Equal(new[] { "branch", "leaf" }, node.Children.Select(c => c.Name.ToLowerInvariant()).OrderBy(n => n));
+            TreeNode branch = node.Children.Single(c => c.Name.ToLowerInvariant() == "branch");
+            Assert.Equal(@"HKEY_CURRENT_USER\Software\RrcTests\Tree\" + branch.Name, branch.strFullPath);
+            Assert.False(branch.bIsLoaded);
+            Assert.True(node.Children.Single(c => c != branch).bIsLoaded);
+        }
     }
 }

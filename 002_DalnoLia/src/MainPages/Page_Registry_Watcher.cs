@@ -27,7 +27,7 @@ namespace DalnoLia.MainPages
         public static List<TreeNode> ReadWatchedKeys()
         {
             var list = new List<TreeNode>();
-            string strFile = Path.Combine(Utils.Utils.appDirPath, "WatchedSrv.txt");
+            string strFile = Path.Combine(Utils.Utils.portDataPath, "WatchedSrv.txt");
             try { VSSettings.mutexRegistryWatcherFiles.WaitOne(); }
             catch { }
             try

@@ -114,7 +114,7 @@ namespace DalnoLia.Utils
         public static string GetShortDateString(DateTime dt) => dt.ToString(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
 
         /// <summary>Default data folder (backups, watcher logs) when no custom folder is set.</summary>
-        public static string portDataRootDef = appDirPath;
+        public static string portDataRootDef = VSSettings.settingsDirPath;
 
         public static string VSGetTempPath() => Path.GetTempPath();
         public static string VSGetTempFileName() => Path.GetTempFileName();

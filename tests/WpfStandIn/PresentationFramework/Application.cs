@@ -1,6 +1,6 @@
 // Test helper, not WPF: Mono has no PresentationFramework, so the tests copy this assembly of the
 // same name beside the programs. It holds only what the tested code reaches outside windows:
-// Application.Current and its resource lookups, which find nothing here.
+// Application.Current and its resource lookups, which find nothing here, and the Page type.
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -16,6 +16,12 @@ namespace System.Windows
             get => values.TryGetValue(key, out object value) ? value : null;
             set => values[key] = value;
         }
+    }
+
+    namespace Controls
+    {
+        /// <summary>Base type of the pages whose static members the tests call.</summary>
+        public class Page { }
     }
 
     public class Application
