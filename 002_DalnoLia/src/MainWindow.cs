@@ -19,6 +19,21 @@ namespace DalnoLia
             frameMain.Content = new Page_Registry_Cleaner();
             frameBackup.Content = new Page_Backup_Center();
             frameWatcher.Content = new Page_Registry_Watcher();
+            Loaded += (s, e) => CheckForUpdate();
+        }
+
+        /// <summary>
+        /// The update check that the General options turn on ("Check For Update"), once a day:
+        /// the update window reads the latest version from the update server.
+        /// </summary>
+        private void CheckForUpdate()
+        {
+            VSSettings.VSGetSettings("General\\", VSSettings.VAL_CHECK_FOR_UPDATE, out long lCheck, VSSettings.DEF_CHECK_FOR_UPDATE);
+            VSSettings.VSGetSettings("General\\", VSSettings.VAL_UPDATE_CHECK, out string strLastCheck, "");
+            string strToday = System.DateTime.Today.ToString("yyyy-MM-dd");
+            if (lCheck != 1 || strLastCheck == strToday) return;
+            VSSettings.VSSetSettings("General\\", VSSettings.VAL_UPDATE_CHECK, strToday);
+            new Helper_Dialogs.Dlg_Update { Owner = this }.Show();
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using DalnoLia.Settings;
 using DalnoLia.Utils;
 using System;
 using System.ComponentModel;
@@ -330,7 +331,10 @@ namespace DalnoLia.Helper_Dialogs
 
             try
             {
-                wc.DownloadFile("https://updates.example/rrcupdate.xml", downloadedTmpPath);
+                // The update description's address; the setting points it at another server, such as
+                // the stand-in of stubs/UpdateServer.
+                VSSettings.VSGetSettings("General\\", "Update description URL", out string strUpdateUrl, "https://updates.example/rrcupdate.xml");
+                wc.DownloadFile(strUpdateUrl, downloadedTmpPath);
             }
             catch (WebException)
             {
