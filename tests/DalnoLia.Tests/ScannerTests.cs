@@ -24,17 +24,19 @@ namespace DalnoLia.Tests
         }
 
         [Fact]
-        public void ScanFindsPlantedEntriesOfTwoCategoriesAndLeavesWhitelistedOnes()
+        public void ScanFindsPlantedEntriesOfThreeCategoriesAndLeavesWhitelistedOnes()
         {
             using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
                 run.SetValue("RrcGone", @"C:\RrcNowhere\gone.exe");
+            Plant(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\rrcgone.exe", ("", @"C:\RrcNowhere\rrcgone.exe"));
             Plant(@"SOFTWARE\RrcEmpty");
             Plant(@"SOFTWARE\ChangeTracker");
 
-            var found = CustomScanner(RegistryScanner.ScanCategories.escInvalid_Run_at_Windows_Start_up_items, RegistryScanner.ScanCategories.escEmpty_keys).ScanRegistry();
+            var found = CustomScanner(RegistryScanner.ScanCategories.escInvalid_Run_at_Windows_Start_up_items, RegistryScanner.ScanCategories.escEmpty_keys, RegistryScanner.ScanCategories.escInvalid_applications_paths).ScanRegistry();
 
             Assert.Equal("Invalid Run at Windows Start-up items", Assert.Single(found, i => i.strValueName == "RrcGone").strTypeResName);
             Assert.Equal("Empty keys", Assert.Single(found, i => i.Name.EndsWith(@"\RrcEmpty", System.StringComparison.OrdinalIgnoreCase)).strTypeResName);
+            Assert.Equal("Invalid applications paths", Assert.Single(found, i => i.Name.EndsWith(@"\rrcgone.exe", System.StringComparison.OrdinalIgnoreCase)).strTypeResName);
             Assert.DoesNotContain(found, i => i.Name.EndsWith(@"\ChangeTracker", System.StringComparison.OrdinalIgnoreCase));
         }
 
