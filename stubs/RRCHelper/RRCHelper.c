@@ -5,11 +5,16 @@
  * RRCHELPER_FEED (default "RRCHelper.feed" in the working folder) is one change, tab-separated:
  *   kernel key path, process id, event type, record type, data type, value name, data, process name
  * Data of string types is text; of DWORD and QWORD types a number; of other types hex bytes.
+ * dll_CreateFRB, the main program's full registry backup, copies the hives of Mono's file-backed
+ * registry (CurrentUser under $HOME/.mono/registry; LocalMachine and ClassesRoot under
+ * $MONO_REGISTRY_PATH, default /etc/mono/registry) into the folder it is given.
  */
+#include <dirent.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 
 static int listening;
 static long feedOffset;
@@ -118,4 +123,56 @@ void dll_GetRecord(int32_t *hasNew, uint16_t *regPath, uint32_t *regPathLen, uin
     }
     }
     *hasNew = 1;
+}
+
+/* Copies the file or folder tree src to dst; returns 1 on success. */
+static int CopyTree(const char *src, const char *dst)
+{
+    struct stat st;
+    char from[4096], to[4096], buf[65536];
+    if (stat(src, &st) != 0) return 0;
+    if (S_ISDIR(st.st_mode)) {
+        DIR *dir = opendir(src);
+        struct dirent *e;
+        int ok = dir != NULL && (mkdir(dst, 0755) == 0 || stat(dst, &st) == 0);
+        while (ok && (e = readdir(dir)) != NULL) {
+            if (!strcmp(e->d_name, ".") || !strcmp(e->d_name, "..")) continue;
+            snprintf(from, sizeof from, "%s/%s", src, e->d_name);
+            snprintf(to, sizeof to, "%s/%s", dst, e->d_name);
+            ok = CopyTree(from, to);
+        }
+        if (dir) closedir(dir);
+        return ok;
+    }
+    FILE *in = fopen(src, "rb"), *out = in ? fopen(dst, "wb") : NULL;
+    size_t n;
+    while (out && (n = fread(buf, 1, sizeof buf, in)) > 0) fwrite(buf, 1, n, out);
+    if (in) fclose(in);
+    return out != NULL && fclose(out) == 0;
+}
+
+int dll_CreateFRB(const uint16_t *path)
+{
+    static const char *machineHives[] = { "LocalMachine", "ClassesRoot" };
+    char folder[4096], src[4096], dst[4096];
+    const char *home = getenv("HOME"), *machine = getenv("MONO_REGISTRY_PATH");
+    uint32_t n = 0;
+    while (*path && n + 4 < sizeof folder) { /* UTF-16 to UTF-8, "\\" to "/" */
+        uint16_t c = *path++;
+        if (c == '\\') folder[n++] = '/';
+        else if (c < 0x80) folder[n++] = (char)c;
+        else if (c < 0x800) { folder[n++] = (char)(0xC0 | c >> 6); folder[n++] = (char)(0x80 | (c & 0x3F)); }
+        else { folder[n++] = (char)(0xE0 | c >> 12); folder[n++] = (char)(0x80 | ((c >> 6) & 0x3F)); folder[n++] = (char)(0x80 | (c & 0x3F)); }
+    }
+    folder[n] = 0;
+    snprintf(src, sizeof src, "%s/.mono/registry/CurrentUser", home ? home : ".");
+    snprintf(dst, sizeof dst, "%s/CurrentUser", folder);
+    if (!CopyTree(src, dst)) return 0;
+    for (int i = 0; i < 2; i++) {
+        snprintf(src, sizeof src, "%s/%s", machine ? machine : "/etc/mono/registry", machineHives[i]);
+        snprintf(dst, sizeof dst, "%s/%s", folder, machineHives[i]);
+        struct stat st;
+        if (stat(src, &st) == 0 && !CopyTree(src, dst)) return 0;
+    }
+    return 1;
 }

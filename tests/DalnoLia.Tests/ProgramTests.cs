@@ -33,6 +33,29 @@ namespace DalnoLia.Tests
         }
 
         [Fact]
+        public void CleanOfAKeyKeepsEveryValueKindBesideEarlierBackups()
+        {
+            CleanWritesABackupThatRestoresTheValue();
+            var values = new (string name, object data, RegistryValueKind kind)[] {
+                ("Multi", new[] { "a", "b" }, RegistryValueKind.MultiString), ("Bin", new byte[] { 1, 2, 3 }, RegistryValueKind.Binary),
+                ("Exp", @"%TEMP%\x", RegistryValueKind.ExpandString), ("Dword", 7, RegistryValueKind.DWord), ("Qword", 1L << 40, RegistryValueKind.QWord) };
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\RrcTests\Kinds"))
+                foreach (var (name, data, kind) in values) key.SetValue(name, data, kind);
+            Assert.True(VSDeleteRegItem(new RegistryGridItem { strRegKeyPath = @"HKEY_CURRENT_USER\Software\RrcTests\Kinds", bIsKey = true }, true));
+            CompletedOperationsHelper.SaveOperations("kinds", "");
+
+            var backups = LoadBackups(null);
+            Assert.Equal(new[] { "clean", "kinds" }, backups.Skip(backups.Count - 2).Select(b => b.strName));
+            Assert.True(VSRestoreRegItem(backups.Last().listCompletedOperations.Single(), true));
+            using (var key = Registry.CurrentUser.OpenSubKey(@"Software\RrcTests\Kinds"))
+                foreach (var (name, data, kind) in values)
+                {
+                    Assert.Equal(kind, key.GetValueKind(name));
+                    Assert.Equal(data, key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+                }
+        }
+
+        [Fact]
         public void OptionsWithABadPathReportErrorsUntilMended()
         {
             int nOption = ErrorsInOptions.nCurrentOption++;

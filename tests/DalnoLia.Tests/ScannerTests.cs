@@ -28,7 +28,8 @@ namespace DalnoLia.Tests
         {
             using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
                 run.SetValue("RrcGone", @"C:\RrcNowhere\gone.exe");
-            Plant(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\rrcgone.exe", ("", @"C:\RrcNowhere\rrcgone.exe"));
+            // Two bad values in one key: the key is still one row.
+            Plant(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\rrcgone.exe", ("", @"C:\RrcNowhere\rrcgone.exe"), ("Path", @"C:\RrcNowhere"));
             Plant(@"SOFTWARE\RrcEmpty");
             Plant(@"SOFTWARE\ChangeTracker");
 
@@ -38,6 +39,20 @@ namespace DalnoLia.Tests
             Assert.Equal("Empty keys", Assert.Single(found, i => i.Name.EndsWith(@"\RrcEmpty", System.StringComparison.OrdinalIgnoreCase)).strTypeResName);
             Assert.Equal("Invalid applications paths", Assert.Single(found, i => i.Name.EndsWith(@"\rrcgone.exe", System.StringComparison.OrdinalIgnoreCase)).strTypeResName);
             Assert.DoesNotContain(found, i => i.Name.EndsWith(@"\ChangeTracker", System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void CustomScanReportsOnlyTheTickedCategory()
+        {
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                run.SetValue("RrcGone", @"C:\RrcNowhere\gone.exe");
+            Plant(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\RrcGoneApp", ("InstallLocation", @"C:\RrcNowhere\app"));
+
+            var found = CustomScanner(RegistryScanner.ScanCategories.escInvalid_Uninstaller_Data).ScanRegistry();
+
+            Assert.Contains(found, i => i.Name.EndsWith(@"\RrcGoneApp", System.StringComparison.OrdinalIgnoreCase));
+            Assert.All(found, i => Assert.Equal("Invalid Uninstaller Data", i.strTypeResName));
+            Assert.Empty(CustomScanner().ScanRegistry());
         }
 
         [Fact]

@@ -28,11 +28,11 @@ namespace DalnoLia.Utils
 
         /// <summary>
         /// The Fill step behind the helpers below: labels each raw hit from the resources named
-        /// strTypeResName and strDescriptionResName, drops excluded or whitelisted ones, and with
-        /// bUnique those whose Name is already in listItems, and appends the rest to listItems
-        /// under a lock. Nothing is added once the scan is cancelled.
+        /// strTypeResName and strDescriptionResName, drops excluded or whitelisted ones and those
+        /// whose Name is already in listItems (a key with two bad values is one row), and appends the
+        /// rest to listItems under a lock. Nothing is added once the scan is cancelled.
         /// </summary>
-        private void FillItems(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems, string strTypeResName, string strDescriptionResName, bool bUnique = false)
+        private void FillItems(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems, string strTypeResName, string strDescriptionResName)
         {
             if (bCancelScan) return;
             lock (listItems)
@@ -49,7 +49,7 @@ namespace DalnoLia.Utils
                         item.strDescription = (string)Application.Current.Resources[strDescriptionResName];
                         if (IsItemInList(listExcludeList, item) || bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                             continue;
-                        if (bUnique && listItems.Exists(x => x.Name == item.Name))
+                        if (listItems.Exists(x => x.Name == item.Name))
                             continue;
                         listItems.Add(item);
                     }
@@ -79,9 +79,9 @@ namespace DalnoLia.Utils
             lock (listItems) ExtractInvalidItemsToList(scanItems, listItems);
         }
 
-        /// <summary>COM hits that other scans may have found already; only new Names are added.</summary>
+        /// <summary>COM hits that other scans may have found already.</summary>
         private void AddUniqueItems(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) =>
-            FillItems(scanItems, listItems, "COM and ActiveX missing components/invalid paths", "Invalid registrations of COM and ActiveX components where file and related data is missing.", true);
+            FillItems(scanItems, listItems, "COM and ActiveX missing components/invalid paths", "Invalid registrations of COM and ActiveX components where file and related data is missing.");
 
         private void AddToListBox(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) => FillFilterListItems(scanItems, listItems);
         private void AddToListBoxMutex(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) => FillListItems(scanItems, listItems);

@@ -160,7 +160,7 @@ namespace DalnoLia.Utils
         {
             List<RegistryGridItem> scanItems = new();
             SearchForEmptyFileExtensions(Registry.CurrentUser.VSOpenKey(@"SOFTWARE\Classes", false, true), scanItems);
-            FillItems(scanItems, listItems, "Invalid Class keys items", "Class keys that are empty or not used.", true);
+            FillItems(scanItems, listItems, "Invalid Class keys items", "Class keys that are empty or not used.");
         } });
 
         /// <summary>Uninstall entries whose files or folders are missing.</summary>

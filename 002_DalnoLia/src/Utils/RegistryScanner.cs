@@ -72,8 +72,8 @@ namespace DalnoLia.Utils
         /// <summary>
         /// Ordered scan depth. ScanRegistry compares against these numbers with &gt;=, so the order
         /// matters: esmSafe 0 &lt; esmModerate 1 &lt; esmAdvanced 2. esmForced 3 takes its own
-        /// branch before any of those comparisons. esmCustom is 4, the highest value, and meets
-        /// every &gt;= test in ScanRegistry.
+        /// branch before any of those comparisons. esmCustom is -1, below every preset, so it
+        /// meets no &gt;= test and custom scans read only their category flags.
         /// </summary>
         public enum ScanModes
         {
@@ -81,7 +81,7 @@ namespace DalnoLia.Utils
             esmModerate = 1,
             esmAdvanced = 2,
             esmForced = 3,
-            esmCustom = 4
+            esmCustom = -1
         }
 
         /// <summary>
@@ -302,18 +302,14 @@ namespace DalnoLia.Utils
                 // Empty-key scanning starts at esmAdvanced.
                 if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escEmpty_keys] || scanMode >= ScanModes.esmAdvanced) //Empty keys removal - Advanced mode
                 {
-                    // The outer test also passes in custom mode with the flag off, because
-                    // esmCustom (4) is above esmAdvanced (2). This inner test rejects that case,
-                    // so custom mode starts ScanEmptyKeys only when escEmpty_keys is set.
                     if (scanMode != ScanModes.esmCustom || dictCustomScanCategories[ScanCategories.escEmpty_keys])
                     {
                         listScanThreadsList.Add(ScanEmptyKeysThreads(listItems));
                     }
                 }
 
-                // esmSafe is 0, the lowest value, so the second half of this test holds in every
-                // mode that reaches this branch. The same is true of the other esmSafe tests that
-                // follow.
+                // esmSafe is 0, the lowest preset, so the second half of this test holds in every
+                // preset mode that reaches this branch, as in the other esmSafe tests that follow.
                 if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_applications_paths] || scanMode >= ScanModes.esmSafe) //Many invalid entries - Safe mode
                 {
                     listScanThreadsList.Add(ScanInvalidAppPaths(listItems));

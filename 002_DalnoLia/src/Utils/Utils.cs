@@ -23,8 +23,10 @@ namespace DalnoLia.Utils
 
         /// <summary>
         /// One registry key or value found by a scan, kept in the exclude and include lists, or
-        /// recorded by a clean so that it can be restored.
+        /// recorded by a clean so that it can be restored. Multi-string data (string[]) is listed
+        /// for the serializer, so the backups list keeps it beside the other kinds.
         /// </summary>
+        [System.Xml.Serialization.XmlInclude(typeof(string[]))]
         public class RegistryGridItem
         {
             public const string VALUE_SEPARATOR = " | ";
