@@ -92,6 +92,8 @@ namespace DalnoLia.Utils
             public string strName = "";
             public RegistryScanner.AutoTaskPeriods period;
             public RegistryScanner.ScanModes scanMode;
+            /// <summary>When the service last ran this clean; a new clean has never run and is due at once.</summary>
+            public DateTime dtLastRun;
         }
     }
 }
