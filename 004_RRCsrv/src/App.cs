@@ -30,6 +30,7 @@ namespace DalnoLia
 
             app.objRegistryWatcher = new RegsitryWatcherManager();
             app.objRegistryWatcher.Start();
+            RRCsrv.ExportTaskWaiter.Start(app);
             new Thread(() =>
             {
                 VSSettings.evWatcherStop.WaitOne();

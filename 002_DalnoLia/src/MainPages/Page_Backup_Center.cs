@@ -31,7 +31,7 @@ namespace DalnoLia.MainPages
             Loaded += (s, e) => LoadList();
         }
 
-        private static void AddButton(Panel panel, string strResName, RoutedEventHandler onClick)
+        internal static void AddButton(Panel panel, string strResName, RoutedEventHandler onClick)
         {
             var button = new Button { Content = Application.Current.Resources[strResName], MinWidth = 120, Margin = new Thickness(4) };
             button.Click += onClick;

@@ -79,7 +79,7 @@ namespace DalnoLia.Settings
             txtSize.Text = ulMaxFolderSize.ToString();
             // Logs path
             string strWatcherLogsPath;
-            VSSettings.VSGetSettings("Watcher\\", "Watcher logs path", out strWatcherLogsPath, VSSettings.DEF_RW_LOGS_PATH);
+            strWatcherLogsPath = Utils.Utils.rwLogsPath;
             // The free version hides the stop-on-close option, so the checkbox stays unchecked and
             // SaveSettings stores 0 for it.
             if (Utils.Utils.IsFreeVersion)
@@ -162,7 +162,7 @@ namespace DalnoLia.Settings
                         if (!System.IO.Directory.Exists(strSaveLogsFolder))
                             System.IO.Directory.CreateDirectory(strSaveLogsFolder);
 
-                        string strAppPath = Utils.Utils.appDirPath;
+                        string strAppPath = Utils.Utils.portDataPath;
                         string strFile = "WatchedSrv.txt";
                         if (!System.IO.Directory.Exists(strAppPath))
                             System.IO.Directory.CreateDirectory(strAppPath);

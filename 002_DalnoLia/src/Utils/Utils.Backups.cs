@@ -84,7 +84,7 @@ namespace DalnoLia.Utils
         public static List<RegistryGridItem> LoadIncludeList() => LoadList<RegistryGridItem>(appDirPath + "includeList.dat");
         public static void SaveIncludeList(List<RegistryGridItem> list) => SaveList(appDirPath + "includeList.dat", list);
 
-        private static List<T> LoadList<T>(string file)
+        public static List<T> LoadList<T>(string file)
         {
             try
             {
@@ -94,7 +94,7 @@ namespace DalnoLia.Utils
             catch { return new List<T>(); }
         }
 
-        private static void SaveList<T>(string file, List<T> list)
+        public static void SaveList<T>(string file, List<T> list)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             using var stream = File.Create(file);

@@ -14,7 +14,7 @@ namespace DalnoLia.Utils
         public const int MB = 1024 * 1024;
 
         /// <summary>
-        /// Folder of the watcher's files (WatchedSrv.txt, "RW logs"): the custom data storage
+        /// Folder of the watcher's files (WatchedSrv.txt, ExportTasks.dat): the custom data storage
         /// folder when the options turn it on, else the settings folder.
         /// </summary>
         public static string portDataPath
@@ -26,6 +26,22 @@ namespace DalnoLia.Utils
                 return lUseCustom == 1 && Directory.Exists(strFolder) ? strFolder : portDataRootDef;
             }
         }
+
+        /// <summary>
+        /// Folder of the watcher's change logs ("regchanges_N.dat", N the key's line in
+        /// WatchedSrv.txt): the watcher options' logs path, by default "RW logs" in the data folder.
+        /// </summary>
+        public static string rwLogsPath
+        {
+            get
+            {
+                VSSettings.VSGetSettings("Watcher\\", VSSettings.VAL_RW_LOGS_PATH, out string strPath, Path.Combine(portDataPath, "RW logs"));
+                return strPath;
+            }
+        }
+
+        /// <summary>Export tasks (ExportTaskData) that the main program hands to the watcher.</summary>
+        public static string strExportTasksFile => Path.Combine(portDataPath, "ExportTasks.dat");
 
         public static DateTime GetMinDateTime() => DateTime.MinValue;
 

@@ -799,8 +799,7 @@ namespace RRCsrv.Registry_Watcher
                                      ((ind2 != activeKeyIndex) || (bPausedWatching)))
                                     continue;
                                  string startUpPath = "";
-                                 startUpPath = Utils.portDataPath;
-                                 startUpPath += "\\RW logs";
+                                 startUpPath = Utils.rwLogsPath;
                                  // The log file is named after the key's index in the watched
                                  // list, so regchanges_3.dat belongs to the fourth watched key.
                                  // Reordering WatchedSrv.txt moves logs between keys.
@@ -851,8 +850,7 @@ namespace RRCsrv.Registry_Watcher
             if (pendingRecords[index].Count == 0)
                continue;
             string startUpPath = "";
-            startUpPath = Utils.portDataPath;
-            startUpPath += "\\RW logs";
+            startUpPath = Utils.rwLogsPath;
             string orjFile = "regchanges_" + index.ToString() + ".dat";
             if (!Directory.Exists(startUpPath))
             {

@@ -3,6 +3,7 @@ namespace RRCsrv
     /// <summary>
     /// One export of watcher logs to Excel: a single log file into one workbook, or the folder of
     /// logs ("regchanges_N.dat", one per watched key) into one workbook per key in a folder.
+    /// The main program writes these (Page_Registry_Watcher.AddExportTask) for the watcher to run.
     /// </summary>
     public class ExportTaskData
     {
