@@ -31,6 +31,7 @@ namespace DalnoLia
             app.objRegistryWatcher = new RegsitryWatcherManager();
             app.objRegistryWatcher.Start();
             new RRCsrv.AutoCleanWorker().Start(app);
+            RRCsrv.ExportTaskWaiter.Start(app);
             new Thread(() =>
             {
                 VSSettings.evWatcherStop.WaitOne();
