@@ -20,11 +20,13 @@ namespace DalnoLia
             frameBackup.Content = new Page_Backup_Center();
             frameWatcher.Content = new Page_Registry_Watcher();
             Loaded += (s, e) => CheckForUpdate();
+            Loaded += (s, e) => ShowUpdateCompleted();
         }
 
         /// <summary>
         /// The update check that the General options turn on ("Check For Update"), once a day:
-        /// the update window reads the latest version from the update server.
+        /// the update window reads the latest version from the update server, and shows or
+        /// updates with "Auto update" only when that version is newer (Dlg_Update.bDailyCheck).
         /// </summary>
         private void CheckForUpdate()
         {
@@ -33,7 +35,7 @@ namespace DalnoLia
             string strToday = System.DateTime.Today.ToString("yyyy-MM-dd");
             if (lCheck != 1 || strLastCheck == strToday) return;
             VSSettings.VSSetSettings("General\\", VSSettings.VAL_UPDATE_CHECK, strToday);
-            new Helper_Dialogs.Dlg_Update { Owner = this }.Show();
+            new Helper_Dialogs.Dlg_Update { Owner = this, bDailyCheck = true };
         }
 
         /// <summary>

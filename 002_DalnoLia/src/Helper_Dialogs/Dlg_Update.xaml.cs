@@ -160,7 +160,7 @@ namespace DalnoLia.Helper_Dialogs
                 new Process
                 {
                     StartInfo = new ProcessStartInfo("\"" + extractTo + "\\Dorrilix Registry Cleaner Portable\\x86\\RRC Portable Updater.exe\"",
-                                                     "\"" + Directory.GetParent(Directory.GetParent(Assembly.GetExecutingAssembly().Location).ToString())?.ToString() + "\"") { UseShellExecute = false }
+                                                     "\"" + Directory.GetParent(Directory.GetParent(Assembly.GetExecutingAssembly().Location).ToString())?.ToString() + "\"" + (bSilentUpdate ? " -silent" : "")) { UseShellExecute = false }
                 }.Start();
 
 
@@ -344,6 +344,7 @@ namespace DalnoLia.Helper_Dialogs
                     txtLatestVersion.Text = (String)App.Current.Resources["Connection error..."];
                     webView.Visibility = Visibility.Hidden;
                     txtOfflineError.Visibility = Visibility.Visible;
+                    DescriptionRead();
                 });
                 return;
             }
@@ -400,6 +401,7 @@ namespace DalnoLia.Helper_Dialogs
 
                 txtLatestVersion.Text = newVersionNumber;
                 this.WhatsNewUrl = WhatsNewUrl;
+                if (!DescriptionRead()) return;
 
                 LoadWebPage();
             });

@@ -118,7 +118,7 @@ namespace RRC_Portable_Updater
                     bFind = false;
                     strRunningApps = "";
 
-                    Process[] processes = Process.GetProcessesByName("Dorrilix Registry Cleaner");
+                    Process[] processes = Process.GetProcessesByName("DalnoLia");
                     if (processes != null && processes.Length > 0)
                     {
                         bFind = true;
