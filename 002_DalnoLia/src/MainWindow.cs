@@ -14,6 +14,7 @@ namespace DalnoLia
 
         public MainWindow()
         {
+            ApplyViewOptions();
             InitializeComponent();
             CheckProActivation();
             frameMain.Content = new Page_Registry_Cleaner();
@@ -45,6 +46,18 @@ namespace DalnoLia
             Utils.Utils.IsPROactivated = Utils.Utils.bIsActivated && Utils.Utils.nLicenseDays > 0;
             Utils.Utils.IsFreeVersion = !Utils.Utils.IsPROactivated;
         }
+
+        /// <summary>The default colours, then the theme and font size saved in Options-> View.</summary>
+        private static void ApplyViewOptions()
+        {
+            Application.Current.Resources.MergedDictionaries.Add(Utils.Utils.DefaultColors());
+            VSSettings.VSGetSettings("General\\", VSSettings.VAL_THEME, out string strTheme, VSSettings.DEF_THEME);
+            Utils.Utils.SetTheme(strTheme);
+            VSSettings.VSGetSettings("General\\", VSSettings.VAL_FONT_SIZE, out long lFontSize, VSSettings.DEF_FONT_SIZE);
+            Utils.Utils.SetFontSize(lFontSize);
+        }
+
+        private void Options_Click(object sender, RoutedEventArgs e) => ShowOptionsWindow();
 
         /// <summary>Opens the options window on its General page, or on Registry Cleaner.</summary>
         public bool? ShowOptionsWindow(bool bShowGeneralTab = true)

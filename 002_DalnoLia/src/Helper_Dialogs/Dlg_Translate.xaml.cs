@@ -45,13 +45,13 @@ namespace DalnoLia.Helper_Dialogs
             PopulateLanguageCB();
             
 
-            strCurrFile = strFileToOpen;
+            strCurrFile = Path.GetFileNameWithoutExtension(strFileToOpen);
 
             LoadNewLangFile(strCurrFile);
 
             foreach (Pair<string, string> p in languages)
             {
-                if ((p.Value + ".xaml").CompareTo(strCurrFile) == 0)
+                if (string.Compare(p.Value, strCurrFile, true) == 0)
                 {
                     comboLang.SelectedItem = p;
                 }

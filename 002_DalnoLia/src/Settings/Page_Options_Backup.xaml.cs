@@ -176,21 +176,22 @@ namespace DalnoLia.Settings
 
                         // backups.dat in the old folder lists the backups. Each entry is moved
                         // from the old root to the new one.
-                        List<Utils.Utils.BackupGridItem> bgiList = Utils.Utils.LoadBackups(strOldBackupPath + "\\" + "backups.dat");
+                        List<Utils.Utils.BackupGridItem> bgiList = Utils.Utils.LoadBackups(Utils.Utils.GetBackupsFile(strOldBackupPath));
                         for (int i = 0; i < bgiList.Count; i++)
                         {
                             Utils.Utils.MoveBackup(bgiList[i], strOldBackupPath, strNewBackupFolder);
                         }
                         // backups.dat
                         {
-                            string sourceFile = strOldBackupPath + "\\" + "backups.dat";
+                            string sourceFile = Utils.Utils.GetBackupsFile(strOldBackupPath);
                             if (File.Exists(sourceFile))
                             {
                                 // The destination is the lowercased source path with the
                                 // lowercased old folder replaced by the new one. For old
-                                // C:\Backups and new D:\Bak, c:\backups\backups.dat becomes
-                                // D:\Bak\backups.dat. Copying with overwrite and then deleting the
+                                // C:\Backups\ and new D:\Bak\, c:\backups\pc\s-1\backups\backups.dat becomes
+                                // D:\Bak\pc\s-1\backups\backups.dat. Copying with overwrite and then deleting the
                                 // source acts as a move that replaces any existing file.
+                                Directory.CreateDirectory(Utils.Utils.GetBackupRoot(strNewBackupFolder));
                                 File.Copy(sourceFile, sourceFile.ToLower().Replace(strOldBackupPath.ToLower(), strNewBackupFolder), true);
                                 File.Delete(sourceFile);
                             }

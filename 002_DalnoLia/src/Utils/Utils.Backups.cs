@@ -51,23 +51,29 @@ namespace DalnoLia.Utils
         }
 
         /// <summary>The folder of this user's backups, as set in Options-> Backup.</summary>
-        public static string GetBackupRoot()
+        public static string GetBackupRoot() => GetBackupRoot(GetBackupPath());
+
+        /// <summary>The folder of this user's backups in the backup folder strBackupPath.</summary>
+        public static string GetBackupRoot(string strBackupPath) => strBackupPath + Environment.MachineName + "\\" + UserSID + "\\Backups";
+
+        /// <summary>The backups list (backups.dat) of the backup folder strBackupPath, for every caller.</summary>
+        public static string GetBackupsFile(string strBackupPath) => GetBackupRoot(strBackupPath) + "\\backups.dat";
+
+        private static string GetBackupPath()
         {
             VSSettings.VSGetSettings(VSSettings.CAT_BACKUP, VSSettings.VAL_BACKUP_PATH, out string strPath, VSSettings.DEF_BACKUP_PATH);
-            return strPath + Environment.MachineName + "\\" + UserSID + "\\Backups";
+            return strPath;
         }
 
         /// <summary>Reads the backups list at path, or in the backup folder where path is null.</summary>
         public static List<BackupGridItem> LoadBackups(string path)
         {
-            return LoadList<BackupGridItem>(path ?? GetBackupRoot() + "\\backups.dat");
+            return LoadList<BackupGridItem>(path ?? GetBackupsFile(GetBackupPath()));
         }
 
         public static void SaveBackups(List<BackupGridItem> list)
         {
-            string root = GetBackupRoot();
-            Directory.CreateDirectory(root);
-            SaveList(root + "\\backups.dat", list);
+            SaveList(GetBackupsFile(GetBackupPath()), list);
         }
 
         /// <summary>Moves the backup file of bgi from the folder oldRoot into newRoot.</summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 using Microsoft.Win32.TaskScheduler;
 using DalnoLia.Settings;
 using WF = System.Windows.Forms;
@@ -89,6 +90,21 @@ namespace DalnoLia.Utils
             var dic = new ResourceDictionary { Source = new Uri(file, UriKind.Absolute) };
             Application.Current.Resources.MergedDictionaries.Add(dic);
         }
+
+        /// <summary>
+        /// The default colours, as the types the code reads them with: brushes, and the pressed
+        /// icon's shadow as a Color. A theme's dictionary merged after them replaces them.
+        /// </summary>
+        public static ResourceDictionary DefaultColors() => new()
+        {
+            ["colorActiveButtonBG"] = new SolidColorBrush(Color.FromRgb(0xCC, 0xE4, 0xF7)),
+            ["colorBG"] = new SolidColorBrush(Color.FromRgb(0xFF, 0xFF, 0xFF)),
+            ["colorFG"] = new SolidColorBrush(Color.FromRgb(0x1E, 0x1E, 0x1E)),
+            ["colorHover"] = new SolidColorBrush(Color.FromRgb(0xE5, 0xF1, 0xFB)),
+            ["colorIconPressed"] = Color.FromRgb(0x33, 0x99, 0xFF),
+            ["colorLeftPaneBG"] = new SolidColorBrush(Color.FromRgb(0xF3, 0xF3, 0xF3)),
+            ["colorWindowTitle"] = new SolidColorBrush(Color.FromRgb(0x2B, 0x57, 0x9A)),
+        };
 
         public static void SetFontSize(long size)
         {

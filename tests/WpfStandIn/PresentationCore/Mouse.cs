@@ -1,5 +1,6 @@
 // Test helper, not WPF: Mono has no PresentationCore, so the tests copy this assembly of the same
-// name beside the programs. It holds only the wait cursor that the registry tree sets.
+// name beside the programs. It holds only the wait cursor that the registry tree sets, and the
+// colour types in Media.cs.
 using System.Reflection;
 
 [assembly: AssemblyVersion("4.0.0.0")]
