@@ -49,10 +49,14 @@ namespace DalnoLia
             Utils.Utils.IsFreeVersion = !Utils.Utils.IsPROactivated;
         }
 
-        /// <summary>The default colours, then the theme and font size saved in Options-> View.</summary>
+        /// <summary>
+        /// The default colours and the clean dialog's exclude image, then the theme and font size
+        /// saved in Options-> View.
+        /// </summary>
         private static void ApplyViewOptions()
         {
             Application.Current.Resources.MergedDictionaries.Add(Utils.Utils.DefaultColors());
+            Application.Current.Resources["imageExclude"] = new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Res/exclude.png"));
             VSSettings.VSGetSettings("General\\", VSSettings.VAL_THEME, out string strTheme, VSSettings.DEF_THEME);
             Utils.Utils.SetTheme(strTheme);
             VSSettings.VSGetSettings("General\\", VSSettings.VAL_FONT_SIZE, out long lFontSize, VSSettings.DEF_FONT_SIZE);

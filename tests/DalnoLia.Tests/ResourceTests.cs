@@ -40,7 +40,7 @@ namespace DalnoLia.Tests
             var reader = new ResourceReader(typeof(DalnoLia.Utils.Utils).Assembly.GetManifestResourceStream("DalnoLia.g.resources"));
             var names = reader.Cast<DictionaryEntry>().Select(e => (string)e.Key).ToList();
             string[] named = { "res/wait.png", "res/success.png", "res/error.png", "Res/backup_manager.png", "Res/folder.png",
-                "Res/options_general.png", "Res/options_view.png", "Res/pc.png", "Res/registry_cleaner.png", "Res/registry_watcher.png" };
+                "Res/options_general.png", "Res/options_view.png", "Res/pc.png", "Res/registry_cleaner.png", "Res/registry_watcher.png", "Res/exclude.png" };
             Assert.All(named, path => Assert.Contains(path.ToLowerInvariant(), names));
         }
 
