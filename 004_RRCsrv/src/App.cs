@@ -24,6 +24,8 @@ namespace DalnoLia
             catch (AbandonedMutexException) { }
 
             App app = new App();
+            // Its notice and export windows come and go: only evWatcherStop ends it.
+            app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             app.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/DalnoLia;component/Res/Langs/English.xaml") });
             VSSettings.VSGetSettings(@"General\", "Language", out string strLang, VSSettings.DEF_LANGUAGE);
             Utils.Utils.SetLanguageDictionary(strLang);

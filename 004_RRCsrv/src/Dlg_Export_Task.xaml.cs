@@ -256,19 +256,23 @@ namespace RRCsrv
                 }
                 // COM objects are released from the inner one outwards: worksheet, workbook, then
                 // the application. Quit is called so the Excel process can end.
+                // Only COM objects are released; the Excel stand-in's objects are plain ones.
                 if (excelApp != null)
                 {
                     if (workBook != null)
                     {
                         if (worksheet != null)
                         {
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(worksheet);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(worksheet))
+                                System.Runtime.InteropServices.Marshal.ReleaseComObject(worksheet);
                         }
                         workBook.Close(false, Type.Missing, Type.Missing);
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(workBook);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(workBook))
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(workBook);
                     }
                     excelApp.Quit();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(excelApp))
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
                 }
             }
             else

@@ -383,9 +383,9 @@ namespace RRCsrv.Registry_Watcher
                }
             }
             bool bIsOpen = false;
-            // The watcher lives only while a process named "Dorrilix Registry Cleaner" runs.
+            // The watcher lives only while the main program (process "DalnoLia") runs.
             // Without one it stops the driver, writes pending records and ends this process.
-            var processes = Process.GetProcessesByName("Dorrilix Registry Cleaner");
+            var processes = Process.GetProcessesByName("DalnoLia");
             if (processes.Length > 0)
                bIsOpen = true;
             if (!bIsOpen)
