@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DalnoLia.MainPages;
 using DalnoLia.Settings;
 using RRCsrv;
@@ -15,12 +16,14 @@ namespace DalnoLia.Tests
         private static TreeNode Key(string strPath, bool bIsWatched = true) => new TreeNode(false) { strFullPath = strPath, bIsWatched = bIsWatched };
 
         [Fact]
-        public void KeysSavedByThePageAreReadByTheWatcher()
+        public void KeysSavedByThePageAreReadByTheWatcherWithTheChosenKeyActive()
         {
             VSSettings.InitSettings();
-            Page_Registry_Watcher.SaveWatchedKeys(new List<TreeNode> { Key(@"HKEY_LOCAL_MACHINE\SOFTWARE\RrcPage"), Key(@"HKEY_USERS\.DEFAULT", false) });
+            Page_Registry_Watcher.SaveWatchedKeys(new List<TreeNode> { Key(@"HKEY_LOCAL_MACHINE\SOFTWARE\RrcPage"), Key(@"HKEY_USERS\.DEFAULT", false) }, 1);
+            var watcher = new RegsitryWatcherManager();
 
-            Assert.Equal(new[] { @"\REGISTRY\MACHINE\SOFTWARE\RrcPage", @"\REGISTRY\USER\.DEFAULT" }, new RegsitryWatcherManager().ReadWatchedKeys());
+            Assert.Equal(new[] { @"\REGISTRY\MACHINE\SOFTWARE\RrcPage", @"\REGISTRY\USER\.DEFAULT" }, watcher.ReadWatchedKeys());
+            Assert.Equal(1, typeof(RegsitryWatcherManager).GetField("activeKeyIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher));
             Assert.Equal(new[] { true, false }, Page_Registry_Watcher.ReadWatchedKeys().Select(n => n.bIsWatched));
         }
 

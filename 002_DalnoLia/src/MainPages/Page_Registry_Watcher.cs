@@ -37,7 +37,7 @@ namespace DalnoLia.MainPages
                     {
                         var list = ReadWatchedKeys();
                         list[nKey].bIsWatched = cbWatched.IsChecked == true;
-                        SaveWatchedKeys(list);
+                        SaveWatchedKeys(list, listKeys.SelectedIndex);
                     };
                     var item = new StackPanel { Orientation = Orientation.Horizontal };
                     item.Children.Add(cbWatched);
@@ -45,7 +45,15 @@ namespace DalnoLia.MainPages
                     listKeys.Items.Add(item);
                 }
             }
-            listKeys.SelectionChanged += (s, e) => listChanges.ItemsSource = listKeys.SelectedIndex < 0 ? null : Utils.Utils.ReadRegistryChanges(GetLogFile(listKeys.SelectedIndex));
+            void ShowChanges() => listChanges.ItemsSource = listKeys.SelectedIndex < 0 ? null : Utils.Utils.ReadRegistryChanges(GetLogFile(listKeys.SelectedIndex));
+            // The chosen key becomes the watcher's active key, whose changes it writes at once.
+            listKeys.SelectionChanged += (s, e) =>
+            {
+                if (listKeys.SelectedIndex >= 0) SaveWatchedKeys(ReadWatchedKeys(), listKeys.SelectedIndex);
+                ShowChanges();
+            };
+            // The watcher signals each write of the active key's changes.
+            System.Threading.ThreadPool.RegisterWaitForSingleObject(VSSettings.evWatchedRegChanged, (o, t) => Dispatcher.BeginInvoke((Action)ShowChanges), null, -1, false);
 
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8) };
             Page_Backup_Center.AddButton(buttons, "Add", (s, e) =>
@@ -56,7 +64,7 @@ namespace DalnoLia.MainPages
                 var node = new TreeNode(false) { strFullPath = dlg.strChosenPath, bIsWatched = true };
                 if (IsNodeWithLog(node, list)) return;
                 list.Add(node);
-                SaveWatchedKeys(list);
+                SaveWatchedKeys(list, listKeys.SelectedIndex);
                 LoadList();
             });
             Page_Backup_Center.AddButton(buttons, "Remove", (s, e) =>
@@ -92,14 +100,15 @@ namespace DalnoLia.MainPages
 
         /// <summary>
         /// Writes the keys to WatchedSrv.txt in the watcher's format ("True_HKEY_..." or
-        /// "False_HKEY_...", one a line) and tells the watcher to read it again.
+        /// "False_HKEY_...", one a line), the key on line nActiveKey marked active with a leading
+        /// "|", and tells the watcher to read it again.
         /// </summary>
-        public static void SaveWatchedKeys(List<TreeNode> list)
+        public static void SaveWatchedKeys(List<TreeNode> list, int nActiveKey = -1)
         {
             try { VSSettings.mutexRegistryWatcherFiles.WaitOne(); }
             catch { }
             var lines = new List<string>();
-            foreach (TreeNode node in list) lines.Add(node.bIsWatched + "_" + node.strFullPath);
+            foreach (TreeNode node in list) lines.Add((lines.Count == nActiveKey ? "|" : "") + node.bIsWatched + "_" + node.strFullPath);
             try { File.WriteAllLines(Path.Combine(Utils.Utils.portDataPath, "WatchedSrv.txt"), lines); }
             finally { try { VSSettings.mutexRegistryWatcherFiles.ReleaseMutex(); } catch { } }
             VSSettings.evWatchedChanged.Set();
