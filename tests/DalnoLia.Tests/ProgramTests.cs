@@ -11,13 +11,6 @@ namespace DalnoLia.Tests
     public class ProgramTests
     {
         [Fact]
-        public void MissingLanguageKeepsTheDefaultDictionary()
-        {
-            SetLanguageDictionary("NoSuchLanguage");
-            SetLanguageDictionary(VSSettings.DEF_LANGUAGE);
-        }
-
-        [Fact]
         public void CleanWritesABackupThatRestoresTheValue()
         {
             VSSettings.InitSettings();

@@ -35,6 +35,19 @@ namespace DalnoLia.Tests
         }
 
         [Fact]
+        public void AMissingLanguageAndTheFontSizeLeaveTheEnglishStrings()
+        {
+            XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+            var english = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "English.xaml")).Root.Elements()
+                .Where(e => e.Name.LocalName == "String").ToDictionary(e => (string)e.Attribute(x + "Key"), e => e.Value);
+            foreach (var s in english) Application.Current.Resources[s.Key] = s.Value;
+            SetLanguageDictionary("NoSuchLanguage");
+            SetFontSize(16);
+            Assert.All(english, s => Assert.Equal(s.Value, Application.Current.Resources[s.Key]));
+            Assert.Equal(16.0, Application.Current.Resources["TextFontSize"]);
+        }
+
+        [Fact]
         public void EveryImageTheCodeNamesIsBuiltIn()
         {
             var reader = new ResourceReader(typeof(DalnoLia.Utils.Utils).Assembly.GetManifestResourceStream("DalnoLia.g.resources"));

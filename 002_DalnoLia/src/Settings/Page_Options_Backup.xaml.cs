@@ -231,6 +231,9 @@ namespace DalnoLia.Settings
                 dlg.ShowDialog();
             }
 
+            // An empty box takes the default, as in its TextChanged handler.
+            if (txtDays.Text.Length == 0) txtDays.Text = VSSettings.DEF_AUTO_DEL_DAYS.ToString();
+            if (txtSize.Text.Length == 0) txtSize.Text = VSSettings.DEF_AUTO_DEL_SIZE.ToString();
             // Auto Delete Days
             if (cbDays.IsChecked == true)
             {

@@ -106,9 +106,13 @@ namespace DalnoLia.Utils
             ["colorWindowTitle"] = new SolidColorBrush(Color.FromRgb(0x2B, 0x57, 0x9A)),
         };
 
+        /// <summary>
+        /// Keeps the text size under "TextFontSize", which the text style in App.xaml reads, apart
+        /// from the language strings; 0, the default, is the system's size.
+        /// </summary>
         public static void SetFontSize(long size)
         {
-            Application.Current.Resources["FontSize"] = (double)size;
+            Application.Current.Resources["TextFontSize"] = size > 0 ? size : SystemFonts.MessageFontSize;
         }
 
         public static string GetVersionString()

@@ -1,6 +1,7 @@
 // Test helper, not WPF: Mono has no PresentationFramework, so the tests copy this assembly of the
 // same name beside the programs. It holds only what the tested code reaches outside windows:
-// Application.Current and its resource lookups, which find nothing here, and the Page type.
+// Application.Current and its resource lookups, which find nothing here, the Page type and the
+// system's text size.
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -22,6 +23,12 @@ namespace System.Windows
     {
         /// <summary>Base type of the pages whose static members the tests call.</summary>
         public class Page { }
+    }
+
+    /// <summary>The system's text size, which Utils.SetFontSize takes for the default size.</summary>
+    public static class SystemFonts
+    {
+        public static double MessageFontSize => 12;
     }
 
     public class Application
