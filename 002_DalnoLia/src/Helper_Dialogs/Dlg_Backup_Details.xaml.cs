@@ -236,6 +236,8 @@ namespace DalnoLia.Helper_Dialogs
                 columnTree.Width = new GridLength(0);
                 ctrlTree.Visibility = Visibility.Hidden;
                 txtRegKey.Visibility = Visibility.Hidden;
+                // A full backup needs no selected key, so OK is enabled whatever key is selected.
+                btnOK.IsEnabled = true;
             }
         }
 
@@ -246,6 +248,7 @@ namespace DalnoLia.Helper_Dialogs
                 columnTree.Width = new GridLength(400);
                 ctrlTree.Visibility = Visibility.Visible;
                 txtRegKey.Visibility = Visibility.Visible;
+                btnOK.IsEnabled = !(ctrlTree.SelectedItem is TreeNode tn && tn.bCanCreatePartialBackup == false);
             }
         }
 
@@ -318,7 +321,7 @@ namespace DalnoLia.Helper_Dialogs
 
                 // Nodes marked as not allowing partial backup disable OK. This applies to
                 // HKEY_CLASSES_ROOT and HKEY_CURRENT_CONFIG as built in CreateTree. The button
-                // stays disabled until a node that allows it is selected.
+                // stays disabled until a node that allows it is selected or full backup is chosen.
                 if (tn.bCanCreatePartialBackup == false)
                 {
                     btnOK.IsEnabled = false;
@@ -365,7 +368,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private void onRestoreCMDExecute(object sender, ExecutedRoutedEventArgs e)
         {
-            ((MainWindow)Application.Current.MainWindow).RestoreAndLoadWindowStatus();
+            SystemCommands.RestoreWindow(this);
         }
 
         private void onCloseCMDExecute(object sender, ExecutedRoutedEventArgs e)
@@ -428,6 +431,9 @@ namespace DalnoLia.Helper_Dialogs
             // where it started rather than accumulating per event.
             int ix = posCur.X - posStart.X;
             int iy = posCur.Y - posStart.Y;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            ix = (int)(ix / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            iy = (int)(iy / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
             this.Left = left + ix;
             // Top is clamped to 10 below the work area height, so the title bar cannot be dragged

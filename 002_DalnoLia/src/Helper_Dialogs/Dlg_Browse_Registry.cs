@@ -392,7 +392,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private void cmd_RestoreDown_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            ((MainWindow)Application.Current.MainWindow).RestoreAndLoadWindowStatus();
+            SystemCommands.RestoreWindow(this);
         }
 
 
@@ -470,6 +470,9 @@ namespace DalnoLia.Helper_Dialogs
             System.Drawing.Point point = System.Windows.Forms.Control.MousePosition;
             int deltaX = point.X - mousePoint.X;
             int deltaY = point.Y - mousePoint.Y;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            deltaX = (int)(deltaX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            deltaY = (int)(deltaY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
             // The offset is applied to the window position saved when the drag started. Adding it
             // to the current position would count the movement more than once.
             this.Left = WindowLeft + deltaX;

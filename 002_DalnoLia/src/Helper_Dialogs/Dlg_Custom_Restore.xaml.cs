@@ -466,6 +466,9 @@ namespace DalnoLia.Helper_Dialogs
             // 2. Get difference between current and old point.
             int diffX = mousePos.X - mouseOffset.X;
             int diffY = mousePos.Y - mouseOffset.Y;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            diffX = (int)(diffX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            diffY = (int)(diffY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
             // 3. Move Window to: old position + difference in position.
             this.Left = titleLeft + diffX;

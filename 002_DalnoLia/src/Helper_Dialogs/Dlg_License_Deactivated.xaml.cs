@@ -41,7 +41,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private void RestoreCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            ((MainWindow)System.Windows.Application.Current.MainWindow).RestoreAndLoadWindowStatus();
+            SystemCommands.RestoreWindow(this);
         }
 
         private void CloseCommand_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -120,6 +120,9 @@ namespace DalnoLia.Helper_Dialogs
             Point m = Control.MousePosition;
             int diffX = m.X - screenPosition.X;
             int diffY = m.Y - screenPosition.Y;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            diffX = (int)(diffX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            diffY = (int)(diffY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
             Left = winLeft + diffX; //Move horizontal
 

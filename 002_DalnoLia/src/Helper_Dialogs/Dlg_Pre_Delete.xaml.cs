@@ -159,8 +159,7 @@ namespace DalnoLia.Helper_Dialogs
         }
         private void CommandBinding_Executed_Restore(object sender, ExecutedRoutedEventArgs e)
         {
-            var w = (MainWindow)Application.Current.MainWindow;
-            w.RestoreAndLoadWindowStatus();
+            SystemCommands.RestoreWindow(this);
         }
         private void CommandBinding_Executed_Close(object sender, ExecutedRoutedEventArgs e)
         {
@@ -231,6 +230,9 @@ namespace DalnoLia.Helper_Dialogs
 
             var dX = curr.X - start.X;
             var dY = curr.Y - start.Y;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            dX = (int)(dX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            dY = (int)(dY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
             {
                 Left = (startLeft + dX);
@@ -676,14 +678,17 @@ namespace DalnoLia.Helper_Dialogs
                         bm.lgSize = fi.Length;
                     }
                 }
-                catch { }
+                catch { bResult = false; }
 
-                // The backup entry is saved to the list whether or not creation succeeded. On
-                // failure, strSize and lgSize are left unset.
-                var listFull = Utils.Utils.LoadBackups(null);
-                bm.VerifyStringsForXML();
-                listFull.Add(bm);
-                Utils.Utils.SaveBackups(listFull);
+                // The backup entry is saved to the list only when the backup and its zip were
+                // made, so the list names no backup that can't be restored.
+                if (bResult)
+                {
+                    var listFull = Utils.Utils.LoadBackups(null);
+                    bm.VerifyStringsForXML();
+                    listFull.Add(bm);
+                    Utils.Utils.SaveBackups(listFull);
+                }
 
                 VSSettings.mutexBackup.ReleaseMutex();
 

@@ -344,8 +344,16 @@ namespace DalnoLia.Helper_Dialogs
 
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The write failed: the error is shown and the edits stay unsaved.
+                Dlg_MessageBox dialog = new Dlg_MessageBox(ex.Message, SystemIcons.Error, false, false, false, true, false);
+                dialog.Owner = this;
+                this.Effect = new BlurEffect();
+                dialog.ShowDialog();
+                this.Effect = null;
+
+                return;
             }
 
             isSaved = true;
@@ -365,7 +373,11 @@ namespace DalnoLia.Helper_Dialogs
 
             try
             {
-                ZipFile.CreateFromDirectory(Utils.Utils.strLangDirPath, tempZip);
+                // The language files alone: the archive is written into Output, a subfolder of
+                // that folder, and can't hold itself.
+                using (ZipArchive zip = ZipFile.Open(tempZip, ZipArchiveMode.Create))
+                    foreach (string file in Directory.GetFiles(Utils.Utils.strLangDirPath))
+                        zip.CreateEntryFromFile(file, Path.GetFileName(file));
             }
 
             catch
@@ -407,6 +419,25 @@ namespace DalnoLia.Helper_Dialogs
 
         private void btnAddNew_Click(object sender, RoutedEventArgs e)
         {
+            // Unsaved edits are offered for saving while the list, the name and the file are still
+            // the current language's; selecting the new language below then asks no more.
+            if (!isSaved)
+            {
+                Dlg_MessageBox dialog = new Dlg_MessageBox((string)Application.Current.Resources["Do you want to save changes?"], System.Drawing.SystemIcons.Question, false, true, false, true, false);
+                dialog.Owner = this;
+                this.Effect = new BlurEffect();
+
+                bool? resul = dialog.ShowDialog();
+
+                this.Effect = null;
+
+                if (resul == true)
+                {
+                    btnSave_Click(null, null);
+                }
+                isSaved = true;
+            }
+
             populateChange = true;
             txtLanguageName.Text = "";
 
@@ -555,6 +586,9 @@ namespace DalnoLia.Helper_Dialogs
 
             var dY = p.Y - currentScreenposition.Y;
             var dX = p.X - currentScreenposition.X;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            dX = (int)(dX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            dY = (int)(dY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
             this.Left = left + dX;
 

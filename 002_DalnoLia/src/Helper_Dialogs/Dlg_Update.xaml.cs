@@ -207,7 +207,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private void CommandBinding_ExecutedRestore(object sender, ExecutedRoutedEventArgs e)
         {
-            ((MainWindow)Application.Current.MainWindow).RestoreAndLoadWindowStatus();
+            System.Windows.SystemCommands.RestoreWindow(this);
         }
 
         private void CommandBinding_ExecutedClose(object sender, ExecutedRoutedEventArgs e)
@@ -268,6 +268,9 @@ namespace DalnoLia.Helper_Dialogs
 
                 int dx = p.X - mousePoint.X;
                 int dy = p.Y - mousePoint.Y;
+                // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+                dx = (int)(dx / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+                dy = (int)(dy / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
                 this.Left = formLeft + dx;
 
@@ -348,39 +351,57 @@ namespace DalnoLia.Helper_Dialogs
                 });
                 return;
             }
-            System.Xml.XmlDocument xmlDoc = new();
-            xmlDoc.Load(downloadedTmpPath);
-            System.Xml.XmlNode infoNode = xmlDoc.DocumentElement.SelectSingleNode("INFO");
-            System.Xml.XmlNode? reqNode = infoNode.SelectSingleNode("VERSION");
-            string newVersionNumber = reqNode.InnerText;
             string currVersionNumber = Utils.Utils.GetVersionString();
-            if (Utils.Utils.IsPROactivated && (Utils.Utils.nLicenseDays <= 0))
+            string newVersionNumber, WhatsNewUrl;
+            // A description that is not XML or lacks a node read below is shown as a connection
+            // error, as an unreachable server is.
+            try
             {
-                System.Xml.XmlNode? dateNode = infoNode.SelectSingleNode("DATE");
-                if ((dateNode != null) && (DateTime.SpecifyKind(DateTime.ParseExact(dateNode.InnerText, "dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture),
-                                                                                 Utils.Utils.LicenseExpirationDate.Kind) > Utils.Utils.LicenseExpirationDate))
+                System.Xml.XmlDocument xmlDoc = new();
+                xmlDoc.Load(downloadedTmpPath);
+                System.Xml.XmlNode infoNode = xmlDoc.DocumentElement.SelectSingleNode("INFO");
+                System.Xml.XmlNode? reqNode = infoNode.SelectSingleNode("VERSION");
+                newVersionNumber = reqNode.InnerText;
+                if (Utils.Utils.IsPROactivated && (Utils.Utils.nLicenseDays <= 0))
                 {
-                    Proactivated = false;
+                    System.Xml.XmlNode? dateNode = infoNode.SelectSingleNode("DATE");
+                    if ((dateNode != null) && (DateTime.SpecifyKind(DateTime.ParseExact(dateNode.InnerText, "dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture),
+                                                                                     Utils.Utils.LicenseExpirationDate.Kind) > Utils.Utils.LicenseExpirationDate))
+                    {
+                        Proactivated = false;
+                    }
                 }
-            }
 
-            System.Xml.XmlNode? _WebLangNode = xmlDoc.DocumentElement.SelectSingleNode((String)App.Current.Resources["_WebLang"]);
-            if (_WebLangNode == null)
+                System.Xml.XmlNode? _WebLangNode = xmlDoc.DocumentElement.SelectSingleNode((String)App.Current.Resources["_WebLang"]);
+                if (_WebLangNode == null)
+                {
+                    // fallback to ENG
+                    _WebLangNode = xmlDoc.DocumentElement.SelectSingleNode("ENG");
+                }
+                WhatsNewUrl = _WebLangNode.SelectSingleNode("WHATSNEWURL").InnerText;
+
+
+                string downloadUrl = "";
+                // get free or pro link depending on current version
+                if (Utils.Utils.IsFreeVersion)
+                    downloadUrl = infoNode.SelectSingleNode("DOWNLOAD_FREE_PORTABLE").InnerText;
+                else
+                    downloadUrl = infoNode.SelectSingleNode("DOWNLOAD_PRO_PORTABLE").InnerText;
+
+                DownloadUrl = downloadUrl;
+            }
+            catch (Exception)
             {
-                // fallback to ENG
-                _WebLangNode = xmlDoc.DocumentElement.SelectSingleNode("ENG");
+                Dispatcher.Invoke(() =>
+                {
+                    btnDownload.IsEnabled = false;
+                    txtLatestVersion.Text = (String)App.Current.Resources["Connection error..."];
+                    webView.Visibility = Visibility.Hidden;
+                    txtOfflineError.Visibility = Visibility.Visible;
+                    DescriptionRead();
+                });
+                return;
             }
-            string WhatsNewUrl = _WebLangNode.SelectSingleNode("WHATSNEWURL").InnerText;
-
-
-            string downloadUrl = "";
-            // get free or pro link depending on current version
-            if (Utils.Utils.IsFreeVersion)
-                downloadUrl = infoNode.SelectSingleNode("DOWNLOAD_FREE_PORTABLE").InnerText;
-            else
-                downloadUrl = infoNode.SelectSingleNode("DOWNLOAD_PRO_PORTABLE").InnerText;
-
-            DownloadUrl = downloadUrl;
 
             // Delete the temp file
             try

@@ -58,11 +58,11 @@ namespace DalnoLia.Helper_Dialogs
 
 
         /// <summary>
-        /// Restore acts on the main window and leaves this dialog's own state unchanged.
+        /// Restore returns this dialog from maximized to its normal size.
         /// </summary>
         private void cmdRestore_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            ((MainWindow)Application.Current.MainWindow).RestoreAndLoadWindowStatus();
+            SystemCommands.RestoreWindow(this);
         }
 
         private void cmdClose_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -122,6 +122,9 @@ namespace DalnoLia.Helper_Dialogs
             System.Drawing.Point newpoint = WindowsFormsControl.MousePosition;
             int x_offset = newpoint.X - point_down.X;
             int y_offset = newpoint.Y - point_down.Y;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            x_offset = (int)(x_offset / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            y_offset = (int)(y_offset / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
             this.Left = doubleLeft + x_offset;
 
             // Keeps the title bar reachable at the bottom. For example, with a work-area height of

@@ -184,7 +184,7 @@ namespace DalnoLia.Settings
 
         private void CommandBinding_Executed_Restore(object sender, ExecutedRoutedEventArgs e)
         {
-            ((MainWindow)Application.Current.MainWindow).RestoreAndLoadWindowStatus();
+            SystemCommands.RestoreWindow(this);
         }
 
         private void CommandBinding_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -253,6 +253,9 @@ namespace DalnoLia.Settings
             System.Drawing.Point absoluteMousePos = System.Windows.Forms.Control.MousePosition;
             int movedX = absoluteMousePos.X - dragP.X;
             int movedY = absoluteMousePos.Y - dragP.Y;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            movedX = (int)(movedX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            movedY = (int)(movedY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
             this.Left = MainLeft + movedX;
 
