@@ -163,10 +163,10 @@ public class App : Application
 				catch
 				{
 					MessageBox.Show(((Exception)args.ExceptionObject).Message, "Dorrilix Registry Cleaner");
-					// prevent crash
-					Environment.Exit(0);
 					Exception ex = (Exception)args.ExceptionObject;
 					LogError(ex);
+					// prevent crash
+					Environment.Exit(0);
 
 					//make sure we are not leaving a background process
 					Environment.Exit(0);
@@ -180,6 +180,9 @@ public class App : Application
 	void Dispatcher_UnhandledException(object sender,
 		System.Windows.Threading.DispatcherUnhandledExceptionEventArgs args)
 	{
+		// Attached to the dispatcher and to the application's event, this runs twice for one
+		// exception: the second call finds it handled and shows nothing.
+		if (args.Handled) return;
 		try
 		{
 			this.Dispatcher.Invoke(() =>

@@ -297,6 +297,7 @@ namespace DalnoLia.Helper_Dialogs
                     lsv.Add((string)Application.Current.Resources["(Default)"]);
                     foreach (string s in subKey.GetValueNames())
                         lsv.Add(s);
+                    if (subKey != node.regRoot) subKey.Close();
 
                     ctrlListValues.ItemsSource = lsv;
                 }

@@ -358,9 +358,9 @@ namespace DalnoLia.Helper_Dialogs
             bool isMax = false;
             // A window maximized by MaximizeWindow still reports WindowState.Normal, so the
             // maximized state is inferred by comparing the bounds with the screen working area.
-            // Height is compared with the "+ 3" that MaximizeWindow adds. Top is compared without
-            // DPI scaling, unlike the other three values.
-            if ((int)Top == Utils.Utils.currentScreen.WorkingArea.Top)
+            // Height is compared with the "+ 3" that MaximizeWindow adds. Each value is scaled by
+            // the DPI, as MaximizeWindow sets it.
+            if ((int)Top == (int)(Utils.Utils.currentScreen.WorkingArea.Top / currentDpi.DpiScaleY))
             {
                 if ((int)Left == (int)(Utils.Utils.currentScreen.WorkingArea.Left / currentDpi.DpiScaleX))
                 {
@@ -722,12 +722,23 @@ namespace DalnoLia.Helper_Dialogs
                     // through Dispatcher.Invoke, because dlg and the main window belong to the UI
                     // thread.
                     dlg.threadWork = new Thread(delegate () {
-                        StreamWriter file = new StreamWriter(filename);
-                        if (filename.EndsWith(".txt"))
+                        try
                         {
-                            file.WriteLine(strExport);
+                            using (StreamWriter file = new StreamWriter(filename))
+                            {
+                                if (filename.EndsWith(".txt"))
+                                {
+                                    file.WriteLine(strExport);
+                                }
+                                file.Close();
+                            }
                         }
-                        file.Close();
+                        catch (Exception ex)
+                        {
+                            // A failed write is told in the wait dialog instead of ending the program.
+                            Dispatcher.Invoke(() => { dlg.bShowCheckBoxOnDone = false; dlg.Finish(ex.Message, 0, "", "error.png"); Application.Current.MainWindow.Effect = null; });
+                            return;
+                        }
                         Dispatcher.Invoke(() => {
                             string fileToOpen = filename;
                             dlg.Finish("", 0, "", "success.png");
