@@ -52,7 +52,7 @@ namespace DalnoLia.Helper_Dialogs
         }
         private void OnExecuteCommandRestore(object sender, ExecutedRoutedEventArgs e)
         {
-            ((MainWindow)Application.Current.MainWindow).RestoreAndLoadWindowStatus();
+            SystemCommands.RestoreWindow(this);
 
         }
         private void OnExecuteCommandClose(object sender, ExecutedRoutedEventArgs e)
@@ -130,6 +130,9 @@ namespace DalnoLia.Helper_Dialogs
 
             int xDifference = p.X - lastClickPoint_.X;
             int yDifference = p.Y - lastClickPoint_.Y;
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            xDifference = (int)(xDifference / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            yDifference = (int)(yDifference / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
             Left = mainWindowLeft_ + xDifference;
 
