@@ -122,7 +122,7 @@ namespace DalnoLia
                 if (value != _bIsWithLog)
                 {
                     _bIsWithLog = value;
-                    OnPropertyChanged("_bIsWithLog");
+                    OnPropertyChanged("bIsWithLog");
                 }
             }
         }
@@ -201,6 +201,7 @@ namespace DalnoLia
                     {
                         bExpandableKey = true;
                     }
+                    regSubKey?.Close();
                 }
                 catch (Exception)
                 {
@@ -238,6 +239,9 @@ namespace DalnoLia
 
                 Children.Add(item);
             }
+            // Only a key opened above is closed; the root key stays open.
+            if (regKey != regRoot)
+                regKey?.Close();
 
             Mouse.OverrideCursor = null;
         }

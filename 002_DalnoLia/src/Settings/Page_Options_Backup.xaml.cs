@@ -35,6 +35,7 @@ namespace DalnoLia.Settings
         /// <summary>
         /// The folder read at first load. SaveSettings compares the box against it, and the worker
         /// moves the backups out of it.
+        /// A completed move sets it to the new folder.
         /// </summary>
         String strOldBackupPath = "";
 
@@ -208,9 +209,17 @@ namespace DalnoLia.Settings
 
                         // update backups.dat
                         Utils.Utils.SaveBackups(bgiList);
+                        strOldBackupPath = strNewBackupFolder;
                     }
                     catch (AbandonedMutexException)
                     {
+                    }
+                    catch (Exception)
+                    {
+                        // A failed move, e.g. on a locked file or a folder that cannot be
+                        // created, sets the backup folder back unless backups.dat already moved.
+                        if (!File.Exists(Utils.Utils.GetBackupsFile(strNewBackupFolder)))
+                            VSSettings.VSSetSettings("Backup\\", "BackupPath", strOldBackupPath);
                     }
                     finally
                     {

@@ -137,18 +137,23 @@ namespace DalnoLia.Settings
 
                         // The directory is created on the worker thread, before any lock is taken,
                         // so the copy below always has a target even if locking fails.
-                        if (!Directory.Exists(CustomFolder))
-                            Directory.CreateDirectory(CustomFolder);
+                        // A folder that cannot be created fails the copy below instead.
+                        try
+                        {
+                            if (!Directory.Exists(CustomFolder))
+                                Directory.CreateDirectory(CustomFolder);
+                        }
+                        catch { }
 
                         try
                         {
-                            // The mutex is created with initial ownership, and WaitOne is still
+                            // The mutex is created without initial ownership, and WaitOne is
                             // called after it; a Mutex is re-entrant for its owning thread, so
-                            // this thread then holds it twice and the single ReleaseMutex below
-                            // releases only one level.
+                            // this thread then holds it once and the single ReleaseMutex below
+                            // releases it.
                             if (VSSettings.mutexRWreadingLog == null)
                             {
-                                VSSettings.mutexRWreadingLog = new Mutex(true, VSSettings.strmutexRWreadingLogMutexID);
+                                VSSettings.mutexRWreadingLog = new Mutex(false, VSSettings.strmutexRWreadingLogMutexID);
                             }
                             VSSettings.mutexRWreadingLog.WaitOne();
                         }
@@ -216,7 +221,12 @@ namespace DalnoLia.Settings
                         }
                         catch
                         {
-
+                            // A failed copy, e.g. on a locked file or a folder that cannot be
+                            // created, sets the data folder back to the old one, which still holds
+                            // the data.
+                            VSSettings.VSSetSettings("General\\", "Custom folder", LastCustomFolder);
+                            VSSettings.VSSetSettings("Backup\\", "BackupPath", LastCustomFolder);
+                            VSSettings.VSSetSettings("General\\", "Use custom data storage folder", LastCustomFolder.CompareTo(DalnoLia.Utils.Utils.portDataRootDef) != 0 ? 1 : 0);
                         }
 
 

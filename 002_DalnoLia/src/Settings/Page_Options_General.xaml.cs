@@ -232,7 +232,7 @@ namespace DalnoLia.Settings
                             // below requires every bundled value to be a string.
                             writer.Write("<system:String x:Key=\"");
                             writer.Write(key.Replace("\"", "&quot;") + "\">");
-                            writer.Write((string)tempDict[key] + "</system:String>\r\n");
+                            writer.Write(System.Security.SecurityElement.Escape((string)tempDict[key]) + "</system:String>\r\n");
                         }
 
                         writer.WriteLine("</ResourceDictionary>");
@@ -339,9 +339,14 @@ namespace DalnoLia.Settings
 
         /// <summary>
         /// Expects a language to be selected, since strName is read from the current selection.
+        /// With none selected, e.g. when the stored language has no file, the click does nothing.
         /// </summary>
         private void btnTranslate_Click(object sender, RoutedEventArgs e)
         {
+            if (comboLang.SelectedItem == null)
+            {
+                return;
+            }
             new Dlg_Translate(((LangDescriptions)comboLang.SelectedItem).strName + ".xaml").Show();
         }
 

@@ -43,6 +43,7 @@ namespace DalnoLia.Settings
         /// <summary>
         /// Folder read at load; it is both the source of the moved files and the value the new path
         /// is compared with.
+        /// A completed move sets it to the new folder, so a later save moves the logs from there.
         /// </summary>
         private string strInitialLogsFolder = "";
     #endregion
@@ -138,7 +139,7 @@ namespace DalnoLia.Settings
                         // created on first use, and WaitOne blocks until the log is free. Failures
                         // here are swallowed, so the move is still attempted.
                         if (VSSettings.mutexRWreadingLog == null)
-                            VSSettings.mutexRWreadingLog = new System.Threading.Mutex(true, VSSettings.strmutexRWreadingLogMutexID);
+                            VSSettings.mutexRWreadingLog = new System.Threading.Mutex(false, VSSettings.strmutexRWreadingLogMutexID);
                         VSSettings.mutexRWreadingLog.WaitOne();
                     }
                     catch { }
@@ -198,10 +199,17 @@ namespace DalnoLia.Settings
                                 }
                             }
                         }
+                        strInitialLogsFolder = strSaveLogsFolder;
                     }
                     catch (System.Threading.AbandonedMutexException)
                     {
                         // do nothing
+                    }
+                    catch (Exception)
+                    {
+                        // A failed move, e.g. on a locked file, sets the logs path back to the
+                        // folder it moves from, which keeps the logs not yet moved.
+                        VSSettings.VSSetSettings("Watcher\\", "Watcher logs path", strInitialLogsFolder);
                     }
                     finally
                     {

@@ -46,6 +46,9 @@ namespace DalnoLia.UserControls
             }
             else
             {
+                // A space skips PreviewTextInput and reaches the box, so it is dropped before the
+                // digit is appended and parsed.
+                tbMinutes.Text = tbMinutes.Text.Trim();
                 tbMinutes.Text += e.Text;
                 _FirstNumber = true;
                 if (Int32.Parse(tbMinutes.Text) > 23)
@@ -78,6 +81,7 @@ namespace DalnoLia.UserControls
             }
             else
             {
+                tbSeconds.Text = tbSeconds.Text.Trim();
                 tbSeconds.Text += e.Text;
                 _FirstNumber2 = true;
                 if (Int32.Parse(tbSeconds.Text) > 59)

@@ -22,7 +22,7 @@ namespace DalnoLia.UserControls
     public partial class ToggleButtonTuner : UserControl
     {
         // Identifies the Click routed event
-        public static readonly RoutedEvent ClickEvent = EventManager.RegisterRoutedEvent("Click", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(ToggleButton));
+        public static readonly RoutedEvent ClickEvent = EventManager.RegisterRoutedEvent("Click", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(ToggleButtonTuner));
 
         // Provide CLR accessors for the event
         public event RoutedEventHandler Click

@@ -72,50 +72,54 @@ namespace DalnoLia.Utils
             try
             {
                 // The loop ends only when bStop is set or the application is closing. Any
-                // exception also stops it, and later entries then stay queued.
+                // exception drops the entry being written, and the loop goes on.
                 while (!bStop && !Utils.isAppClosing)
                 {
-                    // Count is read outside the lock. Only this thread dequeues, so the queue
-                    // cannot empty between the check and Dequeue.
-                    while (vLogs.Count > 0)
+                    try
                     {
-                        Log log;
-                        lock (vLogs)
+                        // Count is read outside the lock. Only this thread dequeues, so the queue
+                        // cannot empty between the check and Dequeue.
+                        while (vLogs.Count > 0)
                         {
-                            log = vLogs.Dequeue();
-                        }
-                        // logDir is used as given with no separator added, so the path is only
-                        // right if Utils.appDirPath ends with one.
-                        string fullName = logDir + logFile;
-                        using (FileStream fs = File.Open(fullName, FileMode.Append, FileAccess.Write))
-                        using (StreamWriter sw = new StreamWriter(fs))
-                        {
-                            sw.WriteLine($"[{log.LogDate} {log.LogTime}]\t{log.Message}");
-                        }
+                            Log log;
+                            lock (vLogs)
+                            {
+                                log = vLogs.Dequeue();
+                            }
+                            // logDir is used as given with no separator added, so the path is only
+                            // right if Utils.appDirPath ends with one.
+                            string fullName = logDir + logFile;
+                            using (FileStream fs = File.Open(fullName, FileMode.Append, FileAccess.Write))
+                            using (StreamWriter sw = new StreamWriter(fs))
+                            {
+                                sw.WriteLine($"[{log.LogDate} {log.LogTime}]\t{log.Message}");
+                            }
 
-                        FileInfo fileInfo = new FileInfo(fullName);
-                        if (fileInfo.Exists && fileInfo.Length > MAX_SIZE)
-                        {
-                            int bufferSize = (int)(MAX_SIZE * 0.9);
-                            byte[] buffer = new byte[bufferSize];
-                            using (FileStream readStream = new FileStream(fullName, FileMode.Open, FileAccess.Read))
+                            FileInfo fileInfo = new FileInfo(fullName);
+                            if (fileInfo.Exists && fileInfo.Length > MAX_SIZE)
                             {
-                                // Seeking back 90% of 2 MB (1887436 bytes) keeps only the newest
-                                // part of a file that is already over 2097152 bytes, so the seek
-                                // never passes the start.
-                                readStream.Seek(-bufferSize, SeekOrigin.End);
-                                readStream.Read(buffer, 0, bufferSize);
+                                int bufferSize = (int)(MAX_SIZE * 0.9);
+                                byte[] buffer = new byte[bufferSize];
+                                using (FileStream readStream = new FileStream(fullName, FileMode.Open, FileAccess.Read))
+                                {
+                                    // Seeking back 90% of 2 MB (1887436 bytes) keeps only the newest
+                                    // part of a file that is already over 2097152 bytes, so the seek
+                                    // never passes the start.
+                                    readStream.Seek(-bufferSize, SeekOrigin.End);
+                                    readStream.Read(buffer, 0, bufferSize);
+                                }
+                                // Записуємо дані в файл
+                                using (FileStream writeStream = new FileStream(fullName, FileMode.Create, FileAccess.Write))
+                                {
+                                    writeStream.Write(buffer, 0, bufferSize);
+                                }
                             }
-                            // Записуємо дані в файл
-                            using (FileStream writeStream = new FileStream(fullName, FileMode.Create, FileAccess.Write))
-                            {
-                                writeStream.Write(buffer, 0, bufferSize);
-                            }
+                            // Each entry waits half a second, so a burst of N messages takes at least
+                            // N/2 seconds to reach the file.
+                            Thread.Sleep(500);
                         }
-                        // Each entry waits half a second, so a burst of N messages takes at least
-                        // N/2 seconds to reach the file.
-                        Thread.Sleep(500);
                     }
+                    catch (Exception) { }
                     Thread.Sleep(500);
                 }
 

@@ -147,7 +147,7 @@ namespace DalnoLia.Utils
                         var converted = f.TransformToAncestor(textBox).Transform(new Point(0, 0));
                         point.X += converted.X;
                         point.Y += (textBox.ActualHeight - formattedText.Height) / 2; //VerticalOffset
-                        formattedText.MaxTextWidth = Math.Max(f.ActualWidth - point.X, 10);
+                        formattedText.MaxTextWidth = Math.Max(f.ActualWidth - textBox.Padding.Left, 10);
                         formattedText.MaxTextHeight = Math.Max(f.ActualHeight, 10);
                     }
 
