@@ -210,8 +210,10 @@ namespace DalnoLia.Settings
                             // Copy first and delete after; when the new folder lies inside the old
                             // one the old folder is kept, since deleting it would also remove the
                             // copy.
+                            // The default folder is kept too, since the settings, the exclude and
+                            // include lists and the languages are read from there.
                             Utils.Utils.CopyFilesRecursively(LastCustomFolder, CustomFolder);
-                            if (!CustomFolder.StartsWith(LastCustomFolder))
+                            if (!CustomFolder.StartsWith(LastCustomFolder) && LastCustomFolder.CompareTo(DalnoLia.Utils.Utils.portDataRootDef) != 0)
                                 Utils.Utils.VSDeleteDirectory(LastCustomFolder, true);
 
                             // The rewritten list is saved after the files are moved, so it points
