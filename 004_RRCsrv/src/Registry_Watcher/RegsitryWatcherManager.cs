@@ -107,7 +107,8 @@ namespace RRCsrv.Registry_Watcher
       {
          try { VSSettings.mutexRegistryWatcherFiles.WaitOne(); }
          catch {}
-         WriteAllData();
+         try { WriteAllData(); }
+         catch { VSSettings.mutexRegistryWatcherFiles.ReleaseMutex(); throw; }
          watchedKeyNames = null;
          watchedKeyNames = new List<String>();
          lastFlushTimes = null;
@@ -221,7 +222,8 @@ namespace RRCsrv.Registry_Watcher
       {
          try { VSSettings.mutexRegistryWatcherFiles.WaitOne(); }
          catch { }
-         WriteAllData();
+         try { WriteAllData(); }
+         catch { VSSettings.mutexRegistryWatcherFiles.ReleaseMutex(); throw; }
          watchedKeyNames = null;
          watchedKeyNames = new List<String>();
          lastFlushTimes.Clear();
@@ -367,7 +369,9 @@ namespace RRCsrv.Registry_Watcher
          StringBuilder processName = new StringBuilder(0x7FFF);
          lock (watchedKeys)
          {
-            watchedKeys = ReadWatchedKeys();
+            List<string> keys = ReadWatchedKeys();
+            watchedKeys.Clear();
+            watchedKeys.AddRange(keys);
          }
          var user = WindowsIdentity.GetCurrent().User;
          while (true)
@@ -452,6 +456,9 @@ namespace RRCsrv.Registry_Watcher
                            return;
                         }
                      }
+                     // The keys are matched and the record filed under one lock, so a reload of the
+                     // key list cannot change the per-key lists or their indices in between.
+                     lock (watchedKeys)
                      if (watchedKeys.Count > 0)
                      {
                         ArrayList als = new ArrayList();
@@ -905,17 +912,24 @@ namespace RRCsrv.Registry_Watcher
 
          }
 
-         // The file is opened without truncating. The rewritten list is never shorter than what
-         // was read, so the new content covers the old.
-         using (FileStream stream = new FileStream(orj, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+         try
          {
-            DataContractSerializer formatter = new DataContractSerializer(completeLog.GetType());
-            formatter.WriteObject(stream, completeLog);
-            stream.Flush();
+            // The file is opened without truncating and cut to the written length afterwards,
+            // as the list replacing an unreadable log can be shorter than the old content.
+            using (FileStream stream = new FileStream(orj, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+            {
+               DataContractSerializer formatter = new DataContractSerializer(completeLog.GetType());
+               formatter.WriteObject(stream, completeLog);
+               stream.SetLength(stream.Position);
+               stream.Flush();
+            }
+            newLog.Clear();
+            Utils.ClearListMemory(completeLog);
          }
-         newLog.Clear();
-         Utils.ClearListMemory(completeLog);
-         VSSettings.mutexRWreadingLog.ReleaseMutex();
+         finally
+         {
+            VSSettings.mutexRWreadingLog.ReleaseMutex();
+         }
       }
 
       public void CreateFileWatcher()
@@ -932,7 +946,9 @@ namespace RRCsrv.Registry_Watcher
       {
          lock (watchedKeys)
          {
-            watchedKeys = ReadWatchedKeys();
+            List<string> keys = ReadWatchedKeys();
+            watchedKeys.Clear();
+            watchedKeys.AddRange(keys);
             ((DalnoLia.App)Application.Current).objRegistryWatcher.bStopWatching = false;
          }
 
@@ -1000,6 +1016,7 @@ namespace RRCsrv.Registry_Watcher
                      {
                         dll_DriverUnload();
                         driverListening = false;
+                        lock (watchedKeys)
                         WriteAllData();
                      }
                   }
