@@ -187,107 +187,121 @@ namespace RRCsrv
                 // are not exported.
                 return false;
             }
-            workBook = excelApp.Workbooks.Add(Type.Missing);
-            worksheet = (Worksheet)excelApp.ActiveSheet;
-            // AutoFit is overridden by the fixed width of 25 set next.
-            worksheet.Columns.AutoFit();
-            worksheet.Columns.EntireColumn.ColumnWidth = 25;
-            for (int i = 0; i < listColumnHeaders.Count; ++i)
+            try
             {
-                worksheet["A1"].Offset[0, i].Value = listColumnHeaders[i];
-                // The "@" text format keeps values such as PIDs, times and data strings from being
-                // turned into numbers or dates.
-                worksheet["A1"].Offset[0, i].EntireColumn.NumberFormat = "@";
-            }
-            int numRow = 2;
-            // Each workbook takes at most 1,000,001 records. The loop breaks only after writing
-            // the record at nStartIndex + 1000000, so with nStartIndex 0 it writes indices 0 to
-            // 1000000 into rows 2 to 1000002. That stays under Excel's sheet limit of 1,048,576
-            // rows.
-            int nExcelLimit = nStartIndex + 1000000;
-            int index = 0;
-            for (index = nStartIndex; index < listRecords.Count; ++index)
-            {
-                Utils.CRegWatcherRecord record = listRecords[index];
-                if (record != null)
+                workBook = excelApp.Workbooks.Add(Type.Missing);
+                worksheet = (Worksheet)excelApp.ActiveSheet;
+                // AutoFit is overridden by the fixed width of 25 set next.
+                worksheet.Columns.AutoFit();
+                worksheet.Columns.EntireColumn.ColumnWidth = 25;
+                for (int i = 0; i < listColumnHeaders.Count; ++i)
                 {
-                    int numCol = 1;
-                    // The year is left out of the time column. Milliseconds are kept so events
-                    // within the same second stay ordered.
-                    worksheet.Cells[numRow, numCol++] = record.dateTime.ToString("MM/dd HH:mm:ss.fff");
-                    worksheet.Cells[numRow, numCol++] = record.strProcessName;
-                    worksheet.Cells[numRow, numCol++] = record.processId.ToString() ?? "";
-                    worksheet.Cells[numRow, numCol++] = record.strEventType;
-                    worksheet.Cells[numRow, numCol++] = record.strRegPath;
-                    worksheet.Cells[numRow, numCol++] = record.strValueName;
-                    worksheet.Cells[numRow, numCol++] = record.strDataNew;
-                    worksheet.Cells[numRow, numCol++] = record.strDataOld;
-                    worksheet.Cells[numRow, numCol++] = record.strDataTypeNew;
-                    numRow++;
-                    m_processedRecords++;
-                    // This runs on the worker thread, so progress controls can only be touched
-                    // through the dispatcher. Invoke blocks until the UI has updated, once per
-                    // record.
-                    Dispatcher.Invoke(UpdateProgress);
+                    worksheet["A1"].Offset[0, i].Value = listColumnHeaders[i];
+                    // The "@" text format keeps values such as PIDs, times and data strings from being
+                    // turned into numbers or dates.
+                    worksheet["A1"].Offset[0, i].EntireColumn.NumberFormat = "@";
                 }
-                if (index >= nExcelLimit)
+                int numRow = 2;
+                // Each workbook takes at most 1,000,001 records. The loop breaks only after writing
+                // the record at nStartIndex + 1000000, so with nStartIndex 0 it writes indices 0 to
+                // 1000000 into rows 2 to 1000002. That stays under Excel's sheet limit of 1,048,576
+                // rows.
+                int nExcelLimit = nStartIndex + 1000000;
+                int index = 0;
+                for (index = nStartIndex; index < listRecords.Count; ++index)
                 {
-                    break;
+                    Utils.CRegWatcherRecord record = listRecords[index];
+                    if (record != null)
+                    {
+                        int numCol = 1;
+                        // The year is left out of the time column. Milliseconds are kept so events
+                        // within the same second stay ordered.
+                        worksheet.Cells[numRow, numCol++] = record.dateTime.ToString("MM/dd HH:mm:ss.fff");
+                        worksheet.Cells[numRow, numCol++] = record.strProcessName;
+                        worksheet.Cells[numRow, numCol++] = record.processId.ToString() ?? "";
+                        worksheet.Cells[numRow, numCol++] = record.strEventType;
+                        worksheet.Cells[numRow, numCol++] = record.strRegPath;
+                        worksheet.Cells[numRow, numCol++] = record.strValueName;
+                        worksheet.Cells[numRow, numCol++] = record.strDataNew;
+                        worksheet.Cells[numRow, numCol++] = record.strDataOld;
+                        worksheet.Cells[numRow, numCol++] = record.strDataTypeNew;
+                        numRow++;
+                        m_processedRecords++;
+                        // This runs on the worker thread, so progress controls can only be touched
+                        // through the dispatcher. Invoke blocks until the UI has updated, once per
+                        // record.
+                        Dispatcher.Invoke(UpdateProgress);
+                    }
+                    if (index >= nExcelLimit)
+                    {
+                        break;
+                    }
                 }
-            }
-            if (bExportToFile == true)
-            {
-                // With alerts off, SaveAs overwrites an existing file without a prompt that would
-                // stall the background thread.
-                excelApp.DisplayAlerts = false;
-                if (nStartIndex == 0)
+                if (bExportToFile == true)
                 {
-                    workBook.SaveAs(strFileName, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    // With alerts off, SaveAs overwrites an existing file without a prompt that would
+                    // stall the background thread.
+                    excelApp.DisplayAlerts = false;
+                    if (nStartIndex == 0)
+                    {
+                        workBook.SaveAs(strFileName, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    }
+                    else
+                    {
+                        // Later parts get a suffix of nStartIndex / 1000000. A start of 1000001 gives
+                        // "_1.xlsx" and 2000002 gives "_2.xlsx". The first part keeps the plain name.
+                        workBook.SaveAs(strFileName.Replace(".xlsx", "_" + (nStartIndex / 1000000).ToString() + ".xlsx"), Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    }
+                    if (excelApp.ActiveWorkbook != null)
+                    {
+                        excelApp.ActiveWorkbook.Save();
+                    }
+                    // COM objects are released from the inner one outwards: worksheet, workbook, then
+                    // the application. Quit is called so the Excel process can end.
+                    // Only COM objects are released; the Excel stand-in's objects are plain ones.
+                    if (excelApp != null)
+                    {
+                        if (workBook != null)
+                        {
+                            if (worksheet != null)
+                            {
+                                if (System.Runtime.InteropServices.Marshal.IsComObject(worksheet))
+                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(worksheet);
+                            }
+                            workBook.Close(false, Type.Missing, Type.Missing);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(workBook))
+                                System.Runtime.InteropServices.Marshal.ReleaseComObject(workBook);
+                        }
+                        excelApp.Quit();
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(excelApp))
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
+                    }
                 }
                 else
                 {
-                    // Later parts get a suffix of nStartIndex / 1000000. A start of 1000001 gives
-                    // "_1.xlsx" and 2000002 gives "_2.xlsx". The first part keeps the plain name.
-                    workBook.SaveAs(strFileName.Replace(".xlsx", "_" + (nStartIndex / 1000000).ToString() + ".xlsx"), Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    // When not exporting to a file, Excel is left running and visible with the new
+                    // workbook active. Nothing is released.
+                    excelApp.Visible = true;
+                    workBook.Activate();
                 }
-                if (excelApp.ActiveWorkbook != null)
+                // Records left over go to another workbook that starts just past the last index
+                // written. For example, 2,500,000 records give calls starting at 0, 1000001 and
+                // 2000002.
+                if (index < listRecords.Count-1)
                 {
-                    excelApp.ActiveWorkbook.Save();
-                }
-                // COM objects are released from the inner one outwards: worksheet, workbook, then
-                // the application. Quit is called so the Excel process can end.
-                // Only COM objects are released; the Excel stand-in's objects are plain ones.
-                if (excelApp != null)
-                {
-                    if (workBook != null)
-                    {
-                        if (worksheet != null)
-                        {
-                            if (System.Runtime.InteropServices.Marshal.IsComObject(worksheet))
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(worksheet);
-                        }
-                        workBook.Close(false, Type.Missing, Type.Missing);
-                        if (System.Runtime.InteropServices.Marshal.IsComObject(workBook))
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(workBook);
-                    }
-                    excelApp.Quit();
-                    if (System.Runtime.InteropServices.Marshal.IsComObject(excelApp))
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
+                    return ExportToExcel(strFileName, bExportToFile, listColumnHeaders, listRecords, index + 1);
                 }
             }
-            else
+            catch
             {
-                // When not exporting to a file, Excel is left running and visible with the new
-                // workbook active. Nothing is released.
-                excelApp.Visible = true;
-                workBook.Activate();
-            }
-            // Records left over go to another workbook that starts just past the last index
-            // written. For example, 2,500,000 records give calls starting at 0, 1000001 and
-            // 2000002.
-            if (index < listRecords.Count-1)
-            {
-                ExportToExcel(strFileName, bExportToFile, listColumnHeaders, listRecords, index + 1);
+                // A failed export, such as a save to a file open elsewhere, quits Excel without
+                // saving, so it does not stay running hidden, and the caller shows the error.
+                excelApp.DisplayAlerts = false;
+                excelApp.Quit();
+                foreach (object comObject in new object[] { worksheet, workBook, excelApp })
+                    if (comObject != null && System.Runtime.InteropServices.Marshal.IsComObject(comObject))
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(comObject);
+                return false;
             }
             return true;
         }

@@ -143,6 +143,8 @@ namespace RRC_Portable_Updater
                             }
                             DalnoLia.Utils.Utils.StopRRCsrv();
                         }
+                        else
+                            DalnoLia.Utils.Utils.mutexRRCsrvPortable.ReleaseMutex();
                     }
                     catch
                     {
@@ -167,72 +169,82 @@ namespace RRC_Portable_Updater
                 var strDirPath = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.Substring(0, AppDomain.CurrentDomain.BaseDirectory.Length - 1))?.ToString() ?? "";
                 var targetPath = DalnoLia.Settings.VSSettings.settingsDirPath;
 
-                //Now Create all of the directories
-                foreach (string dirPath in Directory.GetDirectories(strDirPath, "*", SearchOption.AllDirectories))
-                    Directory.CreateDirectory(dirPath.Replace(strDirPath, targetPath));
-
-                //Copy all the files & Replaces any files with the same name
-                string[] arrFiles = Directory.GetFiles(strDirPath, "*.*", SearchOption.AllDirectories);
-                // If the source folder has no files, this divides by zero length and gives
-                // positive infinity. The loop then never runs, so the infinite step is never added
-                // to the progress bar.
-                double nStep = 100.0 / arrFiles.Length;
-
                 Boolean bOK = true;
                 Int32 nCount = 0;
                 string strInfo = "";
-                foreach (string srcFilePath in arrFiles)
+                try
                 {
-                    // Cancel is checked only between files, so the file being copied at that
-                    // moment finishes first. Files copied before the cancel stay in the target
-                    // folder, and no completion marker is written.
-                    if (bCancel)
+                    //Now Create all of the directories
+                    foreach (string dirPath in Directory.GetDirectories(strDirPath, "*", SearchOption.AllDirectories))
+                        Directory.CreateDirectory(dirPath.Replace(strDirPath, targetPath));
+
+                    //Copy all the files & Replaces any files with the same name
+                    string[] arrFiles = Directory.GetFiles(strDirPath, "*.*", SearchOption.AllDirectories);
+                    // If the source folder has no files, this divides by zero length and gives
+                    // positive infinity. The loop then never runs, so the infinite step is never added
+                    // to the progress bar.
+                    double nStep = 100.0 / arrFiles.Length;
+
+                    foreach (string srcFilePath in arrFiles)
                     {
+                        // Cancel is checked only between files, so the file being copied at that
+                        // moment finishes first. Files copied before the cancel stay in the target
+                        // folder, and no completion marker is written.
+                        if (bCancel)
+                        {
+                            if (!bSilent)
+                            {
+                                Dispatcher.Invoke(new Action(() =>
+                                {
+                                    btnCancel.Visibility = Visibility.Collapsed;
+                                    btnClose.Visibility = Visibility.Visible;
+                                }));
+                            }
+                            return;
+                        }
+                        nCount++;
+
+                        // The resource key is itself the English text of the message. A missing key
+                        // gives null, and string.Format then throws on this background thread.
+                        strInfo = string.Format(Application.Current.Resources["Updating {0} of {1} files"] as string, nCount, arrFiles.Length);
+
+                        try
+                        {
+                            // The target path is built by plain text replacement of the source folder
+                            // prefix. Every occurrence of strDirPath inside the path is replaced, not
+                            // only the leading one. The final true lets a copy overwrite a file of the
+                            // same name.
+                            File.Copy(srcFilePath, srcFilePath.Replace(strDirPath, targetPath), true);
+                        }
+                        catch (Exception ex)
+                        {
+                            strInfo = Application.Current.Resources["Error"] as string + ": " + ex.Message;
+
+                            bOK = false;
+                            // The loop stops at the first failed copy. strInfo keeps the error message
+                            // so the final summary can show it.
+                            break;
+                        }
+
                         if (!bSilent)
                         {
                             Dispatcher.Invoke(new Action(() =>
                             {
-                                btnCancel.Visibility = Visibility.Collapsed;
-                                btnClose.Visibility = Visibility.Visible;
+                                // Each copied file adds 1/N of the bar. For 4 files the step is 25,
+                                // and rounding drift is covered by setting the value to exactly 100
+                                // when the update succeeds.
+                                progressBar.Value += nStep;
+                                txtInfo.Text = strInfo;
                             }));
                         }
-                        return;
                     }
-                    nCount++;
-
-                    // The resource key is itself the English text of the message. A missing key
-                    // gives null, and string.Format then throws on this background thread.
-                    strInfo = string.Format(Application.Current.Resources["Updating {0} of {1} files"] as string, nCount, arrFiles.Length);
-
-                    try
-                    {
-                        // The target path is built by plain text replacement of the source folder
-                        // prefix. Every occurrence of strDirPath inside the path is replaced, not
-                        // only the leading one. The final true lets a copy overwrite a file of the
-                        // same name.
-                        File.Copy(srcFilePath, srcFilePath.Replace(strDirPath, targetPath), true);
-                    }
-                    catch (Exception ex)
-                    {
-                        strInfo = Application.Current.Resources["Error"] as string + ": " + ex.Message;
-
-                        bOK = false;
-                        // The loop stops at the first failed copy. strInfo keeps the error message
-                        // so the final summary can show it.
-                        break;
-                    }
-
-                    if (!bSilent)
-                    {
-                        Dispatcher.Invoke(new Action(() =>
-                        {
-                            // Each copied file adds 1/N of the bar. For 4 files the step is 25,
-                            // and rounding drift is covered by setting the value to exactly 100
-                            // when the update succeeds.
-                            progressBar.Value += nStep;
-                            txtInfo.Text = strInfo;
-                        }));
-                    }
+                }
+                catch (Exception ex)
+                {
+                    // A folder that cannot be read or created ends the update with its error in the
+                    // summary, as a failed copy does.
+                    strInfo = Application.Current.Resources["Error"] as string + ": " + ex.Message;
+                    bOK = false;
                 }
 
                 Dispatcher.Invoke(new Action(() =>
@@ -272,9 +284,12 @@ namespace RRC_Portable_Updater
                     else
                     {
                         txtInfo.Text = (Application.Current.Resources["There were errors during update process."] as string) + "\n" + strInfo;
+                        // A silent update that failed shows its window with the errors.
+                        if (bSilent)
+                            Visibility = Visibility.Visible;
                     }
                 }));
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         private void CommandBinding_CanExecute(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e)
