@@ -141,6 +141,8 @@ namespace RRCsrv
         /// </summary>
         private void Notify_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
+            // The countdown ends with the bubble, so it never fires on the closed window.
+            myTimer.Dispose();
             if (cbNeverShow.IsChecked == true)
                 VSSettings.VSSetSettings("General\\", "Auto Backup Notification", 0);
         }

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Threading;
 using DalnoLia.Settings;
 using Xunit;
 
@@ -19,6 +21,22 @@ namespace DalnoLia.Tests
             Assert.Equal(7, m);
             VSSettings.VSDeleteSetting(VSSettings.CAT_CLEANER, VSSettings.VAL_AUTO_DEL_DAYS);
             Assert.False(VSSettings.VSGetBoolSettings(VSSettings.CAT_CLEANER, VSSettings.VAL_AUTO_DEL_DAYS, 0));
+        }
+
+        [Fact]
+        public void AFailedSettingsFileWriteLeavesItsMutexFree()
+        {
+            VSSettings.InitSettings();
+            string strDir = VSSettings.settingsDirPath;
+            VSSettings.settingsDirPath = Path.Combine(strDir, "missing folder");
+            try { Assert.ThrowsAny<System.Exception>(() => VSSettings.WriteSettings()); }
+            finally { VSSettings.settingsDirPath = strDir; }
+
+            bool bFree = false;
+            var thread = new Thread(() => { if (bFree = VSSettings.mutexPortableSettings.WaitOne(0)) VSSettings.mutexPortableSettings.ReleaseMutex(); });
+            thread.Start();
+            thread.Join();
+            Assert.True(bFree);
         }
     }
 }

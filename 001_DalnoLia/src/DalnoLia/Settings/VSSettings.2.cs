@@ -178,15 +178,20 @@ namespace DalnoLia.Settings
 
             var settingsFileName = @"Settings.dat";
 
-            using (XmlWriter w = XmlWriter.Create(Path.Combine(settingsDirPath, settingsFileName)))
+            try
             {
-                DataContractSerializer s = new(typeof(Dictionary<string, object>));
+                using (XmlWriter w = XmlWriter.Create(Path.Combine(settingsDirPath, settingsFileName)))
+                {
+                    DataContractSerializer s = new(typeof(Dictionary<string, object>));
 
-                s.WriteObject(w, mainSettings);
+                    s.WriteObject(w, mainSettings);
+                }
             }
-
-            // Releases even if the wait threw; an exception from the writer skips this release.
-            mutexPortableSettings.ReleaseMutex();
+            finally
+            {
+                // Releases even if the wait or the writer threw.
+                mutexPortableSettings.ReleaseMutex();
+            }
         }
 
     }

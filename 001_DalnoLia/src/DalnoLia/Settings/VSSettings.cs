@@ -551,7 +551,7 @@ namespace DalnoLia.Settings
 
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(MAIN_SETTINGS_LOCATION + strCategoryName);
+                using RegistryKey rk = Registry.CurrentUser.OpenSubKey(MAIN_SETTINGS_LOCATION + strCategoryName);
 
                 if (rk == null)
                 {
@@ -605,6 +605,7 @@ namespace DalnoLia.Settings
             {
                 RegistryKey rk = Registry.CurrentUser.CreateSubKey(MAIN_SETTINGS_LOCATION + strCategoryName,true);
                 rk.SetValue(strValueName, data);
+                rk.Close();
 
             }
             catch (Exception ex)
