@@ -81,11 +81,12 @@ namespace RRCsrv
                     {
                         var records = Utils.ReadRegistryChanges(exportTaskData.strInputFile);
                         numOfRecordsToExport = records.Count;
+                        m_processedRecords = 0;
                         Dispatcher.Invoke(() =>
                         {
                             progressBar.Maximum = numOfRecordsToExport;
-                            // The single-file path does not reset the counter, so it starts from
-                            // its current value.
+                            // The counter is reset for each task, so the bar and text count
+                            // within the current file only.
                             progressBar.Value = m_processedRecords;
                             txtProgress.Text = string.Format((string)Application.Current.Resources["Processing items {0} of {1}"], m_processedRecords, numOfRecordsToExport);
                             txtProgressFile.Text = string.Format((string)Application.Current.Resources["File {0} of {1}"], 1, 1);
@@ -399,7 +400,7 @@ namespace RRCsrv
         }
 
         /// <summary>
-        /// This counter is shared by the worker and UI threads. Only the multiple-files path resets
+        /// This counter is shared by the worker and UI threads. Each task and each key file resets
         /// it to 0.
         /// </summary>
         int m_processedRecords = 1;

@@ -86,9 +86,9 @@ namespace DalnoLia.Settings
 
             if (mutexPortableSettings == null)
             {
-                // Created with the backup mutex name, so settings writes and backup work serialize
+                // Created with its own name, so settings writes in every process serialize
                 // on the same kernel object.
-                mutexPortableSettings = new Mutex(false, strBackupMutexID);
+                mutexPortableSettings = new Mutex(false, strPortableSettingsMutexID);
             }
 
             var settingsFileName = @"Settings.dat";
