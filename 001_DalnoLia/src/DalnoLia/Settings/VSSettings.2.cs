@@ -86,9 +86,9 @@ namespace DalnoLia.Settings
 
             if (mutexPortableSettings == null)
             {
-                // Created with the backup mutex name, so settings writes and backup work serialize
+                // Created with its own name, so settings writes in every process serialize
                 // on the same kernel object.
-                mutexPortableSettings = new Mutex(false, strBackupMutexID);
+                mutexPortableSettings = new Mutex(false, strPortableSettingsMutexID);
             }
 
             var settingsFileName = @"Settings.dat";
@@ -178,15 +178,20 @@ namespace DalnoLia.Settings
 
             var settingsFileName = @"Settings.dat";
 
-            using (XmlWriter w = XmlWriter.Create(Path.Combine(settingsDirPath, settingsFileName)))
+            try
             {
-                DataContractSerializer s = new(typeof(Dictionary<string, object>));
+                using (XmlWriter w = XmlWriter.Create(Path.Combine(settingsDirPath, settingsFileName)))
+                {
+                    DataContractSerializer s = new(typeof(Dictionary<string, object>));
 
-                s.WriteObject(w, mainSettings);
+                    s.WriteObject(w, mainSettings);
+                }
             }
-
-            // Releases even if the wait threw; an exception from the writer skips this release.
-            mutexPortableSettings.ReleaseMutex();
+            finally
+            {
+                // Releases even if the wait or the writer threw.
+                mutexPortableSettings.ReleaseMutex();
+            }
         }
 
     }
