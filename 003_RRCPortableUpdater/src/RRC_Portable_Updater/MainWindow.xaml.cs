@@ -363,8 +363,9 @@ namespace RRC_Portable_Updater
             int diffX = current.X - _windowMoveMouseStart.X;
             int diffY = current.Y - _windowMoveMouseStart.Y;
 
-            // Screen pixel differences from the Windows Forms cursor position are added straight
-            // to WPF units. The two match only at 100% display scaling.
+            // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
+            diffX = (int)(diffX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            diffY = (int)(diffY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
             this.Left = _windowMoveStartLeft + diffX;
             // Keeps the window from being dragged more than 10 units above the bottom of the work
             // area. When the work area starts below the screen top, the top is also kept at least

@@ -340,7 +340,7 @@ namespace DalnoLia.Settings
                 }
                 // The key is opened writable. Opened read-only, DeleteValue would throw
                 // UnauthorizedAccessException, which the empty catch would swallow.
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(MAIN_SETTINGS_LOCATION + strCategoryName, true);
+                using RegistryKey rk = Registry.CurrentUser.OpenSubKey(MAIN_SETTINGS_LOCATION + strCategoryName, true);
                 if (rk == null)
                 {
                     return;
@@ -375,7 +375,7 @@ namespace DalnoLia.Settings
 
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(MAIN_SETTINGS_LOCATION + strCategoryName);
+                using RegistryKey rk = Registry.CurrentUser.OpenSubKey(MAIN_SETTINGS_LOCATION + strCategoryName);
 
                 // Only a missing category key triggers the write-back; once the key exists, a
                 // missing value returns the default without storing it. Example: with no Cleaner
@@ -469,7 +469,7 @@ namespace DalnoLia.Settings
 
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(MAIN_SETTINGS_LOCATION + strCategoryName);
+                using RegistryKey rk = Registry.CurrentUser.OpenSubKey(MAIN_SETTINGS_LOCATION + strCategoryName);
 
                 if (rk == null)
                 {
