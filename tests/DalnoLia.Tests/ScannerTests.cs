@@ -70,6 +70,51 @@ namespace DalnoLia.Tests
             Assert.Null(found);
         }
 
+        [Fact]
+        public void ScanThatThrowsLeavesTheNextScanFree()
+        {
+            RegistryScanner broken = CustomScanner();
+            broken.dictCustomScanCategories.Clear();
+            Assert.Throws<KeyNotFoundException>(() => broken.ScanRegistry());
+            var next = new Thread(() => CustomScanner().ScanRegistry()) { IsBackground = true };
+            next.Start();
+            Assert.True(next.Join(30000));
+        }
+
+        [Fact]
+        public void ContextMenuScanReportsAClassVerbWhoseProgramIsMissing()
+        {
+            using (RegistryKey command = Registry.ClassesRoot.CreateSubKey(@"CLSID\{RrcCtxVerb}\shell\open\command"))
+                command.SetValue("", @"C:\RrcNowhere\ctx.exe");
+            var found = CustomScanner(RegistryScanner.ScanCategories.escInvalid_Context_Menu_Commnads).ScanRegistry();
+            Assert.Contains(found, i => i.Name.EndsWith(@"\{RrcCtxVerb}\shell\open", System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void ContextMenuScanReportsAHandlerOfAMissingComponent()
+        {
+            Plant(@"SOFTWARE\Classes\CLSID\{RrcGoneCom}", ("", @"C:\RrcNowhere\gone.dll"));
+            Registry.ClassesRoot.CreateSubKey(@"RrcCtxFile\shellex\ContextMenuHandlers\{RrcGoneCom}").Close();
+            var found = CustomScanner(RegistryScanner.ScanCategories.escInvalid_Context_Menu_Commnads).ScanRegistry();
+            Assert.Contains(found, i => i.Name.EndsWith(@"\RrcCtxFile\shellex\ContextMenuHandlers\{RrcGoneCom}", System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void WindowsDefaultsAreKnownUnderATurkishCulture()
+        {
+            var item = new RegistryGridItem { Name = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Classes\CLSID\{38FE8DFE-B129-452B-A215-119382B89E3D}" };
+            System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try
+            {
+                Assert.True(WhiteLists.IsInWhitelist(item));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         private static RegistryKey Plant(string path, params (string name, string data)[] values)
         {
             Registry.CurrentUser.DeleteSubKeyTree(path, false);
@@ -104,6 +149,27 @@ namespace DalnoLia.Tests
             var scanner = new RegistryScanner();
             scanner.CancelScan();
             Assert.Empty(SearchRunKey(scanner, Plant(@"Software\RrcTests\Cancel", ("Gone", @"C:\RrcNowhere\gone.exe"))));
+        }
+
+        [Fact]
+        public void StringSearchOfAKeyWithManyValuesKeepsEveryHit()
+        {
+            RegistryKey key = Plant(@"Software\RrcTests\Many");
+            for (int i = 0; i < 8000; i++) key.SetValue("v" + i, "rrcneedle");
+            var found = new List<RegistryGridItem>();
+            new RegistryScanner().SearchRecursiveForString(key, "rrcneedle", found);
+            Assert.Equal(8000, found.Count);
+        }
+
+        [Fact]
+        public void MarkWholeFirstKeyGoesOnAfterAHitInTheFirstChild()
+        {
+            RegistryKey root = Plant(@"Software\RrcTests\Ext");
+            root.CreateSubKey("A").SetValue("Clsid", "{RrcGone}");
+            root.CreateSubKey("B").SetValue("Clsid", "{RrcGone}");
+            var found = new List<RegistryGridItem>();
+            new RegistryScanner().SearchRecursiveAndMarkWholeFirstKey(root, found, new List<string> { "{RrcGone}" });
+            Assert.Equal(2, found.Count);
         }
 
         [Fact]

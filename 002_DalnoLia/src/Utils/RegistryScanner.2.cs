@@ -13,6 +13,7 @@ using Microsoft.Win32;
 using DalnoLia.Utils;
 using DalnoLia.Windows;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
@@ -248,7 +249,8 @@ namespace DalnoLia.Utils
 
                         if (!IsItemInList(listExcludeList, itemToAdd, true) && (bExcludeWindowsDefaults == false || WhiteLists.IsInWhitelist(itemToAdd) == false))
                         {
-                            arResults.Add(itemToAdd);
+                            lock (arResults)
+                                arResults.Add(itemToAdd);
                         }
                     }
 
@@ -280,7 +282,8 @@ namespace DalnoLia.Utils
                                 if (IsItemInList(listExcludeList, itemToAdd, true) == false)
                                 {
                                     if (bExcludeWindowsDefaults == false || WhiteLists.IsInWhitelist(itemToAdd) == false)
-                                        arResults.Add(itemToAdd);
+                                        lock (arResults)
+                                            arResults.Add(itemToAdd);
                                 }
                             }
 
@@ -360,7 +363,7 @@ namespace DalnoLia.Utils
                                             string sFullPath = Environment.ExpandEnvironmentVariables(sPathVarNs);
                                             itemDataFullPath = itemDataFullPath.Replace(sPathVarNs, sFullPath);
 
-                                            iStartPathVarNs = itemDataFullPath.IndexOf("%", iEndPathVarNs + 1);
+                                            iStartPathVarNs = itemDataFullPath.IndexOf("%", iStartPathVarNs + sFullPath.Length);
                                         }
 
                                         string sOutPath = "";
@@ -1003,31 +1006,12 @@ namespace DalnoLia.Utils
 
                         if (keyValue != null)
                         {
-                            foreach (string sItemToSearchFor in listToSearchFor)
-                            {
-                                // String.CompareTo is culture-aware and case-sensitive, so "{ABC}"
-                                // does not match "{abc}".
-                                if (sItemToSearchFor.CompareTo(keyValueName) == 0)
-                                {
-                                    RegistryGridItem itemToAdd = new RegistryGridItem();
-                                    itemToAdd.strRegKeyPath = keyValue.Name;
-                                    itemToAdd.strValueName = "";
-                                    itemToAdd.Value = sItemToSearchFor;
-                                    itemToAdd.bIsKey = true;
-                                    AddWholeKey(keyValue, itemToAdd);
-                                    arResults.Add(itemToAdd);
-                                }
-                            }
-
-                            // GetValue("") reads the key's default value; non-string data yields
-                            // null and skips the second comparison.
-                            string stringVal = keyValue.GetValue("") as string;
-
-                            if (stringVal != null)
-                            {
+                            lock (((ICollection)listToSearchFor).SyncRoot)
                                 foreach (string sItemToSearchFor in listToSearchFor)
                                 {
-                                    if (sItemToSearchFor.CompareTo(stringVal) == 0)
+                                    // String.CompareTo is culture-aware and case-sensitive, so "{ABC}"
+                                    // does not match "{abc}".
+                                    if (sItemToSearchFor.CompareTo(keyValueName) == 0)
                                     {
                                         RegistryGridItem itemToAdd = new RegistryGridItem();
                                         itemToAdd.strRegKeyPath = keyValue.Name;
@@ -1038,6 +1022,27 @@ namespace DalnoLia.Utils
                                         arResults.Add(itemToAdd);
                                     }
                                 }
+
+                            // GetValue("") reads the key's default value; non-string data yields
+                            // null and skips the second comparison.
+                            string stringVal = keyValue.GetValue("") as string;
+
+                            if (stringVal != null)
+                            {
+                                lock (((ICollection)listToSearchFor).SyncRoot)
+                                    foreach (string sItemToSearchFor in listToSearchFor)
+                                    {
+                                        if (sItemToSearchFor.CompareTo(stringVal) == 0)
+                                        {
+                                            RegistryGridItem itemToAdd = new RegistryGridItem();
+                                            itemToAdd.strRegKeyPath = keyValue.Name;
+                                            itemToAdd.strValueName = "";
+                                            itemToAdd.Value = sItemToSearchFor;
+                                            itemToAdd.bIsKey = true;
+                                            AddWholeKey(keyValue, itemToAdd);
+                                            arResults.Add(itemToAdd);
+                                        }
+                                    }
                             }
                         }
                     }
@@ -1162,6 +1167,9 @@ namespace DalnoLia.Utils
                                 // After a hit the call returns at once, so no further values or
                                 // sibling keys at this level are examined; a caller one level up
                                 // carries on with its own next sibling.
+                                // The outermost call goes on with the next child of root instead.
+                                if (nDepthLevels == 0)
+                                    goto nextSubKey;
                                 return;
                             }
                         }
@@ -1183,6 +1191,8 @@ namespace DalnoLia.Utils
                                 itemToAdd.bIsKey = true;
                                 AddWholeKey(regRootKey, itemToAdd);
                                 arResults.Add(itemToAdd);
+                                if (nDepthLevels == 0)
+                                    goto nextSubKey;
                                 return;
                             }
                         }
@@ -1202,6 +1212,7 @@ namespace DalnoLia.Utils
                 }
 
                 nDepth++;
+            nextSubKey:;
             }
         }
     }

@@ -705,7 +705,8 @@ namespace DalnoLia.Utils
 
                     this.AddWholeKey(root, item);
 
-                    arResults.Add(item);
+                    lock (arResults)
+                        arResults.Add(item);
                 }
             }
 
@@ -761,7 +762,8 @@ namespace DalnoLia.Utils
                                         item.strValueName = strValueName;
                                         item.Value = strValueName;
 
-                                        arResults.Add(item);
+                                        lock (arResults)
+                                            arResults.Add(item);
                                     }
                                 }
 
@@ -799,7 +801,8 @@ namespace DalnoLia.Utils
                                             itemString.Value = Value;
                                             itemString.FormatAndSaveValueData(root);
 
-                                            arResults.Add(itemString);
+                                            lock (arResults)
+                                                arResults.Add(itemString);
                                         }
                                     }
                                     else if (kind == RegistryValueKind.Binary)
@@ -860,7 +863,8 @@ namespace DalnoLia.Utils
                                             itemBinary.Value = strValue;
                                             itemBinary.FormatAndSaveValueData(root);
 
-                                            arResults.Add(itemBinary);
+                                            lock (arResults)
+                                                arResults.Add(itemBinary);
                                         }
                                     }
                                 }
@@ -872,13 +876,12 @@ namespace DalnoLia.Utils
                     }
                 }
 
-            // When the values were searched on threads, the method returns after joining them.
-            // Subkeys of that key are not walked in this call.
+            // When the values were searched on threads, they are joined here and the subkeys
+            // are walked next.
             if (arValueThreads != null)
             {
                 foreach (Thread worker in arValueThreads)
                     worker.Join();
-                return;
             }
             else
             {
@@ -926,7 +929,8 @@ namespace DalnoLia.Utils
                                 item.strValueName = strValueName;
                                 item.Value = strValueName;
 
-                                arResults.Add(item);
+                                lock (arResults)
+                                    arResults.Add(item);
                             }
                         }
 
@@ -964,7 +968,8 @@ namespace DalnoLia.Utils
                                     itemString.Value = ValueDataToCompare;
                                     itemString.FormatAndSaveValueData(root);
 
-                                    arResults.Add(itemString);
+                                    lock (arResults)
+                                        arResults.Add(itemString);
                                 }
                             }
                             else if (kind == RegistryValueKind.Binary)
@@ -1017,7 +1022,8 @@ namespace DalnoLia.Utils
                                     itemBinary.Value = strValue;
                                     itemBinary.FormatAndSaveValueData(root);
 
-                                    arResults.Add(itemBinary);
+                                    lock (arResults)
+                                        arResults.Add(itemBinary);
                                 }
                             }
                         }
@@ -1048,6 +1054,7 @@ namespace DalnoLia.Utils
                         Thread thread = new Thread(delegate ()
                         {
                             int nSubKeysPerThreadTemp = nSubKeysPerThreadPar;
+                            int nDepthTemp = nDepth;
                             for (int ii = iTemp * nSubKeysPerThreadTemp;
                                 ii < asSubKeys.Length && ii < ((iTemp + 1) * nSubKeysPerThreadTemp); ii++)
                             {
@@ -1061,13 +1068,12 @@ namespace DalnoLia.Utils
                                     // search ends.
                                     using (var regSubKey = Utils.VSOpenKey(root, strSubKey))
                                     {
-                                        // nDepth is captured by every thread and changed by each
-                                        // of them in turn, unlike the sequential path, where only
-                                        // one loop changes it.
-                                        if (nDepth >= 0)
-                                            nDepth--;
+                                        // Each thread lowers and restores its own copy of nDepth,
+                                        // as the sequential path does with nDepth itself.
+                                        if (nDepthTemp >= 0)
+                                            nDepthTemp--;
 
-                                        if (nDepth == 0)
+                                        if (nDepthTemp == 0)
                                             // skip
                                             ;
                                         else
@@ -1081,7 +1087,7 @@ namespace DalnoLia.Utils
                                                 arResults,
                                                 strSubKey,
                                                 arKeysToIgnore,
-                                                nDepth,
+                                                nDepthTemp,
                                                 bCheckKeyName,
                                                 bCheckValueName,
                                                 bCheckValueData,
@@ -1099,7 +1105,7 @@ namespace DalnoLia.Utils
                                                 category);
                                         }
 
-                                        nDepth++;
+                                        nDepthTemp++;
                                     }
                                 }
                                 catch (Exception)

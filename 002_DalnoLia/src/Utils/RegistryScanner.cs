@@ -192,219 +192,252 @@ namespace DalnoLia.Utils
             catch
             {
             }
-            listCLSIDs.Clear();
-            listCLSIDsx86.Clear();
-            listTypeLibs.Clear();
-            // Reset so that a cancel left over from a previous scan does not abort this one;
-            // CancelScan is the only other writer of this flag.
-            bCancelScan = false;
-            bStopWork = false;
-            // Reset for each run so no state from the last scan carries over into this one.
-            bQuickScanChecked = false;
-            WHiveSearchCancelled = false;
-            long lVal;
-            // The setting is read as a number: 1 turns the exclusion on, and any other value,
-            // including other non-zero ones, turns it off.
-            VSSettings.VSGetSettings("Cleaner\\", "Exclude paths from external drives", out lVal, VSSettings.DEF_EXCLUDE_EXTERNAL_DRIVES);
-            if (lVal == 1)
+            try
             {
-                bExcludeExternalDrives = true;
-            }
-            else
-            {
-                bExcludeExternalDrives = false;
-            }
-            if (bExcludeExternalDrives)
-            {
-                // Rebuilt from the drives present now, one root name per drive such as "C:\". When
-                // the setting is off the list is left unchanged from whatever set it before.
-                listLogicalDrives = new List<string>();
-                System.IO.DriveInfo[] info = System.IO.DriveInfo.GetDrives();
-                foreach (System.IO.DriveInfo driv in info)
+                listCLSIDs.Clear();
+                listCLSIDsx86.Clear();
+                listTypeLibs.Clear();
+                // Reset so that a cancel left over from a previous scan does not abort this one;
+                // CancelScan is the only other writer of this flag.
+                bCancelScan = false;
+                bStopWork = false;
+                // Reset for each run so no state from the last scan carries over into this one.
+                bQuickScanChecked = false;
+                WHiveSearchCancelled = false;
+                long lVal;
+                // The setting is read as a number: 1 turns the exclusion on, and any other value,
+                // including other non-zero ones, turns it off.
+                VSSettings.VSGetSettings("Cleaner\\", "Exclude paths from external drives", out lVal, VSSettings.DEF_EXCLUDE_EXTERNAL_DRIVES);
+                if (lVal == 1)
                 {
-                    listLogicalDrives.Add(driv.Name);
+                    bExcludeExternalDrives = true;
                 }
-            }
-
-            // The same rule applies: only the value 1 turns the whitelist filtering on.
-            VSSettings.VSGetSettings("Cleaner\\", "Exclude Windows defaults", out lVal, VSSettings.DEF_EXCLUDE_WINDOWS_DEAFULTS);
-            if (lVal == 1)
-            {
-                bExcludeWindowsDefaults = true;
-                bExcpludeWindowsDefaults = true;
-            }
-            else
-            {
-                bExcludeWindowsDefaults = false;
-                bExcpludeWindowsDefaults = false;
-            }
-
-
-            // Reloaded at every scan so edits to the exclude list take effect. It is assigned
-            // before any thread starts, so all workers see the same list.
-            listExcludeList = LoadExcludeList();
-            // Reset to empty so that, after a scan without all users, UnloadHives finds a count of
-            // zero and does nothing, instead of acting on hives from an earlier scan.
-            listLoadedHives = new List<string>();
-            if (bScanForAllUsers)
-            {
-                // The list returned by VSLoadAllUserHives replaces the empty list and is what
-                // UnloadHives later hands to VSUnLoadHives.
-                listLoadedHives = VSLoadAllUserHives();
-                RegistryKey hklmProfListKey = VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList", false);
-                // Every profile under ProfileList becomes a candidate SID. The current user's SID
-                // is removed because that hive is already reached through the HKEY_CURRENT_USER
-                // threads. If the SID is not in the list, Remove returns false and nothing
-                // changes.
-                listUsersSids = new List<string>(VSGetSubKeyNames(hklmProfListKey));
-                SecurityIdentifier curSID = WindowsIdentity.GetCurrent().User;
-                listUsersSids.Remove(curSID.Value);
-            }
-            // The single result list that every worker and the include-list pass append to; it is
-            // returned as it is.
-            List<RegistryGridItem> listItems = new List<RegistryGridItem>();
-
-            // Passed to both SearchSharedDLLs calls, so whatever the first call records there is
-            // visible to the second.
-            List<string> listSharedDLLsVerified = new List<string>();
-            // Collects each launcher's thread list so that all threads can be joined in one place
-            // after every launcher has started.
-            List<List<Thread>> listScanThreadsList = new List<List<Thread>>();
-            // Forced mode replaces all category scans: nothing in the else-branch runs, including
-            // the shared-DLL and include-list passes.
-            if (scanMode == ScanModes.esmForced)
-            {
-                // ScanForced either returns six started threads or completes its single-path
-                // search before returning.
-                listScanThreadsList.Add(ScanForced(listItems));
-            }
-            else
-            {
-                // && binds tighter than ||, so this reads as (custom mode and the COM flag set) or
-                // a mode of at least esmModerate; the same shape repeats for the other categories.
-                // Each launcher starts its threads before returning, so categories run side by
-                // side while later launchers are still being called.
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escCOM_and_ActiveX_missing_compomnents] || scanMode >= ScanModes.esmModerate) //ActiveX and COM invalid entries removal - Moderate mode
+                else
                 {
-                    listScanThreadsList.Add(ScanCOM_and_ActiveX(listItems));
+                    bExcludeExternalDrives = false;
                 }
-
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_MSI_paths] || scanMode >= ScanModes.esmModerate) //Missing MSI paths - Moderate mode
+                if (bExcludeExternalDrives)
                 {
-                    listScanThreadsList.Add(ScanInvalidMSIPaths(listItems));
-                }
-
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escUnused_file_extensions] || scanMode >= ScanModes.esmModerate) //Unused file type cleanup - Moderate mode
-                {
-                    listScanThreadsList.Add(ScanUnusedFiletypes(listItems));
-                }
-
-                // Empty-key scanning starts at esmAdvanced.
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escEmpty_keys] || scanMode >= ScanModes.esmAdvanced) //Empty keys removal - Advanced mode
-                {
-                    if (scanMode != ScanModes.esmCustom || dictCustomScanCategories[ScanCategories.escEmpty_keys])
+                    // Rebuilt from the drives present now, one root name per drive such as "C:\". When
+                    // the setting is off the list is left unchanged from whatever set it before.
+                    listLogicalDrives = new List<string>();
+                    System.IO.DriveInfo[] info = System.IO.DriveInfo.GetDrives();
+                    foreach (System.IO.DriveInfo driv in info)
                     {
-                        listScanThreadsList.Add(ScanEmptyKeysThreads(listItems));
+                        listLogicalDrives.Add(driv.Name);
                     }
                 }
 
-                // esmSafe is 0, the lowest preset, so the second half of this test holds in every
-                // preset mode that reaches this branch, as in the other esmSafe tests that follow.
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_applications_paths] || scanMode >= ScanModes.esmSafe) //Many invalid entries - Safe mode
+                // The same rule applies: only the value 1 turns the whitelist filtering on.
+                VSSettings.VSGetSettings("Cleaner\\", "Exclude Windows defaults", out lVal, VSSettings.DEF_EXCLUDE_WINDOWS_DEAFULTS);
+                if (lVal == 1)
                 {
-                    listScanThreadsList.Add(ScanInvalidAppPaths(listItems));
+                    bExcludeWindowsDefaults = true;
+                    bExcpludeWindowsDefaults = true;
+                }
+                else
+                {
+                    bExcludeWindowsDefaults = false;
+                    bExcpludeWindowsDefaults = false;
                 }
 
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Run_at_Windows_Start_up_items] || scanMode >= ScanModes.esmSafe) //x32 and x64 start-up
-                {
-                    listScanThreadsList.Add(ScanInvalidWindowsStartup(listItems));
-                }
 
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Firewall_Rules] || scanMode >= ScanModes.esmSafe)
+                // Reloaded at every scan so edits to the exclude list take effect. It is assigned
+                // before any thread starts, so all workers see the same list.
+                listExcludeList = LoadExcludeList();
+                // Reset to empty so that, after a scan without all users, UnloadHives finds a count of
+                // zero and does nothing, instead of acting on hives from an earlier scan.
+                listLoadedHives = new List<string>();
+                if (bScanForAllUsers)
                 {
-                    listScanThreadsList.Add(ScanWindowsFirewallRules(listItems));
+                    // The list returned by VSLoadAllUserHives replaces the empty list and is what
+                    // UnloadHives later hands to VSUnLoadHives.
+                    listLoadedHives = VSLoadAllUserHives();
+                    RegistryKey hklmProfListKey = VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList", false);
+                    // Every profile under ProfileList becomes a candidate SID. The current user's SID
+                    // is removed because that hive is already reached through the HKEY_CURRENT_USER
+                    // threads. If the SID is not in the list, Remove returns false and nothing
+                    // changes.
+                    listUsersSids = new List<string>(VSGetSubKeyNames(hklmProfListKey));
+                    SecurityIdentifier curSID = WindowsIdentity.GetCurrent().User;
+                    listUsersSids.Remove(curSID.Value);
                 }
+                // The single result list that every worker and the include-list pass append to; it is
+                // returned as it is.
+                List<RegistryGridItem> listItems = new List<RegistryGridItem>();
 
-                // Unlike the other categories, recent-file lists have no mode threshold: they are
-                // scanned only in custom mode with escMost_Recently_used_and_history_lists set.
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escMost_Recently_used_and_history_lists])//Open File history cleanup
+                // Passed to both SearchSharedDLLs calls, so whatever the first call records there is
+                // visible to the second.
+                List<string> listSharedDLLsVerified = new List<string>();
+                // Collects each launcher's thread list so that all threads can be joined in one place
+                // after every launcher has started.
+                List<List<Thread>> listScanThreadsList = new List<List<Thread>>();
+                // Forced mode replaces all category scans: nothing in the else-branch runs, including
+                // the shared-DLL and include-list passes.
+                if (scanMode == ScanModes.esmForced)
                 {
-                    listScanThreadsList.Add(ScanOpenFilesHistoryLists(listItems));
+                    // ScanForced either returns six started threads or completes its single-path
+                    // search before returning.
+                    listScanThreadsList.Add(ScanForced(listItems));
                 }
-
-                // Runs on the calling thread while the workers already started keep going. It runs
-                // in any non-custom mode, or in custom mode when either shared-DLL flag is set.
-                // The 32-bit view under WOW6432Node is searched first, then the native key, and
-                // both write into listItems.
-                if (scanMode != ScanModes.esmCustom || dictCustomScanCategories[ScanCategories.escMissing_Shared_Dlls] || dictCustomScanCategories[ScanCategories.escNot_Used_Shared_Dlls]) //Missing shared DLLs
+                else
                 {
-                    RegistryKey hkShared = VSOpenKey(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\SharedDlls", false);
-                    SearchSharedDLLs(hkShared, listSharedDLLsVerified, listItems);
-                    hkShared = VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs", false);
-                    SearchSharedDLLs(hkShared, listSharedDLLsVerified, listItems);
-                }
-
-                // Include-list pass, also on the calling thread. Only entries with bCheckedExcInc
-                // set are used, and an entry whose key no longer opens is skipped without notice.
-                if (scanMode != ScanModes.esmCustom || dictCustomScanCategories[ScanCategories.escIncludeList]) //Include list
-                {
-                    List<RegistryGridItem> listIncEntries = LoadIncludeList();
-                    foreach (RegistryGridItem item in listIncEntries)
+                    // && binds tighter than ||, so this reads as (custom mode and the COM flag set) or
+                    // a mode of at least esmModerate; the same shape repeats for the other categories.
+                    // Each launcher starts its threads before returning, so categories run side by
+                    // side while later launchers are still being called.
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escCOM_and_ActiveX_missing_compomnents] || scanMode >= ScanModes.esmModerate) //ActiveX and COM invalid entries removal - Moderate mode
                     {
-                        if (item.bCheckedExcInc)
+                        listScanThreadsList.Add(ScanCOM_and_ActiveX(listItems));
+                    }
+
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_MSI_paths] || scanMode >= ScanModes.esmModerate) //Missing MSI paths - Moderate mode
+                    {
+                        listScanThreadsList.Add(ScanInvalidMSIPaths(listItems));
+                    }
+
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escUnused_file_extensions] || scanMode >= ScanModes.esmModerate) //Unused file type cleanup - Moderate mode
+                    {
+                        listScanThreadsList.Add(ScanUnusedFiletypes(listItems));
+                    }
+
+                    // Empty-key scanning starts at esmAdvanced.
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escEmpty_keys] || scanMode >= ScanModes.esmAdvanced) //Empty keys removal - Advanced mode
+                    {
+                        if (scanMode != ScanModes.esmCustom || dictCustomScanCategories[ScanCategories.escEmpty_keys])
                         {
-                            RegistryKey hkIncListItem = VSOpenKey(item.GetRoot(), item.GetPathWithoutRoot(), false);
-                            if (hkIncListItem != null)
+                            listScanThreadsList.Add(ScanEmptyKeysThreads(listItems));
+                        }
+                    }
+
+                    // esmSafe is 0, the lowest preset, so the second half of this test holds in every
+                    // preset mode that reaches this branch, as in the other esmSafe tests that follow.
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_applications_paths] || scanMode >= ScanModes.esmSafe) //Many invalid entries - Safe mode
+                    {
+                        listScanThreadsList.Add(ScanInvalidAppPaths(listItems));
+                    }
+
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Run_at_Windows_Start_up_items] || scanMode >= ScanModes.esmSafe) //x32 and x64 start-up
+                    {
+                        listScanThreadsList.Add(ScanInvalidWindowsStartup(listItems));
+                    }
+
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Firewall_Rules] || scanMode >= ScanModes.esmSafe)
+                    {
+                        listScanThreadsList.Add(ScanWindowsFirewallRules(listItems));
+                    }
+
+                    // Unlike the other categories, recent-file lists have no mode threshold: they are
+                    // scanned only in custom mode with escMost_Recently_used_and_history_lists set.
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escMost_Recently_used_and_history_lists])//Open File history cleanup
+                    {
+                        listScanThreadsList.Add(ScanOpenFilesHistoryLists(listItems));
+                    }
+
+                    // Runs on the calling thread while the workers already started keep going. It runs
+                    // in any non-custom mode, or in custom mode when either shared-DLL flag is set.
+                    // The 32-bit view under WOW6432Node is searched first, then the native key, and
+                    // both write into listItems.
+                    if (scanMode != ScanModes.esmCustom || dictCustomScanCategories[ScanCategories.escMissing_Shared_Dlls] || dictCustomScanCategories[ScanCategories.escNot_Used_Shared_Dlls]) //Missing shared DLLs
+                    {
+                        RegistryKey hkShared = VSOpenKey(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\SharedDlls", false);
+                        SearchSharedDLLs(hkShared, listSharedDLLsVerified, listItems);
+                        hkShared = VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs", false);
+                        SearchSharedDLLs(hkShared, listSharedDLLsVerified, listItems);
+                    }
+
+                    // Include-list pass, also on the calling thread. Only entries with bCheckedExcInc
+                    // set are used, and an entry whose key no longer opens is skipped without notice.
+                    if (scanMode != ScanModes.esmCustom || dictCustomScanCategories[ScanCategories.escIncludeList]) //Include list
+                    {
+                        List<RegistryGridItem> listIncEntries = LoadIncludeList();
+                        foreach (RegistryGridItem item in listIncEntries)
+                        {
+                            if (item.bCheckedExcInc)
                             {
-                                // An include entry takes one of three shapes. A key with
-                                // bIncludeSubkeys becomes one whole-key item; a key without it
-                                // turns each of its values into an item; an entry that is not a
-                                // key names a single value by strValueName.
-                                if (item.bIsKey)
+                                RegistryKey hkIncListItem = VSOpenKey(item.GetRoot(), item.GetPathWithoutRoot(), false);
+                                if (hkIncListItem != null)
                                 {
-                                    if (item.bIncludeSubkeys)
+                                    // An include entry takes one of three shapes. A key with
+                                    // bIncludeSubkeys becomes one whole-key item; a key without it
+                                    // turns each of its values into an item; an entry that is not a
+                                    // key names a single value by strValueName.
+                                    if (item.bIsKey)
                                     {
-                                        RegistryGridItem newItem = new RegistryGridItem();
-                                        newItem.strRegKeyPath = hkIncListItem.Name;
-                                        newItem.Name = hkIncListItem.Name;
-                                        newItem.bIsKey = true;
-                                        newItem.strValueName = "";
-                                        newItem.strTypeResName = "Include List";
-                                        newItem.strType = (string)Application.Current.Resources[newItem.strTypeResName];
-                                        newItem.strDescriptionResName = "Items set in Options-> Registry Cleaner-> Include List.";
-                                        newItem.strDescription = (string)Application.Current.Resources[newItem.strDescriptionResName];
-                                        // The key's full path serves as both the displayed Value
-                                        // and the native value of a whole-key item.
-                                        newItem.Value = hkIncListItem.Name;
-                                        newItem.objValueNative = newItem.Value;
-                                        // The exclude and whitelist checks come before
-                                        // AddWholeKey, so an excluded or whitelisted key is never
-                                        // expanded.
-                                        if (!IsItemInList(listExcludeList, newItem) && (!bExcludeWindowsDefaults || !IsInWhitelist(newItem)))
+                                        if (item.bIncludeSubkeys)
                                         {
-                                            // AddWholeKey receives the open key together with the
-                                            // new item, and only afterwards is the item put into
-                                            // the output list.
-                                            AddWholeKey(hkIncListItem, newItem);
-                                            listItems.Add(newItem);
+                                            RegistryGridItem newItem = new RegistryGridItem();
+                                            newItem.strRegKeyPath = hkIncListItem.Name;
+                                            newItem.Name = hkIncListItem.Name;
+                                            newItem.bIsKey = true;
+                                            newItem.strValueName = "";
+                                            newItem.strTypeResName = "Include List";
+                                            newItem.strType = (string)Application.Current.Resources[newItem.strTypeResName];
+                                            newItem.strDescriptionResName = "Items set in Options-> Registry Cleaner-> Include List.";
+                                            newItem.strDescription = (string)Application.Current.Resources[newItem.strDescriptionResName];
+                                            // The key's full path serves as both the displayed Value
+                                            // and the native value of a whole-key item.
+                                            newItem.Value = hkIncListItem.Name;
+                                            newItem.objValueNative = newItem.Value;
+                                            // The exclude and whitelist checks come before
+                                            // AddWholeKey, so an excluded or whitelisted key is never
+                                            // expanded.
+                                            if (!IsItemInList(listExcludeList, newItem) && (!bExcludeWindowsDefaults || !IsInWhitelist(newItem)))
+                                            {
+                                                // AddWholeKey receives the open key together with the
+                                                // new item, and only afterwards is the item put into
+                                                // the output list.
+                                                AddWholeKey(hkIncListItem, newItem);
+                                                lock (listItems)
+                                                    listItems.Add(newItem);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            // Only the values directly on this key are listed, not
+                                            // those in its subkeys. Each value is filtered on its own,
+                                            // so excluding one value leaves its siblings in. A key
+                                            // with no values adds nothing.
+                                            string[] valueNames = hkIncListItem.GetValueNames();
+                                            foreach (string valueName in valueNames)
+                                            {
+                                                RegistryGridItem newItem = new RegistryGridItem();
+                                                newItem.strRegKeyPath = hkIncListItem.Name;
+                                                // Value items are named "key path | value name", the
+                                                // same form the Finish methods use.
+                                                newItem.Name = hkIncListItem.Name + " | " + valueName;
+                                                newItem.bIsKey = false;
+                                                newItem.strValueName = valueName;
+                                                newItem.strTypeResName = "Include List";
+                                                newItem.strType = (string)Application.Current.Resources[newItem.strTypeResName];
+                                                newItem.strDescriptionResName = "Items set in Options-> Registry Cleaner-> Include List.";
+                                                newItem.strDescription = (string)Application.Current.Resources[newItem.strDescriptionResName];
+                                                if (!IsItemInList(listExcludeList, newItem))
+                                                {
+                                                    if (!bExcludeWindowsDefaults || !IsInWhitelist(newItem))
+                                                    {
+                                                        // Value data is read from the open key only for
+                                                        // items that passed both filters.
+                                                        newItem.FormatAndSaveValueData(hkIncListItem);
+                                                        lock (listItems)
+                                                            listItems.Add(newItem);
+                                                    }
+                                                }
+                                            }
+
                                         }
                                     }
                                     else
                                     {
-                                        // Only the values directly on this key are listed, not
-                                        // those in its subkeys. Each value is filtered on its own,
-                                        // so excluding one value leaves its siblings in. A key
-                                        // with no values adds nothing.
-                                        string[] valueNames = hkIncListItem.GetValueNames();
-                                        foreach (string valueName in valueNames)
+                                        // GetValue returns null when the named value does not exist,
+                                        // so an include entry for a missing value adds nothing.
+                                        if (hkIncListItem.GetValue(item.strValueName) != null)
                                         {
                                             RegistryGridItem newItem = new RegistryGridItem();
                                             newItem.strRegKeyPath = hkIncListItem.Name;
-                                            // Value items are named "key path | value name", the
-                                            // same form the Finish methods use.
-                                            newItem.Name = hkIncListItem.Name + " | " + valueName;
+                                            newItem.Name = hkIncListItem.Name + " | " + item.strValueName;
                                             newItem.bIsKey = false;
-                                            newItem.strValueName = valueName;
+                                            newItem.strValueName = item.strValueName;
                                             newItem.strTypeResName = "Include List";
                                             newItem.strType = (string)Application.Current.Resources[newItem.strTypeResName];
                                             newItem.strDescriptionResName = "Items set in Options-> Registry Cleaner-> Include List.";
@@ -413,37 +446,10 @@ namespace DalnoLia.Utils
                                             {
                                                 if (!bExcludeWindowsDefaults || !IsInWhitelist(newItem))
                                                 {
-                                                    // Value data is read from the open key only for
-                                                    // items that passed both filters.
                                                     newItem.FormatAndSaveValueData(hkIncListItem);
-                                                    listItems.Add(newItem);
+                                                    lock (listItems)
+                                                        listItems.Add(newItem);
                                                 }
-                                            }
-                                        }
-
-                                    }
-                                }
-                                else
-                                {
-                                    // GetValue returns null when the named value does not exist,
-                                    // so an include entry for a missing value adds nothing.
-                                    if (hkIncListItem.GetValue(item.strValueName) != null)
-                                    {
-                                        RegistryGridItem newItem = new RegistryGridItem();
-                                        newItem.strRegKeyPath = hkIncListItem.Name;
-                                        newItem.Name = hkIncListItem.Name + " | " + item.strValueName;
-                                        newItem.bIsKey = false;
-                                        newItem.strValueName = item.strValueName;
-                                        newItem.strTypeResName = "Include List";
-                                        newItem.strType = (string)Application.Current.Resources[newItem.strTypeResName];
-                                        newItem.strDescriptionResName = "Items set in Options-> Registry Cleaner-> Include List.";
-                                        newItem.strDescription = (string)Application.Current.Resources[newItem.strDescriptionResName];
-                                        if (!IsItemInList(listExcludeList, newItem))
-                                        {
-                                            if (!bExcludeWindowsDefaults || !IsInWhitelist(newItem))
-                                            {
-                                                newItem.FormatAndSaveValueData(hkIncListItem);
-                                                listItems.Add(newItem);
                                             }
                                         }
                                     }
@@ -451,83 +457,87 @@ namespace DalnoLia.Utils
                             }
                         }
                     }
-                }
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Cache_entries] || scanMode >= ScanModes.esmSafe) //Cache entries - Safe mode
-                {
-                    listScanThreadsList.Add(ScanInvalidCacheEntries(listItems));
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Cache_entries] || scanMode >= ScanModes.esmSafe) //Cache entries - Safe mode
+                    {
+                        listScanThreadsList.Add(ScanInvalidCacheEntries(listItems));
+                    }
+
+                    // Context-menu scanning starts at esmModerate. ScanContextMenu may first run a COM
+                    // search on this thread before starting its own workers.
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Context_Menu_Commnads] || scanMode >= ScanModes.esmModerate) //Corrupted Context menus - Moderate mode
+                    {
+                        listScanThreadsList.Add(ScanContextMenu(listItems));
+                    }
+
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Windows_Services] || scanMode >= ScanModes.esmModerate)//Windows services - Moderate mode
+                    {
+                        listScanThreadsList.Add(ScanInvalidWindowsServices(listItems));
+                    }
+
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_System_settings_items] || scanMode >= ScanModes.esmSafe) //System Settings - safe mode
+                    {
+                        listScanThreadsList.Add(ScanInvalidSystemSettingsItems(listItems));
+                    }
+
+                    // Class-key scanning starts at esmAdvanced.
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Class_keys_items] || scanMode >= ScanModes.esmAdvanced)//Class items in registry - Advanced mode
+                    {
+                        listScanThreadsList.Add(ScanInvalidClassKeyItems(listItems));
+                    }
+
+
+                    // Uninstaller data is the last launcher; its threads are joined with all the rest.
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Uninstaller_Data] || scanMode >= ScanModes.esmModerate) // uninstall infos - Moderate mode
+                    {
+                        listScanThreadsList.Add(ScanInvalidUninstallerData(listItems));
+                    }
                 }
 
-                // Context-menu scanning starts at esmModerate. ScanContextMenu may first run a COM
-                // search on this thread before starting its own workers.
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Context_Menu_Commnads] || scanMode >= ScanModes.esmModerate) //Corrupted Context menus - Moderate mode
+                // Waits for the threads in launch order; a slow thread delays the return but not the
+                // other threads. ScanForced's single-path search returns an empty list here, since its
+                // work already ran on this thread.
+                foreach (List<Thread> listThreads in listScanThreadsList)
                 {
-                    listScanThreadsList.Add(ScanContextMenu(listItems));
+                    foreach (Thread thread in listThreads)
+                    {
+                        thread.Join();
+                    }
                 }
 
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Windows_Services] || scanMode >= ScanModes.esmModerate)//Windows services - Moderate mode
+                // Hives are unloaded here only when the caller passes false for bAutoUnloadHives. With
+                // the default true they stay loaded, and listLoadedHives keeps them for a later
+                // UnloadHives call.
+                if (bScanForAllUsers)
                 {
-                    listScanThreadsList.Add(ScanInvalidWindowsServices(listItems));
-                }
+                    if (bAutoUnloadHives == false)
+                    {
+                        UnloadHives();
+                    }
 
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_System_settings_items] || scanMode >= ScanModes.esmSafe) //System Settings - safe mode
-                {
-                    listScanThreadsList.Add(ScanInvalidSystemSettingsItems(listItems));
-                }
 
-                // Class-key scanning starts at esmAdvanced.
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Class_keys_items] || scanMode >= ScanModes.esmAdvanced)//Class items in registry - Advanced mode
-                {
-                    listScanThreadsList.Add(ScanInvalidClassKeyItems(listItems));
                 }
 
 
-                // Uninstaller data is the last launcher; its threads are joined with all the rest.
-                if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escInvalid_Uninstaller_Data] || scanMode >= ScanModes.esmModerate) // uninstall infos - Moderate mode
+
+
+
+                // A cancelled scan returns null rather than a partial list, even though items may
+                // already be in listItems. Callers must tell null apart from an empty list, which
+                // means nothing was found.
+                if (bCancelScan)
                 {
-                    listScanThreadsList.Add(ScanInvalidUninstallerData(listItems));
+                    return null;
                 }
+                return listItems;
             }
-
-            // Waits for the threads in launch order; a slow thread delays the return but not the
-            // other threads. ScanForced's single-path search returns an empty list here, since its
-            // work already ran on this thread.
-            foreach (List<Thread> listThreads in listScanThreadsList)
+            finally
             {
-                foreach (Thread thread in listThreads)
-                {
-                    thread.Join();
-                }
+                // Released only after every thread has been joined, so a second scan cannot start
+                // while workers still append to listItems. Mutex ownership belongs to a thread, so
+                // ReleaseMutex must be called on the thread that called WaitOne.
+                // A scan that throws releases it too, so later scans do not wait for ever.
+                VSSettings.mutexRegScanner.ReleaseMutex();
             }
-
-            // Hives are unloaded here only when the caller passes false for bAutoUnloadHives. With
-            // the default true they stay loaded, and listLoadedHives keeps them for a later
-            // UnloadHives call.
-            if (bScanForAllUsers)
-            {
-                if (bAutoUnloadHives == false)
-                {
-                    UnloadHives();
-                }
-
-
-            }
-
-
-
-            // Released only after every thread has been joined, so a second scan cannot start
-            // while workers still append to listItems. Mutex ownership belongs to a thread, so
-            // ReleaseMutex must be called on the thread that called WaitOne.
-            VSSettings.mutexRegScanner.ReleaseMutex();
-
-
-            // A cancelled scan returns null rather than a partial list, even though items may
-            // already be in listItems. Callers must tell null apart from an empty list, which
-            // means nothing was found.
-            if (bCancelScan)
-            {
-                return null;
-            }
-            return listItems;
         }
 
         /// <summary>
@@ -672,7 +682,8 @@ namespace DalnoLia.Utils
                     {
                         if (!bExcludeWindowsDefaults || !IsInWhitelist(item))
                         {
-                            listOutput.Add(item);
+                            lock (listOutput)
+                                listOutput.Add(item);
                         }
                     }
                 }
@@ -843,7 +854,8 @@ namespace DalnoLia.Utils
                         {
                             if (!bExcludeWindowsDefaults || !IsInWhitelist(item))
                             {
-                                listOutput.Add(item);
+                                lock (listOutput)
+                                    listOutput.Add(item);
                             }
                         }
                     }
@@ -908,7 +920,8 @@ namespace DalnoLia.Utils
                     {
                         if (!bExcludeWindowsDefaults || !IsInWhitelist(item))
                         {
-                            listOutput.Add(item);
+                            lock (listOutput)
+                                listOutput.Add(item);
                         }
                     }
                 }
@@ -1208,7 +1221,8 @@ namespace DalnoLia.Utils
                     {
                         if (!bExcludeWindowsDefaults || !IsInWhitelist(newItem))
                         {
-                            listItems.Add(newItem);
+                            lock (listItems)
+                                listItems.Add(newItem);
                         }
                     }
 
@@ -1291,7 +1305,8 @@ namespace DalnoLia.Utils
                     {
                         if (!bExcludeWindowsDefaults || !IsInWhitelist(newItem))
                         {
-                            listItems.Add(newItem);
+                            lock (listItems)
+                                listItems.Add(newItem);
                         }
                     }
 
@@ -1320,8 +1335,8 @@ namespace DalnoLia.Utils
             {
                 List<RegistryGridItem> listContMenuCLSIDCommand = new List<RegistryGridItem>();
                 SearchRecursiveForInvalidContextMenuCLSIDEntries(
-                    VSOpenKey(Registry.ClassesRoot, "SOFTWARE\\Classes\\CLSID", false),
-                    "SOFTWARE\\Classes\\CLSID",
+                    VSOpenKey(Registry.ClassesRoot, "CLSID", false),
+                    "CLSID",
                     "HKEY_CLASSES_ROOT",
                     listContMenuCLSIDCommand);
 
@@ -1337,8 +1352,8 @@ namespace DalnoLia.Utils
             {
                 List<RegistryGridItem> listContMenuCLSIDCommand = new List<RegistryGridItem>();
                 SearchRecursiveForInvalidContextMenuCLSIDEntries(
-                    VSOpenKey(Registry.ClassesRoot, "SOFTWARE\\Wow6432Node\\Classes\\CLSID", false),
-                    "SOFTWARE\\Wow6432Node\\Classes\\CLSID",
+                    VSOpenKey(Registry.ClassesRoot, "Wow6432Node\\CLSID", false),
+                    "Wow6432Node\\CLSID",
                     "HKEY_CLASSES_ROOT",
                     listContMenuCLSIDCommand);
 
@@ -1356,7 +1371,7 @@ namespace DalnoLia.Utils
                     SearchRecursiveForInvalidContextMenuCLSIDEntries(
                         VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\CLSID", false),
                         "SOFTWARE\\Classes\\CLSID",
-                        "HKEY_CLASSES_ROOT",
+                        "HKEY_LOCAL_MACHINE",
                         listContMenuCLSIDCommand);
 
 
@@ -1373,7 +1388,7 @@ namespace DalnoLia.Utils
                     SearchRecursiveForInvalidContextMenuCLSIDEntries(
                         VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Wow6432Node\\Classes\\CLSID", false),
                         "SOFTWARE\\Wow6432Node\\Classes\\CLSID",
-                        "HKEY_CLASSES_ROOT",
+                        "HKEY_LOCAL_MACHINE",
                         listContMenuCLSIDCommand);
 
                     FinishContextMenuScan(
@@ -1390,9 +1405,9 @@ namespace DalnoLia.Utils
                 // The path-entry walks take "\shellex\ContextMenuHandlers" as an extra argument
                 // next to the Classes key; the CLSID walks take no such suffix.
                 SearchRecursiveForInvalidContextMenuPathEntries(
-                    VSOpenKey(Registry.ClassesRoot, "SOFTWARE\\Classes", false),
+                    VSOpenKey(Registry.ClassesRoot, "", false),
                     "\\shellex\\ContextMenuHandlers",
-                    "SOFTWARE\\Classes",
+                    "",
                     "HKEY_CLASSES_ROOT",
                     listContMenuItems);
 
@@ -1406,9 +1421,9 @@ namespace DalnoLia.Utils
             {
                 List<RegistryGridItem> listContMenuItems = new List<RegistryGridItem>();
                 SearchRecursiveForInvalidContextMenuPathEntries(
-                    VSOpenKey(Registry.ClassesRoot, "SOFTWARE\\WOW6432Node\\Classes", false),
+                    VSOpenKey(Registry.ClassesRoot, "Wow6432Node", false),
                     "\\shellex\\ContextMenuHandlers",
-                    "SOFTWARE\\Classes",
+                    "Wow6432Node",
                     "HKEY_CLASSES_ROOT",
                     listContMenuItems);
 
@@ -1427,7 +1442,7 @@ namespace DalnoLia.Utils
                         VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes", false),
                         "\\shellex\\ContextMenuHandlers",
                         "SOFTWARE\\Classes",
-                        "HKEY_CLASSES_ROOT",
+                        "HKEY_LOCAL_MACHINE",
                         listContMenuItems);
 
                     FinishContextMenuScan(
@@ -1442,8 +1457,8 @@ namespace DalnoLia.Utils
                     SearchRecursiveForInvalidContextMenuPathEntries(
                         VSOpenKey(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Classes", false),
                         "\\shellex\\ContextMenuHandlers",
-                        "SOFTWARE\\Classes",
-                        "HKEY_CLASSES_ROOT",
+                        "SOFTWARE\\WOW6432Node\\Classes",
+                        "HKEY_LOCAL_MACHINE",
                         listContMenuItems);
 
                     FinishContextMenuScan(
@@ -1484,7 +1499,8 @@ namespace DalnoLia.Utils
                     {
                         if (!bExcludeWindowsDefaults || !IsInWhitelist(newItem))
                         {
-                            listItems.Add(newItem);
+                            lock (listItems)
+                                listItems.Add(newItem);
                         }
                     }
 
@@ -1550,7 +1566,8 @@ namespace DalnoLia.Utils
                     {
                         if (!bExcludeWindowsDefaults || !IsInWhitelist(newItem))
                         {
-                            listItems.Add(newItem);
+                            lock (listItems)
+                                listItems.Add(newItem);
                         }
                     }
 

@@ -30,19 +30,19 @@ namespace DalnoLia.Utils
             // The set uses the default case-sensitive string comparer, so every lookup string is
             // lowercased first. A set entry can only ever match if it is written entirely in
             // lowercase. A null Name makes this ToLower call throw.
-            if (hashSetWindowsDefaults.Contains(item.Name.ToLower()))
+            if (hashSetWindowsDefaults.Contains(item.Name.ToLowerInvariant()))
             {
                 found = true;
             }
             // Matches an entry written as "key_value", for example a shareddlls key followed by
             // "_" and a lowercased file path.
-            if (hashSetWindowsDefaults.Contains(s1.ToLower()))
+            if (hashSetWindowsDefaults.Contains(s1.ToLowerInvariant()))
             {
                 found = true;
             }
             // Matches an entry written as "key | valuename_value". The separators must be exactly
             // " | " and "_", with the spaces, or the entry never matches.
-            if (hashSetWindowsDefaults.Contains(s2.ToLower()))
+            if (hashSetWindowsDefaults.Contains(s2.ToLowerInvariant()))
             {
                 found = true;
             }
@@ -507,7 +507,7 @@ namespace DalnoLia.Utils
             "hkey_local_machine\\software\\classes\\wow6432node\\clsid\\{ee0b9ca0-a81e-11d3-9bd1-0080c7150a74}\\inprocserver32_%systemroot%\\system32\\dmime.dll",
             "hkey_local_machine\\software\\classes\\wow6432node\\clsid\\{eed36461-9ea5-11d3-9bd1-0080c7150a74}\\inprocserver32_%systemroot%\\system32\\dmime.dll",
             "hkey_local_machine\\software\\classes\\wow6432node\\clsid\\{f17e8672-c3b4-11d1-870b-00600893b1bd}\\inprocserver32_%systemroot%\\system32\\dmcompos.dll",
-            "hkey_local_machine\\software\\classes\\typelib\\{00025e01-0000-0000-c000-000000000046}\\5.0\\helpdir_commonprogramfiles%\\microsoft shared\\dao\\dao360.dll",
+            "hkey_local_machine\\software\\classes\\typelib\\{00025e01-0000-0000-c000-000000000046}\\5.0\\helpdir_%commonprogramfiles%\\microsoft shared\\dao\\dao360.dll",
             "hkey_local_machine\\software\\classes\\clsid\\{c72a0df6-cbb0-4445-89fa-b03e8a745815}_c:\\windows\\system32\\vailaudioproxy.exe",
             "hkey_local_machine\\software\\classes\\appid\\{beee3226-ecc5-464e-981b-bc123674c8de}_c:\\windows\\system32\\vailaudioproxy.exe",
             "hkey_current_user\\software\\changetracker",
