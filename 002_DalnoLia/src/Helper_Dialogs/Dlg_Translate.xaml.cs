@@ -198,9 +198,10 @@ namespace DalnoLia.Helper_Dialogs
         }
 
         /// <summary>
-        /// Selection changed handler
+        /// Asks whether unsaved edits are to be saved and saves them if so; either way they count
+        /// as handled afterwards.
         /// </summary>
-        private void comboLang_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void OfferToSaveChanges()
         {
             if (!isSaved)
             {
@@ -219,6 +220,14 @@ namespace DalnoLia.Helper_Dialogs
 
             }
             isSaved = true;
+        }
+
+        /// <summary>
+        /// Selection changed handler
+        /// </summary>
+        private void comboLang_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            OfferToSaveChanges();
             btnSave.IsEnabled = false;
             strCurrFile = ((sender as ComboBox).SelectedItem as Pair<string, string>).Value;
             LoadNewLangFile(strCurrFile);
@@ -421,22 +430,7 @@ namespace DalnoLia.Helper_Dialogs
         {
             // Unsaved edits are offered for saving while the list, the name and the file are still
             // the current language's; selecting the new language below then asks no more.
-            if (!isSaved)
-            {
-                Dlg_MessageBox dialog = new Dlg_MessageBox((string)Application.Current.Resources["Do you want to save changes?"], System.Drawing.SystemIcons.Question, false, true, false, true, false);
-                dialog.Owner = this;
-                this.Effect = new BlurEffect();
-
-                bool? resul = dialog.ShowDialog();
-
-                this.Effect = null;
-
-                if (resul == true)
-                {
-                    btnSave_Click(null, null);
-                }
-                isSaved = true;
-            }
+            OfferToSaveChanges();
 
             populateChange = true;
             txtLanguageName.Text = "";

@@ -327,6 +327,21 @@ namespace DalnoLia.Helper_Dialogs
 
         #region HELP FUNCTIONS
 
+        /// <summary>
+        /// Shows the connection error in place of the update's details.
+        /// </summary>
+        private void ShowConnectionError()
+        {
+            Dispatcher.Invoke(() =>
+            {
+                btnDownload.IsEnabled = false;
+                txtLatestVersion.Text = (String)App.Current.Resources["Connection error..."];
+                webView.Visibility = Visibility.Hidden;
+                txtOfflineError.Visibility = Visibility.Visible;
+                DescriptionRead();
+            });
+        }
+
         private void DoWork()
         {
             using var wc = new WebClient();
@@ -341,14 +356,7 @@ namespace DalnoLia.Helper_Dialogs
             }
             catch (WebException)
             {
-                Dispatcher.Invoke(() =>
-                {
-                    btnDownload.IsEnabled = false;
-                    txtLatestVersion.Text = (String)App.Current.Resources["Connection error..."];
-                    webView.Visibility = Visibility.Hidden;
-                    txtOfflineError.Visibility = Visibility.Visible;
-                    DescriptionRead();
-                });
+                ShowConnectionError();
                 return;
             }
             string currVersionNumber = Utils.Utils.GetVersionString();
@@ -392,14 +400,7 @@ namespace DalnoLia.Helper_Dialogs
             }
             catch (Exception)
             {
-                Dispatcher.Invoke(() =>
-                {
-                    btnDownload.IsEnabled = false;
-                    txtLatestVersion.Text = (String)App.Current.Resources["Connection error..."];
-                    webView.Visibility = Visibility.Hidden;
-                    txtOfflineError.Visibility = Visibility.Visible;
-                    DescriptionRead();
-                });
+                ShowConnectionError();
                 return;
             }
 
