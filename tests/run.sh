@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/DalnoLia.Tests/DalnoLia.Tests.csproj -c Release -nologo -v q
 # The portable updater, whose built resources a test reads.
-dotnet build 003_RRCPortableUpdater/RRCPortableUpdater.csproj -c Release -nologo -v q
+dotnet build RRCPortableUpdater/RRCPortableUpdater.csproj -c Release -nologo -v q
 # Mono has no WPF: the tests run beside stand-ins of two of its assemblies (tests/WpfStandIn).
 for wpf in PresentationFramework PresentationCore; do
   dotnet build tests/WpfStandIn/$wpf/$wpf.csproj -c Release -nologo -v q
