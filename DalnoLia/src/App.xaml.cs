@@ -1,6 +1,5 @@
 #region Using Directives
 
-using RRC.ScanFrameworkData;
 
 using DalnoLia.Helper_Dialogs;
 using DalnoLia.Settings;

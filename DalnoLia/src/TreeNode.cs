@@ -8,8 +8,6 @@
  * locate the matching container so it can be scrolled to, focused and selected.
  */
 using Microsoft.Win32;
-using RRC_Common;
-using RRC_Common.JsonPref;
 using DalnoLia.MainPages;
 using DalnoLia.Styles;
 using System;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DalnoLia.Utils;
-using UnicodeRegistry;
 
 namespace DalnoLia.Helper_Dialogs
 {

@@ -6,11 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using DalnoLia.Update;
 using DalnoLia.Utils;
 using DalnoLia.Settings;
-using UnicodeRegistry;
-using RRC_Common;
 
 namespace DalnoLia.Helper_Dialogs
 {

@@ -1,4 +1,3 @@
-using DalnoLia.Classes;
 using System;
 using System.ComponentModel;
 using System.Windows;

@@ -1,5 +1,3 @@
-using DalnoLia.CtrlGrid;
-using DalnoLia.DataModelRoot;
 using DalnoLia.Helper_Dialogs;
 using DalnoLia.Settings;
 using DalnoLia.Utils;

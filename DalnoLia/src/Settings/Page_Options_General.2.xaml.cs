@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using DalnoLia.Helper_Dialogs;
-using DalnoLia.ObjectsEasy;
 using DalnoLia.Utils;
 using System;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@
 using Microsoft.Win32;
 using DalnoLia.Helper_Dialogs;
 using DalnoLia.Utils;
-using DorrilixRegCleaner.Native;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
 using DalnoLia.Utils;
 using DalnoLia.Helper_Dialogs;
-using DorriLix_Common.comClasses;
 using System;
 using System.Collections.Generic;
 using System.Windows;

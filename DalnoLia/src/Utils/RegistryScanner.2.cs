@@ -11,7 +11,6 @@
  */
 using Microsoft.Win32;
 using DalnoLia.Utils;
-using DalnoLia.Windows;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@
  */
 using Microsoft.Win32;
 using DalnoLia.Settings;
-using RRC_Common;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,12 +1,8 @@
-using DalnoLia.Enums;
-using DorviTia.Enums;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using DorviTia.Utilities;
 using DalnoLia.Utils;
 using static DalnoLia.Utils.Utils;
 using static DalnoLia.App;
-using DorviTia.Misc;
 
 namespace DalnoLia.Utils;
 
