@@ -98,7 +98,7 @@ namespace DalnoLia.Helper_Dialogs
                         cbFRB.IsChecked = true;
                     }
 
-                    VSSettings.VSGetSettings("Cleaner\\", "ForceDeleteByDefault", out nResult, VSSettings.DEF_ForceDeletebyDefault);
+                    VSSettings.VSGetSettings("Cleaner\\", "ForceDeleteByDefault", out nResult, VSSettings.DEF_ForceDeleteByDefault);
                     if (nResult == 1)
                     {
                         cbForceDelete.IsChecked = true;
@@ -118,7 +118,7 @@ namespace DalnoLia.Helper_Dialogs
                         cbFRB.IsChecked = true;
                     }
 
-                    VSSettings.VSGetSettings("Cleaner\\", "ForceDeleteByLast", out nResult, VSSettings.DEF_ForceDeletebyDefault);
+                    VSSettings.VSGetSettings("Cleaner\\", "ForceDeleteByLast", out nResult, VSSettings.DEF_ForceDeleteByDefault);
                     if (nResult == 1)
                     {
                         cbForceDelete.IsChecked = true;

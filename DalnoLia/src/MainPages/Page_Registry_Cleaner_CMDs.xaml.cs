@@ -86,7 +86,7 @@ namespace DalnoLia.MainPages
                 if (VSSettings.VSGetBoolSettings(
                         "General\\",
                         "Disable background service",
-                        VSSettings.DEF_DISABLE_BACKGOUND_SERVICE)
+                        VSSettings.DEF_DISABLE_BACKGROUND_SERVICE)
                     == true)
                 {
                     imgAutoCleanWarning.Visibility = Visibility.Visible;
@@ -124,7 +124,7 @@ namespace DalnoLia.MainPages
             if (VSSettings.VSGetBoolSettings(
                 "General\\",
                 "Disable background service",
-                VSSettings.DEF_DISABLE_BACKGOUND_SERVICE)
+                VSSettings.DEF_DISABLE_BACKGROUND_SERVICE)
             == true)
             {
                 Dlg_MessageBox w = new Dlg_MessageBox(

@@ -58,7 +58,7 @@ namespace DalnoLia.Settings
             // Compares against the stored value rather than the box's state at load, so service
             // work runs only when the setting actually flips; a stored value other than 0 or 1
             // matches neither branch.
-            VSSettings.VSGetSettings("General\\", "Disable background service", out tmp_val, VSSettings.DEF_DISABLE_BACKGOUND_SERVICE);
+            VSSettings.VSGetSettings("General\\", "Disable background service", out tmp_val, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
 
             if (tmp_val == 0)
             {

@@ -130,7 +130,7 @@ namespace DalnoLia.Settings
             }
             else
             {
-                VSSettings.VSGetSettings("General\\", "Disable background service", out tmp_val, VSSettings.DEF_DISABLE_BACKGOUND_SERVICE);
+                VSSettings.VSGetSettings("General\\", "Disable background service", out tmp_val, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
 
                 if (tmp_val == 1)
                 {
@@ -372,7 +372,7 @@ namespace DalnoLia.Settings
         /// </summary>
         private void cbDisableBackgroundService_Checked(object sender, RoutedEventArgs e)
         {
-            VSSettings.VSGetSettings("General\\", "Disable background service", out long tmp_val, VSSettings.DEF_DISABLE_BACKGOUND_SERVICE);
+            VSSettings.VSGetSettings("General\\", "Disable background service", out long tmp_val, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
             if (tmp_val == 0)
             {
                 var dlg1 = new Dlg_MessageBox((string)Application.Current.Resources["While the background service is disabled, the following features will not function: Auto Clean, Auto Backup, Registry Watcher."], System.Drawing.SystemIcons.Warning, true, false, false, true, false);

@@ -54,12 +54,12 @@ namespace DalnoLia.Settings
             // unchecked, as declared in XAML. SaveSettings writes back only 1 or 0.
             if (value == 1) cbExcludeExternalDrives.IsChecked = true;
 
-            VSSettings.VSGetSettings("Cleaner\\", "Exclude Windows defaults", out value, VSSettings.DEF_EXCLUDE_WINDOWS_DEAFULTS);
+            VSSettings.VSGetSettings("Cleaner\\", "Exclude Windows defaults", out value, VSSettings.DEF_EXCLUDE_WINDOWS_DEFAULTS);
             if (value == 1) cbExcludeWindowsDefaults.IsChecked = true;
 
             VSSettings.VSGetSettings("Cleaner\\", "SRPbyDefault", out value, VSSettings.DEF_SRPbyDefault);
             if (value == 1) cbSRPbyDefault.IsChecked = true;
-            VSSettings.VSGetSettings("Cleaner\\", "ForceDeleteByDefault", out value, VSSettings.DEF_ForceDeletebyDefault);
+            VSSettings.VSGetSettings("Cleaner\\", "ForceDeleteByDefault", out value, VSSettings.DEF_ForceDeleteByDefault);
             if (value == 1) cbForceDelete.IsChecked = true;
             VSSettings.VSGetSettings("Cleaner\\", "FRBbyDefault", out value, VSSettings.DEF_FRBbyDefault);
             if (value == 1) cbFRBbyDefault.IsChecked = true;

@@ -228,7 +228,7 @@ namespace DalnoLia.Utils
                 }
 
                 // The same rule applies: only the value 1 turns the whitelist filtering on.
-                VSSettings.VSGetSettings("Cleaner\\", "Exclude Windows defaults", out lVal, VSSettings.DEF_EXCLUDE_WINDOWS_DEAFULTS);
+                VSSettings.VSGetSettings("Cleaner\\", "Exclude Windows defaults", out lVal, VSSettings.DEF_EXCLUDE_WINDOWS_DEFAULTS);
                 if (lVal == 1)
                 {
                     bExcludeWindowsDefaults = true;

@@ -230,7 +230,7 @@ namespace DalnoLia.Settings
         public const string VAL_SUCCREG = "InSuc";
 
         public const string VAL_ForceDeleteByDefault = "ForceDeleteByDefault";
-        public static long DEF_ForceDeletebyDefault = 0;
+        public static long DEF_ForceDeleteByDefault = 0;
 
         public const string VAL_FRBbyDefault = "FRBbyDefault";
         public static long DEF_FRBbyDefault = 0;
@@ -281,7 +281,7 @@ namespace DalnoLia.Settings
 
 
         public const string VAL_EXCLUDE_WINDOWS_DEFAULTS = "Exclude Windows defaults";
-        public static long DEF_EXCLUDE_WINDOWS_DEAFULTS = 1;
+        public static long DEF_EXCLUDE_WINDOWS_DEFAULTS = 1;
 
         public const string VAL_IS_PRO_INSTALLED = "isProInstalled";
         public static long DEF_IS_PRO_INSTALLED = 1;
@@ -302,8 +302,8 @@ namespace DalnoLia.Settings
         public static long DEF_RW_STOP_ON_CLOSE = 0;
 
 
-        public const string VAL_DISABLE_BACKGOUND_SERVICE = "Disable background service";
-        public static long DEF_DISABLE_BACKGOUND_SERVICE = 0;
+        public const string VAL_DISABLE_BACKGROUND_SERVICE = "Disable background service";
+        public static long DEF_DISABLE_BACKGROUND_SERVICE = 0;
 
         public const string VAL_FS_KEYS = "FS Keys";
         public const string VAL_FS_VALUES = "FS Values";
