@@ -152,7 +152,7 @@ namespace DalnoLia.Settings
                             // releases it.
                             if (VSSettings.mutexRWreadingLog == null)
                             {
-                                VSSettings.mutexRWreadingLog = new Mutex(false, VSSettings.strmutexRWreadingLogMutexID);
+                                VSSettings.mutexRWreadingLog = new Mutex(false, VSSettings.strRWreadingLogMutexID);
                             }
                             VSSettings.mutexRWreadingLog.WaitOne();
                         }

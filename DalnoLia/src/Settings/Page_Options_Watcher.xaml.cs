@@ -139,7 +139,7 @@ namespace DalnoLia.Settings
                         // created on first use, and WaitOne blocks until the log is free. Failures
                         // here are swallowed, so the move is still attempted.
                         if (VSSettings.mutexRWreadingLog == null)
-                            VSSettings.mutexRWreadingLog = new System.Threading.Mutex(false, VSSettings.strmutexRWreadingLogMutexID);
+                            VSSettings.mutexRWreadingLog = new System.Threading.Mutex(false, VSSettings.strRWreadingLogMutexID);
                         VSSettings.mutexRWreadingLog.WaitOne();
                     }
                     catch { }

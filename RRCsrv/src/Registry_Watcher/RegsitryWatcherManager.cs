@@ -293,7 +293,7 @@ namespace RRCsrv.Registry_Watcher
          watchedKeys = new List<string>();
          if (VSSettings.mutexRWreadingLog == null)
          {
-            VSSettings.mutexRWreadingLog = new Mutex(false, VSSettings.strmutexRWreadingLogMutexID);
+            VSSettings.mutexRWreadingLog = new Mutex(false, VSSettings.strRWreadingLogMutexID);
          }
       }
 

@@ -51,11 +51,11 @@ namespace DalnoLia.Settings
             }
             if (mutexRegistryWatcherFiles == null)
             {
-                mutexRegistryWatcherFiles = new Mutex(false, strRegistryWatcherFilesMutex);
+                mutexRegistryWatcherFiles = new Mutex(false, strRegistryWatcherFilesMutexID);
             }
             if (mutexRegistryWatcherExportTasks == null)
             {
-                mutexRegistryWatcherExportTasks = new Mutex(false, strRegistryWatcherExportTasksMutex);
+                mutexRegistryWatcherExportTasks = new Mutex(false, strRegistryWatcherExportTasksMutexID);
             }
 
             // Create the security settings for the Event Handles.

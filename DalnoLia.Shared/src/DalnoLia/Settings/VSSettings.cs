@@ -120,13 +120,13 @@ namespace DalnoLia.Settings
         public static string strPortableSettingsMutexID = "{{SYTEDEXPortSettingsMutex}}";
         public static Mutex mutexPortableSettings = null;
 
-        public static string strRegistryWatcherFilesMutex = "{{SYTEDEXRegistryWatcherFilesMutex}}";
+        public static string strRegistryWatcherFilesMutexID = "{{SYTEDEXRegistryWatcherFilesMutex}}";
         public static Mutex mutexRegistryWatcherFiles = null;
 
-        public static string strRegistryWatcherExportTasksMutex = "{{strRegistryWatcherExportTasksMutex}}";
+        public static string strRegistryWatcherExportTasksMutexID = "{{strRegistryWatcherExportTasksMutex}}";
         public static Mutex mutexRegistryWatcherExportTasks = null;
 
-        public static string strmutexRWreadingLogMutexID = "{{RRCRWreadingLogMutex}}";
+        public static string strRWreadingLogMutexID = "{{RRCRWreadingLogMutex}}";
         public static Mutex mutexRWreadingLog = null;
 
         /// <summary>
