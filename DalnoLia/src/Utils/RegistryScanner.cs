@@ -595,13 +595,13 @@ namespace DalnoLia.Utils
             listThreads.Add(new Thread(delegate ()
             {
                 List<RegistryGridItem> listInstallerAppPaths = new List<RegistryGridItem>();
-                // eitWin64 pairs with INSTALLER_FOLDERS_SECTION2.
+                // eitWin64 pairs with INSTALLER_FOLDERS_SECTION_WIN64.
                 int iInstallerType = (int)RegistryGridItem.InstallerTypes.eitWin64;
 
                 SearchRecursiveForInstallerEntriesMissingFile(
                     listInstallerAppPaths,
                     iInstallerType,
-                    VSOpenKey(Registry.LocalMachine, VSSettings.INSTALLER_FOLDERS_SECTION2),
+                    VSOpenKey(Registry.LocalMachine, VSSettings.INSTALLER_FOLDERS_SECTION_WIN64),
                     "HKEY_LOCAL_MACHINE");
 
                 FinishAppPathsScanOfInstallerSection(
@@ -615,13 +615,13 @@ namespace DalnoLia.Utils
             listThreads.Add(new Thread(delegate ()
             {
                 List<RegistryGridItem> listInstallerAppPaths = new List<RegistryGridItem>();
-                // eitWin64_6432 pairs with INSTALLER_FOLDERS_SECTION.
+                // eitWin64_6432 pairs with INSTALLER_FOLDERS_SECTION_WIN64_6432.
                 int iInstallerType = (int)RegistryGridItem.InstallerTypes.eitWin64_6432;
 
                 SearchRecursiveForInstallerEntriesMissingFile(
                     listInstallerAppPaths,
                     iInstallerType,
-                    VSOpenKey(Registry.LocalMachine, VSSettings.INSTALLER_FOLDERS_SECTION, false),
+                    VSOpenKey(Registry.LocalMachine, VSSettings.INSTALLER_FOLDERS_SECTION_WIN64_6432, false),
                     "HKEY_LOCAL_MACHINE");
 
                 FinishAppPathsScanOfInstallerSection(

@@ -162,8 +162,8 @@ namespace DalnoLia.Settings
         public const string CAT_CLEANER = @"Cleaner\";
 
         // Windows keys that the registry scanner walks, under HKEY_LOCAL_MACHINE.
-        public const string INSTALLER_FOLDERS_SECTION2 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\Folders";
-        public const string INSTALLER_FOLDERS_SECTION = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Installer\Folders";
+        public const string INSTALLER_FOLDERS_SECTION_WIN64 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\Folders";
+        public const string INSTALLER_FOLDERS_SECTION_WIN64_6432 = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Installer\Folders";
         public const string FIREWALL_POLICY_RULES_SECTION = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules";
         public const string USER_ASSIST_KEY = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\UserAssist";
 
