@@ -63,11 +63,11 @@ namespace RRC_Portable_Updater
             dict.Source = new System.Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
             System.Windows.Application.Current.Resources.MergedDictionaries.Add(dict);
 
-            DalnoLia.Settings.VSSettings.VSGetSettings(@"General\", "Language", out strLang, DalnoLia.Settings.VSSettings.DEF_LANGUAGE);
+            DalnoLia.Settings.VSSettings.VSGetSettings(DalnoLia.Settings.VSSettings.CAT_GENERAL, DalnoLia.Settings.VSSettings.VAL_LANGUAGE, out strLang, DalnoLia.Settings.VSSettings.DEF_LANGUAGE);
             SetLanguageDictionary(strLang);
 
             string strTheme = DalnoLia.Settings.VSSettings.DEF_THEME;
-            DalnoLia.Settings.VSSettings.VSGetSettings(@"General\", "Theme", out strTheme, DalnoLia.Settings.VSSettings.DEF_THEME);
+            DalnoLia.Settings.VSSettings.VSGetSettings(DalnoLia.Settings.VSSettings.CAT_GENERAL, DalnoLia.Settings.VSSettings.VAL_THEME, out strTheme, DalnoLia.Settings.VSSettings.DEF_THEME);
             DalnoLia.Utils.Utils.SetTheme(strTheme);
 
             // The switch is only looked for when there is at least one argument after the install
@@ -109,19 +109,19 @@ namespace RRC_Portable_Updater
             // responding. Every control access below is marshalled through Dispatcher.Invoke.
             new Thread(() =>
             {
-                Boolean bFind = false;
+                Boolean bAppsRunning = false;
                 string strRunningApps = "";
                 // The loop repeats every 100 ms with no upper limit, for as long as either the
                 // main program or the service is found. Copying only starts after both are gone.
                 do
                 {
-                    bFind = false;
+                    bAppsRunning = false;
                     strRunningApps = "";
 
                     Process[] processes = Process.GetProcessesByName("DalnoLia");
                     if (processes != null && processes.Length > 0)
                     {
-                        bFind = true;
+                        bAppsRunning = true;
                         strRunningApps = "Dorrilix Registry Cleaner";
                     }
                     try
@@ -132,7 +132,7 @@ namespace RRC_Portable_Updater
                         // that pass counts as finding no service.
                         if (!DalnoLia.Utils.Utils.mutexRRCsrvPortable.WaitOne(TimeSpan.Zero, true))
                         {
-                            bFind = true;
+                            bAppsRunning = true;
                             if (strRunningApps.Length > 0)
                             {
                                 strRunningApps += ", RRCsrv";
@@ -151,7 +151,7 @@ namespace RRC_Portable_Updater
                         //skip
                     }
 
-                    if (bFind && !bSilent)
+                    if (bAppsRunning && !bSilent)
                     {
                         Dispatcher.Invoke(new Action(() =>
                         {
@@ -160,13 +160,13 @@ namespace RRC_Portable_Updater
                     }
 
                     Thread.Sleep(100);
-                } while (bFind);
+                } while (bAppsRunning);
 
 
                 // BaseDirectory ends with a separator, so the last character is cut off before
                 // GetParent; without the cut, GetParent would return the updater's own folder
                 // instead of its parent. A null parent becomes an empty string.
-                var strDirPath = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.Substring(0, AppDomain.CurrentDomain.BaseDirectory.Length - 1))?.ToString() ?? "";
+                var strSourcePath = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.Substring(0, AppDomain.CurrentDomain.BaseDirectory.Length - 1))?.ToString() ?? "";
                 var targetPath = DalnoLia.Settings.VSSettings.settingsDirPath;
 
                 Boolean bOK = true;
@@ -175,11 +175,11 @@ namespace RRC_Portable_Updater
                 try
                 {
                     //Now Create all of the directories
-                    foreach (string dirPath in Directory.GetDirectories(strDirPath, "*", SearchOption.AllDirectories))
-                        Directory.CreateDirectory(dirPath.Replace(strDirPath, targetPath));
+                    foreach (string dirPath in Directory.GetDirectories(strSourcePath, "*", SearchOption.AllDirectories))
+                        Directory.CreateDirectory(dirPath.Replace(strSourcePath, targetPath));
 
                     //Copy all the files & Replaces any files with the same name
-                    string[] arrFiles = Directory.GetFiles(strDirPath, "*.*", SearchOption.AllDirectories);
+                    string[] arrFiles = Directory.GetFiles(strSourcePath, "*.*", SearchOption.AllDirectories);
                     // If the source folder has no files, this divides by zero length and gives
                     // positive infinity. The loop then never runs, so the infinite step is never added
                     // to the progress bar.
@@ -211,10 +211,10 @@ namespace RRC_Portable_Updater
                         try
                         {
                             // The target path is built by plain text replacement of the source folder
-                            // prefix. Every occurrence of strDirPath inside the path is replaced, not
+                            // prefix. Every occurrence of strSourcePath inside the path is replaced, not
                             // only the leading one. The final true lets a copy overwrite a file of the
                             // same name.
-                            File.Copy(srcFilePath, srcFilePath.Replace(strDirPath, targetPath), true);
+                            File.Copy(srcFilePath, srcFilePath.Replace(strSourcePath, targetPath), true);
                         }
                         catch (Exception ex)
                         {
