@@ -292,11 +292,11 @@ namespace DalnoLia.Helper_Dialogs
             {
                 // Deferred through the dispatcher so the search runs after the key event has
                 // finished.
-                this.Dispatcher.BeginInvoke(new Action(setSeletedItemAccordingTotxt), null);
+                this.Dispatcher.BeginInvoke(new Action(setSelectedItemAccordingToTxt), null);
             }
         }
 
-        private void setSeletedItemAccordingTotxt()
+        private void setSelectedItemAccordingToTxt()
         {
             this.ctrlTree.Visibility = System.Windows.Visibility.Collapsed;
             // The tree is collapsed while the typed path is searched and selected, then shown

@@ -50,10 +50,10 @@ namespace DalnoLia.Helper_Dialogs
 
 
         #region _____ WINDOW FUNCTIONS ________________________________________________________________________________
-        public Dlg_Custom_Restore(Utils.Utils.BackupGridItem backupDataToRestoree)
+        public Dlg_Custom_Restore(Utils.Utils.BackupGridItem backupDataToRestore)
         {
             InitializeComponent();
-            backupData = backupDataToRestoree;
+            backupData = backupDataToRestore;
         }
 
         //This function is executed after the window is loaded.
@@ -81,7 +81,7 @@ namespace DalnoLia.Helper_Dialogs
             UpdateInfo();
             // on very first run the strSizeConstraintsJson is always empty (not yet saved to reg.)
             // and Utils.Utils.uiData.mainPostion is always given initial main window sizes.
-            int currentScreeenIndex = 0;
+            int currentScreenIndex = 0;
             // The screen is chosen from the main window's saved position. A negative result means
             // that position is on no current screen, and only then are the default size and
             // centring applied.
@@ -89,16 +89,16 @@ namespace DalnoLia.Helper_Dialogs
                 Utils.Utils.uiData.mainPostion.Left,
                 Utils.Utils.uiData.mainPostion.Top,
                 Utils.Utils.uiData.mainPostion.Width,
-                Utils.Utils.uiData.mainPostion.Height, out currentScreeenIndex);
+                Utils.Utils.uiData.mainPostion.Height, out currentScreenIndex);
             if (previousScreenIndex < 0)// No previous screen then use default, defined in Window properties.
             {
                 Height = 760;
                 Width = 1440;
                 oldWindowState = WindowState.Normal;
-                previousScreenIndex = currentScreeenIndex;
+                previousScreenIndex = currentScreenIndex;
                 // The index comes from GetActiveScreenIndex and must be valid for
                 // WF.Screen.AllScreens.
-                Utils.Utils.currentScreen = WF.Screen.AllScreens[currentScreeenIndex];
+                Utils.Utils.currentScreen = WF.Screen.AllScreens[currentScreenIndex];
                 Utils.Utils.CenterWindowOnScreen(this, Utils.Utils.currentScreen, currentDpi.DpiScaleX);
             }
         }
@@ -242,12 +242,12 @@ namespace DalnoLia.Helper_Dialogs
         {
             currentDpi = VisualTreeHelper.GetDpi(this);
             // Implementet workaround from "https://stackoverflow.com/questions/22803912/wpf-splits-borderless-window-in-half-when-maximized-in-x3-monitor-configuration"
-            int currentScreeenIndex = 0;
+            int currentScreenIndex = 0;
             previousScreenIndex = Utils.Utils.GetActiveScreenIndex(
                 Utils.Utils.uiData.mainPostion.Left,
                 Utils.Utils.uiData.mainPostion.Top,
                 Utils.Utils.uiData.mainPostion.Width,
-                Utils.Utils.uiData.mainPostion.Height, out currentScreeenIndex);
+                Utils.Utils.uiData.mainPostion.Height, out currentScreenIndex);
 
             RestoreButton.Visibility = Visibility.Visible;
             MaximizeButton.Visibility = Visibility.Collapsed;

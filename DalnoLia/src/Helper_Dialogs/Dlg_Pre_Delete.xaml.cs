@@ -32,7 +32,7 @@ namespace DalnoLia.Helper_Dialogs
 
         public MainPages.Page_Registry_Cleaner pageParent = null;
         private bool bQuickScan = false;
-        private List<RegistryGridItem> itemsFiledToDelete;
+        private List<RegistryGridItem> itemsFailedToDelete;
 
         // use the page's settings for the default checkboxes values
         public bool bUseSettingsForDefaultSelected = true;
@@ -302,8 +302,8 @@ namespace DalnoLia.Helper_Dialogs
         {
             // Runs on a separate thread so the UI and the spinner stay live. All control access
             // from ThreadProc goes through Dispatcher.Invoke.
-            Thread obj = new Thread(new ThreadStart(this.ThreadProc));
-            obj.Start();
+            Thread threadWork = new Thread(new ThreadStart(this.ThreadProc));
+            threadWork.Start();
         }
 
         private void OnKeyDownHandler(object sender, KeyEventArgs key)
@@ -319,7 +319,7 @@ namespace DalnoLia.Helper_Dialogs
         {
             List<RegistryGridItem> listExclude = Utils.Utils.LoadExcludeList();
 
-            foreach(var item in itemsFiledToDelete)
+            foreach(var item in itemsFailedToDelete)
             {
                 // Excluded entries are marked checked, and keys also cover their subkeys, so the
                 // exclusion applies to the whole key.
@@ -332,14 +332,14 @@ namespace DalnoLia.Helper_Dialogs
             }
 
 
-            listExclude.AddRange(itemsFiledToDelete);
+            listExclude.AddRange(itemsFailedToDelete);
             Utils.Utils.SaveExcludeList(listExclude);
 
             AnimateImageSwitch(imgExclude, iconExcludeCheck, btnAddToExcludeList);
 
             // Excluded items are taken out of the page grid. The page then either rescans when the
             // grid is empty or refreshes its count and checkboxes.
-            foreach(var item in itemsFiledToDelete)
+            foreach(var item in itemsFailedToDelete)
             {
                 ((ListCollectionView)pageParent.ctrlGrid.ItemsSource).Remove(item);
             }
@@ -541,7 +541,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private void txtText2_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            var dlg = new Dlg_List_Details(itemsFiledToDelete);
+            var dlg = new Dlg_List_Details(itemsFailedToDelete);
             dlg.ShowDialog();
         }
 
@@ -743,7 +743,7 @@ namespace DalnoLia.Helper_Dialogs
                 // Recreated on each run. The exclude button and the details link read this list,
                 // so it stays null until this point has run; panelFailed is only shown after it is
                 // filled.
-                itemsFiledToDelete = new List<RegistryGridItem>();
+                itemsFailedToDelete = new List<RegistryGridItem>();
                 foreach (var item in pageParent.ctrlGrid.Items )
                 {
                     if (item is RegistryGridItem)
@@ -773,7 +773,7 @@ namespace DalnoLia.Helper_Dialogs
                             }
                             else
                             {
-                                itemsFiledToDelete.Add(clItem);
+                                itemsFailedToDelete.Add(clItem);
                             }
                         }
                     }
@@ -822,10 +822,10 @@ namespace DalnoLia.Helper_Dialogs
                     // After cleaning, only OK remains, which saves the settings and sets
                     // DialogResult to true.
                     btnCancel.Visibility = Visibility.Collapsed;
-                    if (itemsFiledToDelete.Count > 0)
+                    if (itemsFailedToDelete.Count > 0)
                     {
                         panelFailed.Visibility = Visibility.Visible;
-                        txtText2.Text = String.Format((string)Application.Current.Resources[" {0} item(s) could not be deleted"], itemsFiledToDelete.Count);
+                        txtText2.Text = String.Format((string)Application.Current.Resources[" {0} item(s) could not be deleted"], itemsFailedToDelete.Count);
                     }
 
                     // Enter or Esc close the dialog only after cleaning has finished, because the

@@ -16,9 +16,9 @@ namespace DalnoLia.Helper_Dialogs
         /// Screen position of the cursor when a title bar drag starts, in the same pixel units that
         /// topPanel_MouseMove reads later.
         /// </summary>
-        private System.Drawing.Point lastClickPoint_;
-        private double mainWindowLeft_;
-        private double mainWindowTop_;
+        private System.Drawing.Point lastClickPoint;
+        private double windowLeft;
+        private double windowTop;
         
         public Dlg_Renew_Subscription()
         {
@@ -103,9 +103,9 @@ namespace DalnoLia.Helper_Dialogs
             {
                 return;
             }
-            lastClickPoint_ = System.Windows.Forms.Control.MousePosition;
-            mainWindowTop_ = Top;
-            mainWindowLeft_ = Left;
+            lastClickPoint = System.Windows.Forms.Control.MousePosition;
+            windowTop = Top;
+            windowLeft = Left;
             // The handler is only subscribed while a drag is in progress, and it detaches itself
             // when the drag ends.
             uiElement.MouseMove += topPanel_MouseMove;
@@ -127,20 +127,20 @@ namespace DalnoLia.Helper_Dialogs
             }
             System.Drawing.Point p = System.Windows.Forms.Control.MousePosition;
 
-            int xDifference = p.X - lastClickPoint_.X;
-            int yDifference = p.Y - lastClickPoint_.Y;
+            int xDifference = p.X - lastClickPoint.X;
+            int yDifference = p.Y - lastClickPoint.Y;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
             xDifference = (int)(xDifference / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
             yDifference = (int)(yDifference / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
-            Left = mainWindowLeft_ + xDifference;
+            Left = windowLeft + xDifference;
 
             // The top is clamped to 10 below the work area height so the title bar stays
             // reachable. For example, with a work area height of 1040, dragging down to 1100
             // leaves Top at 1030.
-            if (mainWindowTop_ + yDifference < SystemParameters.WorkArea.Height - 10)
+            if (windowTop + yDifference < SystemParameters.WorkArea.Height - 10)
             {
-                Top = mainWindowTop_ + yDifference;
+                Top = windowTop + yDifference;
             }
             else
             {
@@ -150,7 +150,7 @@ namespace DalnoLia.Helper_Dialogs
 
             // This applies only when the work area does not start at 0, for example a taskbar
             // docked at the top. It keeps the title bar 5 below that edge.
-            if (SystemParameters.WorkArea.Top > 0 && mainWindowTop_ + yDifference < SystemParameters.WorkArea.Top + 5)
+            if (SystemParameters.WorkArea.Top > 0 && windowTop + yDifference < SystemParameters.WorkArea.Top + 5)
             {
                 Top = SystemParameters.WorkArea.Top + 5;
             }

@@ -21,9 +21,9 @@ namespace DalnoLia.Helper_Dialogs
         /// true. It keeps its value across instances.
         /// </summary>
         public static string srpName = "";
-        private System.Drawing.Point lastClickPoint_;
-        private double mainWindowLeft_;
-        private double mainWindowTop_;
+        private System.Drawing.Point lastClickPoint;
+        private double windowLeft;
+        private double windowTop;
         
         public Dlg_SRP_Details()
         {
@@ -123,9 +123,9 @@ namespace DalnoLia.Helper_Dialogs
             }
             // The starting cursor and window positions are captured once, so each move sets an
             // absolute offset from them and errors do not add up.
-            lastClickPoint_ = System.Windows.Forms.Control.MousePosition;
-            mainWindowTop_ = Top;
-            mainWindowLeft_ = Left;
+            lastClickPoint = System.Windows.Forms.Control.MousePosition;
+            windowTop = Top;
+            windowLeft = Left;
             uiElement.MouseMove += topPanel_MouseMove;
             uiElement.CaptureMouse();
 
@@ -145,19 +145,19 @@ namespace DalnoLia.Helper_Dialogs
             }
             System.Drawing.Point p = System.Windows.Forms.Control.MousePosition;
 
-            int xDifference = p.X - lastClickPoint_.X;
-            int yDifference = p.Y - lastClickPoint_.Y;
+            int xDifference = p.X - lastClickPoint.X;
+            int yDifference = p.Y - lastClickPoint.Y;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
             xDifference = (int)(xDifference / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
             yDifference = (int)(yDifference / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
-            Left = mainWindowLeft_ + xDifference;
+            Left = windowLeft + xDifference;
 
             // Top is kept no lower than 10 above the work area height, so part of the title bar
             // stays on screen.
-            if (mainWindowTop_ + yDifference < SystemParameters.WorkArea.Height - 10)
+            if (windowTop + yDifference < SystemParameters.WorkArea.Height - 10)
             {
-                Top = mainWindowTop_ + yDifference;
+                Top = windowTop + yDifference;
             }
             else
             {
@@ -167,7 +167,7 @@ namespace DalnoLia.Helper_Dialogs
 
             // The top clamp applies only when the work area starts below 0, as with a top-docked
             // taskbar.
-            if (SystemParameters.WorkArea.Top > 0 && mainWindowTop_ + yDifference < SystemParameters.WorkArea.Top + 5)
+            if (SystemParameters.WorkArea.Top > 0 && windowTop + yDifference < SystemParameters.WorkArea.Top + 5)
             {
                 Top = SystemParameters.WorkArea.Top + 5;
             }

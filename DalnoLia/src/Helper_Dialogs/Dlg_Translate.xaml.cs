@@ -174,7 +174,7 @@ namespace DalnoLia.Helper_Dialogs
                     }
                 }
 
-                if (cbShowOnlyUnstraslated.IsChecked == true)
+                if (cbShowOnlyUntranslated.IsChecked == true)
                 {
                     ctrlGrid.ItemsSource = untranslatedList;
                 }
@@ -209,11 +209,11 @@ namespace DalnoLia.Helper_Dialogs
                 dialog.Owner = this;
                 this.Effect = new BlurEffect();
 
-                bool? resul = dialog.ShowDialog();
+                bool? answer = dialog.ShowDialog();
 
                 this.Effect = null;
 
-                if (resul == true)
+                if (answer == true)
                 {
                     btnSave_Click(null, null);
                 }
@@ -252,17 +252,17 @@ namespace DalnoLia.Helper_Dialogs
                 return;
             }
 
-            int brojac = 0;
+            int nSameName = 0;
 
             foreach (Pair<string, string> p in languages)
             {
                 if (p.Key.CompareTo(txtLanguageName.Text) == 0)
                 {
-                    brojac++;
+                    nSameName++;
                 }
             }
 
-            if (brojac > 1)
+            if (nSameName > 1)
             {
                 Dlg_MessageBox dialog = new Dlg_MessageBox("Language with that name already exists!", SystemIcons.Error, false, false, false, true, false);
                 dialog.Owner = this;
@@ -287,9 +287,9 @@ namespace DalnoLia.Helper_Dialogs
                 newFileDialog.Filter = "XAML File|*.xaml";
                 newFileDialog.InitialDirectory = Utils.Utils.strLangDirPath;
 
-                bool? result2 = newFileDialog.ShowDialog();
+                bool? fileChosen = newFileDialog.ShowDialog();
 
-                if (result2 == true)
+                if (fileChosen == true)
                 {
                     fileName = newFileDialog.FileName;
                 }
@@ -656,7 +656,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private void CheckBox_Click(object sender, RoutedEventArgs e)
         {
-            if (cbShowOnlyUnstraslated.IsChecked == true)
+            if (cbShowOnlyUntranslated.IsChecked == true)
             {
                 ctrlGrid.ItemsSource = untranslatedList;
             }

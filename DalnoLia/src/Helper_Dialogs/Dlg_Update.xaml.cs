@@ -360,7 +360,7 @@ namespace DalnoLia.Helper_Dialogs
                 return;
             }
             string currVersionNumber = Utils.Utils.GetVersionString();
-            string newVersionNumber, WhatsNewUrl;
+            string newVersionNumber, whatsNewUrl;
             // A description that is not XML or lacks a node read below is shown as a connection
             // error, as an unreachable server is.
             try
@@ -368,8 +368,8 @@ namespace DalnoLia.Helper_Dialogs
                 System.Xml.XmlDocument xmlDoc = new();
                 xmlDoc.Load(downloadedTmpPath);
                 System.Xml.XmlNode infoNode = xmlDoc.DocumentElement.SelectSingleNode("INFO");
-                System.Xml.XmlNode? reqNode = infoNode.SelectSingleNode("VERSION");
-                newVersionNumber = reqNode.InnerText;
+                System.Xml.XmlNode? versionNode = infoNode.SelectSingleNode("VERSION");
+                newVersionNumber = versionNode.InnerText;
                 if (Utils.Utils.IsPROactivated && (Utils.Utils.nLicenseDays <= 0))
                 {
                     System.Xml.XmlNode? dateNode = infoNode.SelectSingleNode("DATE");
@@ -380,13 +380,13 @@ namespace DalnoLia.Helper_Dialogs
                     }
                 }
 
-                System.Xml.XmlNode? _WebLangNode = xmlDoc.DocumentElement.SelectSingleNode((String)App.Current.Resources["_WebLang"]);
-                if (_WebLangNode == null)
+                System.Xml.XmlNode? webLangNode = xmlDoc.DocumentElement.SelectSingleNode((String)App.Current.Resources["_WebLang"]);
+                if (webLangNode == null)
                 {
                     // fallback to ENG
-                    _WebLangNode = xmlDoc.DocumentElement.SelectSingleNode("ENG");
+                    webLangNode = xmlDoc.DocumentElement.SelectSingleNode("ENG");
                 }
-                WhatsNewUrl = _WebLangNode.SelectSingleNode("WHATSNEWURL").InnerText;
+                whatsNewUrl = webLangNode.SelectSingleNode("WHATSNEWURL").InnerText;
 
 
                 string downloadUrl = "";
@@ -422,7 +422,7 @@ namespace DalnoLia.Helper_Dialogs
                 }
 
                 txtLatestVersion.Text = newVersionNumber;
-                this.WhatsNewUrl = WhatsNewUrl;
+                this.WhatsNewUrl = whatsNewUrl;
                 if (!DescriptionRead()) return;
 
                 LoadWebPage();

@@ -11,9 +11,9 @@ namespace DalnoLia.Helper_Dialogs
     {
         private string url;
         private string setappurl;
-        private System.Drawing.Point point_down;
-        private double doubleTop;
-        private double doubleLeft;
+        private System.Drawing.Point pointDown;
+        private double startTop;
+        private double startLeft;
 
         public Dlg_Update_Completed(string strWhatsNewUrl)
         {
@@ -98,9 +98,9 @@ namespace DalnoLia.Helper_Dialogs
             if (!(sender is UIElement element)) return;
             // Screen position in pixels from Windows Forms, so the drag offset does not depend on
             // the window moving under the cursor.
-            point_down = WindowsFormsControl.MousePosition;
-            doubleTop = this.Top;
-            doubleLeft = this.Left;
+            pointDown = WindowsFormsControl.MousePosition;
+            startTop = this.Top;
+            startLeft = this.Left;
             // The handler is attached on every press and removed only once a move sees the button
             // released. Capturing the mouse keeps moves arriving when the cursor leaves the title
             // bar.
@@ -119,18 +119,18 @@ namespace DalnoLia.Helper_Dialogs
             }
 
             System.Drawing.Point newpoint = WindowsFormsControl.MousePosition;
-            int x_offset = newpoint.X - point_down.X;
-            int y_offset = newpoint.Y - point_down.Y;
+            int x_offset = newpoint.X - pointDown.X;
+            int y_offset = newpoint.Y - pointDown.Y;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
             x_offset = (int)(x_offset / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
             y_offset = (int)(y_offset / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
-            this.Left = doubleLeft + x_offset;
+            this.Left = startLeft + x_offset;
 
             // Keeps the title bar reachable at the bottom. For example, with a work-area height of
             // 1040, Top stops at 1030.
-            if ((doubleTop + y_offset) < (SystemParameters.WorkArea.Height - 10))
+            if ((startTop + y_offset) < (SystemParameters.WorkArea.Height - 10))
             {
-                this.Top = doubleTop + y_offset;
+                this.Top = startTop + y_offset;
             }
             else
             {
@@ -142,7 +142,7 @@ namespace DalnoLia.Helper_Dialogs
             {
                 // Compares the unclamped target, so dragging above a top taskbar pins Top to
                 // WorkArea.Top + 5.
-                if ((doubleTop + y_offset) < (SystemParameters.WorkArea.Top + 5))
+                if ((startTop + y_offset) < (SystemParameters.WorkArea.Top + 5))
                 { this.Top = SystemParameters.WorkArea.Top + 5; }
             }
         }
