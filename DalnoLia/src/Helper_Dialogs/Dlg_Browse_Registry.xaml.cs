@@ -85,7 +85,7 @@ namespace DalnoLia.Helper_Dialogs
         private void FastSearch()
         {
             // The tree is collapsed while the search expands and selects nodes, so it is drawn
-            // once at the end instead of after every step. It is shown again on line 177 whatever
+            // once at the end instead of after every step. It is shown again right after, whatever
             // node the search ends on.
             this.ctrlTree.Visibility = Visibility.Collapsed;
             TreeNode.SearchForPathAndSelect(this.ctrlTree, rootNode, this.txtSelectedPath.Text, lstRootNodes);

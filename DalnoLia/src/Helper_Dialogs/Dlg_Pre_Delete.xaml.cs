@@ -646,9 +646,9 @@ namespace DalnoLia.Helper_Dialogs
                 bm.strPath = strPath;
 
 
-                // The backup mutex is held from here to 749 while the "Last" folder, the zip and
+                // The backup mutex is held from here while the "Last" folder, the zip and
                 // the backup list are written. Every return after this point must release it, as
-                // line 722 does.
+                // the cancel check below does.
                 try
                 {
                     VSSettings.mutexBackup.WaitOne();
@@ -725,14 +725,14 @@ namespace DalnoLia.Helper_Dialogs
             if (bCancelThread) return;
 
             // Holding the operations list's lock for the whole delete pass keeps other users of
-            // that list from adding or saving entries until the deletions and the save at 835 are
+            // that list from adding or saving entries until the deletions and the save below are
             // done.
             lock (((System.Collections.ICollection)CompletedOperations.CompletedOperationsHelper.listOperations).SyncRoot)
             {
 
                 List<string> users = new List<string>();
                 // When scanning for all users, the other users' hives are loaded before the loop
-                // so their items can be reached, and unloaded at 829 only after every item has
+                // so their items can be reached, and unloaded only after every item has
                 // been tried.
                 if (pageParent.registryScanner.bScanForAllUsers)
                 {
