@@ -113,7 +113,7 @@ namespace DalnoLia.Helper_Dialogs
         private void onBtnOK(object sender, RoutedEventArgs e)
         {
             bool bIsFullBackup = cbFullBackup.IsChecked.Value;
-            TreeNode tnSelected = (TreeNode)ctrlTree.SelectedItem as TreeNode;
+            TreeNode tnSelected = ctrlTree.SelectedItem as TreeNode;
 
             // Only spaces are stripped, so a name made only of spaces is rejected.
             if (txtName.Text.Replace(" ", "").Length == 0)

@@ -251,9 +251,6 @@ namespace DalnoLia.Helper_Dialogs
 
             RestoreButton.Visibility = Visibility.Visible;
             MaximizeButton.Visibility = Visibility.Collapsed;
-
-            RestoreButton.Visibility = Visibility.Visible;
-            MaximizeButton.Visibility = Visibility.Collapsed;
             // The normal bounds are saved before they are overwritten, so RestoreWindow can put
             // the window back. Calling this twice in a row would overwrite them with the maximized
             // bounds.

@@ -10,7 +10,6 @@ namespace DalnoLia.Helper_Dialogs
     public partial class Dlg_Update_Completed : Window
     {
         private string url;
-        private string setappurl;
         private System.Drawing.Point pointDown;
         private double startTop;
         private double startLeft;
@@ -22,7 +21,6 @@ namespace DalnoLia.Helper_Dialogs
             // The resource key is the English format string. Its {0} receives the version.
             txtUpdated.Text = string.Format(Application.Current.Resources["Successfully updated to the latest version ({0})"] as string, Utils.Utils.GetVersionString());
             LoadWhatsNewAsync();
-            setappurl = setappurl;
             Closing += new CancelEventHandler(Dlg_Update_Completed_Closing);
         }
 
