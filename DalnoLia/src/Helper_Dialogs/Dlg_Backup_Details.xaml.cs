@@ -202,7 +202,7 @@ namespace DalnoLia.Helper_Dialogs
 
             // The folder name is the same ticks value used in strPath, so the record and the file
             // or folder on disk stay matched.
-            Page_Backup_Center.newBackupData.strFolderName = dtDefTime.Ticks.ToString() + "";
+            Page_Backup_Center.newBackupData.strFolderName = dtDefTime.Ticks.ToString();
             Page_Backup_Center.newBackupData.bIsFullBackup = bIsFullBackup;
             if (bIsFullBackup)
             {

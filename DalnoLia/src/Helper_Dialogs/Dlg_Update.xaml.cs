@@ -128,8 +128,7 @@ namespace DalnoLia.Helper_Dialogs
             btnDownload.IsEnabled = false;
             isDownloadCancelPending = false;
             client = new WebClient();
-            string outFile = "RRCSetup.exe";
-            outFile = "RRCPort.zip";
+            string outFile = "RRCPort.zip";
 
             client.DownloadProgressChanged += client_DownloadProgressChanged;
             client.DownloadFileCompleted += Client_DownloadFileCompleted;
