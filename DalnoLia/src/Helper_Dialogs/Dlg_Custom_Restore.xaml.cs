@@ -755,7 +755,7 @@ namespace DalnoLia.Helper_Dialogs
                     });
 
                     // ShowDialog blocks here until the wait dialog closes. The wait dialog
-                    // presumably starts threadWork.
+                    // starts threadWork once it is shown.
                     dlg.ShowDialog();
                 }
             }

@@ -167,8 +167,8 @@ namespace DalnoLia.Helper_Dialogs
             e.Cancel = true;
             if (e.Uri != null && (e.Uri.Scheme == Uri.UriSchemeHttp || e.Uri.Scheme == Uri.UriSchemeHttps))
             {
-                // UseShellExecute is required on .NET 6 to open a URL in the default browser;
-                // without it Process.Start treats the URL as an executable and throws.
+                // UseShellExecute opens the URL in the default browser; without shell execution
+                // Process.Start would treat the URL as an executable and throw.
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo() { FileName = e.Uri.ToString(), UseShellExecute = true });
             }
         }
