@@ -268,16 +268,16 @@ namespace DalnoLia.Helper_Dialogs
 
         private void onItemSelected(object sender, RoutedEventArgs a)
         {
-            var tn = (sender as TreeViewItem);
-            if (tn != null)
+            var treeItem = (sender as TreeViewItem);
+            if (treeItem != null)
             {
-                TreeNode tnd = tn.DataContext as TreeNode;
+                TreeNode node = treeItem.DataContext as TreeNode;
 
-                txtRegKey.Text = tnd.strFullPath;
+                txtRegKey.Text = node.strFullPath;
 
-                ToolTip th = new ToolTip();
-                th.Content = tnd.strFullPath;
-                txtRegKey.ToolTip = th;
+                ToolTip toolTip = new ToolTip();
+                toolTip.Content = node.strFullPath;
+                txtRegKey.ToolTip = toolTip;
 
                 a.Handled = true;
             }

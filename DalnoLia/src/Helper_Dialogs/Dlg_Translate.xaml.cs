@@ -167,9 +167,9 @@ namespace DalnoLia.Helper_Dialogs
                         }
                         else
                         {
-                            Pair<string, string> pa = new Pair<string, string>(str, (string)Application.Current.Resources[str]);
-                            list.Add(pa);
-                            untranslatedList.Add(pa);
+                            Pair<string, string> entry = new Pair<string, string>(str, (string)Application.Current.Resources[str]);
+                            list.Add(entry);
+                            untranslatedList.Add(entry);
                         }
                     }
                 }
@@ -552,26 +552,26 @@ namespace DalnoLia.Helper_Dialogs
 
         private void Header_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            UIElement dialogue = sender as UIElement;
-            if (dialogue == null) return;
+            UIElement header = sender as UIElement;
+            if (header == null) return;
 
             currentScreenposition = System.Windows.Forms.Control.MousePosition; //get mouse position on screen
             top = this.Top;
             left = this.Left;
-            dialogue.MouseMove += Header_MouseMove;
-            dialogue.CaptureMouse();
+            header.MouseMove += Header_MouseMove;
+            header.CaptureMouse();
         }
 
 
         private void Header_MouseMove(object sender, MouseEventArgs e)
         {
-            UIElement dialogue = sender as UIElement;
-            if (dialogue == null) return;
+            UIElement header = sender as UIElement;
+            if (header == null) return;
 
             if (e.LeftButton == MouseButtonState.Released)
             {
-                dialogue.MouseMove -= Header_MouseMove;
-                dialogue.ReleaseMouseCapture();
+                header.MouseMove -= Header_MouseMove;
+                header.ReleaseMouseCapture();
                 return;
             }
 

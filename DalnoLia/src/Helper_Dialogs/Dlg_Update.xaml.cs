@@ -238,28 +238,28 @@ namespace DalnoLia.Helper_Dialogs
 
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            UIElement thisForm = sender as UIElement;
-            if (thisForm == null)
+            UIElement titleBar = sender as UIElement;
+            if (titleBar == null)
                 return;
 
             mousePoint = System.Windows.Forms.Control.MousePosition;
             formTop = this.Top;
             formLeft = this.Left;
 
-            thisForm.MouseMove += Window_MouseMove;
-            thisForm.CaptureMouse();
+            titleBar.MouseMove += Window_MouseMove;
+            titleBar.CaptureMouse();
         }
 
         private void Window_MouseMove(object sender, MouseEventArgs e)
         {
-            UIElement thisForm = sender as UIElement;
-            if (thisForm == null)
+            UIElement titleBar = sender as UIElement;
+            if (titleBar == null)
                 return;
 
             if (e.LeftButton != MouseButtonState.Pressed)
             {
-                thisForm.MouseMove -= Window_MouseMove;
-                thisForm.ReleaseMouseCapture();
+                titleBar.MouseMove -= Window_MouseMove;
+                titleBar.ReleaseMouseCapture();
             }
             else
             {
