@@ -113,7 +113,7 @@ namespace DalnoLia.Helper_Dialogs
         private void onBtnOK(object sender, RoutedEventArgs e)
         {
             bool bIsFullBackup = cbFullBackup.IsChecked.Value;
-            TreeNode tnSelected = (TreeNode)ctrlTree.SelectedItem as TreeNode;
+            TreeNode tnSelected = ctrlTree.SelectedItem as TreeNode;
 
             // Only spaces are stripped, so a name made only of spaces is rejected.
             if (txtName.Text.Replace(" ", "").Length == 0)
@@ -202,7 +202,7 @@ namespace DalnoLia.Helper_Dialogs
 
             // The folder name is the same ticks value used in strPath, so the record and the file
             // or folder on disk stay matched.
-            Page_Backup_Center.newBackupData.strFolderName = dtDefTime.Ticks.ToString() + "";
+            Page_Backup_Center.newBackupData.strFolderName = dtDefTime.Ticks.ToString();
             Page_Backup_Center.newBackupData.bIsFullBackup = bIsFullBackup;
             if (bIsFullBackup)
             {
@@ -268,16 +268,16 @@ namespace DalnoLia.Helper_Dialogs
 
         private void onItemSelected(object sender, RoutedEventArgs a)
         {
-            var tn = (sender as TreeViewItem);
-            if (tn != null)
+            var treeItem = (sender as TreeViewItem);
+            if (treeItem != null)
             {
-                TreeNode tnd = tn.DataContext as TreeNode;
+                TreeNode node = treeItem.DataContext as TreeNode;
 
-                txtRegKey.Text = tnd.strFullPath;
+                txtRegKey.Text = node.strFullPath;
 
-                ToolTip th = new ToolTip();
-                th.Content = tnd.strFullPath;
-                txtRegKey.ToolTip = th;
+                ToolTip toolTip = new ToolTip();
+                toolTip.Content = node.strFullPath;
+                txtRegKey.ToolTip = toolTip;
 
                 a.Handled = true;
             }
@@ -292,11 +292,11 @@ namespace DalnoLia.Helper_Dialogs
             {
                 // Deferred through the dispatcher so the search runs after the key event has
                 // finished.
-                this.Dispatcher.BeginInvoke(new Action(setSeletedItemAccordingTotxt), null);
+                this.Dispatcher.BeginInvoke(new Action(setSelectedItemAccordingToTxt), null);
             }
         }
 
-        private void setSeletedItemAccordingTotxt()
+        private void setSelectedItemAccordingToTxt()
         {
             this.ctrlTree.Visibility = System.Windows.Visibility.Collapsed;
             // The tree is collapsed while the typed path is searched and selected, then shown

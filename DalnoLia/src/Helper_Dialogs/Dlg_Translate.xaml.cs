@@ -167,14 +167,14 @@ namespace DalnoLia.Helper_Dialogs
                         }
                         else
                         {
-                            Pair<string, string> pa = new Pair<string, string>(str, (string)Application.Current.Resources[str]);
-                            list.Add(pa);
-                            untranslatedList.Add(pa);
+                            Pair<string, string> entry = new Pair<string, string>(str, (string)Application.Current.Resources[str]);
+                            list.Add(entry);
+                            untranslatedList.Add(entry);
                         }
                     }
                 }
 
-                if (cbShowOnlyUnstraslated.IsChecked == true)
+                if (cbShowOnlyUntranslated.IsChecked == true)
                 {
                     ctrlGrid.ItemsSource = untranslatedList;
                 }
@@ -209,11 +209,11 @@ namespace DalnoLia.Helper_Dialogs
                 dialog.Owner = this;
                 this.Effect = new BlurEffect();
 
-                bool? resul = dialog.ShowDialog();
+                bool? answer = dialog.ShowDialog();
 
                 this.Effect = null;
 
-                if (resul == true)
+                if (answer == true)
                 {
                     btnSave_Click(null, null);
                 }
@@ -252,17 +252,17 @@ namespace DalnoLia.Helper_Dialogs
                 return;
             }
 
-            int brojac = 0;
+            int nSameName = 0;
 
             foreach (Pair<string, string> p in languages)
             {
                 if (p.Key.CompareTo(txtLanguageName.Text) == 0)
                 {
-                    brojac++;
+                    nSameName++;
                 }
             }
 
-            if (brojac > 1)
+            if (nSameName > 1)
             {
                 Dlg_MessageBox dialog = new Dlg_MessageBox("Language with that name already exists!", SystemIcons.Error, false, false, false, true, false);
                 dialog.Owner = this;
@@ -287,9 +287,9 @@ namespace DalnoLia.Helper_Dialogs
                 newFileDialog.Filter = "XAML File|*.xaml";
                 newFileDialog.InitialDirectory = Utils.Utils.strLangDirPath;
 
-                bool? result2 = newFileDialog.ShowDialog();
+                bool? fileChosen = newFileDialog.ShowDialog();
 
-                if (result2 == true)
+                if (fileChosen == true)
                 {
                     fileName = newFileDialog.FileName;
                 }
@@ -552,26 +552,26 @@ namespace DalnoLia.Helper_Dialogs
 
         private void Header_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            UIElement dialogue = sender as UIElement;
-            if (dialogue == null) return;
+            UIElement header = sender as UIElement;
+            if (header == null) return;
 
             currentScreenposition = System.Windows.Forms.Control.MousePosition; //get mouse position on screen
             top = this.Top;
             left = this.Left;
-            dialogue.MouseMove += Header_MouseMove;
-            dialogue.CaptureMouse();
+            header.MouseMove += Header_MouseMove;
+            header.CaptureMouse();
         }
 
 
         private void Header_MouseMove(object sender, MouseEventArgs e)
         {
-            UIElement dialogue = sender as UIElement;
-            if (dialogue == null) return;
+            UIElement header = sender as UIElement;
+            if (header == null) return;
 
             if (e.LeftButton == MouseButtonState.Released)
             {
-                dialogue.MouseMove -= Header_MouseMove;
-                dialogue.ReleaseMouseCapture();
+                header.MouseMove -= Header_MouseMove;
+                header.ReleaseMouseCapture();
                 return;
             }
 
@@ -656,7 +656,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private void CheckBox_Click(object sender, RoutedEventArgs e)
         {
-            if (cbShowOnlyUnstraslated.IsChecked == true)
+            if (cbShowOnlyUntranslated.IsChecked == true)
             {
                 ctrlGrid.ItemsSource = untranslatedList;
             }

@@ -128,8 +128,7 @@ namespace DalnoLia.Helper_Dialogs
             btnDownload.IsEnabled = false;
             isDownloadCancelPending = false;
             client = new WebClient();
-            string outFile = "RRCSetup.exe";
-            outFile = "RRCPort.zip";
+            string outFile = "RRCPort.zip";
 
             client.DownloadProgressChanged += client_DownloadProgressChanged;
             client.DownloadFileCompleted += Client_DownloadFileCompleted;
@@ -239,28 +238,28 @@ namespace DalnoLia.Helper_Dialogs
 
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            UIElement thisForm = sender as UIElement;
-            if (thisForm == null)
+            UIElement titleBar = sender as UIElement;
+            if (titleBar == null)
                 return;
 
             mousePoint = System.Windows.Forms.Control.MousePosition;
             formTop = this.Top;
             formLeft = this.Left;
 
-            thisForm.MouseMove += Window_MouseMove;
-            thisForm.CaptureMouse();
+            titleBar.MouseMove += Window_MouseMove;
+            titleBar.CaptureMouse();
         }
 
         private void Window_MouseMove(object sender, MouseEventArgs e)
         {
-            UIElement thisForm = sender as UIElement;
-            if (thisForm == null)
+            UIElement titleBar = sender as UIElement;
+            if (titleBar == null)
                 return;
 
             if (e.LeftButton != MouseButtonState.Pressed)
             {
-                thisForm.MouseMove -= Window_MouseMove;
-                thisForm.ReleaseMouseCapture();
+                titleBar.MouseMove -= Window_MouseMove;
+                titleBar.ReleaseMouseCapture();
             }
             else
             {
@@ -360,7 +359,7 @@ namespace DalnoLia.Helper_Dialogs
                 return;
             }
             string currVersionNumber = Utils.Utils.GetVersionString();
-            string newVersionNumber, WhatsNewUrl;
+            string newVersionNumber, whatsNewUrl;
             // A description that is not XML or lacks a node read below is shown as a connection
             // error, as an unreachable server is.
             try
@@ -368,8 +367,8 @@ namespace DalnoLia.Helper_Dialogs
                 System.Xml.XmlDocument xmlDoc = new();
                 xmlDoc.Load(downloadedTmpPath);
                 System.Xml.XmlNode infoNode = xmlDoc.DocumentElement.SelectSingleNode("INFO");
-                System.Xml.XmlNode? reqNode = infoNode.SelectSingleNode("VERSION");
-                newVersionNumber = reqNode.InnerText;
+                System.Xml.XmlNode? versionNode = infoNode.SelectSingleNode("VERSION");
+                newVersionNumber = versionNode.InnerText;
                 if (Utils.Utils.IsPROactivated && (Utils.Utils.nLicenseDays <= 0))
                 {
                     System.Xml.XmlNode? dateNode = infoNode.SelectSingleNode("DATE");
@@ -380,13 +379,13 @@ namespace DalnoLia.Helper_Dialogs
                     }
                 }
 
-                System.Xml.XmlNode? _WebLangNode = xmlDoc.DocumentElement.SelectSingleNode((String)App.Current.Resources["_WebLang"]);
-                if (_WebLangNode == null)
+                System.Xml.XmlNode? webLangNode = xmlDoc.DocumentElement.SelectSingleNode((String)App.Current.Resources["_WebLang"]);
+                if (webLangNode == null)
                 {
                     // fallback to ENG
-                    _WebLangNode = xmlDoc.DocumentElement.SelectSingleNode("ENG");
+                    webLangNode = xmlDoc.DocumentElement.SelectSingleNode("ENG");
                 }
-                WhatsNewUrl = _WebLangNode.SelectSingleNode("WHATSNEWURL").InnerText;
+                whatsNewUrl = webLangNode.SelectSingleNode("WHATSNEWURL").InnerText;
 
 
                 string downloadUrl = "";
@@ -422,7 +421,7 @@ namespace DalnoLia.Helper_Dialogs
                 }
 
                 txtLatestVersion.Text = newVersionNumber;
-                this.WhatsNewUrl = WhatsNewUrl;
+                this.WhatsNewUrl = whatsNewUrl;
                 if (!DescriptionRead()) return;
 
                 LoadWebPage();

@@ -10,10 +10,9 @@ namespace DalnoLia.Helper_Dialogs
     public partial class Dlg_Update_Completed : Window
     {
         private string url;
-        private string setappurl;
-        private System.Drawing.Point point_down;
-        private double doubleTop;
-        private double doubleLeft;
+        private System.Drawing.Point pointDown;
+        private double startTop;
+        private double startLeft;
 
         public Dlg_Update_Completed(string strWhatsNewUrl)
         {
@@ -22,7 +21,6 @@ namespace DalnoLia.Helper_Dialogs
             // The resource key is the English format string. Its {0} receives the version.
             txtUpdated.Text = string.Format(Application.Current.Resources["Successfully updated to the latest version ({0})"] as string, Utils.Utils.GetVersionString());
             LoadWhatsNewAsync();
-            setappurl = setappurl;
             Closing += new CancelEventHandler(Dlg_Update_Completed_Closing);
         }
 
@@ -98,9 +96,9 @@ namespace DalnoLia.Helper_Dialogs
             if (!(sender is UIElement element)) return;
             // Screen position in pixels from Windows Forms, so the drag offset does not depend on
             // the window moving under the cursor.
-            point_down = WindowsFormsControl.MousePosition;
-            doubleTop = this.Top;
-            doubleLeft = this.Left;
+            pointDown = WindowsFormsControl.MousePosition;
+            startTop = this.Top;
+            startLeft = this.Left;
             // The handler is attached on every press and removed only once a move sees the button
             // released. Capturing the mouse keeps moves arriving when the cursor leaves the title
             // bar.
@@ -119,18 +117,18 @@ namespace DalnoLia.Helper_Dialogs
             }
 
             System.Drawing.Point newpoint = WindowsFormsControl.MousePosition;
-            int x_offset = newpoint.X - point_down.X;
-            int y_offset = newpoint.Y - point_down.Y;
+            int x_offset = newpoint.X - pointDown.X;
+            int y_offset = newpoint.Y - pointDown.Y;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
             x_offset = (int)(x_offset / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
             y_offset = (int)(y_offset / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
-            this.Left = doubleLeft + x_offset;
+            this.Left = startLeft + x_offset;
 
             // Keeps the title bar reachable at the bottom. For example, with a work-area height of
             // 1040, Top stops at 1030.
-            if ((doubleTop + y_offset) < (SystemParameters.WorkArea.Height - 10))
+            if ((startTop + y_offset) < (SystemParameters.WorkArea.Height - 10))
             {
-                this.Top = doubleTop + y_offset;
+                this.Top = startTop + y_offset;
             }
             else
             {
@@ -142,7 +140,7 @@ namespace DalnoLia.Helper_Dialogs
             {
                 // Compares the unclamped target, so dragging above a top taskbar pins Top to
                 // WorkArea.Top + 5.
-                if ((doubleTop + y_offset) < (SystemParameters.WorkArea.Top + 5))
+                if ((startTop + y_offset) < (SystemParameters.WorkArea.Top + 5))
                 { this.Top = SystemParameters.WorkArea.Top + 5; }
             }
         }
@@ -169,8 +167,8 @@ namespace DalnoLia.Helper_Dialogs
             e.Cancel = true;
             if (e.Uri != null && (e.Uri.Scheme == Uri.UriSchemeHttp || e.Uri.Scheme == Uri.UriSchemeHttps))
             {
-                // UseShellExecute is required on .NET 6 to open a URL in the default browser;
-                // without it Process.Start treats the URL as an executable and throws.
+                // UseShellExecute opens the URL in the default browser; without shell execution
+                // Process.Start would treat the URL as an executable and throw.
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo() { FileName = e.Uri.ToString(), UseShellExecute = true });
             }
         }
