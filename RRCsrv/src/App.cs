@@ -4,12 +4,12 @@ using System.Windows;
 using DalnoLia.Settings;
 using RRCsrv.Registry_Watcher;
 
-namespace DalnoLia
+namespace RRCsrv
 {
     /// <summary>
     /// The watcher program: it starts the registry watcher and runs until the main program asks
     /// it to stop (evWatcherStop, see Utils.StopRRCsrv) or the watcher ends the process itself.
-    /// The watcher reaches it as ((DalnoLia.App)Application.Current).
+    /// The watcher reaches it as ((App)Application.Current).
     /// </summary>
     public partial class App : Application
     {
@@ -20,7 +20,7 @@ namespace DalnoLia
         {
             VSSettings.InitSettings();
             // Held while running, so the portable updater waits for this process to end.
-            try { Utils.Utils.mutexRRCsrvPortable.WaitOne(0); }
+            try { DalnoLia.Utils.Utils.mutexRRCsrvPortable.WaitOne(0); }
             catch (AbandonedMutexException) { }
 
             App app = new App();
@@ -28,12 +28,12 @@ namespace DalnoLia
             app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             app.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/DalnoLia;component/Res/Langs/English.xaml") });
             VSSettings.VSGetSettings(@"General\", "Language", out string strLang, VSSettings.DEF_LANGUAGE);
-            Utils.Utils.SetLanguageDictionary(strLang);
+            DalnoLia.Utils.Utils.SetLanguageDictionary(strLang);
 
             app.objRegistryWatcher = new RegsitryWatcherManager();
             app.objRegistryWatcher.Start();
-            new RRCsrv.AutoCleanWorker().Start(app);
-            RRCsrv.ExportTaskWaiter.Start(app);
+            new AutoCleanWorker().Start(app);
+            ExportTaskWaiter.Start(app);
             new Thread(() =>
             {
                 VSSettings.evWatcherStop.WaitOne();

@@ -22,7 +22,6 @@ namespace RRCsrv
     using global::DalnoLia.Helper_Dialogs;
     using global::DalnoLia.Settings;
     using global::DalnoLia.Utils;
-    using global::DorrilixRegExScript;
     using Application = global::System.Windows.Application;
     using DataFormats = global::System.Windows.DataFormats;
     using DragDropEffects = global::System.Windows.DragDropEffects;

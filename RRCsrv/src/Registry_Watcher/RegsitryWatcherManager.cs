@@ -949,7 +949,7 @@ namespace RRCsrv.Registry_Watcher
             List<string> keys = ReadWatchedKeys();
             watchedKeys.Clear();
             watchedKeys.AddRange(keys);
-            ((DalnoLia.App)Application.Current).objRegistryWatcher.bStopWatching = false;
+            ((App)Application.Current).objRegistryWatcher.bStopWatching = false;
          }
 
       }
