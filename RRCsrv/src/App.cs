@@ -13,7 +13,7 @@ namespace RRCsrv
     /// </summary>
     public partial class App : Application
     {
-        public RegsitryWatcherManager objRegistryWatcher;
+        public RegistryWatcherManager objRegistryWatcher;
 
         [STAThread]
         public static void Main()
@@ -30,7 +30,7 @@ namespace RRCsrv
             VSSettings.VSGetSettings(@"General\", "Language", out string strLang, VSSettings.DEF_LANGUAGE);
             DalnoLia.Utils.Utils.SetLanguageDictionary(strLang);
 
-            app.objRegistryWatcher = new RegsitryWatcherManager();
+            app.objRegistryWatcher = new RegistryWatcherManager();
             app.objRegistryWatcher.Start();
             new AutoCleanWorker().Start(app);
             ExportTaskWaiter.Start(app);
@@ -41,7 +41,7 @@ namespace RRCsrv
             }) { IsBackground = true }.Start();
             app.Run();
 
-            RegsitryWatcherManager.dll_DriverUnload();
+            RegistryWatcherManager.dll_DriverUnload();
             app.objRegistryWatcher.WriteAllData();
         }
     }

@@ -20,10 +20,10 @@ namespace DalnoLia.Tests
         {
             VSSettings.InitSettings();
             Page_Registry_Watcher.SaveWatchedKeys(new List<TreeNode> { Key(@"HKEY_LOCAL_MACHINE\SOFTWARE\RrcPage"), Key(@"HKEY_USERS\.DEFAULT", false) }, 1);
-            var watcher = new RegsitryWatcherManager();
+            var watcher = new RegistryWatcherManager();
 
             Assert.Equal(new[] { @"\REGISTRY\MACHINE\SOFTWARE\RrcPage", @"\REGISTRY\USER\.DEFAULT" }, watcher.ReadWatchedKeys());
-            Assert.Equal(1, typeof(RegsitryWatcherManager).GetField("activeKeyIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher));
+            Assert.Equal(1, typeof(RegistryWatcherManager).GetField("activeKeyIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher));
             Assert.Equal(new[] { true, false }, Page_Registry_Watcher.ReadWatchedKeys().Select(n => n.bIsWatched));
         }
 

@@ -18,7 +18,7 @@ namespace DalnoLia.Tests
         {
             VSSettings.InitSettings();
             File.WriteAllLines(Path.Combine(portDataPath, "WatchedSrv.txt"), new[] { @"True_HKEY_LOCAL_MACHINE\SOFTWARE\RrcWatched", @"|False_HKEY_CLASSES_ROOT\.rrc" });
-            var watcher = new RegsitryWatcherManager();
+            var watcher = new RegistryWatcherManager();
 
             Assert.Equal(new[] { @"\REGISTRY\MACHINE\SOFTWARE\RrcWatched", @"\REGISTRY\MACHINE\SOFTWARE\Classes\.rrc" }, watcher.ReadWatchedKeys());
             Assert.Equal(new[] { true, false }, Page_Registry_Watcher.ReadWatchedKeys().Select(n => n.bIsWatched));
@@ -28,13 +28,13 @@ namespace DalnoLia.Tests
         }
 
         /// <summary>A watcher on one key with one record waiting to be written to its log.</summary>
-        private static RegsitryWatcherManager WatcherWithPendingRecord()
+        private static RegistryWatcherManager WatcherWithPendingRecord()
         {
             VSSettings.InitSettings();
             File.WriteAllLines(Path.Combine(portDataPath, "WatchedSrv.txt"), new[] { @"True_HKEY_LOCAL_MACHINE\SOFTWARE\RrcWatched" });
-            var watcher = new RegsitryWatcherManager();
+            var watcher = new RegistryWatcherManager();
             watcher.ReadWatchedKeys();
-            var pending = (List<List<CRegWatcherRecord>>)typeof(RegsitryWatcherManager).GetField("pendingRecords", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher);
+            var pending = (List<List<CRegWatcherRecord>>)typeof(RegistryWatcherManager).GetField("pendingRecords", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher);
             pending[0].Add(new CRegWatcherRecord { strRegPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\RrcWatched", strValueName = "v" });
             Directory.CreateDirectory(rwLogsPath);
             return watcher;

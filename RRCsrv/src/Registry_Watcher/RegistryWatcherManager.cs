@@ -18,7 +18,7 @@ using Microsoft.Win32;
 
 namespace RRCsrv.Registry_Watcher
 {
-   public class RegsitryWatcherManager
+   public class RegistryWatcherManager
    {
       private const int RecordLimit = 1000;
       private const int FlushMinutes = 5;
@@ -288,7 +288,7 @@ namespace RRCsrv.Registry_Watcher
       /// Creates the shared log-reading mutex once per process. It is opened by name so other
       /// processes serialize on it too.
       /// </summary>
-      public RegsitryWatcherManager()
+      public RegistryWatcherManager()
       {
          watchedKeys = new List<string>();
          if (VSSettings.mutexRWreadingLog == null)
@@ -297,7 +297,7 @@ namespace RRCsrv.Registry_Watcher
          }
       }
 
-      ~RegsitryWatcherManager()
+      ~RegistryWatcherManager()
       {
          dll_DriverUnload();
          driverListening = false;
