@@ -36,7 +36,7 @@ namespace RRCsrv.Registry_Watcher
       [DllImport("RRCHelper.dll", CallingConvention = CallingConvention.Cdecl)]
       public static extern void dll_DriverUnload();
       [DllImport("RRCHelper.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-      public static extern void dll_GetRecord(ref bool bHasNew, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pRegPath, ref UInt32 regPathLenght, ref UInt32 processID, ref UInt32 eventType, ref UInt32 recordType,
+      public static extern void dll_GetRecord(ref bool bHasNew, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pRegPath, ref UInt32 regPathLength, ref UInt32 processID, ref UInt32 eventType, ref UInt32 recordType,
                                               ref UInt32 dataTypeNew, ref UInt32 dataTypeOld, [MarshalAs(UnmanagedType.LPArray)] UInt32[] dataNew, [MarshalAs(UnmanagedType.LPArray)] UInt32[] dataOld, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder regvalue,
                                               ref UInt32 dataNewLen, ref UInt32 dataOldLen, ref UInt32 regValueLen, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder processName, ref UInt32 processNameLen);
 
@@ -328,15 +328,15 @@ namespace RRCsrv.Registry_Watcher
          }
          else
          {
-            long bValue2 = 0;
-            bool bCreated2 = false;
-            VSSettings.VSGetSettings("Watcher\\", "Stop Watcher on app close", out bValue2, 0);
+            long bStopOnAppClose = 0;
+            bool bMutexCreated = false;
+            VSSettings.VSGetSettings("Watcher\\", "Stop Watcher on app close", out bStopOnAppClose, 0);
             try
             {
                // The mutex is only probed. If this call created it, it is released at once so the
                // main application can still take it.
-               Mutex mutex = new Mutex(true, "DalnoLia", out bCreated2);
-               if (bCreated2)
+               Mutex mutex = new Mutex(true, "DalnoLia", out bMutexCreated);
+               if (bMutexCreated)
                   mutex.ReleaseMutex();
             }
             catch (Exception x)
@@ -346,9 +346,9 @@ namespace RRCsrv.Registry_Watcher
             if (!driverListening)
             {
                // The driver starts when either "Stop Watcher on app close" is off or the main
-               // application's named mutex already existed. bCreated2 true means this process
+               // application's named mutex already existed. bMutexCreated true means this process
                // created the mutex, so no main application holds it.
-               if ((bValue2 == 0) || (!bCreated2))
+               if ((bStopOnAppClose == 0) || (!bMutexCreated))
                {
                   dll_DriverListen();
                   driverListening = true;
@@ -416,14 +416,14 @@ namespace RRCsrv.Registry_Watcher
                UInt32 dataNewLen = 0;
                UInt32 dataOldLen = 0;
                UInt32 regValueLen = 0;
-               UInt32 regPathLenght = 0;
+               UInt32 regPathLength = 0;
                UInt32 processNameLen = 0;
                // Both data buffers are refilled by the driver call on every poll. Utils.MB uint
                // elements is the most data a record can carry.
                UInt32[] dataNew = new UInt32[Utils.MB];
                UInt32[] dataOld = new UInt32[Utils.MB];
 
-               dll_GetRecord(ref bHasNew, pRegPath, ref regPathLenght, ref processID, ref eventType, ref recordType, ref dataTypeNew, ref dataTypeOld, dataNew, dataOld, regvalue, ref dataNewLen, ref dataOldLen, ref regValueLen, processName, ref processNameLen);
+               dll_GetRecord(ref bHasNew, pRegPath, ref regPathLength, ref processID, ref eventType, ref recordType, ref dataTypeNew, ref dataTypeOld, dataNew, dataOld, regvalue, ref dataNewLen, ref dataOldLen, ref regValueLen, processName, ref processNameLen);
 
                if (bHasNew)
                {
@@ -439,8 +439,8 @@ namespace RRCsrv.Registry_Watcher
                         // dataNewLen counts bytes including the two-byte UTF-16 terminator, so 2
                         // is subtracted. For example, "RRCY" arrives as 10 bytes and decodes from
                         // the first 8.
-                        var ss = System.Text.Encoding.Unicode.GetString(data, 0, (int)dataNewLen - 2).ToString();
-                        if(ss.CompareTo("RRCY") == 0)
+                        var strMarker = System.Text.Encoding.Unicode.GetString(data, 0, (int)dataNewLen - 2).ToString();
+                        if(strMarker.CompareTo("RRCY") == 0)
                         {
                            try { VSSettings.mutexBackupFile.WaitOne(); }
                            catch { }
@@ -461,24 +461,24 @@ namespace RRCsrv.Registry_Watcher
                      lock (watchedKeys)
                      if (watchedKeys.Count > 0)
                      {
-                        ArrayList als = new ArrayList();
-                        string ind = "";
+                        ArrayList matchedIndices = new ArrayList();
+                        string strIndex = "";
                         bool bFlag = false;
                         // Three passes gather the indices of every enabled watched key that this
                         // change hits: an exact path match, a change below the key, and the "..."
-                        // entry that takes every change. als holds each index once as a string, so
+                        // entry that takes every change. matchedIndices holds each index once as a string, so
                         // a key hit by several passes is logged once.
                         lock (watchedKeys)
                         {
                            for (int x = 0; x < watchedKeys.Count; x++)
                            {
-                              string ky = watchedKeys[x];
-                              if ((ky.Length > 0) && keyEnabled[x] && (regpath.CompareTo(ky) == 0))
+                              string watchedKey = watchedKeys[x];
+                              if ((watchedKey.Length > 0) && keyEnabled[x] && (regpath.CompareTo(watchedKey) == 0))
                               {
                                  bFlag = true;
-                                 ind = x+"";
-                                 if (!als.Contains(ind))
-                                    als.Add(ind);
+                                 strIndex = x+"";
+                                 if (!matchedIndices.Contains(strIndex))
+                                    matchedIndices.Add(strIndex);
                               }
                            }
                         }
@@ -487,14 +487,14 @@ namespace RRCsrv.Registry_Watcher
                         {
                            for (int x = 0; x < watchedKeys.Count; x++)
                            {
-                              string ky = watchedKeys[x];
-                              if ((ky.Length > 0) && keyEnabled[x])
+                              string watchedKey = watchedKeys[x];
+                              if ((watchedKey.Length > 0) && keyEnabled[x])
                               {
-                                 string[] reggg = regpath.Split('\\');
-                                 string[] keyyy = ky.Split('\\');
+                                 string[] regPathParts = regpath.Split('\\');
+                                 string[] keyParts = watchedKey.Split('\\');
 
-                                 int regggn = reggg.Length;
-                                 int keyyyn = keyyy.Length;
+                                 int regPathPartCount = regPathParts.Length;
+                                 int keyPartCount = keyParts.Length;
                                  // A change counts as below a key only when it has more path
                                  // segments than the key, starts with the key's text and shares
                                  // its last segment at the same depth. For example, key
@@ -502,12 +502,12 @@ namespace RRCsrv.Registry_Watcher
                                  // \REGISTRY\MACHINE\SOFTWARE\A\B but not
                                  // \REGISTRY\MACHINE\SOFTWARE\AB\C, because segment 4 is "AB", not
                                  // "A".
-                                 if((regggn > keyyyn) && (regpath.StartsWith(ky))  && (reggg[keyyyn-1].CompareTo(keyyy[keyyyn - 1]) == 0))
+                                 if((regPathPartCount > keyPartCount) && (regpath.StartsWith(watchedKey))  && (regPathParts[keyPartCount-1].CompareTo(keyParts[keyPartCount - 1]) == 0))
                                  {
                                     bFlag = true;
-                                    ind = x + "";
-                                    if (!als.Contains(ind))
-                                       als.Add(ind);
+                                    strIndex = x + "";
+                                    if (!matchedIndices.Contains(strIndex))
+                                       matchedIndices.Add(strIndex);
                                  }
                               }
                            }
@@ -516,13 +516,13 @@ namespace RRCsrv.Registry_Watcher
                         {
                            for (int x = 0; x < watchedKeys.Count; x++)
                            {
-                              string ky = watchedKeys[x];
-                              if ((ky.Length > 0) && keyEnabled[x] && (ky.CompareTo("...") == 0))
+                              string watchedKey = watchedKeys[x];
+                              if ((watchedKey.Length > 0) && keyEnabled[x] && (watchedKey.CompareTo("...") == 0))
                               {
                                  bFlag = true;
-                                 ind = x + "";
-                                 if (!als.Contains(ind))
-                                    als.Add(ind);
+                                 strIndex = x + "";
+                                 if (!matchedIndices.Contains(strIndex))
+                                    matchedIndices.Add(strIndex);
                               }
                            }
                         }
@@ -564,28 +564,28 @@ namespace RRCsrv.Registry_Watcher
                            else if (regpath.StartsWith("\\REGISTRY\\USER"))
                               regpath = "HKEY_USERS" + regpath.Remove(0, "\\REGISTRY\\USER".Length);
 
-                           Utils.CRegWatcherRecord example = new Utils.CRegWatcherRecord();
-                           var tk = DateTime.Now.Ticks;
-                           example.timeInMilliseconds = tk;
-                           example.eventType = eventType;
-                           example.recordType = recordType;
-                           example.processId = processID;
+                           Utils.CRegWatcherRecord watcherRecord = new Utils.CRegWatcherRecord();
+                           var ticks = DateTime.Now.Ticks;
+                           watcherRecord.timeInMilliseconds = ticks;
+                           watcherRecord.eventType = eventType;
+                           watcherRecord.recordType = recordType;
+                           watcherRecord.processId = processID;
                            try
                            {
                               // When the driver gives no process name, the name is looked up from
                               // the ID. A process that has already exited leaves it empty.
                               if (strProcessPath.Length == 0)
-                                 example.strProcessPath = Process.GetProcessById((int)processID).ProcessName;
+                                 watcherRecord.strProcessPath = Process.GetProcessById((int)processID).ProcessName;
                               else
-                                 example.strProcessPath = strProcessPath;
+                                 watcherRecord.strProcessPath = strProcessPath;
                            }
                            catch (Exception)
                            {
-                              example.strProcessPath = "";
+                              watcherRecord.strProcessPath = "";
                            }
-                           example.strRegPath = regpath;
-                           example.strValueName = strValueName;
-                           example.dataTypeNew = dataTypeNew;
+                           watcherRecord.strRegPath = regpath;
+                           watcherRecord.strValueName = strValueName;
+                           watcherRecord.dataTypeNew = dataTypeNew;
                            try
                            {
                               strDataNew = "";
@@ -596,16 +596,16 @@ namespace RRCsrv.Registry_Watcher
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_BINARY_RESOURCE_LIST:
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_BINARY_ALIAS:
                                     {
-                                       byte[] data2 = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
+                                       byte[] bytes = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
                                        // Binary data is written as lowercase two-digit hex bytes
                                        // separated by spaces. For example, bytes 0A FF become "0a
                                        // ff ".
                                        for (int x = 0; x < dataNewLen; x++)
                                        {
-                                          var ss = Convert.ToString(data2[x], 16);
-                                          if (ss.Length == 1)
-                                             ss = "0" + ss;
-                                          strDataNew += ss + " ";
+                                          var hexByte = Convert.ToString(bytes[x], 16);
+                                          if (hexByte.Length == 1)
+                                             hexByte = "0" + hexByte;
+                                          strDataNew += hexByte + " ";
                                        }
                                        break;
                                     }
@@ -618,8 +618,8 @@ namespace RRCsrv.Registry_Watcher
                                        // are left empty.
                                        if((int)dataNewLen - 2 > 0)
                                        {
-                                          byte[] data2 = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
-                                          strDataNew = System.Text.Encoding.Unicode.GetString(data2, 0, (int)dataNewLen-2);
+                                          byte[] bytes = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
+                                          strDataNew = System.Text.Encoding.Unicode.GetString(bytes, 0, (int)dataNewLen-2);
                                        }
                                        // The text is turned into a C# string literal so control
                                        // characters become escape sequences. The surrounding
@@ -648,44 +648,44 @@ namespace RRCsrv.Registry_Watcher
                                     }
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_UINT32:
                                     {
-                                       byte[] data2 = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
+                                       byte[] bytes = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
                                        // The uint array is flattened to bytes in machine order,
                                        // and the first four bytes are read as little-endian. For
                                        // example, bytes 01 00 00 00 give 0x00000001 (1).
-                                       uint ui32Data = (uint)(data2[0] | data2[1] << 8 | data2[2] << 16 | data2[3] << 24);
+                                       uint ui32Data = (uint)(bytes[0] | bytes[1] << 8 | bytes[2] << 16 | bytes[3] << 24);
                                        strDataNew = $"0x{ui32Data:X8} ({ui32Data})";
                                        break;
                                     }
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_UINT32_BIG_ENDIAN:
                                     {
-                                       byte[] data2 = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
+                                       byte[] bytes = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
                                        // Big-endian data reverses the byte order. For example,
                                        // bytes 00 00 00 01 give 0x00000001 (1).
-                                       uint ui32Data = (uint)(data2[3] | data2[2] << 8 | data2[1] << 16 | data2[0] << 24);
+                                       uint ui32Data = (uint)(bytes[3] | bytes[2] << 8 | bytes[1] << 16 | bytes[0] << 24);
                                        strDataNew = $"0x{ui32Data:X8} ({ui32Data})";
                                        break;
                                     }
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_UINT64:
                                     {
-                                       byte[] data2 = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
+                                       byte[] bytes = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
                                        // The high 32 bits come from bytes 4 to 7 and the low 32
                                        // bits from bytes 0 to 3. X8 pads to at least eight hex
                                        // digits, so larger values print longer.
-                                       uint ui32Data = (uint)(data2[4] | data2[5] << 8 | data2[6] << 16 | data2[7] << 24);
-                                       uint ui32Data2 = (uint)(data2[0] | data2[1] << 8 | data2[2] << 16 | data2[3] << 24);
-                                       UInt64 ui32Data3 = (UInt64)ui32Data << 32 | ui32Data2;
-                                       strDataNew = $"0x{ui32Data3:X8} ({ui32Data3})";
+                                       uint ui32High = (uint)(bytes[4] | bytes[5] << 8 | bytes[6] << 16 | bytes[7] << 24);
+                                       uint ui32Low = (uint)(bytes[0] | bytes[1] << 8 | bytes[2] << 16 | bytes[3] << 24);
+                                       UInt64 ui64Data = (UInt64)ui32High << 32 | ui32Low;
+                                       strDataNew = $"0x{ui64Data:X8} ({ui64Data})";
                                        break;
                                     }
                               }
-                              example.strDataNew = strDataNew;
+                              watcherRecord.strDataNew = strDataNew;
                            }
                            catch (Exception)
                            {
-                              example.strDataNew = "";
+                              watcherRecord.strDataNew = "";
                            }
 
-                           example.dataTypeOld = dataTypeOld;
+                           watcherRecord.dataTypeOld = dataTypeOld;
                            try
                            {
                               strDataOld = "";
@@ -696,13 +696,13 @@ namespace RRCsrv.Registry_Watcher
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_BINARY_RESOURCE_LIST:
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_BINARY_ALIAS:
                                     {
-                                       byte[] data2 = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
+                                       byte[] bytes = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
                                        for (int x = 0; x < dataOldLen; x++)
                                        {
-                                          var ss = Convert.ToString(data2[x], 16);
-                                          if (ss.Length == 1)
-                                             ss = "0" + ss;
-                                          strDataOld += ss + " ";
+                                          var hexByte = Convert.ToString(bytes[x], 16);
+                                          if (hexByte.Length == 1)
+                                             hexByte = "0" + hexByte;
+                                          strDataOld += hexByte + " ";
                                        }
                                        break;
                                     }
@@ -714,8 +714,8 @@ namespace RRCsrv.Registry_Watcher
                                        {
                                           if ((int)dataOldLen - 2 > 0)
                                           {
-                                             byte[] data2 = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
-                                             strDataOld = System.Text.Encoding.Unicode.GetString(data2, 0, (int)dataOldLen - 2);
+                                             byte[] bytes = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
+                                             strDataOld = System.Text.Encoding.Unicode.GetString(bytes, 0, (int)dataOldLen - 2);
                                           }
                                        }
                                        using (var stringWriter = new StringWriter())
@@ -738,87 +738,87 @@ namespace RRCsrv.Registry_Watcher
                                     }
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_UINT32:
                                     {
-                                       byte[] data2 = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
-                                       uint ui32Data = (uint)(data2[0] | data2[1] << 8 | data2[2] << 16 | data2[3] << 24);
+                                       byte[] bytes = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
+                                       uint ui32Data = (uint)(bytes[0] | bytes[1] << 8 | bytes[2] << 16 | bytes[3] << 24);
                                        strDataOld = $"0x{ui32Data:X8} ({ui32Data})";
                                        break;
                                     }
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_UINT32_BIG_ENDIAN:
                                     {
-                                       byte[] data2 = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
-                                       uint ui32Data = (uint)(data2[3] | data2[2] << 8 | data2[1] << 16 | data2[0] << 24);
+                                       byte[] bytes = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
+                                       uint ui32Data = (uint)(bytes[3] | bytes[2] << 8 | bytes[1] << 16 | bytes[0] << 24);
                                        strDataOld = $"0x{ui32Data:X8} ({ui32Data})";
                                        break;
                                     }
                                  case DorviTia.CommonDefs.eRW_ValueDataTypes.eRW_UINT64:
                                     {
-                                       byte[] data2 = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
-                                       uint ui32Data = (uint)(data2[4] | data2[5] << 8 | data2[6] << 16 | data2[7] << 24);
-                                       uint ui32Data2 = (uint)(data2[0] | data2[1] << 8 | data2[2] << 16 | data2[3] << 24);
-                                       UInt64 ui32Data3 = (UInt64)ui32Data << 32 | ui32Data2;
-                                       strDataOld = $"0x{ui32Data3:X8} ({ui32Data3})";
+                                       byte[] bytes = (dataOld.SelectMany(BitConverter.GetBytes)).ToArray();
+                                       uint ui32High = (uint)(bytes[4] | bytes[5] << 8 | bytes[6] << 16 | bytes[7] << 24);
+                                       uint ui32Low = (uint)(bytes[0] | bytes[1] << 8 | bytes[2] << 16 | bytes[3] << 24);
+                                       UInt64 ui64Data = (UInt64)ui32High << 32 | ui32Low;
+                                       strDataOld = $"0x{ui64Data:X8} ({ui64Data})";
                                        break;
                                     }
                               }
-                              example.strDataOld = strDataOld;
+                              watcherRecord.strDataOld = strDataOld;
                               }
                            catch (Exception)
                            {
-                              example.strDataOld = "";
+                              watcherRecord.strDataOld = "";
                            }
 
                            bool bData = false;
 
-                           foreach (string i in als)
+                           foreach (string strMatchedIndex in matchedIndices)
                            {
                               try
                               {
-                                 Utils.CRegWatcherRecord exampleTemp = new Utils.CRegWatcherRecord();
+                                 Utils.CRegWatcherRecord keyRecord = new Utils.CRegWatcherRecord();
                                  // Each matched key gets its own copy, because the path rewrites
                                  // below differ per key.
-                                 exampleTemp = (Utils.CRegWatcherRecord)example.Clone();
-                                 int ind2 = int.Parse(i);
-                                 string str = watchedKeyNames[ind2];
-                                 DateTime dtt = lastFlushTimes[ind2];
+                                 keyRecord = (Utils.CRegWatcherRecord)watcherRecord.Clone();
+                                 int keyIndex = int.Parse(strMatchedIndex);
+                                 string keyName = watchedKeyNames[keyIndex];
+                                 DateTime lastFlush = lastFlushTimes[keyIndex];
                                  // For keys shown under HKEY_USERS, hive names in the record path
                                  // are rewritten to their HKEY_USERS form with the current user's
                                  // SID, so the logged path matches the watched key's naming.
-                                 if ((str.CompareTo("HKEY_USERS") == 0) ||
-                                      (str.StartsWith("HKEY_USERS\\" + WindowsIdentity.GetCurrent().User.Value)))
+                                 if ((keyName.CompareTo("HKEY_USERS") == 0) ||
+                                      (keyName.StartsWith("HKEY_USERS\\" + WindowsIdentity.GetCurrent().User.Value)))
                                  {
-                                    exampleTemp.strRegPath = exampleTemp.strRegPath.Replace("HKEY_CURRENT_USER", "HKEY_USERS\\" + WindowsIdentity.GetCurrent().User.Value);
-                                    exampleTemp.strRegPath = exampleTemp.strRegPath.Replace("HKEY_LOCAL_MACHINE\\SOFTWARE", "HKEY_USERS\\SOFTWARE" + WindowsIdentity.GetCurrent().User.Value);
-                                    exampleTemp.strRegPath = exampleTemp.strRegPath.Replace("HKEY_CLASSES_ROOT", "HKEY_USERS\\SOFTWARE\\Classes\\" + WindowsIdentity.GetCurrent().User.Value);
+                                    keyRecord.strRegPath = keyRecord.strRegPath.Replace("HKEY_CURRENT_USER", "HKEY_USERS\\" + WindowsIdentity.GetCurrent().User.Value);
+                                    keyRecord.strRegPath = keyRecord.strRegPath.Replace("HKEY_LOCAL_MACHINE\\SOFTWARE", "HKEY_USERS\\SOFTWARE" + WindowsIdentity.GetCurrent().User.Value);
+                                    keyRecord.strRegPath = keyRecord.strRegPath.Replace("HKEY_CLASSES_ROOT", "HKEY_USERS\\SOFTWARE\\Classes\\" + WindowsIdentity.GetCurrent().User.Value);
                                  }
                                  // Keys named under HKEY_LOCAL_MACHINE get HKEY_CLASSES_ROOT paths
                                  // shown in their HKEY_LOCAL_MACHINE\SOFTWARE\Classes form.
-                                 if (str.StartsWith("HKEY_LOCAL_MACHINE"))
+                                 if (keyName.StartsWith("HKEY_LOCAL_MACHINE"))
                                  {
-                                    exampleTemp.strRegPath = exampleTemp.strRegPath.Replace("HKEY_CLASSES_ROOT\\", "HKEY_LOCAL_MACHINE\\SOFTWARE\\Classes\\");
+                                    keyRecord.strRegPath = keyRecord.strRegPath.Replace("HKEY_CLASSES_ROOT\\", "HKEY_LOCAL_MACHINE\\SOFTWARE\\Classes\\");
                                 }
-                                 pendingRecords[ind2].Add(exampleTemp);
+                                 pendingRecords[keyIndex].Add(keyRecord);
                                  // Records stay buffered while all of these hold: the key has at
                                  // most 1000 of them, its last flush was under 5 minutes ago, and
                                  // it is not the active key or watching is paused. An unpaused
                                  // active key is therefore written on every change.
-                                 if ((pendingRecords[ind2].Count <= RecordLimit) &&
-                                     ((DateTime.Now - dtt).TotalMinutes < FlushMinutes) &&
-                                     ((ind2 != activeKeyIndex) || (bPausedWatching)))
+                                 if ((pendingRecords[keyIndex].Count <= RecordLimit) &&
+                                     ((DateTime.Now - lastFlush).TotalMinutes < FlushMinutes) &&
+                                     ((keyIndex != activeKeyIndex) || (bPausedWatching)))
                                     continue;
-                                 string startUpPath = "";
-                                 startUpPath = Utils.rwLogsPath;
+                                 string logsPath = "";
+                                 logsPath = Utils.rwLogsPath;
                                  // The log file is named after the key's index in the watched
                                  // list, so regchanges_3.dat belongs to the fourth watched key.
                                  // Reordering WatchedSrv.txt moves logs between keys.
-                                 string orjFile = "regchanges_" + i + ".dat";
-                                 if (!Directory.Exists(startUpPath))
+                                 string logFileName = "regchanges_" + strMatchedIndex + ".dat";
+                                 if (!Directory.Exists(logsPath))
                                  {
-                                    Directory.CreateDirectory(startUpPath);
+                                    Directory.CreateDirectory(logsPath);
                                  }
-                                 string tempFile = Path.Combine(startUpPath, orjFile);
-                                 WriteLogData(tempFile, pendingRecords[ind2]);
-                                 pendingRecords[ind2].Clear();
-                                 lastFlushTimes[ind2] = DateTime.Now;
+                                 string logFile = Path.Combine(logsPath, logFileName);
+                                 WriteLogData(logFile, pendingRecords[keyIndex]);
+                                 pendingRecords[keyIndex].Clear();
+                                 lastFlushTimes[keyIndex] = DateTime.Now;
                                  bData = true;
                               }
                               catch (Exception ex)
@@ -856,15 +856,15 @@ namespace RRCsrv.Registry_Watcher
          {
             if (pendingRecords[index].Count == 0)
                continue;
-            string startUpPath = "";
-            startUpPath = Utils.rwLogsPath;
-            string orjFile = "regchanges_" + index.ToString() + ".dat";
-            if (!Directory.Exists(startUpPath))
+            string logsPath = "";
+            logsPath = Utils.rwLogsPath;
+            string logFileName = "regchanges_" + index.ToString() + ".dat";
+            if (!Directory.Exists(logsPath))
             {
-               Directory.CreateDirectory(startUpPath);
+               Directory.CreateDirectory(logsPath);
             }
-            string tempFile = Path.Combine(startUpPath, orjFile);
-            WriteLogData(tempFile, pendingRecords[index]);
+            string logFile = Path.Combine(logsPath, logFileName);
+            WriteLogData(logFile, pendingRecords[index]);
          }
       }
 
@@ -873,7 +873,7 @@ namespace RRCsrv.Registry_Watcher
       /// log-reading mutex. An unreadable log is logged and replaced by only the new records.
       /// newLog is emptied afterwards.
       /// </summary>
-      private void WriteLogData(string orj, List<Utils.CRegWatcherRecord> newLog)
+      private void WriteLogData(string logFile, List<Utils.CRegWatcherRecord> newLog)
       {
          try
          {
@@ -884,7 +884,7 @@ namespace RRCsrv.Registry_Watcher
 
          }
          List<Utils.CRegWatcherRecord> completeLog = null;
-         if (!File.Exists(orj))
+         if (!File.Exists(logFile))
          {
             completeLog = new List<Utils.CRegWatcherRecord>();
          }
@@ -892,10 +892,10 @@ namespace RRCsrv.Registry_Watcher
          {
             try
             {
-               using (FileStream stream = new FileStream(orj, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+               using (FileStream stream = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                {
-                  DataContractSerializer obj_orgillio = new DataContractSerializer(typeof(List<Utils.CRegWatcherRecord>));
-                  completeLog = (List<Utils.CRegWatcherRecord>)obj_orgillio.ReadObject(stream);
+                  DataContractSerializer serializer = new DataContractSerializer(typeof(List<Utils.CRegWatcherRecord>));
+                  completeLog = (List<Utils.CRegWatcherRecord>)serializer.ReadObject(stream);
                }
             }
             catch (Exception ex)
@@ -916,7 +916,7 @@ namespace RRCsrv.Registry_Watcher
          {
             // The file is opened without truncating and cut to the written length afterwards,
             // as the list replacing an unreadable log can be shorter than the old content.
-            using (FileStream stream = new FileStream(orj, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+            using (FileStream stream = new FileStream(logFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
             {
                DataContractSerializer formatter = new DataContractSerializer(completeLog.GetType());
                formatter.WriteObject(stream, completeLog);
