@@ -401,10 +401,9 @@ namespace RRCsrv.Registry_Watcher
                return;
             }
 
-            // With watching off, the loop sleeps 1000 ms per pass, using RecordLimit's value as
-            // the delay.
+            // With watching off, the loop sleeps 1000 ms per pass.
             if(!watchingEnabled)
-               Thread.Sleep(RecordLimit);
+               Thread.Sleep(1000);
             else
             {
                bool bHasNew = false;
@@ -836,9 +835,8 @@ namespace RRCsrv.Registry_Watcher
                }
                else
                {
-                  // With no new record the loop waits 5 ms, FlushMinutes' value used as
-                  // milliseconds, before polling the driver again.
-                  Thread.Sleep(FlushMinutes);
+                  // With no new record the loop waits 5 ms before polling the driver again.
+                  Thread.Sleep(5);
                }
             }
          }
