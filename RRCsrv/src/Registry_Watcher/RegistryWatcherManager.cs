@@ -109,9 +109,7 @@ namespace RRCsrv.Registry_Watcher
          catch {}
          try { WriteAllData(); }
          catch { VSSettings.mutexRegistryWatcherFiles.ReleaseMutex(); throw; }
-         watchedKeyNames = null;
          watchedKeyNames = new List<String>();
-         lastFlushTimes = null;
          lastFlushTimes = new List<DateTime>();
          if (pendingRecords != null)
          {
@@ -224,7 +222,6 @@ namespace RRCsrv.Registry_Watcher
          catch { }
          try { WriteAllData(); }
          catch { VSSettings.mutexRegistryWatcherFiles.ReleaseMutex(); throw; }
-         watchedKeyNames = null;
          watchedKeyNames = new List<String>();
          lastFlushTimes.Clear();
          if (pendingRecords != null)
@@ -438,7 +435,7 @@ namespace RRCsrv.Registry_Watcher
                         // dataNewLen counts bytes including the two-byte UTF-16 terminator, so 2
                         // is subtracted. For example, "RRCY" arrives as 10 bytes and decodes from
                         // the first 8.
-                        var strMarker = System.Text.Encoding.Unicode.GetString(data, 0, (int)dataNewLen - 2).ToString();
+                        var strMarker = System.Text.Encoding.Unicode.GetString(data, 0, (int)dataNewLen - 2);
                         if(strMarker.CompareTo("RRCY") == 0)
                         {
                            try { VSSettings.mutexBackupFile.WaitOne(); }
@@ -772,10 +769,9 @@ namespace RRCsrv.Registry_Watcher
                            {
                               try
                               {
-                                 Utils.CRegWatcherRecord keyRecord = new Utils.CRegWatcherRecord();
                                  // Each matched key gets its own copy, because the path rewrites
                                  // below differ per key.
-                                 keyRecord = (Utils.CRegWatcherRecord)watcherRecord.Clone();
+                                 Utils.CRegWatcherRecord keyRecord = (Utils.CRegWatcherRecord)watcherRecord.Clone();
                                  int keyIndex = int.Parse(strMatchedIndex);
                                  string keyName = watchedKeyNames[keyIndex];
                                  DateTime lastFlush = lastFlushTimes[keyIndex];
@@ -804,8 +800,7 @@ namespace RRCsrv.Registry_Watcher
                                      ((DateTime.Now - lastFlush).TotalMinutes < FlushMinutes) &&
                                      ((keyIndex != activeKeyIndex) || (bPausedWatching)))
                                     continue;
-                                 string logsPath = "";
-                                 logsPath = Utils.rwLogsPath;
+                                 string logsPath = Utils.rwLogsPath;
                                  // The log file is named after the key's index in the watched
                                  // list, so regchanges_3.dat belongs to the fourth watched key.
                                  // Reordering WatchedSrv.txt moves logs between keys.
@@ -854,8 +849,7 @@ namespace RRCsrv.Registry_Watcher
          {
             if (pendingRecords[index].Count == 0)
                continue;
-            string logsPath = "";
-            logsPath = Utils.rwLogsPath;
+            string logsPath = Utils.rwLogsPath;
             string logFileName = "regchanges_" + index.ToString() + ".dat";
             if (!Directory.Exists(logsPath))
             {
