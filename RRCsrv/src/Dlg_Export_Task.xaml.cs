@@ -52,12 +52,12 @@ namespace RRCsrv
             Top = displayRectangle.Height;
             // Every time the window becomes visible it slides in again, including when the worker
             // shows it at the end.
-            this.IsVisibleChanged += Dlg_Modified_On_Startup_IsVisibleChanged;
-            this.Closing += Dlg_Modified_On_Startup_Closing;
-            Loaded += Dlg_Modified_On_Startup_Loaded;
+            this.IsVisibleChanged += Dlg_Export_Task_IsVisibleChanged;
+            this.Closing += Dlg_Export_Task_Closing;
+            Loaded += Dlg_Export_Task_Loaded;
         }
 
-        private void Dlg_Modified_On_Startup_Loaded(object sender, RoutedEventArgs e)
+        private void Dlg_Export_Task_Loaded(object sender, RoutedEventArgs e)
         {
             // Excel interop and file reading run off the UI thread so the window stays responsive.
             // Every UI change below goes through Dispatcher.Invoke.
@@ -119,10 +119,9 @@ namespace RRCsrv
                             // HKLM_Software.xlsx.
                             string strFileName = exportTaskData.strOutputFile
                                 + "\\" + listWatchedKeys[i].strFullPath.Replace('\\', '_') + ".xlsx";
-                            List<Utils.CRegWatcherRecord> records = new List<Utils.CRegWatcherRecord>();
                             // The change log is picked by position. The i-th watched key is read
                             // from regchanges_i.dat, so both lists must stay in the same order.
-                            records = Utils.ReadRegistryChanges(exportTaskData.strInputFile
+                            List<Utils.CRegWatcherRecord> records = Utils.ReadRegistryChanges(exportTaskData.strInputFile
                                 + "\\" + "regchanges_" + i.ToString() + ".dat");
                             numOfRecordsToExport = records.Count;
                             // The counter is reset for each key file, so the bar and text count
@@ -219,7 +218,7 @@ namespace RRCsrv
                         // within the same second stay ordered.
                         worksheet.Cells[numRow, numCol++] = record.dateTime.ToString("MM/dd HH:mm:ss.fff");
                         worksheet.Cells[numRow, numCol++] = record.strProcessName;
-                        worksheet.Cells[numRow, numCol++] = record.processId.ToString() ?? "";
+                        worksheet.Cells[numRow, numCol++] = record.processId.ToString();
                         worksheet.Cells[numRow, numCol++] = record.strEventType;
                         worksheet.Cells[numRow, numCol++] = record.strRegPath;
                         worksheet.Cells[numRow, numCol++] = record.strValueName;
@@ -306,11 +305,11 @@ namespace RRCsrv
             }
             return true;
         }
-        private void Dlg_Modified_On_Startup_Closing(object? sender, CancelEventArgs e)
+        private void Dlg_Export_Task_Closing(object? sender, CancelEventArgs e)
         {
         }
 
-        private void Dlg_Modified_On_Startup_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void Dlg_Export_Task_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (this.IsVisible == true)
             {
