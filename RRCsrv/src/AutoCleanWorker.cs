@@ -44,7 +44,7 @@ namespace RRCsrv
             foreach (AutoCleanItem autoClean in listAutoCleans)
             {
                 DateTime dtLast = autoClean.dtLastRun;
-                if (DateTime.Now < (autoClean.period == RegistryScanner.AutoTaskPeriods.Monthly ? dtLast.AddMonths(1) : dtLast.AddDays(autoClean.period == RegistryScanner.AutoTaskPeriods.Weekly ? 7 : 1)))
+                if (DateTime.Now < (autoClean.period == RegistryScanner.AutoTaskPeriods.atpMonthly ? dtLast.AddMonths(1) : dtLast.AddDays(autoClean.period == RegistryScanner.AutoTaskPeriods.atpWeekly ? 7 : 1)))
                     continue;
 
                 List<RegistryGridItem> listFound = new RegistryScanner { scanMode = autoClean.scanMode }.ScanRegistry();

@@ -179,15 +179,15 @@ namespace RRCsrv
                 // after the backup type.
                 string strPeriod = " - ";
 
-                if (autoBackup.period == RegistryScanner.AutoTaskPeriods.Daily)
+                if (autoBackup.period == RegistryScanner.AutoTaskPeriods.atpDaily)
                 {
                     strPeriod += (string)Application.Current.Resources["Daily"];
                 }
-                if (autoBackup.period == RegistryScanner.AutoTaskPeriods.Weekly)
+                if (autoBackup.period == RegistryScanner.AutoTaskPeriods.atpWeekly)
                 {
                     strPeriod += (string)Application.Current.Resources["Weekly"];
                 }
-                if (autoBackup.period == RegistryScanner.AutoTaskPeriods.Monthly)
+                if (autoBackup.period == RegistryScanner.AutoTaskPeriods.atpMonthly)
                 {
                     strPeriod += (string)Application.Current.Resources["Monthly"];
                 }

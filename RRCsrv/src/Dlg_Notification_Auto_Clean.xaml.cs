@@ -176,15 +176,15 @@ namespace RRCsrv
                 // Unmatched periods leave the suffix as just " - ".
                 string strPeriod = " - ";
 
-                if (autoClean.period == RegistryScanner.AutoTaskPeriods.Daily)
+                if (autoClean.period == RegistryScanner.AutoTaskPeriods.atpDaily)
                 {
                     strPeriod += (string)Application.Current.Resources["Daily"];
                 }
-                if (autoClean.period == RegistryScanner.AutoTaskPeriods.Weekly)
+                if (autoClean.period == RegistryScanner.AutoTaskPeriods.atpWeekly)
                 {
                     strPeriod += (string)Application.Current.Resources["Weekly"];
                 }
-                if (autoClean.period == RegistryScanner.AutoTaskPeriods.Monthly)
+                if (autoClean.period == RegistryScanner.AutoTaskPeriods.atpMonthly)
                 {
                     strPeriod += (string)Application.Current.Resources["Monthly"];
                 }
@@ -193,19 +193,19 @@ namespace RRCsrv
 
                 // Only scan modes 0, 1, 2 and -1 set a label; any other value leaves txtCleanType
                 // empty.
-                if ((int)autoClean.scanMode == 0)
+                if (autoClean.scanMode == RegistryScanner.ScanModes.esmSafe)
                 {
                     txtCleanType.Text = (string)Application.Current.Resources["Safe Scan"] + strPeriod;
                 }
-                else if ((int)autoClean.scanMode == 1)
+                else if (autoClean.scanMode == RegistryScanner.ScanModes.esmModerate)
                 {
                     txtCleanType.Text = (string)Application.Current.Resources["Moderate Scan"] + strPeriod;
                 }
-                else if ((int)autoClean.scanMode == 2)
+                else if (autoClean.scanMode == RegistryScanner.ScanModes.esmAdvanced)
                 {
                     txtCleanType.Text = (string)Application.Current.Resources["Advanced Scan"] + strPeriod;
                 }
-                else if ((int)autoClean.scanMode == -1)
+                else if (autoClean.scanMode == RegistryScanner.ScanModes.esmCustom)
                 {
                     txtCleanType.Text = (string)Application.Current.Resources["Custom Scan"] + strPeriod;
                 }
