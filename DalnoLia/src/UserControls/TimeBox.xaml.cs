@@ -12,11 +12,11 @@ namespace DalnoLia.UserControls
     public partial class TimeBox : UserControl
     {
         /// <summary>
-        /// True when the next digit typed into tbMinutes starts a new two-digit value; reset on
+        /// True when the next digit typed into tbHours starts a new two-digit value; reset on
         /// lost focus.
         /// </summary>
-        private bool _FirstNumber = true;
-        private bool _FirstNumber2 = true;
+        private bool _FirstHoursDigit = true;
+        private bool _FirstMinutesDigit = true;
 
         public TimeBox()
         {
@@ -26,9 +26,9 @@ namespace DalnoLia.UserControls
         /// <summary>
         /// Typing is taken over entirely: every digit is Handled and written by hand. First digit
         /// replaces the text, second appends and clamps, e.g. "3" then "7" gives 37, stored as 23,
-        /// then focus moves to tbSeconds.
+        /// then focus moves to tbMinutes.
         /// </summary>
-        private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        private void tbHours_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             // Rejects any input holding a non-digit, so the later Int32.Parse sees only digits.
             Regex regex = new Regex("[^0-9]+");
@@ -38,25 +38,25 @@ namespace DalnoLia.UserControls
                 return;
             }
 
-            if (_FirstNumber == true)
+            if (_FirstHoursDigit == true)
             {
-                _FirstNumber = false;
-                tbMinutes.Text = e.Text;
+                _FirstHoursDigit = false;
+                tbHours.Text = e.Text;
                 e.Handled = true;
             }
             else
             {
                 // A space skips PreviewTextInput and reaches the box, so it is dropped before the
                 // digit is appended and parsed.
-                tbMinutes.Text = tbMinutes.Text.Trim();
-                tbMinutes.Text += e.Text;
-                _FirstNumber = true;
-                if (Int32.Parse(tbMinutes.Text) > 23)
+                tbHours.Text = tbHours.Text.Trim();
+                tbHours.Text += e.Text;
+                _FirstHoursDigit = true;
+                if (Int32.Parse(tbHours.Text) > 23)
                 {
-                    tbMinutes.Text = "23";
+                    tbHours.Text = "23";
                 }
                 e.Handled = true;
-                tbSeconds.Focus();
+                tbMinutes.Focus();
             }
         }
 
@@ -64,7 +64,7 @@ namespace DalnoLia.UserControls
         /// Same two-digit scheme as the hours box with a 59 cap, but focus stays here after the
         /// second digit.
         /// </summary>
-        private void TextBox_PreviewTextInput_1(object sender, TextCompositionEventArgs e)
+        private void tbMinutes_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             Regex regex = new Regex("[^0-9]+");
             if (regex.IsMatch(e.Text))
@@ -73,92 +73,75 @@ namespace DalnoLia.UserControls
                 return;
             }
 
-            if (_FirstNumber2 == true)
+            if (_FirstMinutesDigit == true)
             {
-                _FirstNumber2 = false;
-                tbSeconds.Text = e.Text;
+                _FirstMinutesDigit = false;
+                tbMinutes.Text = e.Text;
                 e.Handled = true;
             }
             else
             {
-                tbSeconds.Text = tbSeconds.Text.Trim();
-                tbSeconds.Text += e.Text;
-                _FirstNumber2 = true;
-                if (Int32.Parse(tbSeconds.Text) > 59)
+                tbMinutes.Text = tbMinutes.Text.Trim();
+                tbMinutes.Text += e.Text;
+                _FirstMinutesDigit = true;
+                if (Int32.Parse(tbMinutes.Text) > 59)
                 {
-                    tbSeconds.Text = "59";
+                    tbMinutes.Text = "59";
                 }
                 e.Handled = true;
             }
         }
 
         /// <summary>
-        /// Without seconds focus the step goes to tbMinutes, so clicking a button that takes focus
-        /// off tbSeconds sends the step to the hours.
+        /// Without minutes focus the step goes to tbHours, so clicking a button that takes focus
+        /// off tbMinutes sends the step to the hours.
         /// </summary>
-        private void RepeatButton_Click(object sender, RoutedEventArgs e)
+        private void btnUp_Click(object sender, RoutedEventArgs e)
         {
-            if (tbSeconds.IsFocused)
+            if (tbMinutes.IsFocused)
             {
                 try
                 {
-                    int i = Int32.Parse(tbSeconds.Text);
+                    int i = Int32.Parse(tbMinutes.Text);
                     i += 1;
                     // Wraps 59 → 0; hours wrap 23 → 0 below.
                     if (i > 59)
                     {
                         i = 0;
                     }
-                    tbSeconds.Text = i.ToString();
+                    tbMinutes.Text = i.ToString();
                 }
                 catch
                 {
                     // Text Parse cannot read, such as empty, resets to "00".
-                    tbSeconds.Text = "00";
+                    tbMinutes.Text = "00";
                 }
             }
             else
             {
                 try
                 {
-                    int i = Int32.Parse(tbMinutes.Text);
+                    int i = Int32.Parse(tbHours.Text);
                     i += 1;
                     if (i > 23)
                     {
                         i = 0;
                     }
-                    tbMinutes.Text = i.ToString();
+                    tbHours.Text = i.ToString();
                 }
                 catch
                 {
-                    tbMinutes.Text = "00";
+                    tbHours.Text = "00";
                 }
             }
         }
 
         /// <summary>
-        /// Down step mirrors the up one: 0 wraps to 59 for seconds and 23 for hours.
+        /// Down step mirrors the up one: 0 wraps to 59 for minutes and 23 for hours.
         /// </summary>
-        private void RepeatButton_Click_1(object sender, RoutedEventArgs e)
+        private void btnDown_Click(object sender, RoutedEventArgs e)
         {
-            if (tbSeconds.IsFocused)
-            {
-                try
-                {
-                    int i = Int32.Parse(tbSeconds.Text);
-                    i -= 1;
-                    if (i < 0)
-                    {
-                        i = 59;
-                    }
-                    tbSeconds.Text = i.ToString();
-                }
-                catch
-                {
-                    tbSeconds.Text = "00";
-                }
-            }
-            else
+            if (tbMinutes.IsFocused)
             {
                 try
                 {
@@ -166,13 +149,30 @@ namespace DalnoLia.UserControls
                     i -= 1;
                     if (i < 0)
                     {
-                        i = 23;
+                        i = 59;
                     }
                     tbMinutes.Text = i.ToString();
                 }
                 catch
                 {
                     tbMinutes.Text = "00";
+                }
+            }
+            else
+            {
+                try
+                {
+                    int i = Int32.Parse(tbHours.Text);
+                    i -= 1;
+                    if (i < 0)
+                    {
+                        i = 23;
+                    }
+                    tbHours.Text = i.ToString();
+                }
+                catch
+                {
+                    tbHours.Text = "00";
                 }
             }
         }
@@ -195,18 +195,18 @@ namespace DalnoLia.UserControls
         /// Pads to two digits: empty gives "00", "7" gives "07"; re-arms the first-digit state for
         /// the next visit.
         /// </summary>
-        private void tbMinutes_LostFocus(object sender, RoutedEventArgs e)
+        private void tbHours_LostFocus(object sender, RoutedEventArgs e)
         {
-            _FirstNumber = true;
-            if (tbMinutes.Text.Length == 0) tbMinutes.Text = "00";
-            if (tbMinutes.Text.Length == 1) tbMinutes.Text = "0" + tbMinutes.Text;
+            _FirstHoursDigit = true;
+            if (tbHours.Text.Length == 0) tbHours.Text = "00";
+            if (tbHours.Text.Length == 1) tbHours.Text = "0" + tbHours.Text;
         }
 
-        private void tbSeconds_LostFocus(object sender, RoutedEventArgs e)
+        private void tbMinutes_LostFocus(object sender, RoutedEventArgs e)
         {
-            _FirstNumber2 = true;
-            if (tbSeconds.Text.Length == 0) tbSeconds.Text = "00";
-            if (tbSeconds.Text.Length == 1) tbSeconds.Text = "0" + tbSeconds.Text;
+            _FirstMinutesDigit = true;
+            if (tbMinutes.Text.Length == 0) tbMinutes.Text = "00";
+            if (tbMinutes.Text.Length == 1) tbMinutes.Text = "0" + tbMinutes.Text;
         }
     }
 }
