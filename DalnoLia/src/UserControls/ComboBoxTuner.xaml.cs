@@ -44,8 +44,8 @@ namespace DalnoLia.UserControls
         /// </summary>
         public int SelectedIndex
         {
-            get { return ComboBox1.SelectedIndex; }
-            set { ComboBox1.SelectedIndex = value; }
+            get { return comboBox.SelectedIndex; }
+            set { comboBox.SelectedIndex = value; }
         }
 
         public bool bDisabled = false;
@@ -118,7 +118,7 @@ namespace DalnoLia.UserControls
             }
         }
 
-        public bool isLogOutReqired
+        public bool isLogOutRequired
         {
             get { return txtLogOutRequired.Visibility == Visibility.Visible ? true : false; }
             set
@@ -137,10 +137,10 @@ namespace DalnoLia.UserControls
             InitializeComponent();
             foreach (string item in items)
             {
-                ComboBoxItem c1 = new ComboBoxItem();
+                ComboBoxItem comboItem = new ComboBoxItem();
                 // Content resolves from resources when the item is in the tree, not at this line.
-                c1.SetResourceReference(ContentControl.ContentProperty, item);
-                ComboBox1.Items.Add(c1);
+                comboItem.SetResourceReference(ContentControl.ContentProperty, item);
+                comboBox.Items.Add(comboItem);
             }
         }
 
@@ -163,33 +163,33 @@ namespace DalnoLia.UserControls
             border.Child = popupPanel;
             popupPanel.Background = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
 
-            TextBlock text1 = new TextBlock();
-            text1.Margin = new Thickness(10);
-            text1.Padding = new Thickness(5, 2, 5, 2);
-            text1.Text = Caption;
-            text1.Background = null;
-            text1.Foreground = (SolidColorBrush)Application.Current.Resources["colorFG"];
-            text1.MaxWidth = 400;
-            text1.TextWrapping = TextWrapping.Wrap;
-            text1.FontWeight = FontWeights.Bold;
+            TextBlock textCaption = new TextBlock();
+            textCaption.Margin = new Thickness(10);
+            textCaption.Padding = new Thickness(5, 2, 5, 2);
+            textCaption.Text = Caption;
+            textCaption.Background = null;
+            textCaption.Foreground = (SolidColorBrush)Application.Current.Resources["colorFG"];
+            textCaption.MaxWidth = 400;
+            textCaption.TextWrapping = TextWrapping.Wrap;
+            textCaption.FontWeight = FontWeights.Bold;
 
-            TextBlock text2 = new TextBlock();
-            text2.Margin = new Thickness(10,0,10,10);
-            text2.Padding = new Thickness(5, 2, 5, 2);
+            TextBlock textDetail = new TextBlock();
+            textDetail.Margin = new Thickness(10,0,10,10);
+            textDetail.Padding = new Thickness(5, 2, 5, 2);
             // Tag supplies the detail text; with no Tag the pop-up shows only the caption.
-            if (Tag != null) text2.Text = Tag.ToString();
-            text2.Background = null;
-            text2.Foreground = (SolidColorBrush)Application.Current.Resources["colorFG"];
-            text2.MaxWidth = 400;
-            text2.TextWrapping = TextWrapping.Wrap;
+            if (Tag != null) textDetail.Text = Tag.ToString();
+            textDetail.Background = null;
+            textDetail.Foreground = (SolidColorBrush)Application.Current.Resources["colorFG"];
+            textDetail.MaxWidth = 400;
+            textDetail.TextWrapping = TextWrapping.Wrap;
 
             // Close the previous pop-up before replacing the field, else the old one stays open
             // with no reference left to close it.
             if (popup != null) popup.IsOpen = false;
             popup = new Popup();
             popup.AllowsTransparency = true;
-            popupPanel.Children.Add(text1);
-            popupPanel.Children.Add(text2);
+            popupPanel.Children.Add(textCaption);
+            popupPanel.Children.Add(textDetail);
             popup.Child = border;
             popup.PlacementTarget = btn;
             // StaysOpen false closes it on any click outside.
@@ -223,7 +223,7 @@ namespace DalnoLia.UserControls
             btnInfo.BeginAnimation(Border.OpacityProperty, animation);
         }
 
-        private void ComboBox1_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void comboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Re-raise as this control's own bubbling event so parents get one event per row, not
             // the inner ComboBox's.

@@ -54,7 +54,7 @@ namespace DalnoLia.UserControls
 
         public DalnoLia.MainPages.Page_Registry_Tuner.TunerCategories Category;
 
-        private System.Windows.Controls.Primitives.Popup op;
+        private System.Windows.Controls.Primitives.Popup infoPopup;
 
         /// <summary>
         /// Passes straight through to the inner ToggleButton with no backing field; setting it
@@ -65,11 +65,11 @@ namespace DalnoLia.UserControls
         {
             get
             {
-                return ToggleSwitch3.IsChecked.Value;
+                return toggleSwitch.IsChecked.Value;
             }
             set
             {
-                ToggleSwitch3.IsChecked = value;
+                toggleSwitch.IsChecked = value;
             }
         }
 
@@ -138,7 +138,7 @@ namespace DalnoLia.UserControls
             }
         }
 
-        public bool isLogOutReqired
+        public bool isLogOutRequired
         {
             get
             {
@@ -178,23 +178,23 @@ namespace DalnoLia.UserControls
         /// Builds the help popup from scratch on every click: a rounded border holding a vertical
         /// WrapPanel with the header above the body, both capped at 400 wide and wrapped.
         /// </summary>
-        private void btnInfo_MouseDown(object sender, RoutedEventArgs e)
+        private void btnInfo_Click(object sender, RoutedEventArgs e)
         {
-            Button b = sender as Button; if (b == null) return;
+            Button btn = sender as Button; if (btn == null) return;
 
-            Border boder = new Border();
-            boder.CornerRadius = new CornerRadius(7, 7,7,7);
-            boder.BorderThickness = new Thickness(3);
-            boder.Background = (SolidColorBrush)Application.Current.Resources["colorHover"];
-            boder.BorderBrush = (SolidColorBrush)Application.Current.Resources["colorHover"];
+            Border infoBorder = new Border();
+            infoBorder.CornerRadius = new CornerRadius(7, 7,7,7);
+            infoBorder.BorderThickness = new Thickness(3);
+            infoBorder.Background = (SolidColorBrush)Application.Current.Resources["colorHover"];
+            infoBorder.BorderBrush = (SolidColorBrush)Application.Current.Resources["colorHover"];
 
             // Wrap panel
             WrapPanel panel = new WrapPanel();
             panel.Orientation = Orientation.Vertical;
-            boder.Child = panel;
+            infoBorder.Child = panel;
             panel.Background = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
 
-            // setup header borderls
+            // setup header borders
             TextBlock header = new TextBlock();
             header.Margin = new Thickness(10);
             header.Padding = new Thickness(5, 2, 5, 2);
@@ -222,23 +222,23 @@ namespace DalnoLia.UserControls
 
             // Closes the popup from a previous click before the reference is replaced, so only the
             // latest popup stays open.
-            if (op != null)
+            if (infoPopup != null)
             {
-                op.IsOpen = false;
+                infoPopup.IsOpen = false;
             }
 
             // setup popup
-            op = new Popup();
-            op.AllowsTransparency = true;
+            infoPopup = new Popup();
+            infoPopup.AllowsTransparency = true;
 
             panel.Children.Add(header);
             panel.Children.Add(content);
-            op.Child = boder;
+            infoPopup.Child = infoBorder;
             // Anchors the popup to the info button; with no Placement set it opens below it.
-            op.PlacementTarget = b;
+            infoPopup.PlacementTarget = btn;
             // StaysOpen false lets a click outside the popup close it without further code.
-            op.StaysOpen = false;
-            op.IsOpen = true;
+            infoPopup.StaysOpen = false;
+            infoPopup.IsOpen = true;
 
             // Marks the routed Click handled so ancestors listening for button clicks don't also
             // react to the info button.
@@ -251,12 +251,12 @@ namespace DalnoLia.UserControls
         /// </summary>
         private void UserControl_MouseEnter(object sender, MouseEventArgs e)
         {
-            System.Windows.Media.Animation.DoubleAnimation da = new System.Windows.Media.Animation.DoubleAnimation();
-            da.From = 0;
-            da.To = 1;
-            da.Duration = TimeSpan.FromSeconds(0.2);
+            System.Windows.Media.Animation.DoubleAnimation animation = new System.Windows.Media.Animation.DoubleAnimation();
+            animation.From = 0;
+            animation.To = 1;
+            animation.Duration = TimeSpan.FromSeconds(0.2);
 
-            btnInfo.BeginAnimation(UserControl.OpacityProperty, da);
+            btnInfo.BeginAnimation(UserControl.OpacityProperty, animation);
         }
 
         /// <summary>
@@ -265,11 +265,11 @@ namespace DalnoLia.UserControls
         /// </summary>
         private void UserControl_MouseLeave(object sender, MouseEventArgs e)
         {
-            System.Windows.Media.Animation.DoubleAnimation da = new System.Windows.Media.Animation.DoubleAnimation();
-            da.From = 1;
-            da.To = 0;
-            da.Duration = TimeSpan.FromSeconds(0.2);
-            btnInfo.BeginAnimation(UserControl.OpacityProperty, da);
+            System.Windows.Media.Animation.DoubleAnimation animation = new System.Windows.Media.Animation.DoubleAnimation();
+            animation.From = 1;
+            animation.To = 0;
+            animation.Duration = TimeSpan.FromSeconds(0.2);
+            btnInfo.BeginAnimation(UserControl.OpacityProperty, animation);
         }
     }
 }
