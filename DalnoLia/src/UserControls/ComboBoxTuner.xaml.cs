@@ -76,7 +76,7 @@ namespace DalnoLia.UserControls
         /// </summary>
         public bool isSetByDorrilix
         {
-            get { return txtByDorrilix.Visibility == Visibility.Visible ? true : false; }
+            get { return txtByDorrilix.Visibility == Visibility.Visible; }
             set
             {
                 if (value) txtByDorrilix.Visibility = Visibility.Visible;
@@ -86,7 +86,7 @@ namespace DalnoLia.UserControls
 
         public bool isRestartRequired
         {
-            get { return txtRestartRequired.Visibility == Visibility.Visible ? true : false; }
+            get { return txtRestartRequired.Visibility == Visibility.Visible; }
             set
             {
                 if (value) txtRestartRequired.Visibility = Visibility.Visible;
@@ -96,7 +96,7 @@ namespace DalnoLia.UserControls
 
         public bool isRestartPCRequired
         {
-            get { return txtRestartPCRequired.Visibility == Visibility.Visible ? true : false; }
+            get { return txtRestartPCRequired.Visibility == Visibility.Visible; }
             set
             {
                 if (value) txtRestartPCRequired.Visibility = Visibility.Visible;
@@ -110,7 +110,7 @@ namespace DalnoLia.UserControls
         /// </summary>
         public bool isRestartExplorerRequired
         {
-            get { return txtRestartRequired.Visibility == Visibility.Visible ? true : false; }
+            get { return txtRestartRequired.Visibility == Visibility.Visible; }
             set
             {
                 if (value) txtRestartRequired.Visibility = Visibility.Visible;
@@ -120,7 +120,7 @@ namespace DalnoLia.UserControls
 
         public bool isLogOutRequired
         {
-            get { return txtLogOutRequired.Visibility == Visibility.Visible ? true : false; }
+            get { return txtLogOutRequired.Visibility == Visibility.Visible; }
             set
             {
                 if (value) txtLogOutRequired.Visibility = Visibility.Visible;
