@@ -162,10 +162,7 @@ public class App : Application
 				catch
 				{
 					MessageBox.Show(((Exception)args.ExceptionObject).Message, "Dorrilix Registry Cleaner");
-					Exception ex = (Exception)args.ExceptionObject;
-					LogError(ex);
-					// prevent crash
-					Environment.Exit(0);
+					LogError((Exception)args.ExceptionObject);
 
 					//make sure we are not leaving a background process
 					Environment.Exit(0);
@@ -240,10 +237,9 @@ public class App : Application
 				catch { }
 				File.Delete(filenameFull);
 			}
-			using (StreamWriter sr = new(filenameFull))
+			using (StreamWriter sw = new(filenameFull))
 			{
-				sr.Flush();
-				sr.Write(error);
+				sw.Write(error);
 			}
 			System.Windows.MessageBox.Show(ex.Message + "\n\nMore details are written in : " + filenameFull, "Dorrilix Registry Cleaner");
 		}
