@@ -52,7 +52,6 @@ namespace DalnoLia.MainPages
                 out nAllUsers,
                 0);
 
-
             // All-users mode is restored only if the saved setting is 1 and activation is
             // confirmed, so a stored choice cannot turn on the paid mode without a licence.
             if (nAllUsers == 1 && Utils.Utils.bIsActivated)
@@ -156,8 +155,6 @@ namespace DalnoLia.MainPages
 
         private void cmd_Clean_Registry_Click(object sender, RoutedEventArgs a)
         {
-
-
             // Check if backup path is specified ...
             String sBackupPath;
             VSSettings.VSGetSettings("Backup\\", "BackupPath", out sBackupPath, VSSettings.DEF_BACKUP_PATH);
@@ -188,19 +185,17 @@ namespace DalnoLia.MainPages
             // Check how many are selected ...
             int nSelectedCount = 0;
             // Only RegistryGridItem entries are counted; other rows in the grid are skipped.
-            foreach (Object itemAux in pageParent.ctrlGrid.Items)
+            foreach (Object gridRow in pageParent.ctrlGrid.Items)
             {
-                if (itemAux is Utils.Utils.RegistryGridItem)
+                if (gridRow is Utils.Utils.RegistryGridItem)
                 {
-                    Utils.Utils.RegistryGridItem objectAux = (Utils.Utils.RegistryGridItem)itemAux;
-                    if (objectAux.bChecked)
+                    Utils.Utils.RegistryGridItem gridItem = (Utils.Utils.RegistryGridItem)gridRow;
+                    if (gridItem.bChecked)
                     {
                         ++nSelectedCount;
                     }
                 }
             }
-
-
 
             Dlg_Pre_Delete w = new Dlg_Pre_Delete(nSelectedCount, false);
             w.Owner = Application.Current.MainWindow;
@@ -219,7 +214,6 @@ namespace DalnoLia.MainPages
                 Keyboard.ClearFocus();
                 Keyboard.Focus(Application.Current.MainWindow);
             }
-
 
             if (bRet == true)
             {
@@ -257,12 +251,12 @@ namespace DalnoLia.MainPages
             imgSingleUser.Tag = "False";
             txtUsers.Text = (String)Application.Current.Resources["Scan all Windows accounts"];
 
-            DropShadowEffect objectShadow = new DropShadowEffect();
-            objectShadow.Color = (Color)Application.Current.Resources["colorIconPressed"];
-            objectShadow.Opacity = 500;
-            objectShadow.BlurRadius = 30;
-            objectShadow.ShadowDepth = 0;
-            imgScanAllUsers.Effect = objectShadow;
+            DropShadowEffect shadow = new DropShadowEffect();
+            shadow.Color = (Color)Application.Current.Resources["colorIconPressed"];
+            shadow.Opacity = 500;
+            shadow.BlurRadius = 30;
+            shadow.ShadowDepth = 0;
+            imgScanAllUsers.Effect = shadow;
             imgSingleUser.Effect = null;
         }
 
@@ -274,12 +268,12 @@ namespace DalnoLia.MainPages
 
             // The shadow is built fresh on each click and is not shared between the two icons, so
             // each can have its Effect cleared without touching the other.
-            DropShadowEffect objectShadow = new DropShadowEffect();
-            objectShadow.Color = (Color)Application.Current.Resources["colorIconPressed"];
-            objectShadow.Opacity = 500;
-            objectShadow.BlurRadius = 30;
-            objectShadow.ShadowDepth = 0;
-            imgSingleUser.Effect = objectShadow;
+            DropShadowEffect shadow = new DropShadowEffect();
+            shadow.Color = (Color)Application.Current.Resources["colorIconPressed"];
+            shadow.Opacity = 500;
+            shadow.BlurRadius = 30;
+            shadow.ShadowDepth = 0;
+            imgSingleUser.Effect = shadow;
             // Without PRO the all-users icon keeps the blur set by CheckProActivation, so it is
             // cleared only when PRO is active.
             if (Utils.Utils.IsPROactivated == true)
@@ -325,9 +319,7 @@ namespace DalnoLia.MainPages
         /// </summary>
         private void cmd_ScanAgain(object sender, RoutedEventArgs a)
         {
-
             pageParent.btnScanAgain_Click(null, null);
-
         }
     }
 }
