@@ -14,7 +14,7 @@ namespace DalnoLia.Utils
         public static string logDir = "";
         public static string logFile = "";
         private static DateTime startTime = DateTime.Now;
-        private static Queue<Log> vLogs = new Queue<Log>();
+        private static Queue<Log> logQueue = new Queue<Log>();
         public static Utils.LogLevel nLogLevel = Utils.LogLevel.LogOnlyErrors;
 
         public bool bStop;
@@ -24,10 +24,10 @@ namespace DalnoLia.Utils
         private Logger()
         {
             // Запускаємо записувач
-            Thread _Writer = new Thread(Run);
+            Thread writer = new Thread(Run);
             // The writer starts before logDir and logFile are set. The first write is at least 500
             // ms away, which leaves time for them to be assigned.
-            _Writer.Start();
+            writer.Start();
             if (!Directory.Exists(Utils.appDirPath))
                 Directory.CreateDirectory(Utils.appDirPath);
 
@@ -44,24 +44,24 @@ namespace DalnoLia.Utils
                 if (mInstance == null)
                 {
                     mInstance = new Logger();
-                    if (vLogs == null)
-                        vLogs = new Queue<Log>();
+                    if (logQueue == null)
+                        logQueue = new Queue<Log>();
                 }
                 return mInstance;
             }
         }
 
-        public void Write(string message, Utils.LogLevel lvl)
+        public void Write(string message, Utils.LogLevel level)
         {
             // Levels below nLogLevel are dropped before a Log is built, so skipped messages cost
             // no timestamp.
-            if (lvl < nLogLevel)
+            if (level < nLogLevel)
                 return;
             // дадамо записи
-            lock (vLogs)
+            lock (logQueue)
             {
                 Log log = new Log(message);
-                vLogs.Enqueue(log);
+                logQueue.Enqueue(log);
             }
         }
         /// <summary>
@@ -79,12 +79,12 @@ namespace DalnoLia.Utils
                     {
                         // Count is read outside the lock. Only this thread dequeues, so the queue
                         // cannot empty between the check and Dequeue.
-                        while (vLogs.Count > 0)
+                        while (logQueue.Count > 0)
                         {
                             Log log;
-                            lock (vLogs)
+                            lock (logQueue)
                             {
-                                log = vLogs.Dequeue();
+                                log = logQueue.Dequeue();
                             }
                             // logDir is used as given with no separator added, so the path is only
                             // right if Utils.appDirPath ends with one.
@@ -136,9 +136,9 @@ namespace DalnoLia.Utils
         /// </summary>
         private void WriteToFormatedFile()
         {
-            while (vLogs.Count > 0)
+            while (logQueue.Count > 0)
             {
-                Log log = vLogs.Dequeue();
+                Log log = logQueue.Dequeue();
                 // Файл з повним шляга
                 using (FileStream fs = File.Open(logDir + log.LogDate + "_" + logFile, FileMode.OpenOrCreate, FileAccess.Write))
                 using (StreamWriter sw = new StreamWriter(fs))
@@ -149,17 +149,17 @@ namespace DalnoLia.Utils
             }
         }
 
-        public static void WriteToConsole(string Text, ConsoleColor color = ConsoleColor.White)
+        public static void WriteToConsole(string text, ConsoleColor color = ConsoleColor.White)
         {
             try
             {
                 Console.Write(DateTime.Now.ToString("[HH:mm:ss.fff]   "));
                 Console.ForegroundColor = color;
                 // Null characters are removed so they do not reach the console.
-                Console.WriteLine(Text.Replace("\0",""));
+                Console.WriteLine(text.Replace("\0",""));
                 Console.ResetColor();
             }
-            catch (Exception exc) { }
+            catch (Exception) { }
         }
     }
     public class Log
@@ -207,7 +207,7 @@ namespace DalnoLia.Utils
             LogDate = Utils.GetDateString(DateTime.Now);
             // The managed thread id is kept so that entries queued from different threads can be
             // told apart in the file.
-            LogTime = DateTime.Now.ToString("HH:mm:ss.fff") + $" [{Thread.CurrentThread.ManagedThreadId.ToString()}]";
+            LogTime = DateTime.Now.ToString("HH:mm:ss.fff") + $" [{Thread.CurrentThread.ManagedThreadId}]";
         }
     }
 }
