@@ -426,23 +426,23 @@ namespace DalnoLia
                 ctrlTree.ItemsSource = null;
             }
 
-            string[] arraySplit = strPath.Split('\\');
+            string[] pathLevels = strPath.Split('\\');
             root.IsExpanded = true;
-            var tmpNode = root;
+            var curNode = root;
 
             // Level 0 is the root name, so matching starts at 1; for
             // "HKEY_CURRENT_USER\Software\X" the walk matches "Software" and then "X", ignoring
             // case.
-            for (int nCurLevel = 1; nCurLevel < arraySplit.Length; nCurLevel++)
+            for (int nCurLevel = 1; nCurLevel < pathLevels.Length; nCurLevel++)
             {
-                foreach (TreeNode item in tmpNode.Children)
+                foreach (TreeNode item in curNode.Children)
                 {
-                    if (item.Name.ToLower().CompareTo(arraySplit[nCurLevel].ToLower()) == 0)
+                    if (item.Name.ToLower().CompareTo(pathLevels[nCurLevel].ToLower()) == 0)
                     {
                         // Expanding the match triggers Load, so its Children are filled before the
                         // next level is searched; non-matching siblings are collapsed.
                         item.IsExpanded = true;
-                        tmpNode = item;
+                        curNode = item;
                     }
                     else
                     {
@@ -451,16 +451,16 @@ namespace DalnoLia
                 }
             }
 
-            // When a segment has no match, tmpNode stays at the last matched node and later
+            // When a segment has no match, curNode stays at the last matched node and later
             // segments are sought among its children, so the deepest node found is what gets
             // selected.
-            tmpNode.IsSelected = true;
+            curNode.IsSelected = true;
             if (ctrlTree != null)
             {
                 ctrlTree.ItemsSource = listTreeNodes;
                 // Searches from the TreeView itself, using the node's own full path to prune
                 // branches.
-                TreeViewItem foundItem = GetTreeViewItem(ctrlTree, tmpNode, tmpNode.strFullPath);
+                TreeViewItem foundItem = GetTreeViewItem(ctrlTree, curNode, curNode.strFullPath);
 
                 // Display the found item in tree view
                 if (foundItem != null)
@@ -476,7 +476,7 @@ namespace DalnoLia
                 Mouse.SetCursor(Cursors.Arrow);
             }
 
-            return tmpNode;
+            return curNode;
         }
 
         /// <summary>

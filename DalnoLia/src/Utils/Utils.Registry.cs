@@ -19,7 +19,7 @@ namespace DalnoLia.CompletedOperations
         {
             if (listOperations.Count == 0) return;
             var dt = DateTime.Now;
-            var bm = new Utils.Utils.BackupGridItem
+            var backup = new Utils.Utils.BackupGridItem
             {
                 strName = strName,
                 strNote = strNote,
@@ -33,9 +33,9 @@ namespace DalnoLia.CompletedOperations
                 strTypeResName = "Partial",
                 listCompletedOperations = new(listOperations)
             };
-            bm.VerifyStringsForXML();
+            backup.VerifyStringsForXML();
             var list = Utils.Utils.LoadBackups(null);
-            list.Add(bm);
+            list.Add(backup);
             Utils.Utils.SaveBackups(list);
             listOperations.Clear();
         }

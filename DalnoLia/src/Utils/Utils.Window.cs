@@ -163,12 +163,12 @@ namespace DalnoLia.Utils
         {
             try
             {
-                using var sr = new System.Management.ManagementClass(@"\\.\root\default", "SystemRestore", null);
-                var args = sr.GetMethodParameters("CreateRestorePoint");
+                using var systemRestore = new System.Management.ManagementClass(@"\\.\root\default", "SystemRestore", null);
+                var args = systemRestore.GetMethodParameters("CreateRestorePoint");
                 args["Description"] = description;
                 args["RestorePointType"] = 12;
                 args["EventType"] = 100;
-                return (uint)sr.InvokeMethod("CreateRestorePoint", args, null)["ReturnValue"] == 0;
+                return (uint)systemRestore.InvokeMethod("CreateRestorePoint", args, null)["ReturnValue"] == 0;
             }
             catch { return false; }
         }
