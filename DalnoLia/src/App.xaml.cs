@@ -49,7 +49,7 @@ public class App : Application
 		//in case the user selected a language, that is no longer available
 		//set the default language English
 		VSSettings.InitSettings();
-		string language = VSSettings.DEF_LANGUAGE;
+		string language;
 		ResourceDictionary dic = new();
 		dic.Source = new Uri(@"..\Res\Langs\English.xaml", UriKind.Relative);
 		Application.Current.Resources.MergedDictionaries.Add(dic);
@@ -57,8 +57,7 @@ public class App : Application
 		Utils.Utils.SetLanguageDictionary(language);
 
 		//prevent multiple application instances running
-		bool createdNew;
-		mutexAppInstances = new Mutex(true, "DalnoLia", out createdNew);
+		mutexAppInstances = new Mutex(true, "DalnoLia", out bool createdNew);
 		if (!createdNew)
 		{
 			closed = true;
@@ -224,9 +223,8 @@ public class App : Application
 
 		try
 		{
-			string filename = "lastError.txt";
 			string filenameFull = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
-				filename);
+				"lastError.txt");
 			if (File.Exists(filenameFull))
 			{
 				try
