@@ -322,15 +322,15 @@ namespace DalnoLia
                 }
 
                 // Quit if the TreeViewItem has been collapsed
-                if (container is TreeViewItem)
+                if (container is TreeViewItem treeViewItem)
                 {
                     // At this step, TreeNode has only one element to "make it appear expandable"
-                    if (((TreeViewItem)container).IsExpanded == false)
+                    if (treeViewItem.IsExpanded == false)
                     {
                         return null;
                     }
 
-                    var treeNode = ((TreeViewItem)container).DataContext as TreeNode;
+                    var treeNode = treeViewItem.DataContext as TreeNode;
                     if (treeNode != null)
                     {
                         // When IsExpanded == true, we call Load which updates the Children
@@ -540,7 +540,7 @@ namespace DalnoLia
         {
             TreeViewItem item = (TreeViewItem)value;
             ItemsControl parent = ItemsControl.ItemsControlFromItemContainer(item);
-            TreeNode node = ((TreeNode)item.DataContext);
+            TreeNode node = (TreeNode)item.DataContext;
             // Leaf nodes and placeholders count as loaded here, while nodes still waiting on Load
             // fall through to the last-item test below.
             if (node != null && node.bIsLoaded == true && node.Children != null)
