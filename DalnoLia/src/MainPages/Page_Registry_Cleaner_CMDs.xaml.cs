@@ -187,9 +187,8 @@ namespace DalnoLia.MainPages
             // Only RegistryGridItem entries are counted; other rows in the grid are skipped.
             foreach (Object gridRow in pageParent.ctrlGrid.Items)
             {
-                if (gridRow is Utils.Utils.RegistryGridItem)
+                if (gridRow is Utils.Utils.RegistryGridItem gridItem)
                 {
-                    Utils.Utils.RegistryGridItem gridItem = (Utils.Utils.RegistryGridItem)gridRow;
                     if (gridItem.bChecked)
                     {
                         ++nSelectedCount;
