@@ -49,7 +49,7 @@ public class App : Application
 		//in case the user selected a language, that is no longer available
 		//set the default language English
 		VSSettings.InitSettings();
-		string language = VSSettings.DEF_LANGUAGE;
+		string language;
 		ResourceDictionary dic = new();
 		dic.Source = new Uri(@"..\Res\Langs\English.xaml", UriKind.Relative);
 		Application.Current.Resources.MergedDictionaries.Add(dic);
@@ -57,8 +57,7 @@ public class App : Application
 		Utils.Utils.SetLanguageDictionary(language);
 
 		//prevent multiple application instances running
-		bool createdNew;
-		mutexAppInstances = new Mutex(true, "DalnoLia", out createdNew);
+		mutexAppInstances = new Mutex(true, "DalnoLia", out bool createdNew);
 		if (!createdNew)
 		{
 			closed = true;
@@ -162,10 +161,7 @@ public class App : Application
 				catch
 				{
 					MessageBox.Show(((Exception)args.ExceptionObject).Message, "Dorrilix Registry Cleaner");
-					Exception ex = (Exception)args.ExceptionObject;
-					LogError(ex);
-					// prevent crash
-					Environment.Exit(0);
+					LogError((Exception)args.ExceptionObject);
 
 					//make sure we are not leaving a background process
 					Environment.Exit(0);
@@ -227,9 +223,8 @@ public class App : Application
 
 		try
 		{
-			string filename = "lastError.txt";
 			string filenameFull = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
-				filename);
+				"lastError.txt");
 			if (File.Exists(filenameFull))
 			{
 				try
@@ -240,10 +235,9 @@ public class App : Application
 				catch { }
 				File.Delete(filenameFull);
 			}
-			using (StreamWriter sr = new(filenameFull))
+			using (StreamWriter sw = new(filenameFull))
 			{
-				sr.Flush();
-				sr.Write(error);
+				sw.Write(error);
 			}
 			System.Windows.MessageBox.Show(ex.Message + "\n\nMore details are written in : " + filenameFull, "Dorrilix Registry Cleaner");
 		}
