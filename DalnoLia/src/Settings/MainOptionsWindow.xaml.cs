@@ -41,9 +41,9 @@ namespace DalnoLia.Settings
         /// Screen mouse position and window Top/Left captured when a drag starts; each move is
         /// computed as an offset from these.
         /// </summary>
-        System.Drawing.Point dragP = new System.Drawing.Point();
-        double MainTop = 0;
-        double MainLeft = 0;
+        System.Drawing.Point dragStartMousePos = new System.Drawing.Point();
+        double dragStartTop = 0;
+        double dragStartLeft = 0;
 
         public MainOptionsWindow()
         {
@@ -128,9 +128,9 @@ namespace DalnoLia.Settings
             // them before closing.
             VSSettings.VSGetSettings(@"General\", "Theme", out theme, VSSettings.DEF_THEME);
             Utils.Utils.SetTheme(theme);
-            long fonts;
-            VSSettings.VSGetSettings(@"General\", "Font Size", out fonts, VSSettings.DEF_FONT_SIZE);
-            Utils.Utils.SetFontSize(fonts);
+            long fontSize;
+            VSSettings.VSGetSettings(@"General\", "Font Size", out fontSize, VSSettings.DEF_FONT_SIZE);
+            Utils.Utils.SetFontSize(fontSize);
             // Setting DialogResult throws if the window was not opened with ShowDialog; the
             // finally still closes it in that case.
             try
@@ -168,7 +168,7 @@ namespace DalnoLia.Settings
         /// Bound to the minimize command; minimizes this window and also minimizes the main window
         /// through its own status-saving method.
         /// </summary>
-        private void CommandBinding_Executed_Close(object sender, ExecutedRoutedEventArgs e)
+        private void CommandBinding_Executed_Minimize(object sender, ExecutedRoutedEventArgs e)
         {
             SystemCommands.MinimizeWindow(this);
             if (Application.Current.MainWindow is MainWindow mm)
@@ -187,7 +187,7 @@ namespace DalnoLia.Settings
             SystemCommands.RestoreWindow(this);
         }
 
-        private void CommandBinding_Executed(object sender, ExecutedRoutedEventArgs e)
+        private void CommandBinding_Executed_Close(object sender, ExecutedRoutedEventArgs e)
         {
             SystemCommands.CloseWindow(this);
         }
@@ -226,9 +226,9 @@ namespace DalnoLia.Settings
             UIElement target = sender as UIElement;
             if (target == null) return;
             //capture mous position
-            dragP = System.Windows.Forms.Control.MousePosition;
-            MainTop = this.Top;
-            MainLeft = this.Left;
+            dragStartMousePos = System.Windows.Forms.Control.MousePosition;
+            dragStartTop = this.Top;
+            dragStartLeft = this.Left;
 
             // Capturing the mouse keeps MouseMove arriving even when the cursor leaves the title
             // bar during a fast drag.
@@ -251,24 +251,24 @@ namespace DalnoLia.Settings
             }
             //move
             System.Drawing.Point absoluteMousePos = System.Windows.Forms.Control.MousePosition;
-            int movedX = absoluteMousePos.X - dragP.X;
-            int movedY = absoluteMousePos.Y - dragP.Y;
+            int movedX = absoluteMousePos.X - dragStartMousePos.X;
+            int movedY = absoluteMousePos.Y - dragStartMousePos.Y;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
             movedX = (int)(movedX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
             movedY = (int)(movedY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
-            this.Left = MainLeft + movedX;
+            this.Left = dragStartLeft + movedX;
 
             // Keeps the top edge above the bottom of the work area; e.g. with height 1040, start
             // Top 900 and a 200 move, 1100 is not below 1030, so Top becomes 1030.
-            if (MainTop + movedY < SystemParameters.WorkArea.Height - 10) this.Top = MainTop + movedY;
+            if (dragStartTop + movedY < SystemParameters.WorkArea.Height - 10) this.Top = dragStartTop + movedY;
             else this.Top = SystemParameters.WorkArea.Height - 10;
 
             // Only when the work area starts below the screen top (such as a taskbar at the top)
             // is Top held at least 5 below that edge.
             if (SystemParameters.WorkArea.Top > 0)
             {
-                if (MainTop + movedY < (SystemParameters.WorkArea.Top + 5)) this.Top = SystemParameters.WorkArea.Top + 5;
+                if (dragStartTop + movedY < (SystemParameters.WorkArea.Top + 5)) this.Top = SystemParameters.WorkArea.Top + 5;
             }
         }
 
@@ -294,29 +294,27 @@ namespace DalnoLia.Settings
             path += DateTime.Now.Ticks.ToString() + @"\";
             Directory.CreateDirectory(path);
 
-            string ExlFilePath = Utils.Utils.appDirPath + @"exludeList.dat";
-            string InlFilePath = Utils.Utils.appDirPath + @"includeList.dat";
+            string excludeListPath = Utils.Utils.appDirPath + @"exludeList.dat";
+            string includeListPath = Utils.Utils.appDirPath + @"includeList.dat";
 
-            var rrc = new Dlg_Please_Wait("");
+            var dlgPleaseWait = new Dlg_Please_Wait("");
             Application.Current.MainWindow.Effect = new System.Windows.Media.Effects.BlurEffect();
-            rrc.Owner = this;
+            dlgPleaseWait.Owner = this;
             // Blurring both windows and disabling hit testing blocks input until the wait dialog
-            // closes and Parent_Closed_a undoes it.
+            // closes and ExportWaitDialog_Closed undoes it.
             IsHitTestVisible = false;
             Effect = new System.Windows.Media.Effects.BlurEffect();
-            rrc.Show();
-            rrc.Closed += Parent_Closed_a;
-
-            //add
+            dlgPleaseWait.Show();
+            dlgPleaseWait.Closed += ExportWaitDialog_Closed;
 
             Utils.Utils.ExportRegistryKey(@"HKEY_CURRENT_USER\SOFTWARE\VS Dorrilix Group\Dorrilix Registry Cleaner", path + "rrc_reg");
 
             // List files are included only if they exist, so an archive may hold just the registry
             // file.
-            if (File.Exists(ExlFilePath))
-                File.Copy(ExlFilePath, path + @"exludeList.dat", true);
-            if (File.Exists(InlFilePath))
-                File.Copy(InlFilePath, path + @"includeList.dat", true);
+            if (File.Exists(excludeListPath))
+                File.Copy(excludeListPath, path + @"exludeList.dat", true);
+            if (File.Exists(includeListPath))
+                File.Copy(includeListPath, path + @"includeList.dat", true);
 
             // ZipFile.CreateFromDirectory throws if the target file already exists, so an existing
             // file is removed first.
@@ -325,14 +323,14 @@ namespace DalnoLia.Settings
 
             ZipFile.CreateFromDirectory(path, strPath);
             Utils.Utils.VSDeleteDirectory(path, true);
-            rrc.Finish("", 0, "", "success.png");
+            dlgPleaseWait.Finish("", 0, "", "success.png");
         }
 
         /// <summary>
         /// Runs when the wait dialog closes; removes the blur and re-enables input set up by
         /// export.
         /// </summary>
-        private void Parent_Closed_a(object? sender, EventArgs e)
+        private void ExportWaitDialog_Closed(object? sender, EventArgs e)
         {
             if (Application.Current != null)
                 Application.Current.MainWindow.Effect = null;
@@ -342,7 +340,7 @@ namespace DalnoLia.Settings
         }
 
         //import settings
-        private void btnImporttAll_Click(object sender, RoutedEventArgs e)
+        private void btnImportAll_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog openFile = new OpenFileDialog();
             openFile.InitialDirectory = Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
@@ -358,16 +356,16 @@ namespace DalnoLia.Settings
             path += DateTime.Now.Ticks.ToString() + @"\";
             Directory.CreateDirectory(path);
 
-            string ExlFilePath = Utils.Utils.appDirPath + @"exludeList.dat";
-            string InlFilePath = Utils.Utils.appDirPath + @"includeList.dat";
+            string excludeListPath = Utils.Utils.appDirPath + @"exludeList.dat";
+            string includeListPath = Utils.Utils.appDirPath + @"includeList.dat";
             
-            var rrc = new Dlg_Please_Wait("");
+            var dlgPleaseWait = new Dlg_Please_Wait("");
             Application.Current.MainWindow.Effect = new System.Windows.Media.Effects.BlurEffect();
-            rrc.Owner = this;
+            dlgPleaseWait.Owner = this;
             IsHitTestVisible = false;
             Effect = new System.Windows.Media.Effects.BlurEffect();
-            rrc.Show();
-            rrc.Closed += Parent_Closed_i;
+            dlgPleaseWait.Show();
+            dlgPleaseWait.Closed += ImportWaitDialog_Closed;
 
             // The archive is expected to hold the registry file named rrc_reg at its root, as
             // export writes it.
@@ -396,23 +394,23 @@ namespace DalnoLia.Settings
             // A list missing from the archive causes the local list to be deleted, so local lists
             // end up matching the archive; File.Delete does not throw when the file is absent.
             if (File.Exists(path + @"exludeList.dat"))
-                File.Copy(path + @"exludeList.dat", ExlFilePath, true);
+                File.Copy(path + @"exludeList.dat", excludeListPath, true);
             else
-                File.Delete(ExlFilePath);
+                File.Delete(excludeListPath);
             if (File.Exists(path + @"includeList.dat"))
-                File.Copy(path + @"includeList.dat", InlFilePath, true);
+                File.Copy(path + @"includeList.dat", includeListPath, true);
             else
-                File.Delete(InlFilePath);
+                File.Delete(includeListPath);
 
             Utils.Utils.VSDeleteDirectory(path, true);
-            rrc.Finish("Settings imported! Dorrilix Registry Cleaner will restart to apply them!", 0, "", "success.png");
+            dlgPleaseWait.Finish("Settings imported! Dorrilix Registry Cleaner will restart to apply them!", 0, "", "success.png");
         }
 
         /// <summary>
         /// Runs when the import wait dialog closes; besides undoing the blur, it closes this window
         /// if owned and restarts the application.
         /// </summary>
-        private void Parent_Closed_i(object? sender, EventArgs e)
+        private void ImportWaitDialog_Closed(object? sender, EventArgs e)
         {
             if (Application.Current != null)
                 Application.Current.MainWindow.Effect = null;
