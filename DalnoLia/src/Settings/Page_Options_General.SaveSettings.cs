@@ -50,7 +50,7 @@ namespace DalnoLia.Settings
             if (cbAutoUpdate.IsChecked == true) VSSettings.VSSetSettings("General\\", "Auto update", 1);
             else VSSettings.VSSetSettings("General\\", "Auto update", 0);
 
-            if (cbSkipWarnnings.IsChecked == true) VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 1);
+            if (cbSkipWarnings.IsChecked == true) VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 1);
             else VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 0);
 
             long tmp_val;

@@ -41,7 +41,7 @@ namespace DalnoLia.Settings
         /// Set on the first Loaded event so later ones skip the body, which would otherwise reset
         /// every control to its stored value and discard unsaved edits.
         /// </summary>
-        bool                _reload = false;
+        bool                _loaded = false;
 		/// <summary>
 		/// The language name selected after loading; SaveSettings compares the saved selection
 		/// against it to report a language change.
@@ -55,7 +55,7 @@ namespace DalnoLia.Settings
 
         private void Page_Options_General_Load(object sender, RoutedEventArgs e)
         {
-            if(_reload)
+            if(_loaded)
             {
                 if(ErrorsInOptions.Instance.HasErrors)
                 {
@@ -69,7 +69,7 @@ namespace DalnoLia.Settings
                 return;
             }
 
-            _reload = true;
+            _loaded = true;
 
             LoadTranslations();
 
@@ -108,19 +108,19 @@ namespace DalnoLia.Settings
 
             if (tmp_val == 1)
             {
-                cbSkipWarnnings.IsChecked = true;
+                cbSkipWarnings.IsChecked = true;
             }
 
-            string stemp;
+            string storedFolder;
             cbUseCustomFolder.Visibility = Visibility.Visible;
             VSSettings.VSGetSettings("General\\", "Use custom data storage folder", out tmp_val, 0);
-            if (tmp_val == (long)1) cbUseCustomFolder.IsChecked = true;
-            VSSettings.VSGetSettings("General\\", "Custom folder", out stemp, DalnoLia.Utils.Utils.portDataRootDef);
+            if (tmp_val == 1) cbUseCustomFolder.IsChecked = true;
+            VSSettings.VSGetSettings("General\\", "Custom folder", out storedFolder, DalnoLia.Utils.Utils.portDataRootDef);
             // Each path box takes the next number from the shared counter so its errors can be
             // told apart in ErrorsInOptions.
-            txtCustomFolder.DataContext = new PathTextBoxViewModel(ErrorsInOptions.nCurrentOption++, stemp);
-            txtCustomFolder.Text = stemp;
-            LastCustomFolder = stemp;
+            txtCustomFolder.DataContext = new PathTextBoxViewModel(ErrorsInOptions.nCurrentOption++, storedFolder);
+            txtCustomFolder.Text = storedFolder;
+            LastCustomFolder = storedFolder;
 
             // The free edition hides the whole background service row and never reads its stored
             // value.
@@ -264,7 +264,7 @@ namespace DalnoLia.Settings
                 if (item.strName.ToLower().CompareTo(strLanguage) == 0)
                 {
                     comboLang.SelectedItem = item;
-                    txtTransalator.Text = (string)Application.Current.Resources["Translator:"] + " " + (string)Application.Current.Resources["_Translator"];
+                    txtTranslator.Text = (string)Application.Current.Resources["Translator:"] + " " + (string)Application.Current.Resources["_Translator"];
                     break;
                 }
             }
@@ -322,7 +322,7 @@ namespace DalnoLia.Settings
                     xml = stRead.ReadToEnd();
                 }
                 tempDict = (ResourceDictionary)XamlReader.Load(new MemoryStream(Encoding.UTF8.GetBytes(xml)), context);
-                txtTransalator.Text = (string)Application.Current.Resources["Translator:"] + " " + tempDict["_Translator"].ToString();
+                txtTranslator.Text = (string)Application.Current.Resources["Translator:"] + " " + tempDict["_Translator"].ToString();
             }
             catch (Exception)
             {
@@ -375,10 +375,10 @@ namespace DalnoLia.Settings
             VSSettings.VSGetSettings("General\\", "Disable background service", out long tmp_val, VSSettings.DEF_DISABLE_BACKGOUND_SERVICE);
             if (tmp_val == 0)
             {
-                var dlg1 = new Dlg_MessageBox((string)Application.Current.Resources["While the background service is disabled, the following features will not function: Auto Clean, Auto Backup, Registry Watcher."], System.Drawing.SystemIcons.Warning, true, false, false, true, false);
-                dlg1.Owner = mainOptionsWindow;
+                var dlgWarning = new Dlg_MessageBox((string)Application.Current.Resources["While the background service is disabled, the following features will not function: Auto Clean, Auto Backup, Registry Watcher."], System.Drawing.SystemIcons.Warning, true, false, false, true, false);
+                dlgWarning.Owner = mainOptionsWindow;
                 mainOptionsWindow.Effect = new System.Windows.Media.Effects.BlurEffect();
-                dlg1.ShowDialog();
+                dlgWarning.ShowDialog();
                 if (Application.Current != null) mainOptionsWindow.Effect = null;
             }
 
@@ -396,22 +396,22 @@ namespace DalnoLia.Settings
         /// </summary>
         private void btnWarning_Click(object sender, RoutedEventArgs e)
         {
-            Button _pParent = sender as Button;
-            if (_pParent == null)
+            Button clickedButton = sender as Button;
+            if (clickedButton == null)
             {
                 return;
             }
 
-            Border _pBorder = new Border();
-            _pBorder.CornerRadius = new CornerRadius(7.0, 7.0, 7.0, 7.0);
-            _pBorder.BorderThickness = new Thickness(3.0);
-            _pBorder.Background = (SolidColorBrush)Application.Current.Resources["colorHover"];
-            _pBorder.BorderBrush = (SolidColorBrush)Application.Current.Resources["colorHover"];
+            Border popupBorder = new Border();
+            popupBorder.CornerRadius = new CornerRadius(7.0, 7.0, 7.0, 7.0);
+            popupBorder.BorderThickness = new Thickness(3.0);
+            popupBorder.Background = (SolidColorBrush)Application.Current.Resources["colorHover"];
+            popupBorder.BorderBrush = (SolidColorBrush)Application.Current.Resources["colorHover"];
 
             WrapPanel panel = new WrapPanel();
             panel.Orientation = Orientation.Vertical;
 
-            _pBorder.Child = panel;
+            popupBorder.Child = panel;
             panel.Background = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
 
             TextBlock titleTxt = new TextBlock();
@@ -446,8 +446,8 @@ namespace DalnoLia.Settings
             panel.Children.Add(titleTxt);
             panel.Children.Add(txt);
 
-            Utils.Utils.popupWindow.Child = _pBorder;
-            Utils.Utils.popupWindow.PlacementTarget = _pParent;
+            Utils.Utils.popupWindow.Child = popupBorder;
+            Utils.Utils.popupWindow.PlacementTarget = clickedButton;
             // With StaysOpen false the popup closes on a click elsewhere, and marking the event
             // handled keeps the click from reaching parent elements.
             Utils.Utils.popupWindow.StaysOpen = false;
