@@ -54,25 +54,25 @@ namespace DalnoLia.Settings
                 // refreshed.
                 if (ErrorsInOptions.Instance.HasErrors)
                 {
-                    object dc = txtBackupFolder.DataContext;
+                    object dataContext = txtBackupFolder.DataContext;
                     txtBackupFolder.DataContext = null;
-                    txtBackupFolder.DataContext = dc;
+                    txtBackupFolder.DataContext = dataContext;
                 }
                 return;
             }
             bPageLoaded = true;
 
             // Backup Path
-            String sz;
-            VSSettings.VSGetSettings("Backup\\", "BackupPath", out sz, VSSettings.DEF_BACKUP_PATH);
-            txtBackupFolder.Text = sz;
-            strOldBackupPath = sz;
+            String backupPath;
+            VSSettings.VSGetSettings("Backup\\", "BackupPath", out backupPath, VSSettings.DEF_BACKUP_PATH);
+            txtBackupFolder.Text = backupPath;
+            strOldBackupPath = backupPath;
 
             // The view model takes the current value of ErrorsInOptions.nCurrentOption and
             // advances the shared counter by one, so the next box created this way gets the next
             // number.
-            txtBackupFolder.DataContext = new PathTextBoxViewModel(DalnoLia.Settings.ErrorsInOptions.nCurrentOption++, sz);
-            txtBackupFolder.Text = sz;
+            txtBackupFolder.DataContext = new PathTextBoxViewModel(DalnoLia.Settings.ErrorsInOptions.nCurrentOption++, backupPath);
+            txtBackupFolder.Text = backupPath;
 
             // Auto Delete Days
             long nAutoDelDays;
@@ -151,13 +151,13 @@ namespace DalnoLia.Settings
                 String strNewBackupFolder = txtBackupFolder.Text;
                 // The main window is blurred while the modal dialog runs; the worker removes the
                 // blur at the end.
-                Dlg_Please_Wait dlg = new Dlg_Please_Wait("");
-                dlg.bAutoClose = true;
+                Dlg_Please_Wait dlgPleaseWait = new Dlg_Please_Wait("");
+                dlgPleaseWait.bAutoClose = true;
                 Application.Current.MainWindow.Effect = new System.Windows.Media.Effects.BlurEffect();
-                dlg.Owner = Application.Current.MainWindow;
+                dlgPleaseWait.Owner = Application.Current.MainWindow;
                 // The new folder was copied into a local first because the worker thread cannot
                 // read a WPF control. The thread is not started here but handed to the dialog.
-                dlg.threadWork = new Thread(() =>
+                dlgPleaseWait.threadWork = new Thread(() =>
                 {
                     try
                     {
@@ -177,10 +177,10 @@ namespace DalnoLia.Settings
 
                         // backups.dat in the old folder lists the backups. Each entry is moved
                         // from the old root to the new one.
-                        List<Utils.Utils.BackupGridItem> bgiList = Utils.Utils.LoadBackups(Utils.Utils.GetBackupsFile(strOldBackupPath));
-                        for (int i = 0; i < bgiList.Count; i++)
+                        List<Utils.Utils.BackupGridItem> backupList = Utils.Utils.LoadBackups(Utils.Utils.GetBackupsFile(strOldBackupPath));
+                        for (int i = 0; i < backupList.Count; i++)
                         {
-                            Utils.Utils.MoveBackup(bgiList[i], strOldBackupPath, strNewBackupFolder);
+                            Utils.Utils.MoveBackup(backupList[i], strOldBackupPath, strNewBackupFolder);
                         }
                         // backups.dat
                         {
@@ -208,7 +208,7 @@ namespace DalnoLia.Settings
                         }
 
                         // update backups.dat
-                        Utils.Utils.SaveBackups(bgiList);
+                        Utils.Utils.SaveBackups(backupList);
                         strOldBackupPath = strNewBackupFolder;
                     }
                     catch (AbandonedMutexException)
@@ -232,12 +232,12 @@ namespace DalnoLia.Settings
                     // marshalled there. Application.Current is checked for null first.
                     this.Dispatcher.Invoke(() =>
                     {
-                        dlg.Finish("", 0, "", "");
+                        dlgPleaseWait.Finish("", 0, "", "");
                         if (Application.Current != null)
                             Application.Current.MainWindow.Effect = null;
                     });
                 });
-                dlg.ShowDialog();
+                dlgPleaseWait.ShowDialog();
             }
 
             // An empty box takes the default, as in its TextChanged handler.
@@ -291,10 +291,10 @@ namespace DalnoLia.Settings
         /// Shared by txtDays and txtSize in the XAML. Any typed text containing a non-digit is
         /// rejected, so "12" passes while "1a" or "-" is dropped.
         /// </summary>
-        private void txtDays_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        private void NumberTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            var nom = new Regex("[^0-9]+");
-            e.Handled = nom.IsMatch(e.Text);
+            var nonDigits = new Regex("[^0-9]+");
+            e.Handled = nonDigits.IsMatch(e.Text);
         }
 
         /// <summary>
@@ -371,16 +371,16 @@ namespace DalnoLia.Settings
 
             if (String.IsNullOrEmpty(txt.Text))
             {
-                txt.Text = (VSSettings.DEF_AUTO_DEL_DAYS.ToString() ?? "");
+                txt.Text = VSSettings.DEF_AUTO_DEL_DAYS.ToString();
                 return;
             }
             try
             {
-                long newSize = Int64.Parse(txt.Text);
+                long days = Int64.Parse(txt.Text);
             }
             catch
             {
-                txt.Text = (VSSettings.DEF_AUTO_DEL_DAYS.ToString() ?? "");
+                txt.Text = VSSettings.DEF_AUTO_DEL_DAYS.ToString();
             }
         }
 
@@ -398,7 +398,7 @@ namespace DalnoLia.Settings
 
             if (String.IsNullOrEmpty(txt.Text))
             {
-                txt.Text = (VSSettings.DEF_AUTO_DEL_SIZE.ToString() ?? "");
+                txt.Text = VSSettings.DEF_AUTO_DEL_SIZE.ToString();
                 return;
             }
             try
@@ -407,7 +407,7 @@ namespace DalnoLia.Settings
             }
             catch
             {
-                txt.Text = (VSSettings.DEF_AUTO_DEL_SIZE.ToString() ?? "");
+                txt.Text = VSSettings.DEF_AUTO_DEL_SIZE.ToString();
             }
         }
     }
