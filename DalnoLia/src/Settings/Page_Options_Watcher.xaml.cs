@@ -65,9 +65,9 @@ namespace DalnoLia.Settings
                 // Workaround
                 if (ErrorsInOptions.Instance.HasErrors)
                 {
-                    var tmp = txtRWFolder.DataContext;
+                    var dataContext = txtRWFolder.DataContext;
                     txtRWFolder.DataContext = null;
-                    txtRWFolder.DataContext = tmp;
+                    txtRWFolder.DataContext = dataContext;
                 }
                 return;
             }
@@ -75,9 +75,9 @@ namespace DalnoLia.Settings
             bLoaded = true;
             
             // Max folder size
-            long ulMaxFolderSize = VSSettings.DEF_LOGS_FOLDER_MAX_SIZE;
-            VSSettings.VSGetSettings("Watcher\\", "Logs folder max size", out ulMaxFolderSize, VSSettings.DEF_LOGS_FOLDER_MAX_SIZE);
-            txtSize.Text = ulMaxFolderSize.ToString();
+            long maxFolderSize = VSSettings.DEF_LOGS_FOLDER_MAX_SIZE;
+            VSSettings.VSGetSettings("Watcher\\", "Logs folder max size", out maxFolderSize, VSSettings.DEF_LOGS_FOLDER_MAX_SIZE);
+            txtSize.Text = maxFolderSize.ToString();
             // Logs path
             string strWatcherLogsPath;
             strWatcherLogsPath = Utils.Utils.rwLogsPath;
@@ -112,7 +112,7 @@ namespace DalnoLia.Settings
             // Max folder size
             VSSettings.VSSetSettings("Watcher\\", "Logs folder max size", Int64.Parse(txtSize.Text));
             // do not watch
-            bool bNotInitialValue = false;
+            bool bFolderChanged = false;
             // IsChecked is a nullable bool, so only an explicit true stores 1; false or null both
             // store 0.
             if (cbDoNotWatch.IsChecked == true) VSSettings.VSSetSettings("Watcher\\", "Stop Watcher on app close", 1);
@@ -123,14 +123,14 @@ namespace DalnoLia.Settings
             // letter case.
             if (strInitialLogsFolder.CompareTo(txtRWFolder.Text) != 0)
             {
-                bNotInitialValue = true;
+                bFolderChanged = true;
                 strSaveLogsFolder = txtRWFolder.Text;
                 // Move the logs to the new folder
-                var waitRestart = new Dlg_Please_Wait("");
-                waitRestart.bAutoClose = true;
+                var waitDialog = new Dlg_Please_Wait("");
+                waitDialog.bAutoClose = true;
                 Application.Current.MainWindow.Effect = new System.Windows.Media.Effects.BlurEffect();
-                waitRestart.Owner = Application.Current.MainWindow;
-                waitRestart.threadWork = new System.Threading.Thread(() =>
+                waitDialog.Owner = Application.Current.MainWindow;
+                waitDialog.threadWork = new System.Threading.Thread(() =>
                 {
                     // Wait file free
                     try
@@ -163,11 +163,11 @@ namespace DalnoLia.Settings
                         if (!System.IO.Directory.Exists(strSaveLogsFolder))
                             System.IO.Directory.CreateDirectory(strSaveLogsFolder);
 
-                        string strAppPath = Utils.Utils.portDataPath;
+                        string strDataPath = Utils.Utils.portDataPath;
                         string strFile = "WatchedSrv.txt";
-                        if (!System.IO.Directory.Exists(strAppPath))
-                            System.IO.Directory.CreateDirectory(strAppPath);
-                        string strSrvLogFile = System.IO.Path.Combine(strAppPath, strFile);
+                        if (!System.IO.Directory.Exists(strDataPath))
+                            System.IO.Directory.CreateDirectory(strDataPath);
+                        string strSrvLogFile = System.IO.Path.Combine(strDataPath, strFile);
                         if (System.IO.File.Exists(strSrvLogFile))
                         {
                             string[] strListFiles = null;
@@ -183,11 +183,11 @@ namespace DalnoLia.Settings
                             int dwFilesCount = strListFiles.Length;
                             for (int nId = 0; nId < dwFilesCount; ++nId)
                             {
-                                string strOldFilePath = "regchanges_" + nId.ToString() + ".dat";
-                                string strLogFilePath = System.IO.Path.Combine(strInitialLogsFolder, strOldFilePath);
+                                string strOldFileName = "regchanges_" + nId.ToString() + ".dat";
+                                string strLogFilePath = System.IO.Path.Combine(strInitialLogsFolder, strOldFileName);
 
-                                string strNewFilePath = "regchanges_" + nId.ToString() + ".dat";
-                                string strNewFileLogPath = System.IO.Path.Combine(strSaveLogsFolder, strNewFilePath);
+                                string strNewFileName = "regchanges_" + nId.ToString() + ".dat";
+                                string strNewFileLogPath = System.IO.Path.Combine(strSaveLogsFolder, strNewFileName);
 
                                 if (System.IO.File.Exists(strLogFilePath))
                                 {
@@ -227,18 +227,18 @@ namespace DalnoLia.Settings
                     // removing the blur are marshalled back to it with Dispatcher.Invoke.
                     Dispatcher.Invoke(new Action(() =>
                     {
-                        waitRestart.Finish("", 0, "", "");
+                        waitDialog.Finish("", 0, "", "");
 
                         if (Application.Current != null)
                             Application.Current.MainWindow.Effect = null;
                     }));
                 });
                 // SaveSettings does not return until the modal wait dialog closes.
-                waitRestart.ShowDialog();
+                waitDialog.ShowDialog();
             }
 
             // True only when the logs folder path changed.
-            return bNotInitialValue;
+            return bFolderChanged;
 
         }
 
@@ -251,8 +251,7 @@ namespace DalnoLia.Settings
             // instead.
             Regex regex = new Regex("[^0-9]+"); //regex that matches disallowed text
 
-            if ((e.Handled = regex.IsMatch(e.Text)) == true)
-                return;
+            e.Handled = regex.IsMatch(e.Text);
         }
 
         //---------------------------------------------------------------------
@@ -322,11 +321,11 @@ namespace DalnoLia.Settings
         /// folder has since been deleted.
         /// </summary>
         private string strInitialValue;
-        public PathTextBoxViewModel(int nOptionIndex, string strInitialvalue)
+        public PathTextBoxViewModel(int nOptionIndex, string strInitialValue)
         {
             this.nOptionIndex = nOptionIndex;
-            this.strInitialValue = strInitialvalue;
-            FolderPath = strInitialvalue;
+            this.strInitialValue = strInitialValue;
+            FolderPath = strInitialValue;
         }
 
         private string _FolderPath;
