@@ -54,20 +54,20 @@ namespace DalnoLia.Settings
         /// <summary>
         /// Maps an option index to its error count; absent indexes count as zero.
         /// </summary>
-        private ConcurrentDictionary<int, int> nErrorNumberDictionary = new ConcurrentDictionary<int, int>();
+        private ConcurrentDictionary<int, int> errorCountByOption = new ConcurrentDictionary<int, int>();
 
         public void IncrementErrors(int nOptionIndex)
         {
             // A count only moves from 0 to 1: two increments for option 3 leave it at 1, and one
             // decrement clears it.
-            if (nErrorNumberDictionary.GetOrAdd(nOptionIndex, 0) == 0)
+            if (errorCountByOption.GetOrAdd(nOptionIndex, 0) == 0)
             {
-                nErrorNumberDictionary[nOptionIndex]++;
+                errorCountByOption[nOptionIndex]++;
             }
 
             // Check all options and set HasErrors according
             bool bFound = false;
-            foreach (var pair in nErrorNumberDictionary)
+            foreach (var pair in errorCountByOption)
             {
                 if (pair.Value > 0)
                 {
@@ -86,14 +86,14 @@ namespace DalnoLia.Settings
         public void DecrementErrors(int nOptionIndex)
         {
             // Only decrements above zero, so an unmatched decrement just adds the index at 0.
-            if (nErrorNumberDictionary.GetOrAdd(nOptionIndex, 0) > 0)
+            if (errorCountByOption.GetOrAdd(nOptionIndex, 0) > 0)
             {
-                nErrorNumberDictionary[nOptionIndex]--;
+                errorCountByOption[nOptionIndex]--;
             }
 
             // Check all options and set HasErrors according
             bool bFound = false;
-            foreach (var pair in nErrorNumberDictionary)
+            foreach (var pair in errorCountByOption)
             {
                 if (pair.Value > 0)
                 {
@@ -111,7 +111,7 @@ namespace DalnoLia.Settings
 
         public void ResetErrors()
         {
-           nErrorNumberDictionary.Clear();
+           errorCountByOption.Clear();
             this.HasErrors = false;
             nCurrentOption = 0;
         }

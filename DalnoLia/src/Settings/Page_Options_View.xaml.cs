@@ -32,7 +32,7 @@ namespace DalnoLia.Settings
         /// Font size read from settings at load; SaveSettings takes the value from the slider, not
         /// from this field.
         /// </summary>
-        private long ulFontSize;
+        private long nFontSize;
         /// <summary>
         /// Set by the first OnLoaded; it stops the controls being filled again on later loads and
         /// lets SaveSettings skip a page that was never loaded.
@@ -83,11 +83,11 @@ namespace DalnoLia.Settings
             // the list is filled; a key that is not in the list leaves nothing selected.
             m_comboTheme.SelectedValue = strInitialTheme;
             // Font size
-            ulFontSize = VSSettings.DEF_FONT_SIZE;
-            VSSettings.VSGetSettings("General\\", "Font Size", out ulFontSize, VSSettings.DEF_FONT_SIZE);
+            nFontSize = VSSettings.DEF_FONT_SIZE;
+            VSSettings.VSGetSettings("General\\", "Font Size", out nFontSize, VSSettings.DEF_FONT_SIZE);
             // Assigning the slider raises OnValueChanged when the value differs, which applies the
             // font size; the slider keeps the value within 8 to 20 and snaps it to whole steps.
-            sliderFontSize.Value = ulFontSize;
+            sliderFontSize.Value = nFontSize;
         }
         //---------------------------------------------------------------------
         public virtual bool SaveSettings()

@@ -191,23 +191,23 @@ namespace DalnoLia.Settings
             TextBlock? textBlock = sender as TextBlock;
             if (textBlock == null) return;
 
-            Size strSize = GetStringSize(textBlock.Text, textBlock);
+            Size textSize = GetStringSize(textBlock.Text, textBlock);
             // The TextBlock trims with an ellipsis. When the full text fits in the rendered width,
             // the tooltip would only repeat the visible text, so it is suppressed. It opens only
             // for truncated names.
-            if (textBlock.ActualWidth > strSize.Width)
+            if (textBlock.ActualWidth > textSize.Width)
             {
                 e.Handled = true; //prevent automatic tooltip
                 return;
             }
         }
 
-        private Size GetStringSize(string s, TextBlock textBlock)
+        private Size GetStringSize(string text, TextBlock textBlock)
         {
             // The text is measured with the block's own font, size and DPI scale (PixelsPerDip),
             // so the width is comparable to ActualWidth on high-DPI screens.
-            System.Windows.Media.FormattedText ft = new System.Windows.Media.FormattedText(
-                s,
+            System.Windows.Media.FormattedText formattedText = new System.Windows.Media.FormattedText(
+                text,
                 System.Globalization.CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight,
                 new System.Windows.Media.Typeface(
@@ -219,7 +219,7 @@ namespace DalnoLia.Settings
                 System.Windows.Media.Brushes.Black,
                 new System.Windows.Media.NumberSubstitution(),
                 System.Windows.Media.VisualTreeHelper.GetDpi(textBlock).PixelsPerDip);
-            return new Size(ft.Width, ft.Height);
+            return new Size(formattedText.Width, formattedText.Height);
         }
 
         private void btnRemoveInclude_Click(object sender, RoutedEventArgs e)
@@ -291,24 +291,24 @@ namespace DalnoLia.Settings
             // through the panel.
             mainpanel.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0, 0, 0, 0));
 
-            System.Windows.Controls.TextBlock txtBlock = new System.Windows.Controls.TextBlock();
-            txtBlock.Margin = new Thickness(10);
-            txtBlock.Padding = new Thickness(5, 2, 5, 2);
-            txtBlock.Text = (string)Application.Current.Resources["Force Delete Registry Keys"];
-            txtBlock.Background = null;
-            txtBlock.Foreground = (System.Windows.Media.SolidColorBrush)Application.Current.Resources["colorFG"];
-            txtBlock.MaxWidth = 400;
-            txtBlock.TextWrapping = TextWrapping.Wrap;
-            txtBlock.FontWeight = FontWeights.Bold;
+            System.Windows.Controls.TextBlock titleBlock = new System.Windows.Controls.TextBlock();
+            titleBlock.Margin = new Thickness(10);
+            titleBlock.Padding = new Thickness(5, 2, 5, 2);
+            titleBlock.Text = (string)Application.Current.Resources["Force Delete Registry Keys"];
+            titleBlock.Background = null;
+            titleBlock.Foreground = (System.Windows.Media.SolidColorBrush)Application.Current.Resources["colorFG"];
+            titleBlock.MaxWidth = 400;
+            titleBlock.TextWrapping = TextWrapping.Wrap;
+            titleBlock.FontWeight = FontWeights.Bold;
 
-            System.Windows.Controls.TextBlock txtBlock2 = new System.Windows.Controls.TextBlock();
-            txtBlock2.Margin = new Thickness(10, 0, 10, 10);
-            txtBlock2.Padding = new Thickness(5, 2, 5, 2);
-            txtBlock2.Text = (string)Application.Current.Resources["Take permissions of keys and subkeys in order to successfully delete them."];
-            txtBlock2.Background = null;
-            txtBlock2.Foreground = (System.Windows.Media.SolidColorBrush)Application.Current.Resources["colorFG"];
-            txtBlock2.MaxWidth = 400;
-            txtBlock2.TextWrapping = TextWrapping.Wrap;
+            System.Windows.Controls.TextBlock descriptionBlock = new System.Windows.Controls.TextBlock();
+            descriptionBlock.Margin = new Thickness(10, 0, 10, 10);
+            descriptionBlock.Padding = new Thickness(5, 2, 5, 2);
+            descriptionBlock.Text = (string)Application.Current.Resources["Take permissions of keys and subkeys in order to successfully delete them."];
+            descriptionBlock.Background = null;
+            descriptionBlock.Foreground = (System.Windows.Media.SolidColorBrush)Application.Current.Resources["colorFG"];
+            descriptionBlock.MaxWidth = 400;
+            descriptionBlock.TextWrapping = TextWrapping.Wrap;
 
             // The popup instance is shared through Utils. Any popup still open is closed first, so
             // only one info popup shows at a time.
@@ -319,8 +319,8 @@ namespace DalnoLia.Settings
             // Transparency is required for the rounded border corners to show without a
             // rectangular background behind them.
             Utils.Utils.popupWindow.AllowsTransparency = true;
-            mainpanel.Children.Add(txtBlock);
-            mainpanel.Children.Add(txtBlock2);
+            mainpanel.Children.Add(titleBlock);
+            mainpanel.Children.Add(descriptionBlock);
             Utils.Utils.popupWindow.Child = borderContainer;
             Utils.Utils.popupWindow.PlacementTarget = button;
             // With StaysOpen false, the popup closes when the user clicks anywhere outside it.
