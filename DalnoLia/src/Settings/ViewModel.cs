@@ -1,5 +1,5 @@
 /*
- * Declares SaveSettings with a default body that returns false.
+ * Declares SaveSettings, as IControlOption does; no type implements it.
  */
 namespace DalnoLia.Settings
 {
