@@ -8,7 +8,7 @@ using System.Windows.Controls;
 namespace DalnoLia.Settings
 {
     /// <summary>
-    /// Interaction logic for page_options_cleaner.xaml
+    /// Interaction logic for Page_Options_Cleaner.xaml
     /// </summary>
     public partial class Page_Options_Cleaner : Page, ISettingsPage
     {
