@@ -85,9 +85,9 @@ namespace DalnoLia.Utils
                             {
                                 string strValue = stripInvalidCharsFromRegistryStr((string)regSubKey.GetValue(strValueName, "", RegistryValueOptions.DoNotExpandEnvironmentNames));
                                 string strOnlyPath;
-                                // this.bScanFlag is overwritten on every value checked, so it only holds
+                                // this.bLastPathFound is overwritten on every value checked, so it only holds
                                 // the result of the most recent call.
-                                bool IsPathInvalid = Utils.IsInvalidPath(strValue, out strOnlyPath, this.listLogicalDrives, out this.bScanFlag);
+                                bool IsPathInvalid = Utils.IsInvalidPath(strValue, out strOnlyPath, this.listLogicalDrives, out this.bLastPathFound);
                                 if (IsPathInvalid)
                                 {
                                     // Even when a value's path looks invalid, the key is kept if

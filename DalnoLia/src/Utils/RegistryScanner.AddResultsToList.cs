@@ -18,7 +18,7 @@ namespace DalnoLia.Utils
         /// listItems unless it is excluded or whitelisted. bChecked is always cleared, so nothing
         /// starts out selected.
         /// </summary>
-        private void ___addResultToList(List<RegistryGridItem> arLocalResults, List<RegistryGridItem> listItems)
+        private void AddResultsToList(List<RegistryGridItem> arLocalResults, List<RegistryGridItem> listItems)
         {
             if (bCancelScan)
             {
@@ -26,40 +26,40 @@ namespace DalnoLia.Utils
             }
             for (int i = 0; i < arLocalResults.Count; i++)
             {
-                RegistryGridItem ri = arLocalResults[i];
+                RegistryGridItem item = arLocalResults[i];
                 try
                 {
-                    ri.bChecked = false;
+                    item.bChecked = false;
                     // Value-level items show "key | value". Key-level items, which have an empty
                     // strValueName, show only the key path.
                     if (arLocalResults[i].strValueName.Length > 0)
                     {
-                        ri.Name = arLocalResults[i].strRegKeyPath + " | " + arLocalResults[i].strValueName;
+                        item.Name = arLocalResults[i].strRegKeyPath + " | " + arLocalResults[i].strValueName;
                     }
                     else
                     {
-                        ri.Name = arLocalResults[i].strRegKeyPath;
+                        item.Name = arLocalResults[i].strRegKeyPath;
                     }
 
-                    ri.strTypeResName = "COM and ActiveX missing components/invalid paths";
+                    item.strTypeResName = "COM and ActiveX missing components/invalid paths";
                     // The English text serves as the resource key. A key not found in the
                     // application resources gives a null strType.
-                    ri.strType = (string)System.Windows.Application.Current.Resources[ri.strTypeResName];
-                    ri.strDescriptionResName = "Invalid registrations of COM and ActiveX components where file and related data is missing.";
-                    ri.strDescription = (string)System.Windows.Application.Current.Resources[ri.strDescriptionResName];
+                    item.strType = (string)System.Windows.Application.Current.Resources[item.strTypeResName];
+                    item.strDescriptionResName = "Invalid registrations of COM and ActiveX components where file and related data is missing.";
+                    item.strDescription = (string)System.Windows.Application.Current.Resources[item.strDescriptionResName];
 
-                    if (Utils.IsItemInList(listExcludeList, ri, true))
+                    if (Utils.IsItemInList(listExcludeList, item, true))
                     {
                         continue;
                     }
 
                     // The whitelist only applies while bExcludeWindowsDefaults is set. The exclude list always applies.
-                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(ri))
+                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                     {
                         continue;
                     }
 
-                    listItems.Add(ri);
+                    listItems.Add(item);
                 }
                 catch (Exception e)
                 {

@@ -133,7 +133,7 @@ namespace DalnoLia.Utils
                             // A value name is tested only if IsValidPath accepts it; the path that
                             // IsInvalidPath returns in sRetPath is stored as both the item's path
                             // and its value.
-                            if (IsValidPath(sValToCheckForPath) && IsInvalidPath(sValToCheckForPath, out sRetPath, listLogicalDrives, out bScanFlag))
+                            if (IsValidPath(sValToCheckForPath) && IsInvalidPath(sValToCheckForPath, out sRetPath, listLogicalDrives, out bLastPathFound))
                             {
                                 RegistryGridItem itemToAdd = new RegistryGridItem();
                                 itemToAdd.strOnlyPath = sRetPath;
@@ -161,7 +161,7 @@ namespace DalnoLia.Utils
                             string strToCheck4InvalidPath = stripInvalidCharsFromRegistryStr(valueString);
 
                             string sOutPath = "";
-                            if (IsInvalidPath(strToCheck4InvalidPath, out sOutPath, listLogicalDrives, out bScanFlag))
+                            if (IsInvalidPath(strToCheck4InvalidPath, out sOutPath, listLogicalDrives, out bLastPathFound))
                             {
                                 RegistryGridItem itemToAdd = new RegistryGridItem();
                                 itemToAdd.strRegKeyPath = regRootKey.Name;
@@ -212,7 +212,7 @@ namespace DalnoLia.Utils
             if (bCancelScan)
                 return;
 
-            bool bIsNetwork = false;
+            bool bPathFound = false;
 
             foreach (string subValueName in root.GetValueNames())
             {
@@ -225,7 +225,7 @@ namespace DalnoLia.Utils
                 // IsInvalidPath.
                 string sOutPath = subValueName;
 
-                if (IsInvalidPath(sPath, out sOutPath, listLogicalDrives, out bIsNetwork))
+                if (IsInvalidPath(sPath, out sOutPath, listLogicalDrives, out bPathFound))
                 {
                     if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escMissing_Shared_Dlls] || scanMode >= default(ScanModes))
                     {
@@ -367,7 +367,7 @@ namespace DalnoLia.Utils
 
                                         string sOutPath = "";
 
-                                        if (IsInvalidPath(itemDataFullPath, out sOutPath, listLogicalDrives, out bScanFlag))
+                                        if (IsInvalidPath(itemDataFullPath, out sOutPath, listLogicalDrives, out bLastPathFound))
                                         {
                                             RegistryGridItem itemToAdd = new RegistryGridItem();
                                             // The finding is the single rule value: strValueName
@@ -460,10 +460,10 @@ namespace DalnoLia.Utils
 
                     if (subKey != null)
                     {
-                        // bExists stays true only while no CLSID key has been found; the first
+                        // bClsidMissing stays true only while no CLSID key has been found; the first
                         // location that opens clears it, and the remaining checks are then
                         // skipped.
-                        bool bExists = true;
+                        bool bClsidMissing = true;
 
 
                         object objVal = subKey.GetValue("CLSID");
@@ -479,35 +479,35 @@ namespace DalnoLia.Utils
                                 //Check CLSID
                                 if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKLM\SOFTWARE\WOW6432Node\Classes\CLSID\"
                                 {
-                                    bExists = false;
+                                    bClsidMissing = false;
                                 }
 
-                                if (bExists && VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\WOW6432Node\\CLSID\\" + sVal, false) != null)//clsid exists "HKLM\SOFTWARE\Classes\WOW6432Node\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\WOW6432Node\\CLSID\\" + sVal, false) != null)//clsid exists "HKLM\SOFTWARE\Classes\WOW6432Node\CLSID\"
                                 {
-                                    bExists = false;
+                                    bClsidMissing = false;
                                 }
 
-                                if (bExists && VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKLM\SOFTWARE\Classes\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKLM\SOFTWARE\Classes\CLSID\"
                                 {
-                                    bExists = false;
+                                    bClsidMissing = false;
                                 }
 
-                                if (bExists && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\WOW6432Node\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\WOW6432Node\Classes\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\WOW6432Node\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\WOW6432Node\Classes\CLSID\"
                                 {
-                                    bExists = false;
+                                    bClsidMissing = false;
                                 }
 
-                                if (bExists && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\WOW6432Node\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\Classes\WOW6432Node\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\WOW6432Node\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\Classes\WOW6432Node\CLSID\"
                                 {
-                                    bExists = false;
+                                    bClsidMissing = false;
                                 }
 
-                                if (bExists && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\Classes\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\Classes\CLSID\"
                                 {
-                                    bExists = false;
+                                    bClsidMissing = false;
                                 }
 
-                                if (bExists)//sVal doesn't exist when we reach this point
+                                if (bClsidMissing)//sVal doesn't exist when we reach this point
                                 {
                                     //invalid registrry
                                     RegistryGridItem itemToAdd = new RegistryGridItem();
@@ -561,15 +561,15 @@ namespace DalnoLia.Utils
                             continue;
 
                         // The whole subkey is reported, with its own name as the value.
-                        RegistryGridItem FinalItem = new RegistryGridItem();
-                        FinalItem.strRegKeyPath = subKey.Name;
-                        FinalItem.Name = subKey.Name;
-                        FinalItem.bIsKey = true;
-                        FinalItem.strValueName = "";
-                        FinalItem.Value = subKeyName;
-                        FinalItem.objValueNative = FinalItem.Value;
-                        AddWholeKey(subKey, FinalItem);
-                        arResults.Add(FinalItem);
+                        RegistryGridItem extensionItem = new RegistryGridItem();
+                        extensionItem.strRegKeyPath = subKey.Name;
+                        extensionItem.Name = subKey.Name;
+                        extensionItem.bIsKey = true;
+                        extensionItem.strValueName = "";
+                        extensionItem.Value = subKeyName;
+                        extensionItem.objValueNative = extensionItem.Value;
+                        AddWholeKey(subKey, extensionItem);
+                        arResults.Add(extensionItem);
                     }
 
                 }
@@ -747,28 +747,28 @@ namespace DalnoLia.Utils
                             return;
                     }
 
-                    RegistryKey subKey2 = VSOpenKey(subKey, "OpenWithList");
+                    RegistryKey openWithKey = VSOpenKey(subKey, "OpenWithList");
 
-                    if (subKey2 == null || subKey2.GetValueNames().Length == 0)
+                    if (openWithKey == null || openWithKey.GetValueNames().Length == 0)
                     {
-                        subKey2 = VSOpenKey(subKey, "OpenWithProgids");
+                        openWithKey = VSOpenKey(subKey, "OpenWithProgids");
 
-                        if (subKey2 != null)
+                        if (openWithKey != null)
                         {
-                            string[] subValueNames = subKey2.GetValueNames();
+                            string[] subValueNames = openWithKey.GetValueNames();
 
                             if (subValueNames != null && subValueNames.Length > 0)
                             {
                                 // HKLM is tried first, and HKCU only when the HKLM key is absent.
                                 // Example: a ProgID "Foo.Doc" missing from both gives one item.
-                                RegistryKey registryExtension = VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\" + subValueNames[0], false);
+                                RegistryKey progIdKey = VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\" + subValueNames[0], false);
 
-                                if (registryExtension == null)
+                                if (progIdKey == null)
                                 {
-                                    registryExtension = VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\" + subValueNames[0], false);
+                                    progIdKey = VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\" + subValueNames[0], false);
                                 }
 
-                                if (registryExtension == null)
+                                if (progIdKey == null)
                                 {
                                     RegistryGridItem itemToAdd = new RegistryGridItem();
                                     itemToAdd.strRegKeyPath = subKey.Name;
@@ -880,30 +880,30 @@ namespace DalnoLia.Utils
                             // The lowercase copy is used for the prefix tests, and the rewritten
                             // text is built from it, so only values that hit a prefix branch lose
                             // their original case.
-                            string strToCheckForPath = strToCheck4InvalidPath.ToLower();
+                            string strLowerCase = strToCheck4InvalidPath.ToLower();
 
                             // Example: "\??\C:\Drivers\x.sys" becomes "c:\drivers\x.sys", and
                             // "\SystemRoot\Foo\x.sys" becomes "%SystemRoot%\foo\x.sys". Replace
                             // acts on every occurrence in the string, not only on the prefix.
-                            if (strToCheckForPath.StartsWith("\\??\\"))
+                            if (strLowerCase.StartsWith("\\??\\"))
                             {
-                                strToCheck4InvalidPath = strToCheckForPath.Replace("\\??\\", "");
+                                strToCheck4InvalidPath = strLowerCase.Replace("\\??\\", "");
                             }
-                            else if (strToCheckForPath.StartsWith("\\systemroot"))
+                            else if (strLowerCase.StartsWith("\\systemroot"))
                             {
-                                strToCheck4InvalidPath = strToCheckForPath.Replace("\\systemroot", "%SystemRoot%");
+                                strToCheck4InvalidPath = strLowerCase.Replace("\\systemroot", "%SystemRoot%");
                             }
-                            else if (strToCheckForPath.StartsWith("systemroot"))
+                            else if (strLowerCase.StartsWith("systemroot"))
                             {
-                                strToCheck4InvalidPath = strToCheckForPath.Replace("systemroot", "%SystemRoot%");
+                                strToCheck4InvalidPath = strLowerCase.Replace("systemroot", "%SystemRoot%");
                             }
-                            else if (strToCheckForPath.StartsWith("\\system32"))
+                            else if (strLowerCase.StartsWith("\\system32"))
                             {
-                                strToCheck4InvalidPath = strToCheckForPath.Replace("\\system32", "%System32%");
+                                strToCheck4InvalidPath = strLowerCase.Replace("\\system32", "%System32%");
                             }
-                            else if (strToCheckForPath.StartsWith("system32"))
+                            else if (strLowerCase.StartsWith("system32"))
                             {
-                                strToCheck4InvalidPath = strToCheckForPath.Replace("system32", "%System32%");
+                                strToCheck4InvalidPath = strLowerCase.Replace("system32", "%System32%");
                             }
 
                             // Any value containing system32, in any case, skips the path check.
@@ -916,7 +916,7 @@ namespace DalnoLia.Utils
 
                                 string sOutPath = "";
 
-                                if (IsInvalidPath(itemName, out sOutPath, listLogicalDrives, out bScanFlag))
+                                if (IsInvalidPath(itemName, out sOutPath, listLogicalDrives, out bLastPathFound))
                                 {
                                     RegistryGridItem itemToAdd = new RegistryGridItem();
                                     itemToAdd.strRegKeyPath = subKey.Name;
@@ -949,16 +949,16 @@ namespace DalnoLia.Utils
                                             for (int i = 0; i < iCount; i++)
                                             {
                                                 string sVal = (string)enumSubKey.GetValue(i + "");
-                                                RegistryKey hardWareKey = VSOpenKey(enumKey, sVal);
+                                                RegistryKey deviceKey = VSOpenKey(enumKey, sVal);
 
-                                                if (hardWareKey != null)
+                                                if (deviceKey != null)
                                                 {
                                                     RegistryGridItem itemToAdd2 = new RegistryGridItem();
-                                                    itemToAdd2.strRegKeyPath = hardWareKey.Name;
+                                                    itemToAdd2.strRegKeyPath = deviceKey.Name;
                                                     itemToAdd2.strValueName = "";
                                                     itemToAdd2.Value = subKey.Name;
                                                     itemToAdd2.bIsKey = true;
-                                                    AddWholeKey(hardWareKey, itemToAdd2);
+                                                    AddWholeKey(deviceKey, itemToAdd2);
                                                     arResults.Add(itemToAdd2);
                                                 }
 
@@ -999,32 +999,32 @@ namespace DalnoLia.Utils
                 RegistryKey subKey = VSOpenKey(root, subKeyName + subItems, false);//ex. HKEY_CLASSES_ROOT\batfile\ShellEx\ContextMenuHandlers\{1d27f844-3a1f-4410-85ac-14651078412d}
                 if (subKey != null)
                 {
-                    foreach (string keyValueName in VSGetSubKeyNames(subKey))
+                    foreach (string childKeyName in VSGetSubKeyNames(subKey))
                     {
-                        RegistryKey keyValue = VSOpenKey(subKey, keyValueName, false);
+                        RegistryKey childKey = VSOpenKey(subKey, childKeyName, false);
 
-                        if (keyValue != null)
+                        if (childKey != null)
                         {
                             lock (((ICollection)listToSearchFor).SyncRoot)
                                 foreach (string sItemToSearchFor in listToSearchFor)
                                 {
                                     // String.CompareTo is culture-aware and case-sensitive, so "{ABC}"
                                     // does not match "{abc}".
-                                    if (sItemToSearchFor.CompareTo(keyValueName) == 0)
+                                    if (sItemToSearchFor.CompareTo(childKeyName) == 0)
                                     {
                                         RegistryGridItem itemToAdd = new RegistryGridItem();
-                                        itemToAdd.strRegKeyPath = keyValue.Name;
+                                        itemToAdd.strRegKeyPath = childKey.Name;
                                         itemToAdd.strValueName = "";
                                         itemToAdd.Value = sItemToSearchFor;
                                         itemToAdd.bIsKey = true;
-                                        AddWholeKey(keyValue, itemToAdd);
+                                        AddWholeKey(childKey, itemToAdd);
                                         arResults.Add(itemToAdd);
                                     }
                                 }
 
                             // GetValue("") reads the key's default value; non-string data yields
                             // null and skips the second comparison.
-                            string stringVal = keyValue.GetValue("") as string;
+                            string stringVal = childKey.GetValue("") as string;
 
                             if (stringVal != null)
                             {
@@ -1034,11 +1034,11 @@ namespace DalnoLia.Utils
                                         if (sItemToSearchFor.CompareTo(stringVal) == 0)
                                         {
                                             RegistryGridItem itemToAdd = new RegistryGridItem();
-                                            itemToAdd.strRegKeyPath = keyValue.Name;
+                                            itemToAdd.strRegKeyPath = childKey.Name;
                                             itemToAdd.strValueName = "";
                                             itemToAdd.Value = sItemToSearchFor;
                                             itemToAdd.bIsKey = true;
-                                            AddWholeKey(keyValue, itemToAdd);
+                                            AddWholeKey(childKey, itemToAdd);
                                             arResults.Add(itemToAdd);
                                         }
                                     }
@@ -1071,45 +1071,45 @@ namespace DalnoLia.Utils
                 RegistryKey subKey = VSOpenKey(root, subKeyName, false);
                 if (subKey != null)
                 {
-                    RegistryKey subKey2 = VSOpenKey(subKey, "shell", false);
+                    RegistryKey shellKey = VSOpenKey(subKey, "shell", false);
 
-                    if (subKey2 == null)
+                    if (shellKey == null)
                     {
-                        subKey2 = VSOpenKey(subKey, "shellex", false);// ex. HKEY_CLASSES_ROOT\batfile\shellex
+                        shellKey = VSOpenKey(subKey, "shellex", false);// ex. HKEY_CLASSES_ROOT\batfile\shellex
                     }
 
-                    if (subKey2 != null)
+                    if (shellKey != null)
                     {
-                        foreach (string keyValueName in VSGetSubKeyNames(subKey2))
+                        foreach (string verbName in VSGetSubKeyNames(shellKey))
                         {
                             // The verb and its command subkey are opened in one step, so verbs
                             // without a command subkey are skipped.
-                            RegistryKey keyValue = VSOpenKey(subKey2, keyValueName + "\\command", false);
+                            RegistryKey commandKey = VSOpenKey(shellKey, verbName + "\\command", false);
 
-                            if (keyValue != null)
+                            if (commandKey != null)
                             {
                                 // The default value goes through stripInvalidCharsFromRegistryStr
                                 // before the null test below, and only non-null results are
                                 // path-checked.
-                                string stringVal = stripInvalidCharsFromRegistryStr(keyValue.GetValue("") as string);
+                                string stringVal = stripInvalidCharsFromRegistryStr(commandKey.GetValue("") as string);
 
                                 string sOutPath = "";
 
-                                if (stringVal != null && IsInvalidPath(stringVal, out sOutPath, listLogicalDrives, out bScanFlag))
+                                if (stringVal != null && IsInvalidPath(stringVal, out sOutPath, listLogicalDrives, out bLastPathFound))
                                 {
                                     // The verb key is reopened so the finding is rooted one level
                                     // above command.
-                                    RegistryKey innerKey = VSOpenKey(subKey2, keyValueName, false);
-                                    if (innerKey != null)
+                                    RegistryKey verbKey = VSOpenKey(shellKey, verbName, false);
+                                    if (verbKey != null)
                                     {
                                         RegistryGridItem itemToAdd = new RegistryGridItem();
-                                        itemToAdd.strRegKeyPath = innerKey.Name;
+                                        itemToAdd.strRegKeyPath = verbKey.Name;
                                         itemToAdd.strOnlyPath = sOutPath;
                                         itemToAdd.strOnlyPath = sOutPath;
                                         itemToAdd.strValueName = "";
                                         itemToAdd.Value = sOutPath;
                                         itemToAdd.bIsKey = true;
-                                        AddWholeKey(innerKey, itemToAdd);
+                                        AddWholeKey(verbKey, itemToAdd);
                                         arResults.Add(itemToAdd);
                                     }
                                 }

@@ -198,9 +198,9 @@ namespace DalnoLia.Utils
                     return;
 
                 string strPath = "";
-                bool bFound = bCheckValueNames && !IsSkipped(strValueName, listToSkip) && IsValidPath(strValueName) && IsInvalidPath(strValueName, out strPath, listLogicalDrives, out bScanFlag);
+                bool bFound = bCheckValueNames && !IsSkipped(strValueName, listToSkip) && IsValidPath(strValueName) && IsInvalidPath(strValueName, out strPath, listLogicalDrives, out bLastPathFound);
                 if (!bFound && bCheckValueData && root.GetValue(strValueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames) is string strValue && !IsSkipped(strValue, listToSkip))
-                    bFound = IsInvalidPath(stripInvalidCharsFromRegistryStr(strValue), out strPath, listLogicalDrives, out bScanFlag);
+                    bFound = IsInvalidPath(stripInvalidCharsFromRegistryStr(strValue), out strPath, listLogicalDrives, out bLastPathFound);
                 if (!bFound)
                     continue;
 

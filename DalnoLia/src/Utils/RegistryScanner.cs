@@ -149,7 +149,7 @@ namespace DalnoLia.Utils
         /// before that assignment.
         /// </summary>
         public List<string> listUsersSids;
-        private bool WHiveSearchCancelled = false;
+        private bool bHiveSearchCancelled = false;
         /// <summary>
         /// Taken from the "Exclude paths from external drives" setting at every scan; when on,
         /// listLogicalDrives is rebuilt from the drives present at that moment.
@@ -162,7 +162,7 @@ namespace DalnoLia.Utils
         /// </summary>
         private bool bExcludeWindowsDefaults = false;
         private HashSet<string> setProcessedPaths;
-        private bool bScanFlag = false;
+        private bool bLastPathFound = false;
         /// <summary>
         /// Only raises the flag; running threads are not interrupted. ScanRegistry still waits for
         /// all of them, and any Finish or Fill method that starts its batch after this adds
@@ -202,7 +202,7 @@ namespace DalnoLia.Utils
                 bStopWork = false;
                 // Reset for each run so no state from the last scan carries over into this one.
                 bQuickScanChecked = false;
-                WHiveSearchCancelled = false;
+                bHiveSearchCancelled = false;
                 long lVal;
                 // The setting is read as a number: 1 turns the exclusion on, and any other value,
                 // including other non-zero ones, turns it off.
@@ -220,10 +220,10 @@ namespace DalnoLia.Utils
                     // Rebuilt from the drives present now, one root name per drive such as "C:\". When
                     // the setting is off the list is left unchanged from whatever set it before.
                     listLogicalDrives = new List<string>();
-                    System.IO.DriveInfo[] info = System.IO.DriveInfo.GetDrives();
-                    foreach (System.IO.DriveInfo driv in info)
+                    System.IO.DriveInfo[] drives = System.IO.DriveInfo.GetDrives();
+                    foreach (System.IO.DriveInfo drive in drives)
                     {
-                        listLogicalDrives.Add(driv.Name);
+                        listLogicalDrives.Add(drive.Name);
                     }
                 }
 
@@ -871,8 +871,8 @@ namespace DalnoLia.Utils
         /// </summary>
         private List<Thread> ScanWindowsFirewallRules(List<RegistryGridItem> listItems)
         {
-            List<Thread> threadList = new List<Thread>();
-            threadList.Add(new Thread(delegate ()
+            List<Thread> listThreads = new List<Thread>();
+            listThreads.Add(new Thread(delegate ()
             {
                 List<RegistryGridItem> listCorruptedFirewallRules = new List<RegistryGridItem>();
                 SearchRecursiveForInvalidFirewallPaths(
@@ -885,8 +885,8 @@ namespace DalnoLia.Utils
                     listCorruptedFirewallRules,
                     listItems);
             }));
-            threadList[threadList.Count - 1].Start();
-            return threadList;
+            listThreads[listThreads.Count - 1].Start();
+            return listThreads;
         }
 
         /// <summary>
