@@ -127,20 +127,19 @@ namespace DalnoLia.Utils
 
                         if (bCheckValueNames)
                         {
-                            string sValToCheckForPath = subValueName;
                             string sRetPath;
 
                             // A value name is tested only if IsValidPath accepts it; the path that
                             // IsInvalidPath returns in sRetPath is stored as both the item's path
                             // and its value.
-                            if (IsValidPath(sValToCheckForPath) && IsInvalidPath(sValToCheckForPath, out sRetPath, listLogicalDrives, out bLastPathFound))
+                            if (IsValidPath(subValueName) && IsInvalidPath(subValueName, out sRetPath, listLogicalDrives, out bLastPathFound))
                             {
                                 RegistryGridItem itemToAdd = new RegistryGridItem();
                                 itemToAdd.strOnlyPath = sRetPath;
                                 // Each hit adds its own item, so a key with several bad values
                                 // yields several items for the same regRootKey.
                                 itemToAdd.strRegKeyPath = regRootKey.Name;
-                                itemToAdd.strValueName = ""; ;
+                                itemToAdd.strValueName = "";
                                 itemToAdd.Value = sRetPath;
                                 itemToAdd.bIsKey = true;
                                 AddWholeKey(regRootKey, itemToAdd);
@@ -219,15 +218,13 @@ namespace DalnoLia.Utils
                 if (bCancelScan)
                     return;
 
-                string sPath = subValueName;
-
                 // The initial value of sOutPath is overwritten by the out parameter of
                 // IsInvalidPath.
                 string sOutPath = subValueName;
 
-                if (IsInvalidPath(sPath, out sOutPath, listLogicalDrives, out bPathFound))
+                if (IsInvalidPath(subValueName, out sOutPath, listLogicalDrives, out bPathFound))
                 {
-                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escMissing_Shared_Dlls] || scanMode >= default(ScanModes))
+                    if (scanMode == ScanModes.esmCustom && dictCustomScanCategories[ScanCategories.escMissing_Shared_Dlls] || scanMode >= ScanModes.esmSafe)
                     {
                         RegistryGridItem itemToAdd = new RegistryGridItem();
                         itemToAdd.strRegKeyPath = root.Name;
@@ -573,7 +570,7 @@ namespace DalnoLia.Utils
                     }
 
                 }
-                catch (Exception ex)
+                catch
                 {
 
                 }
@@ -665,7 +662,7 @@ namespace DalnoLia.Utils
                         }
                     }
                 }
-                catch (Exception ex)
+                catch
                 {
 
                 }
@@ -706,7 +703,7 @@ namespace DalnoLia.Utils
                         arResults.Add(itemToAdd);
                     }
                 }
-                catch (Exception ex)
+                catch
                 {
 
                 }
@@ -911,12 +908,9 @@ namespace DalnoLia.Utils
                             // "%SystemRoot%\system32\drivers\x.sys" and then skipped here.
                             if (!strToCheck4InvalidPath.ToLower().Contains("system32"))
                             {
-                                String
-                                    itemName = strToCheck4InvalidPath;
-
                                 string sOutPath = "";
 
-                                if (IsInvalidPath(itemName, out sOutPath, listLogicalDrives, out bLastPathFound))
+                                if (IsInvalidPath(strToCheck4InvalidPath, out sOutPath, listLogicalDrives, out bLastPathFound))
                                 {
                                     RegistryGridItem itemToAdd = new RegistryGridItem();
                                     itemToAdd.strRegKeyPath = subKey.Name;
@@ -1104,7 +1098,6 @@ namespace DalnoLia.Utils
                                     {
                                         RegistryGridItem itemToAdd = new RegistryGridItem();
                                         itemToAdd.strRegKeyPath = verbKey.Name;
-                                        itemToAdd.strOnlyPath = sOutPath;
                                         itemToAdd.strOnlyPath = sOutPath;
                                         itemToAdd.strValueName = "";
                                         itemToAdd.Value = sOutPath;

@@ -1185,7 +1185,6 @@ namespace DalnoLia.Utils
                 listScanItems.Clear();
 
                 watch.Stop();
-                TimeSpan ts = watch.Elapsed;
             }
             return listThreads;
         }
