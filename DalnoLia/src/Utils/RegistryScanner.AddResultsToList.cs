@@ -1,12 +1,10 @@
 using Microsoft.Win32;
 using DalnoLia;
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 
 using static DalnoLia.Utils.Utils;
 namespace DalnoLia.Utils
