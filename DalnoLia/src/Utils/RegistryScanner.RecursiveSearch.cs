@@ -87,8 +87,8 @@ namespace DalnoLia.Utils
                                 string strOnlyPath;
                                 // this.bScanFlag is overwritten on every value checked, so it only holds
                                 // the result of the most recent call.
-                                bool IsPathInvalid = Utils.IsInvalidPath(strValue, out strOnlyPath, this.listLogicalDrives, out this.bScanFlag);
-                                if (IsPathInvalid)
+                                bool bIsPathInvalid = Utils.IsInvalidPath(strValue, out strOnlyPath, this.listLogicalDrives, out this.bScanFlag);
+                                if (bIsPathInvalid)
                                 {
                                     // Even when a value's path looks invalid, the key is kept if
                                     // ServerExecutable or the default value names a directory or
@@ -103,7 +103,7 @@ namespace DalnoLia.Utils
                                                     Directory.Exists(strExec) ||
                                                     File.Exists(strExec)
                                                     )
-                                                    IsPathInvalid = false;
+                                                    bIsPathInvalid = false;
                                             }
                                         }
 
@@ -118,7 +118,7 @@ namespace DalnoLia.Utils
                                                     Directory.Exists(strExec) ||
                                                     File.Exists(strExec)
                                                     )
-                                                    IsPathInvalid = false;
+                                                    bIsPathInvalid = false;
                                             }
                                         }
                                 }
@@ -126,7 +126,7 @@ namespace DalnoLia.Utils
                                 // A CLSID is added at most once, no matter how many of its values
                                 // or nested keys hold bad paths. Its linked entries are collected
                                 // only on that first hit.
-                                if (IsPathInvalid)
+                                if (bIsPathInvalid)
                                 {
                                     bool bWhiteListToSkip = false;
                                     if (!bKeyAlreadyAddedToResults)
@@ -186,11 +186,11 @@ namespace DalnoLia.Utils
                                                 RegistryKey classesRootKey = Utils.GetParent(Utils.GetParent(regCLSID));
                                                 if (classesRootKey != null)
                                                 {
-                                                    var AppIdKey = Utils.VSOpenKey(classesRootKey, @"AppID");
-                                                    if (AppIdKey != null)
+                                                    var regAppIDRoot = Utils.VSOpenKey(classesRootKey, @"AppID");
+                                                    if (regAppIDRoot != null)
                                                     {
-                                                        var AppId_CLSIDKey = Utils.VSOpenKey(AppIdKey, objAppId.ToString());
-                                                        if (AppId_CLSIDKey != null)
+                                                        var regAppID = Utils.VSOpenKey(regAppIDRoot, objAppId.ToString());
+                                                        if (regAppID != null)
                                                         {
                                                             // For the AppID key itself, the AppID string is what
                                                             // gets stored in listAddedIDs. For the other links,
@@ -198,14 +198,14 @@ namespace DalnoLia.Utils
                                                             if (!listAddedIDs.Contains(objAppId.ToString()))
                                                             {
                                                                 Utils.RegistryGridItem itemCLSID_AppID = new Utils.RegistryGridItem();
-                                                                itemCLSID_AppID.Name = AppId_CLSIDKey.Name;
-                                                                itemCLSID_AppID.strRegKeyPath = AppId_CLSIDKey.Name;
+                                                                itemCLSID_AppID.Name = regAppID.Name;
+                                                                itemCLSID_AppID.strRegKeyPath = regAppID.Name;
                                                                 itemCLSID_AppID.strValueName = "";
                                                                 itemCLSID_AppID.Value = objAppId.ToString();
                                                                 itemCLSID_AppID.objValueNative = itemCLSID_AppID.Value;
                                                                 itemCLSID_AppID.bIsKey = true;
 
-                                                                this.AddWholeKey(AppId_CLSIDKey, itemCLSID_AppID);
+                                                                this.AddWholeKey(regAppID, itemCLSID_AppID);
 
                                                                 arResults.Add(itemCLSID_AppID);
                                                                 listAddedIDs.Add(objAppId.ToString());
@@ -213,33 +213,33 @@ namespace DalnoLia.Utils
                                                         }
 
                                                         //add all sub-subkeys of AppID
-                                                        foreach (string strSubSubKey in Utils.VSGetSubKeyNames(AppIdKey))
+                                                        foreach (string strSubSubKey in Utils.VSGetSubKeyNames(regAppIDRoot))
                                                         {
-                                                            AppId_CLSIDKey = Utils.VSOpenKey(AppIdKey, strSubSubKey);
-                                                            if (AppId_CLSIDKey != null)
-                                                                if (AppId_CLSIDKey.GetValue("AppID") != null)
-                                                                    if (AppId_CLSIDKey.GetValueNames().Length == 1)
+                                                            regAppID = Utils.VSOpenKey(regAppIDRoot, strSubSubKey);
+                                                            if (regAppID != null)
+                                                                if (regAppID.GetValue("AppID") != null)
+                                                                    if (regAppID.GetValueNames().Length == 1)
                                                                     {
                                                                         try
                                                                         {
                                                                             // The value is compared to the AppID as text. The
                                                                             // try block keeps one unreadable entry from stopping
                                                                             // the scan of the remaining AppID subkeys.
-                                                                            if (AppId_CLSIDKey.GetValue("AppID").ToString().CompareTo(objAppId.ToString()) == 0)
-                                                                                if (!listAddedIDs.Contains(AppId_CLSIDKey.Name))
+                                                                            if (regAppID.GetValue("AppID").ToString().CompareTo(objAppId.ToString()) == 0)
+                                                                                if (!listAddedIDs.Contains(regAppID.Name))
                                                                                 {
                                                                                     Utils.RegistryGridItem itemCLSID_AppID = new Utils.RegistryGridItem();
-                                                                                    itemCLSID_AppID.Name = AppId_CLSIDKey.Name;
-                                                                                    itemCLSID_AppID.strRegKeyPath = AppId_CLSIDKey.Name;
+                                                                                    itemCLSID_AppID.Name = regAppID.Name;
+                                                                                    itemCLSID_AppID.strRegKeyPath = regAppID.Name;
                                                                                     itemCLSID_AppID.strValueName = "";
                                                                                     itemCLSID_AppID.Value = objAppId.ToString();
                                                                                     itemCLSID_AppID.objValueNative = itemCLSID_AppID.Value;
                                                                                     itemCLSID_AppID.bIsKey = true;
 
-                                                                                    this.AddWholeKey(AppId_CLSIDKey, itemCLSID_AppID);
+                                                                                    this.AddWholeKey(regAppID, itemCLSID_AppID);
 
                                                                                     arResults.Add(itemCLSID_AppID);
-                                                                                    listAddedIDs.Add(AppId_CLSIDKey.Name);
+                                                                                    listAddedIDs.Add(regAppID.Name);
                                                                                 }
                                                                         }
                                                                         catch { }
@@ -255,12 +255,12 @@ namespace DalnoLia.Utils
                                             var regProgID = Utils.VSOpenKey(regCLSID, @"ProgID");
                                             if (regProgID != null)
                                             {
-                                                RegistryKey regClasesRoot = Utils.GetParent(Utils.GetParent(regCLSID));
-                                                if (regClasesRoot != null)
+                                                RegistryKey regClassesRoot = Utils.GetParent(Utils.GetParent(regCLSID));
+                                                if (regClassesRoot != null)
                                                 {
                                                     // When the ProgID default value is missing or not a
                                                     // string, the name passed on is null.
-                                                    var regProgID_CLSID = Utils.VSOpenKey(regClasesRoot, regProgID.GetValue("") as string);
+                                                    var regProgID_CLSID = Utils.VSOpenKey(regClassesRoot, regProgID.GetValue("") as string);
                                                     if (regProgID_CLSID != null)
                                                     {
                                                         if (!listAddedIDs.Contains(regProgID_CLSID.Name))
@@ -287,10 +287,10 @@ namespace DalnoLia.Utils
                                             var regVIndepProgID = Utils.VSOpenKey(regCLSID, @"VersionIndependentProgID");
                                             if (regVIndepProgID != null)
                                             {
-                                                RegistryKey regClasesRoot = Utils.GetParent(Utils.GetParent(regCLSID));
-                                                if (regClasesRoot != null)
+                                                RegistryKey regClassesRoot = Utils.GetParent(Utils.GetParent(regCLSID));
+                                                if (regClassesRoot != null)
                                                 {
-                                                    var regVIndepProgID_CLSID = Utils.VSOpenKey(regClasesRoot, regVIndepProgID.GetValue("") as string);
+                                                    var regVIndepProgID_CLSID = Utils.VSOpenKey(regClassesRoot, regVIndepProgID.GetValue("") as string);
                                                     if (regVIndepProgID_CLSID != null)
                                                     {
                                                         if (!listAddedIDs.Contains(regVIndepProgID_CLSID.Name))
@@ -319,40 +319,40 @@ namespace DalnoLia.Utils
                                             var regTypeLib = Utils.VSOpenKey(regCLSID, @"TypeLib");
                                             if (regTypeLib != null)
                                             {
-                                                RegistryKey regClasesRoot = Utils.GetParent(Utils.GetParent(regCLSID));
-                                                if (regClasesRoot != null)
+                                                RegistryKey regClassesRoot = Utils.GetParent(Utils.GetParent(regCLSID));
+                                                if (regClassesRoot != null)
                                                 {
-                                                    string strTypeLibVersion = regTypeLib.GetValue("") as string;
-                                                    if (strTypeLibVersion != null)
+                                                    string strTypeLibID = regTypeLib.GetValue("") as string;
+                                                    if (strTypeLibID != null)
                                                     {
-                                                        var regTypeLib_Version = Utils.VSOpenKey(Utils.VSOpenKey(regClasesRoot, @"TypeLib"), strTypeLibVersion);
-                                                        if (regTypeLib_Version != null)
+                                                        var regTypeLib_ID = Utils.VSOpenKey(Utils.VSOpenKey(regClassesRoot, @"TypeLib"), strTypeLibID);
+                                                        if (regTypeLib_ID != null)
                                                         {
-                                                            if (!this.KeyHaveValidFilePath(regTypeLib_Version))
+                                                            if (!this.KeyHaveValidFilePath(regTypeLib_ID))
                                                             {
-                                                                if (!listAddedIDs.Contains(regTypeLib_Version.Name))
+                                                                if (!listAddedIDs.Contains(regTypeLib_ID.Name))
                                                                 {
-                                                                    Utils.RegistryGridItem itemCLSID_VIndepProgID = new Utils.RegistryGridItem();
-                                                                    itemCLSID_VIndepProgID.Name = regTypeLib_Version.Name;
-                                                                    itemCLSID_VIndepProgID.strRegKeyPath = regTypeLib_Version.Name;
-                                                                    itemCLSID_VIndepProgID.strValueName = "";
-                                                                    itemCLSID_VIndepProgID.Value = strTypeLibVersion;
-                                                                    itemCLSID_VIndepProgID.objValueNative = itemCLSID_VIndepProgID.Value;
-                                                                    itemCLSID_VIndepProgID.bIsKey = true;
+                                                                    Utils.RegistryGridItem itemCLSID_TypeLib = new Utils.RegistryGridItem();
+                                                                    itemCLSID_TypeLib.Name = regTypeLib_ID.Name;
+                                                                    itemCLSID_TypeLib.strRegKeyPath = regTypeLib_ID.Name;
+                                                                    itemCLSID_TypeLib.strValueName = "";
+                                                                    itemCLSID_TypeLib.Value = strTypeLibID;
+                                                                    itemCLSID_TypeLib.objValueNative = itemCLSID_TypeLib.Value;
+                                                                    itemCLSID_TypeLib.bIsKey = true;
 
-                                                                    this.AddWholeKey(regTypeLib_Version, itemCLSID_VIndepProgID);
+                                                                    this.AddWholeKey(regTypeLib_ID, itemCLSID_TypeLib);
 
-                                                                    arResults.Add(itemCLSID_VIndepProgID);
-                                                                    listAddedIDs.Add(regTypeLib_Version.Name);
+                                                                    arResults.Add(itemCLSID_TypeLib);
+                                                                    listAddedIDs.Add(regTypeLib_ID.Name);
                                                                 }
 
                                                                 // The type library id is recorded in listTypeLibs
                                                                 // even when its key was already reported for another
                                                                 // CLSID.
-                                                                if (strTypeLibVersion != null)
-                                                                    if (!listTypeLibs.Contains(strTypeLibVersion))
+                                                                if (strTypeLibID != null)
+                                                                    if (!listTypeLibs.Contains(strTypeLibID))
                                                                         lock (((ICollection)listTypeLibs).SyncRoot)
-                                                                            listTypeLibs.Add(strTypeLibVersion);
+                                                                            listTypeLibs.Add(strTypeLibID);
                                                             }
                                                         }
                                                     }
@@ -360,7 +360,7 @@ namespace DalnoLia.Utils
                                             }
                                         } /*if (!bWhiteListToSkip)*/
                                     } //if (!bKeyAlreadyAddedToResults)
-                                } //if IsPathInvalid
+                                } //if bIsPathInvalid
                             } //if string
                         } //foreach value name
                     } //if regSubKey != null
@@ -408,18 +408,18 @@ namespace DalnoLia.Utils
                 var regSubKey = Utils.VSOpenKey(regKey, strSubKey);
                 if (regSubKey != null)
                 {
-                    Utils.RegistryGridItem itemCLSID = new Utils.RegistryGridItem();
-                    itemCLSID.strRegKeyPath = regSubKey.Name;
-                    itemCLSID.strValueName = "";
-                    itemCLSID.Value = strSubKey;
-                    itemCLSID.bIsKey = true;
+                    Utils.RegistryGridItem itemSubKey = new Utils.RegistryGridItem();
+                    itemSubKey.strRegKeyPath = regSubKey.Name;
+                    itemSubKey.strValueName = "";
+                    itemSubKey.Value = strSubKey;
+                    itemSubKey.bIsKey = true;
 
-                    if (!Utils.IsItemInList(listExcludeList, itemCLSID))
+                    if (!Utils.IsItemInList(listExcludeList, itemSubKey))
                     {
-                        if (!this.bExcludeWindowsDefaults || !WhiteLists.IsInWhitelist(itemCLSID))
+                        if (!this.bExcludeWindowsDefaults || !WhiteLists.IsInWhitelist(itemSubKey))
                         {
-                            this.AddWholeKey(regSubKey, itemCLSID);
-                            listResults.Add(itemCLSID);
+                            this.AddWholeKey(regSubKey, itemSubKey);
+                            listResults.Add(itemSubKey);
                         }
                     }
                 }
@@ -427,18 +427,18 @@ namespace DalnoLia.Utils
 
             foreach (string strValueName in regKey.GetValueNames())
             {
-                Utils.RegistryGridItem itemCLSID = new Utils.RegistryGridItem();
-                itemCLSID.strRegKeyPath = regKey.Name;
-                itemCLSID.Name = regKey.Name + " | " + strValueName;
-                itemCLSID.strValueName = strValueName;
-                itemCLSID.bIsKey = false;
+                Utils.RegistryGridItem itemValue = new Utils.RegistryGridItem();
+                itemValue.strRegKeyPath = regKey.Name;
+                itemValue.Name = regKey.Name + " | " + strValueName;
+                itemValue.strValueName = strValueName;
+                itemValue.bIsKey = false;
 
-                if (!Utils.IsItemInList(listExcludeList, itemCLSID))
+                if (!Utils.IsItemInList(listExcludeList, itemValue))
                 {
-                    if (!this.bExcludeWindowsDefaults || !WhiteLists.IsInWhitelist(itemCLSID))
+                    if (!this.bExcludeWindowsDefaults || !WhiteLists.IsInWhitelist(itemValue))
                     {
-                        itemCLSID.FormatAndSaveValueData(regKey);
-                        listResults.Add(itemCLSID);
+                        itemValue.FormatAndSaveValueData(regKey);
+                        listResults.Add(itemValue);
                     }
                 }
             }
@@ -549,10 +549,10 @@ namespace DalnoLia.Utils
                     }
 
                     //openwith progids
-                    var OpenWithProgIdsKey = Utils.VSOpenKey(root, strSubKey + @"\OpenWithProgIds");
-                    if (OpenWithProgIdsKey != null)
+                    var regOpenWithProgIds = Utils.VSOpenKey(root, strSubKey + @"\OpenWithProgIds");
+                    if (regOpenWithProgIds != null)
                     {
-                        foreach (string strName in OpenWithProgIdsKey.GetValueNames())
+                        foreach (string strName in regOpenWithProgIds.GetValueNames())
                         {
                             foreach (string entry in listToSearchFor)
                             {
@@ -561,20 +561,20 @@ namespace DalnoLia.Utils
                                     )
                                 {
                                     Utils.RegistryGridItem item = new Utils.RegistryGridItem();
-                                    item.strRegKeyPath = OpenWithProgIdsKey.Name;
+                                    item.strRegKeyPath = regOpenWithProgIds.Name;
                                     item.strValueName = strName;
                                     item.Value = strName;
-                                    item.valueKind = OpenWithProgIdsKey.GetValueKind(strName);
+                                    item.valueKind = regOpenWithProgIds.GetValueKind(strName);
                                     // MultiString data is kept in objValueNativeMultiSz, and
                                     // objValueNative is set to an empty string. Every other kind
                                     // keeps its raw data in objValueNative.
-                                    if (OpenWithProgIdsKey.GetValueKind(strName) == RegistryValueKind.MultiString)
+                                    if (regOpenWithProgIds.GetValueKind(strName) == RegistryValueKind.MultiString)
                                     {
-                                        item.objValueNativeMultiSz = (string[])OpenWithProgIdsKey.GetValue(strName, "", RegistryValueOptions.DoNotExpandEnvironmentNames);
+                                        item.objValueNativeMultiSz = (string[])regOpenWithProgIds.GetValue(strName, "", RegistryValueOptions.DoNotExpandEnvironmentNames);
                                         item.objValueNative = "";
                                     }
                                     else
-                                        item.objValueNative = OpenWithProgIdsKey.GetValue(strName);
+                                        item.objValueNative = regOpenWithProgIds.GetValue(strName);
 
                                     arResults.Add(item);
 
@@ -678,19 +678,19 @@ namespace DalnoLia.Utils
             // the root.
             if (bCheckKeyName)
             {
-                var KeyNameToCompare = strKeyName;
+                var strKeyNameToCompare = strKeyName;
                 if (!bMatchCase)
-                    KeyNameToCompare = KeyNameToCompare.ToLower();
+                    strKeyNameToCompare = strKeyNameToCompare.ToLower();
 
                 bool bKeyMatches = false;
                 if (bMatchWholeString)
                 {
-                    if (KeyNameToCompare.CompareTo(strSearchTermLocal) == 0)
+                    if (strKeyNameToCompare.CompareTo(strSearchTermLocal) == 0)
                         bKeyMatches = true;
                 }
                 else
                 {
-                    if (KeyNameToCompare.Contains(strSearchTermLocal))
+                    if (strKeyNameToCompare.Contains(strSearchTermLocal))
                         bKeyMatches = true;
                 }
 
@@ -723,13 +723,13 @@ namespace DalnoLia.Utils
                     int nThreadCount = asValues.Length / 2000 + 1;
                     for (var i = 0; i < nThreadCount; i++)
                     {
-                        // Each thread copies i into iTemp. Without the copy, every thread would
+                        // Each thread copies i into nThreadIndex. Without the copy, every thread would
                         // read the loop variable after it had moved on.
-                        int iTemp = i;
+                        int nThreadIndex = i;
 
                         Thread thread = new Thread(delegate ()
                         {
-                            for (int ii = iTemp * 2000; ii < asValues.Length && ii < ((iTemp + 1) * 2000); ii++)
+                            for (int ii = nThreadIndex * 2000; ii < asValues.Length && ii < ((nThreadIndex + 1) * 2000); ii++)
                             {
                                 string strValueName = asValues[ii];
 
@@ -738,20 +738,20 @@ namespace DalnoLia.Utils
 
                                 if (bCheckValueName)
                                 {
-                                    var ValueNameToCompare = strValueName;
+                                    var strValueNameToCompare = strValueName;
 
                                     if (!bMatchCase)
-                                        ValueNameToCompare = ValueNameToCompare.ToLower();
+                                        strValueNameToCompare = strValueNameToCompare.ToLower();
 
                                     bool bValueNameMatches = false;
                                     if (bMatchWholeString)
                                     {
-                                        if (ValueNameToCompare.CompareTo(strSearchTermLocal) == 0)
+                                        if (strValueNameToCompare.CompareTo(strSearchTermLocal) == 0)
                                             bValueNameMatches = true;
                                     }
                                     else
                                     {
-                                        if (ValueNameToCompare.Contains(strSearchTermLocal))
+                                        if (strValueNameToCompare.Contains(strSearchTermLocal))
                                             bValueNameMatches = true;
                                     }
 
@@ -774,22 +774,22 @@ namespace DalnoLia.Utils
                                     if (kind == RegistryValueKind.String ||
                                         kind == RegistryValueKind.ExpandString)
                                     {
-                                        string Value = stripInvalidCharsFromRegistryStr((string)root.GetValue(strValueName, "", RegistryValueOptions.DoNotExpandEnvironmentNames));
+                                        string strData = stripInvalidCharsFromRegistryStr((string)root.GetValue(strValueName, "", RegistryValueOptions.DoNotExpandEnvironmentNames));
 
-                                        var ValueDataToCompare = Value;
+                                        var strValueDataToCompare = strData;
 
                                         if (!bMatchCase)
-                                            ValueDataToCompare = ValueDataToCompare.ToLower();
+                                            strValueDataToCompare = strValueDataToCompare.ToLower();
 
                                         if (bMatchWholeString)
                                         {
-                                            if (ValueDataToCompare.CompareTo(strSearchTermLocal) == 0)
+                                            if (strValueDataToCompare.CompareTo(strSearchTermLocal) == 0)
                                                 bValueDataMatches = true;
                                         }
                                         else
                                         {
                                             //searchTermDoesNotMatchWholeString
-                                            if (ValueDataToCompare.Contains(strSearchTermLocal))
+                                            if (strValueDataToCompare.Contains(strSearchTermLocal))
                                                 bValueDataMatches = true;
                                         }
 
@@ -798,7 +798,7 @@ namespace DalnoLia.Utils
                                             Utils.RegistryGridItem itemString = new Utils.RegistryGridItem();
                                             itemString.strRegKeyPath = root.Name;
                                             itemString.strValueName = strValueName;
-                                            itemString.Value = Value;
+                                            itemString.Value = strData;
                                             itemString.FormatAndSaveValueData(root);
 
                                             lock (arResults)
@@ -814,20 +814,20 @@ namespace DalnoLia.Utils
                                         // that encoding can match.
                                         string strByteAsUniCode = Encoding.Default.GetString(arBytes);
 
-                                        var ValueDataToCompare = strByteAsUniCode;
+                                        var strValueDataToCompare = strByteAsUniCode;
 
                                         if (!bMatchCase)
-                                            ValueDataToCompare = ValueDataToCompare.ToLower();
+                                            strValueDataToCompare = strValueDataToCompare.ToLower();
 
                                         if (bMatchWholeString)
                                         {
-                                            if (ValueDataToCompare.CompareTo(strSearchTermLocal) == 0)
+                                            if (strValueDataToCompare.CompareTo(strSearchTermLocal) == 0)
                                                 bValueDataMatches = true;
                                         }
                                         else
                                         {
                                             //searchTermDoesNotMatchWholeString
-                                            if (ValueDataToCompare.Contains(strSearchTermLocal))
+                                            if (strValueDataToCompare.Contains(strSearchTermLocal))
                                                 bValueDataMatches = true;
                                         }
 
@@ -905,20 +905,20 @@ namespace DalnoLia.Utils
 
                         if (bCheckValueName)
                         {
-                            var ValueNameToCompare = strValueName;
+                            var strValueNameToCompare = strValueName;
 
                             if (!bMatchCase)
-                                ValueNameToCompare = ValueNameToCompare.ToLower();
+                                strValueNameToCompare = strValueNameToCompare.ToLower();
 
                             bool bValueNameMatches = false;
                             if (bMatchWholeString)
                             {
-                                if (ValueNameToCompare.CompareTo(strSearchTermLocal) == 0)
+                                if (strValueNameToCompare.CompareTo(strSearchTermLocal) == 0)
                                     bValueNameMatches = true;
                             }
                             else
                             {
-                                if (ValueNameToCompare.Contains(strSearchTermLocal))
+                                if (strValueNameToCompare.Contains(strSearchTermLocal))
                                     bValueNameMatches = true;
                             }
 
@@ -941,22 +941,22 @@ namespace DalnoLia.Utils
                             if (kind == RegistryValueKind.String ||
                                 kind == RegistryValueKind.ExpandString)
                             {
-                                string Value = stripInvalidCharsFromRegistryStr((string)root.GetValue(strValueName, "", RegistryValueOptions.DoNotExpandEnvironmentNames));
+                                string strData = stripInvalidCharsFromRegistryStr((string)root.GetValue(strValueName, "", RegistryValueOptions.DoNotExpandEnvironmentNames));
 
-                                var ValueDataToCompare = Value;
+                                var strValueDataToCompare = strData;
 
                                 if (!bMatchCase)
-                                    ValueDataToCompare = ValueDataToCompare.ToLower();
+                                    strValueDataToCompare = strValueDataToCompare.ToLower();
 
                                 if (bMatchWholeString)
                                 {
-                                    if (ValueDataToCompare.CompareTo(strSearchTermLocal) == 0)
+                                    if (strValueDataToCompare.CompareTo(strSearchTermLocal) == 0)
                                             bValueDataMatches = true;
                                 }
                                 else
                                 {
                                     //searchTermDoesNotMatchWholeString
-                                    if (ValueDataToCompare.Contains(strSearchTermLocal))
+                                    if (strValueDataToCompare.Contains(strSearchTermLocal))
                                         bValueDataMatches = true;
                                 }
 
@@ -965,7 +965,7 @@ namespace DalnoLia.Utils
                                     Utils.RegistryGridItem itemString = new Utils.RegistryGridItem();
                                     itemString.strRegKeyPath = root.Name;
                                     itemString.strValueName = strValueName;
-                                    itemString.Value = ValueDataToCompare;
+                                    itemString.Value = strValueDataToCompare;
                                     itemString.FormatAndSaveValueData(root);
 
                                     lock (arResults)
@@ -978,19 +978,19 @@ namespace DalnoLia.Utils
 
                                 string strByteAsUniCode = Encoding.Default.GetString(arBytes);
 
-                                var ValueDataToCompare = strByteAsUniCode;
+                                var strValueDataToCompare = strByteAsUniCode;
                                 if (!bMatchCase)
-                                    ValueDataToCompare = ValueDataToCompare.ToLower();
+                                    strValueDataToCompare = strValueDataToCompare.ToLower();
 
                                 if (bMatchWholeString)
                                 {
-                                    if (ValueDataToCompare.CompareTo(strSearchTermLocal) == 0)
+                                    if (strValueDataToCompare.CompareTo(strSearchTermLocal) == 0)
                                             bValueDataMatches = true;
                                 }
                                 else
                                 {
                                     //searchTermDoesNotMatchWholeString
-                                    if (ValueDataToCompare.Contains(strSearchTermLocal))
+                                    if (strValueDataToCompare.Contains(strSearchTermLocal))
                                         bValueDataMatches = true;
                                 }
 
@@ -1045,18 +1045,16 @@ namespace DalnoLia.Utils
                 {
                     arSubkeyThreads = new List<Thread>();
 
-                    int nSubKeysPerThreadPar = nSubkeysPerThread;
-                    int nThreadCount = asSubKeys.Length / nSubKeysPerThreadPar + 1;
+                    int nThreadCount = asSubKeys.Length / nSubkeysPerThread + 1;
                     for (var i = 0; i < nThreadCount; i++)
                     {
-                        int iTemp = i;
+                        int nThreadIndex = i;
 
                         Thread thread = new Thread(delegate ()
                         {
-                            int nSubKeysPerThreadTemp = nSubKeysPerThreadPar;
                             int nDepthTemp = nDepth;
-                            for (int ii = iTemp * nSubKeysPerThreadTemp;
-                                ii < asSubKeys.Length && ii < ((iTemp + 1) * nSubKeysPerThreadTemp); ii++)
+                            for (int ii = nThreadIndex * nSubkeysPerThread;
+                                ii < asSubKeys.Length && ii < ((nThreadIndex + 1) * nSubkeysPerThread); ii++)
                             {
                                 string strSubKey = asSubKeys[ii];
                                 if (this.bCancelScan)
@@ -1099,7 +1097,7 @@ namespace DalnoLia.Utils
                                                 -1,
                                                 -1,
                                                 false,
-                                                nSubKeysPerThreadTemp,
+                                                nSubkeysPerThread,
                                                 false,
                                                 nDepthLevel + 1,
                                                 category);
