@@ -23,8 +23,6 @@ namespace DalnoLia.Utils
         private bool bStopWork = false;
 
         private bool bExcpludeWindowsDefaults = false;
-        private bool bHashListRead = false;
-        private HashSet<string> dictHash;
 
         private bool bQuickScanChecked = false;
 
@@ -73,15 +71,15 @@ namespace DalnoLia.Utils
         /// appends the rest to listItems. Nothing is added once a cancel has been seen. An item
         /// that throws is logged and skipped, and the loop continues.
         /// </summary>
-        void FillInvalidMSIpaths(List<RegistryGridItem> a, List<RegistryGridItem> listItems)
+        void FillInvalidMSIpaths(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems)
         {
             if (bStopWork)
                 return;
 
 
-            for (int i = 0; i < a.Count; i++)
+            for (int i = 0; i < scanItems.Count; i++)
             {
-                RegistryGridItem item = a[i];
+                RegistryGridItem item = scanItems[i];
                 try
                 {
                     // Found items start unticked in the review grid.
@@ -90,10 +88,10 @@ namespace DalnoLia.Utils
                     // Name is used to match against the exclude list, so it must be set before
                     // IsItemInList. It takes the form key path, VALUE_SEPARATOR, value name, or
                     // just the key path for a hit on the key itself.
-                    if (a[i].strValueName.Length > 0)
-                        item.Name = a[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + a[i].strValueName;
+                    if (scanItems[i].strValueName.Length > 0)
+                        item.Name = scanItems[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + scanItems[i].strValueName;
                     else
-                        item.Name = a[i].strRegKeyPath;
+                        item.Name = scanItems[i].strRegKeyPath;
 
                     // When no data is shown, the value name is used in its place, so the grid cell
                     // is never empty.
@@ -134,13 +132,13 @@ namespace DalnoLia.Utils
             List<Thread> listThreads = new List<Thread>();
 
 
-            Thread t = new Thread(FormWorker4UnusedFileExtensions);
-            t.Start();      // subkey "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts"
-            listThreads.Add(t);
+            Thread threadFileExts = new Thread(FormWorkerUnusedFileExtensions);
+            threadFileExts.Start();      // subkey "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts"
+            listThreads.Add(threadFileExts);
 
-            Thread t2 = new Thread(FormWorker4UnusedFileExtensions_CLASSES_ROOT);
-            t2.Start();
-            listThreads.Add(t2);
+            Thread threadClassesRoot = new Thread(FormWorkerUnusedFileExtensions_CLASSES_ROOT);
+            threadClassesRoot.Start();
+            listThreads.Add(threadClassesRoot);
 
             // Starts one extra thread for each other user's FileExts key. Each lambda captures its
             // own loop variable, so each thread gets its own SID.
@@ -148,33 +146,33 @@ namespace DalnoLia.Utils
             {
                 foreach (string sidUser in listUsersSids)
                 {
-                    Thread t3 = new Thread(() => SearchUnusedFileExtensions(sidUser));
-                    t3.Start();
-                    listThreads.Add(t3);
+                    Thread threadUser = new Thread(() => SearchUnusedFileExtensions(sidUser));
+                    threadUser.Start();
+                    listThreads.Add(threadUser);
                 }
 
             }
 
-            Thread t5 = new Thread(FormWorker4KnownContentTypes);
-            t5.Start();      // subkey "SOFTWARE\\Classes\\MIME\\Database\\Content Type"
-            listThreads.Add(t5);
+            Thread threadContentTypes = new Thread(FormWorkerKnownContentTypes);
+            threadContentTypes.Start();      // subkey "SOFTWARE\\Classes\\MIME\\Database\\Content Type"
+            listThreads.Add(threadContentTypes);
 
-            // Reads the same Content Type key as t5, but runs a string search instead of listing
+            // Reads the same Content Type key as threadContentTypes, but runs a string search instead of listing
             // the key.
-            Thread t6 = new Thread(SearchKnownContentTypes);
-            t6.Start();     // subkey "SOFTWARE\\Classes\\MIME\\Database\\Content Type"
-            listThreads.Add(t6);
+            Thread threadContentTypeSearch = new Thread(SearchKnownContentTypes);
+            threadContentTypeSearch.Start();     // subkey "SOFTWARE\\Classes\\MIME\\Database\\Content Type"
+            listThreads.Add(threadContentTypeSearch);
 
             return listThreads;
 
-            void FormWorker4UnusedFileExtensions()
+            void FormWorkerUnusedFileExtensions()
             {
                 List<RegistryGridItem> listTemp = new List<RegistryGridItem>();
 
                 RegistryKey rkFileExtensions = VSOpenKey(Registry.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FileExts", false);
                 SearchForUnusedFileExtensions(rkFileExtensions, arrCommonUninstallKeyValues, listTemp);
 
-                FillUnsedFileExtensions(listTemp, listItems);
+                FillUnusedFileExtensions(listTemp, listItems);
             }
 
             void SearchUnusedFileExtensions(string sidUser)
@@ -187,27 +185,27 @@ namespace DalnoLia.Utils
                 // fill step still runs and adds nothing.
                 if(rkFileExtensions != null)
                     SearchForUnusedFileExtensions(rkFileExtensions, arrCommonUninstallKeyValues, listTemp);
-                FillUnsedFileExtensions(listTemp, listItems);
+                FillUnusedFileExtensions(listTemp, listItems);
             }
 
-            void FormWorker4UnusedFileExtensions_CLASSES_ROOT()
+            void FormWorkerUnusedFileExtensions_CLASSES_ROOT()
             {
                 List<RegistryGridItem> listTemp = new List<RegistryGridItem>();
 
                 RegistryKey rkClassesRoot = VSOpenKey(Registry.CurrentUser, @"SOFTWARE\Classes", false);
                 SearchForUnusedFileExtensions_CLASSES_ROOT(rkClassesRoot, arrCommonUninstallKeyValues, listTemp);
 
-                FillUnsedFileExtensions(listTemp, listItems);
+                FillUnusedFileExtensions(listTemp, listItems);
             }
 
-            void FormWorker4KnownContentTypes()
+            void FormWorkerKnownContentTypes()
             {
                 List<RegistryGridItem> listTemp = new List<RegistryGridItem>();
 
-                RegistryKey rkContetTypes = VSOpenKey(Registry.CurrentUser, @"SOFTWARE\Classes\MIME\Database\Content Type", false);
-                RegistryKeyToList(rkContetTypes, true, true, listTemp);
+                RegistryKey rkContentTypes = VSOpenKey(Registry.CurrentUser, @"SOFTWARE\Classes\MIME\Database\Content Type", false);
+                RegistryKeyToList(rkContentTypes, true, true, listTemp);
 
-                FillUnsedFileExtensions(listTemp, listItems);
+                FillUnusedFileExtensions(listTemp, listItems);
             }
 
             void SearchKnownContentTypes()
@@ -217,7 +215,7 @@ namespace DalnoLia.Utils
                 RegistryKey rkContentTypes = VSOpenKey(Registry.CurrentUser, @"SOFTWARE\Classes\MIME\Database\Content Type", false);
                 SearchRecursiveForString(rkContentTypes, "", listTemp, category: ScanCategories.escUnused_file_extensions);
 
-                FillUnsedFileExtensions(listTemp, listItems);
+                FillUnusedFileExtensions(listTemp, listItems);
             }
 
         }
@@ -226,24 +224,24 @@ namespace DalnoLia.Utils
         /// Same filtering as FillInvalidMSIpaths. Null entries are skipped because some searches
         /// can leave nulls in the temp list.
         /// </summary>
-        void FillUnsedFileExtensions(List<RegistryGridItem> a, List<RegistryGridItem> listItems)
+        void FillUnusedFileExtensions(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems)
         {
             if (bStopWork)
                 return;
 
-            for (int i = 0; i < a.Count; i++)
+            for (int i = 0; i < scanItems.Count; i++)
             {
-                RegistryGridItem item = a[i];
+                RegistryGridItem item = scanItems[i];
                 if (item != null)
                 {
                     try
                     {
                         item.bChecked = false;
 
-                        if (a[i].strValueName.Length > 0)
-                            item.Name = a[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + a[i].strValueName;
+                        if (scanItems[i].strValueName.Length > 0)
+                            item.Name = scanItems[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + scanItems[i].strValueName;
                         else
-                            item.Name = a[i].strRegKeyPath;
+                            item.Name = scanItems[i].strRegKeyPath;
 
                         item.strTypeResName = "Unused file extensions";
                         item.strType = (string)Application.Current.Resources[item.strTypeResName];
@@ -285,23 +283,23 @@ namespace DalnoLia.Utils
             }
         }
 
-        void FillInvalidFirewallItems(List<RegistryGridItem> a, List<RegistryGridItem> listItems)
+        void FillInvalidFirewallItems(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems)
         {
             if (bStopWork)
                 return;
 
 
-            for (int i = 0; i < a.Count; i++)
+            for (int i = 0; i < scanItems.Count; i++)
             {
-                RegistryGridItem item = a[i];
+                RegistryGridItem item = scanItems[i];
                 try
                 {
                     item.bChecked = false;
 
-                    if (a[i].strValueName.Length > 0)
-                        item.Name = a[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + a[i].strValueName;
+                    if (scanItems[i].strValueName.Length > 0)
+                        item.Name = scanItems[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + scanItems[i].strValueName;
                     else
-                        item.Name = a[i].strRegKeyPath;
+                        item.Name = scanItems[i].strRegKeyPath;
 
                     item.strTypeResName = "Invalid Firewall Rules";
                     item.strType = (string)Application.Current.Resources[item.strTypeResName];
@@ -332,21 +330,21 @@ namespace DalnoLia.Utils
         {
             List<Thread> listThreads = new List<Thread>();
 
-            Thread t = new Thread(FormWorker4MRU);
-            t.Start();
-            listThreads.Add(t);
+            Thread threadMRU = new Thread(FormWorkerMRU);
+            threadMRU.Start();
+            listThreads.Add(threadMRU);
             if (bScanForAllUsers)
             {
                 // All other users are handled one after another on a single thread into one temp
                 // list.
-                Thread t2 = new Thread(FormWorker4MRUallUsers);
-                t2.Start();
-                listThreads.Add(t2);
+                Thread threadMRUallUsers = new Thread(FormWorkerMRUallUsers);
+                threadMRUallUsers.Start();
+                listThreads.Add(threadMRUallUsers);
             }
 
             return listThreads;
 
-            void FormWorker4MRU()
+            void FormWorkerMRU()
             {
                 List<RegistryGridItem> listTemp = new List<RegistryGridItem>();
 
@@ -356,7 +354,7 @@ namespace DalnoLia.Utils
                 FillMostRecentlyUsedList(listTemp, listItems);
             }
 
-            void FormWorker4MRUallUsers()
+            void FormWorkerMRUallUsers()
             {
                 List<RegistryGridItem> listTemp = new List<RegistryGridItem>();
 
@@ -371,23 +369,23 @@ namespace DalnoLia.Utils
 
         }
 
-        void FillMostRecentlyUsedList(List<RegistryGridItem> a, List<RegistryGridItem> listItems)
+        void FillMostRecentlyUsedList(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems)
         {
             if (bStopWork)
                 return;
 
 
-            for (int i = 0; i < a.Count; i++)
+            for (int i = 0; i < scanItems.Count; i++)
             {
-                RegistryGridItem item = a[i];
+                RegistryGridItem item = scanItems[i];
                 try
                 {
                     item.bChecked = false;
 
-                    if (a[i].strValueName.Length > 0)
-                        item.Name = a[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + a[i].strValueName;
+                    if (scanItems[i].strValueName.Length > 0)
+                        item.Name = scanItems[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + scanItems[i].strValueName;
                     else
-                        item.Name = a[i].strRegKeyPath;
+                        item.Name = scanItems[i].strRegKeyPath;
 
                     item.strTypeResName = "Most Recently used and history lists";
                     item.strType = (string)Application.Current.Resources[item.strTypeResName];
@@ -414,23 +412,23 @@ namespace DalnoLia.Utils
 
         #region ContextMenu
 
-        void FillContextMenu(List<RegistryGridItem> a, List<RegistryGridItem> listItems)
+        void FillContextMenu(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems)
         {
             if (bStopWork)
                 return;
 
 
-            for (int i = 0; i < a.Count; i++)
+            for (int i = 0; i < scanItems.Count; i++)
             {
-                RegistryGridItem item = a[i];
+                RegistryGridItem item = scanItems[i];
                 try
                 {
                     item.bChecked = false;
 
-                    if (a[i].strValueName.Length > 0)
-                        item.Name = a[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + a[i].strValueName;
+                    if (scanItems[i].strValueName.Length > 0)
+                        item.Name = scanItems[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + scanItems[i].strValueName;
                     else
-                        item.Name = a[i].strRegKeyPath;
+                        item.Name = scanItems[i].strRegKeyPath;
 
                     item.strTypeResName = "Corrupted Context menu commands";
                     item.strType = (string)Application.Current.Resources[item.strTypeResName];
@@ -461,23 +459,23 @@ namespace DalnoLia.Utils
         /// Same labelling and filtering as the other Fill methods, using the Windows services type
         /// and description.
         /// </summary>
-        void FillInvalidWindowsServices(List<RegistryGridItem> a, List<RegistryGridItem> listItems)
+        void FillInvalidWindowsServices(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems)
         {
             if (bStopWork)
                 return;
 
 
-            for (int i = 0; i < a.Count; i++)
+            for (int i = 0; i < scanItems.Count; i++)
             {
-                RegistryGridItem item = a[i];
+                RegistryGridItem item = scanItems[i];
                 try
                 {
                     item.bChecked = false;
 
-                    if (a[i].strValueName.Length > 0)
-                        item.Name = a[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + a[i].strValueName;
+                    if (scanItems[i].strValueName.Length > 0)
+                        item.Name = scanItems[i].strRegKeyPath + RegistryGridItem.VALUE_SEPARATOR + scanItems[i].strValueName;
                     else
-                        item.Name = a[i].strRegKeyPath;
+                        item.Name = scanItems[i].strRegKeyPath;
 
                     item.strTypeResName = "Unavailable Windows Services";
                     item.strType = (string)Application.Current.Resources[item.strTypeResName];
