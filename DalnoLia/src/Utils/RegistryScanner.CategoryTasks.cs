@@ -106,7 +106,7 @@ namespace DalnoLia.Utils
                 {
                     // listFound belongs to this task alone, so the nine searches write into a list
                     // no other thread touches; the shared listItems is touched only through the
-                    // AddToListBox call at the end of the task.
+                    // FillStartupListItems call at the end of the task.
                     List<RegistryGridItem> listFound = new List<RegistryGridItem>();
 
                     // Run
@@ -171,9 +171,9 @@ namespace DalnoLia.Utils
 
                     // Each user task hands its own list over as soon as its searches end, so the
                     // items of different users interleave in listItems according to which task
-                    // finishes first. This method uses AddToListBox throughout, while the other
-                    // scans use AddToListBoxMutex or their own helpers.
-                    this.AddToListBox(listFound, listItems);
+                    // finishes first. This method uses FillStartupListItems throughout, while the other
+                    // scans use FillListItems or their own helpers.
+                    this.FillStartupListItems(listFound, listItems);
                     // Clearing after the hand-off empties only the local list, which is dropped
                     // when the task ends.
                     listFound.Clear();
@@ -242,7 +242,7 @@ namespace DalnoLia.Utils
 
                     // Hand-off for the "_Classes" hive, independent of the first task of the same
                     // user, so either may reach listItems first.
-                    this.AddToListBox(listFound, listItems);
+                    this.FillStartupListItems(listFound, listItems);
                     // Only the task-local list is emptied; listItems is not touched here.
                     listFound.Clear();
                 });
@@ -250,7 +250,7 @@ namespace DalnoLia.Utils
             // <--
 
             // Add found Items
-            this.AddToListBox(listTmp, listItems);
+            this.FillStartupListItems(listTmp, listItems);
             // The machine-wide items are handed over only after every user task has been started,
             // so they may arrive before, between or after the per-user items.
             listTmp.Clear();
@@ -268,15 +268,15 @@ namespace DalnoLia.Utils
             Task.Run(() =>
             {
                 // Each task in this method creates its own list, so the only data shared between
-                // tasks is listItems, which is reached solely through AddToListBoxMutex.
+                // tasks is listItems, which is reached solely through FillListItems.
                 List<RegistryGridItem> listTmp = new();
                 // SearchAppPaths, not SearchRecursivePath, handles the Applications key; it
                 // receives the key, the target list and fixed values false, -1, null and true.
                 this.SearchAppPaths(Utils.VSOpenKey(
                 Registry.LocalMachine, @"SOFTWARE\Classes\Applications", false, true), listTmp, false, -1, null, true);
-                // AddToListBoxMutex is the hand-off used by every task of this method, in contrast
-                // to AddToListBox in ScanSystemStartup.
-                this.AddToListBoxMutex(listTmp, listItems);
+                // FillListItems is the hand-off used by every task of this method, in contrast
+                // to FillStartupListItems in ScanSystemStartup.
+                this.FillListItems(listTmp, listItems);
                 // The list is cleared after hand-off and then discarded with the task.
                 listTmp.Clear();
             });
@@ -291,7 +291,7 @@ namespace DalnoLia.Utils
                 // differs.
                 this.SearchAppPaths(Utils.VSOpenKey(
                 Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths", false, true), listTmp, false, -1, null, true);
-                this.AddToListBoxMutex(listTmp, listItems);
+                this.FillListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -306,7 +306,7 @@ namespace DalnoLia.Utils
                 1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
                 // HTML Help items are handed over in their own batch, separate from the
                 // application path batches.
-                this.AddToListBoxMutex(listTmp, listItems);
+                this.FillListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -329,7 +329,7 @@ namespace DalnoLia.Utils
                 null, listTmp, null, "", 1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                 // A single hand-off covers both Fonts and Layers results.
-                this.AddToListBoxMutex(listTmp, listItems);
+                this.FillListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -346,7 +346,7 @@ namespace DalnoLia.Utils
                     // The same SearchAppPaths arguments are used as for the machine-wide keys.
                     this.SearchAppPaths(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), listTmp, false, -1, null, true);
                     // Each current-user batch is handed over on its own, one per subKey.
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -371,9 +371,9 @@ namespace DalnoLia.Utils
                         tempKey + "_Classes\\" + subKey, false, true), listTmp, false, -1, null, true);
 
                         // Add found Items
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         // Local list cleared; the user's combined results have already gone
-                        // through AddToListBoxMutex.
+                        // through FillListItems.
                         listTmp.Clear();
                     });
                 }
@@ -393,7 +393,7 @@ namespace DalnoLia.Utils
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, null, "",
                     1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
                     // Current-user HTML Help items go out as their own batch.
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -417,7 +417,7 @@ namespace DalnoLia.Utils
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         // The two hives of this user have been handed over as one batch.
                         listTmp.Clear();
                     });
@@ -437,7 +437,7 @@ namespace DalnoLia.Utils
                     // Only this subKey under HKEY_CURRENT_USER is searched in this task.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, null, "",
                     1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -460,7 +460,7 @@ namespace DalnoLia.Utils
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         // This user's Fonts items have already been handed over by now.
                         listTmp.Clear();
                     });
@@ -479,7 +479,7 @@ namespace DalnoLia.Utils
                     // Same arguments as the per-user Layers searches below.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, null, "",
                     1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -500,7 +500,7 @@ namespace DalnoLia.Utils
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         // Local list cleared after the hand-off.
                         listTmp.Clear();
                     });
@@ -521,7 +521,7 @@ namespace DalnoLia.Utils
                     // The false, true pairing returns here, as in the startup scans.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.LocalMachine, subKey, false, true), null, listTmp, null, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
                 // Current-user copy, in a parallel task.
@@ -531,7 +531,7 @@ namespace DalnoLia.Utils
                     // Same arguments as the HKLM call; only the root differs.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, null, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -547,7 +547,7 @@ namespace DalnoLia.Utils
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
                         // Handed over as soon as this user's search ends.
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         listTmp.Clear();
                     });
                 }
@@ -568,7 +568,7 @@ namespace DalnoLia.Utils
                     // patterns goes in the fourth argument, where all earlier calls pass null.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.LocalMachine, subKey, false, true), null, listTmp, patterns, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
                 // Current-user .NETFramework search, sharing the same patterns instance.
@@ -577,7 +577,7 @@ namespace DalnoLia.Utils
                     List<RegistryGridItem> listTmp = new();
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, patterns, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -590,7 +590,7 @@ namespace DalnoLia.Utils
                         // Per-user search with the shared pattern list.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         listTmp.Clear();
                     });
                 }
@@ -610,7 +610,7 @@ namespace DalnoLia.Utils
                     // Machine-wide VisualStudio search, tagged as invalid application paths.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.LocalMachine, subKey, false, true), null, listTmp, patterns, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
                 Task.Run(() =>
@@ -619,7 +619,7 @@ namespace DalnoLia.Utils
                     // Current-user VisualStudio search.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, patterns, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -633,7 +633,7 @@ namespace DalnoLia.Utils
                         // Plain user hive only, with the shared patterns.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         listTmp.Clear();
                     });
                 }
@@ -652,14 +652,14 @@ namespace DalnoLia.Utils
             Task.Run(() =>
             {
                 // Each root gets its own task and list; found items go through
-                // AddEmptyKeysToListBox, a hand-off used only by this category.
+                // FillEmptyKeyListItems, a hand-off used only by this category.
                 List<RegistryGridItem> listTmp = new();
                 // SearchForEmptyKeys takes only the opened key and the list, so nothing here
                 // limits how far it goes.
                 this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.CurrentUser,
                 "SOFTWARE", false, true), listTmp);
                 // Handed over when this root's search ends, independently of the other roots.
-                this.AddEmptyKeysToListBox(listTmp, listItems);
+                this.FillEmptyKeyListItems(listTmp, listItems);
                 listTmp.Clear();
             });
             // HKCU\SOFTWARE\WOW6432Node
@@ -670,7 +670,7 @@ namespace DalnoLia.Utils
                 List<RegistryGridItem> listTmp = new();
                 this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.CurrentUser,
                 "SOFTWARE\\WOW6432Node", false, true), listTmp);
-                this.AddEmptyKeysToListBox(listTmp, listItems);
+                this.FillEmptyKeyListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -681,7 +681,7 @@ namespace DalnoLia.Utils
                 List<RegistryGridItem> listTmp = new();
                 this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.LocalMachine,
                 "SOFTWARE", false, true), listTmp);
-                this.AddEmptyKeysToListBox(listTmp, listItems);
+                this.FillEmptyKeyListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -692,7 +692,7 @@ namespace DalnoLia.Utils
                 List<RegistryGridItem> listTmp = new();
                 this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.LocalMachine,
                 "SOFTWARE\\WOW6432Node", false, true), listTmp);
-                this.AddEmptyKeysToListBox(listTmp, listItems);
+                this.FillEmptyKeyListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -707,7 +707,7 @@ namespace DalnoLia.Utils
                     List<RegistryGridItem> listTmp = new();
                     this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.Users,
                     tempKey + "\\SOFTWARE", false, true), listTmp);
-                    this.AddEmptyKeysToListBox(listTmp, listItems);
+                    this.FillEmptyKeyListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -717,7 +717,7 @@ namespace DalnoLia.Utils
                     List<RegistryGridItem> listTmp = new();
                     this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.Users,
                     tempKey + "\\SOFTWARE\\WOW6432Node", false, true), listTmp);
-                    this.AddEmptyKeysToListBox(listTmp, listItems);
+                    this.FillEmptyKeyListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
             } // end foreach
@@ -750,7 +750,7 @@ namespace DalnoLia.Utils
                 // handed to listItems and are dropped by the Clear below.
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 // Runs whether or not the items were handed over.
                 listTmp.Clear();
@@ -766,7 +766,7 @@ namespace DalnoLia.Utils
                 listTmp, 3, true, "", null, true, false, null);
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -783,7 +783,7 @@ namespace DalnoLia.Utils
                 // Same update gate as in every task of this method.
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -798,7 +798,7 @@ namespace DalnoLia.Utils
                 listTmp, 3, true, "", null, true, false, null);
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -812,7 +812,7 @@ namespace DalnoLia.Utils
                 listTmp, 3, true, "", null, true, false, null);
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -827,7 +827,7 @@ namespace DalnoLia.Utils
                 listTmp, 3, true, "", null, false, false, null);
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -846,7 +846,7 @@ namespace DalnoLia.Utils
             Task.Run(() =>
             {
                 // Three roots share one task and one list here, so their items reach listItems as
-                // a single batch through AddProgressToListBox.
+                // a single batch through FillMarkedListForCLSIDs.
                 List<RegistryGridItem> listTmp = new();
                 // Every call passes the same this.listCLSIDs field, false, 3, null and 0; only the
                 // root and path change.
@@ -860,7 +860,7 @@ namespace DalnoLia.Utils
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects", false, true), listTmp, this.listCLSIDs, false, 3, null, 0);
 
                 // Add items
-                this.AddProgressToListBox(listTmp, listItems);
+                this.FillMarkedListForCLSIDs(listTmp, listItems);
                 // Cleared after the single hand-off for the three roots.
                 listTmp.Clear();
             });
@@ -882,7 +882,7 @@ namespace DalnoLia.Utils
                     @"SOFTWARE\Microsoft\Internet Explorer\Explorer Bars", false, true), listTmp, this.listCLSIDs, false, 3, null, 0);
 
                 // Add items
-                this.AddProgressToListBox(listTmp, listItems);
+                this.FillMarkedListForCLSIDs(listTmp, listItems);
                 // Both tasks end with a hand-off and Clear; the method itself has already returned
                 // by then.
                 listTmp.Clear();

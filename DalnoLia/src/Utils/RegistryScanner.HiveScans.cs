@@ -27,7 +27,7 @@ public partial class RegistryScanner
 
     /// <summary>
     /// Scans every startup Run path under one user's hive. All findings are buffered locally and
-    /// then passed through FillFilterListItems, unlike most scans here, which use FillListItems.
+    /// then passed through FillStartupListItems, unlike most scans here, which use FillListItems.
     /// </summary>
     private void ScanUserRunKeys(string userSubKey, List<RegistryGridItem> listItems)
     {
@@ -37,9 +37,9 @@ public partial class RegistryScanner
         foreach (string runKeyPath in startupRunKeyPaths)
             SearchRecursivePath(Registry.Users.VSOpenKey(userSubKey + "\\" + runKeyPath, false, true), null, scanItems, null, "", 1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
-        // Only what FillFilterListItems copies into listItems survives. The buffer is cleared
+        // Only what FillStartupListItems copies into listItems survives. The buffer is cleared
         // right after, so nothing else may keep a reference to it.
-        FillFilterListItems(scanItems, listItems);
+        FillStartupListItems(scanItems, listItems);
         scanItems.Clear();
     }
 
@@ -55,7 +55,7 @@ public partial class RegistryScanner
         foreach (string runKeyPath in startupRunKeyPaths)
             SearchRecursivePath(Registry.Users.VSOpenKey(classesKey + "\\" + runKeyPath, false, true), null, scanItems, null, "", 1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
-        FillFilterListItems(scanItems, listItems);
+        FillStartupListItems(scanItems, listItems);
         scanItems.Clear();
     }
 

@@ -66,7 +66,7 @@ namespace DalnoLia.Utils
             FillItems(scanItems, listItems, "Invalid applications paths", "Entries that point to missing applications, files or folders.");
 
         /// <summary>Start-up (Run key) hits.</summary>
-        private void FillFilterListItems(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) =>
+        private void FillStartupListItems(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) =>
             FillItems(scanItems, listItems, "Invalid Run at Windows Start-up items", "Start-up entries whose program file does not exist.");
 
         /// <summary>Empty-key hits.</summary>
@@ -82,11 +82,6 @@ namespace DalnoLia.Utils
         /// <summary>COM hits that other scans may have found already.</summary>
         private void AddUniqueItems(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) =>
             FillItems(scanItems, listItems, "COM and ActiveX missing components/invalid paths", "Invalid registrations of COM and ActiveX components where file and related data is missing.");
-
-        private void AddToListBox(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) => FillFilterListItems(scanItems, listItems);
-        private void AddToListBoxMutex(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) => FillListItems(scanItems, listItems);
-        private void AddEmptyKeysToListBox(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) => FillEmptyKeyListItems(scanItems, listItems);
-        private void AddProgressToListBox(List<RegistryGridItem> scanItems, List<RegistryGridItem> listItems) => FillMarkedListForCLSIDs(scanItems, listItems);
 
         /// <summary>
         /// Lists key into list: with bSubKeys each direct subkey as a whole-key item, with bValues

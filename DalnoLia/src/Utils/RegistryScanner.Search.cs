@@ -131,7 +131,7 @@ namespace DalnoLia.Utils
                     List<RegistryGridItem> scanItems = new();
                     foreach (string runKeyPath in startupRunKeyPaths)
                         SearchRecursivePath(hive.VSOpenKey(runKeyPath, false, true), null, scanItems, null, "", 1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
-                    FillFilterListItems(scanItems, listItems);
+                    FillStartupListItems(scanItems, listItems);
                 });
             foreach (string sid in UsersToScan())
             {
