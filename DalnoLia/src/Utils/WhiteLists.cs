@@ -22,8 +22,8 @@ namespace DalnoLia.Utils
             // "HKEY_LOCAL_MACHINE\SOFTWARE\Classes\CLSID\{x}_C:\Windows\a.dll". It matches only
             // after lowercasing below. A null Value concatenates as an empty string, leaving a
             // trailing "_".
-            string s1 = item.Name + "_" + item.Value;
-            string s2 = item.Name + " | " + item.strValueName + "_" + item.Value;
+            string strKeyAndValue = item.Name + "_" + item.Value;
+            string strKeyValueNameAndValue = item.Name + " | " + item.strValueName + "_" + item.Value;
             // All three checks always run and only ever set this flag to true. Their order
             // therefore does not change the result.
             bool found = false;
@@ -36,13 +36,13 @@ namespace DalnoLia.Utils
             }
             // Matches an entry written as "key_value", for example a shareddlls key followed by
             // "_" and a lowercased file path.
-            if (hashSetWindowsDefaults.Contains(s1.ToLowerInvariant()))
+            if (hashSetWindowsDefaults.Contains(strKeyAndValue.ToLowerInvariant()))
             {
                 found = true;
             }
             // Matches an entry written as "key | valuename_value". The separators must be exactly
             // " | " and "_", with the spaces, or the entry never matches.
-            if (hashSetWindowsDefaults.Contains(s2.ToLowerInvariant()))
+            if (hashSetWindowsDefaults.Contains(strKeyValueNameAndValue.ToLowerInvariant()))
             {
                 found = true;
             }
