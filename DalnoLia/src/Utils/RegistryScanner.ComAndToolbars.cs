@@ -20,17 +20,17 @@ namespace DalnoLia.Utils
 
 #pragma warning disable CA1416 // Validate platform compatibility
 
-        #region Not used Toolbars & Explorer Bars
+        #region Toolbars & Explorer Bars
         private void SearchForNonListedToolbars(List<RegistryGridItem> listItems)
         {
             List<RegistryGridItem> list = new List<RegistryGridItem>();
             // Explorer Bars and Control Panel namespace entries are checked against the CLSID
             // list, and any entry whose first-level key fails is marked as a whole.
             SearchRecursiveAndMarkWholeFirstKey(Utils.VSOpenKey(Microsoft.Win32.Registry.CurrentUser, "SOFTWARE\\Microsoft\\Internet Explorer\\Explorer Bars", false, true),
-              list, listCLSIDs, false, (int)ScanCategories.escCOM_and_ActiveX_missing_compomnents, null);
+              list, listCLSIDs, false, 2, null);
 
             SearchRecursiveAndMarkWholeFirstKey(Utils.VSOpenKey(Microsoft.Win32.Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\ControlPanel\\NameSpace", false, true),
-              list, listCLSIDs, false, (int)ScanCategories.escCOM_and_ActiveX_missing_compomnents, null);
+              list, listCLSIDs, false, 2, null);
 
             // The 32-bit Shell Extensions view under WOW6432Node is checked against the x86 CLSID
             // list, not the native one.
