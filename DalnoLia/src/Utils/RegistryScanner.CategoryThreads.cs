@@ -26,7 +26,7 @@ namespace DalnoLia.Utils
 
         private bool bQuickScanChecked = false;
 
-        #region COM and Actvex
+        #region Installer paths, file extensions and firewall rules
         /// <summary>
         /// Starts one thread for each installer key: 64-bit Uninstall, WOW6432Node Uninstall, and
         /// Installer\Products. Each thread returns at once and is joined in ScanRegistry.

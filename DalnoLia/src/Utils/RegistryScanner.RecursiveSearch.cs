@@ -810,11 +810,11 @@ namespace DalnoLia.Utils
                                         byte[] arBytes = (byte[])root.GetValue(strValueName);
 
                                         // Binary data is turned into text with Encoding.Default,
-                                        // which is UTF-8 on .NET 6, so only text that is valid in
-                                        // that encoding can match.
-                                        string strByteAsUniCode = Encoding.Default.GetString(arBytes);
+                                        // the system ANSI code page on .NET Framework, so only text
+                                        // that is valid in that code page can match.
+                                        string strBytesAsText = Encoding.Default.GetString(arBytes);
 
-                                        var strValueDataToCompare = strByteAsUniCode;
+                                        var strValueDataToCompare = strBytesAsText;
 
                                         if (!bMatchCase)
                                             strValueDataToCompare = strValueDataToCompare.ToLower();
@@ -976,9 +976,9 @@ namespace DalnoLia.Utils
                             {
                                 byte[] arBytes = (byte[])root.GetValue(strValueName);
 
-                                string strByteAsUniCode = Encoding.Default.GetString(arBytes);
+                                string strBytesAsText = Encoding.Default.GetString(arBytes);
 
-                                var strValueDataToCompare = strByteAsUniCode;
+                                var strValueDataToCompare = strBytesAsText;
                                 if (!bMatchCase)
                                     strValueDataToCompare = strValueDataToCompare.ToLower();
 
