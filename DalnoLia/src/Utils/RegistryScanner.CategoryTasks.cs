@@ -96,9 +96,9 @@ namespace DalnoLia.Utils
                 ScanCategories.escUndefined, null, null, false);
 
             // -->
-            foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+            foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
             {
-                // C# gives each foreach iteration its own tempKey variable, so this lambda keeps
+                // C# gives each foreach iteration its own userSubKey variable, so this lambda keeps
                 // the user key of its own iteration even though the task may run after the loop
                 // has moved on. The task is not awaited, so the method can return before it
                 // finishes.
@@ -111,61 +111,61 @@ namespace DalnoLia.Utils
 
                     // Run
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
-                    // The user path is built by plain concatenation: a tempKey of "S-1-5-21-X"
+                    // The user path is built by plain concatenation: a userSubKey of "S-1-5-21-X"
                     // gives "S-1-5-21-X\SOFTWARE\Microsoft\Windows\CurrentVersion\Run" relative to
-                    // HKEY_USERS, so tempKey must not end in a backslash.
+                    // HKEY_USERS, so userSubKey must not end in a backslash.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // RunServices
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServices", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServices", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // Same nine-path list as the machine block above, with identical arguments, so
                     // a change to one block usually has to be repeated in the other two.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServicesOnce", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServicesOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // RunOnce
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // The 32-bit view of the user's RunOnce key is read inside the same task as
                     // the native view, so both land in listFound together.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // Policies + RunOnceEx
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\\Run", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // RunOnceEx is read last for the user hive; once it returns, listFound holds
                     // every startup item found for this one user.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // This is the ninth and last search of the first per-user task; the hand-off
                     // below follows it directly.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
@@ -180,7 +180,7 @@ namespace DalnoLia.Utils
                 });
 
                 // A second task per user reads the same nine startup paths under the hive named by
-                // tempKey with "_Classes" appended, so each selected user costs two tasks running
+                // userSubKey with "_Classes" appended, so each selected user costs two tasks running
                 // side by side.
                 Task.Run(() =>
                 {
@@ -188,7 +188,7 @@ namespace DalnoLia.Utils
 
                     // RUN
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
@@ -196,47 +196,47 @@ namespace DalnoLia.Utils
                     // in the literal, unlike the single separator used in ScanAppPaths, so the
                     // resulting path string differs between the two methods.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     //  RUNSERVICE
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServices", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServices", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // The arguments match the first user task exactly; only the hive prefix
                     // changes, so both tasks tag their items the same way.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServicesOnce", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServicesOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // RUNONCE
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // Wow6432Node RunOnce under the "_Classes" hive; if the key cannot be opened,
                     // the outcome depends on what VSOpenKey returns and how SearchRecursivePath
                     // treats it.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // POLICIES + RUNONCEEX
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\\Run", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // RunOnceEx follows the Policies path here just as in the native user block,
                     // keeping the three blocks in the same order.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // Last search of the "_Classes" task; all nine results sit in this task's own
                     // listFound.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
@@ -352,23 +352,23 @@ namespace DalnoLia.Utils
 
                 // This inner loop runs once per application path key, so with two keys and three
                 // users it starts six user tasks plus the two HKCU tasks above.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
-                    // tempKey and subKey are both captured; each task sees the pair from its own
+                    // userSubKey and subKey are both captured; each task sees the pair from its own
                     // iterations.
                     Task.Run(() =>
                     {
                         // One list holds both the plain and the "_Classes" hive results for this
                         // user and key.
                         List<RegistryGridItem> listTmp = new();
-                        // Path built as tempKey, a backslash, then subKey, relative to HKEY_USERS.
+                        // Path built as userSubKey, a backslash, then subKey, relative to HKEY_USERS.
                         this.SearchAppPaths(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "\\" + subKey, false, true), listTmp, false, -1, null, true);
+                        userSubKey + "\\" + subKey, false, true), listTmp, false, -1, null, true);
 
                         // The "_Classes" hive of the same user is read into the same list, so its
                         // items follow the plain hive items in one batch.
                         this.SearchAppPaths(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "_Classes\\" + subKey, false, true), listTmp, false, -1, null, true);
+                        userSubKey + "_Classes\\" + subKey, false, true), listTmp, false, -1, null, true);
 
                         // Add found Items
                         this.FillListItems(listTmp, listItems);
@@ -398,9 +398,9 @@ namespace DalnoLia.Utils
                 });
 
                 // One task per selected user reads both that user's hive and its "_Classes" hive.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
-                    // Each task captures this iteration's tempKey and the block-level subKey,
+                    // Each task captures this iteration's userSubKey and the block-level subKey,
                     // which no code changes after it is set.
                     Task.Run(() =>
                     {
@@ -408,12 +408,12 @@ namespace DalnoLia.Utils
                         List<RegistryGridItem> listTmp = new();
                         // Plain user hive first, same arguments as the HKCU call above.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Then the "_Classes" hive, appended to the same list.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
@@ -444,19 +444,19 @@ namespace DalnoLia.Utils
                 // The user list is re-read from m_sUserSIDsToScan for every category, so a change
                 // to that field while this method runs can give later categories a different set
                 // of users.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Plain hive of this user.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // "_Classes" hive of this user, same list.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
@@ -484,19 +484,19 @@ namespace DalnoLia.Utils
                 });
 
                 // One task per user for Layers, covering both of that user's hives.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Plain hive first.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // "_Classes" hive second, into the same list.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
@@ -537,14 +537,14 @@ namespace DalnoLia.Utils
 
                 // For this category only the plain user hive is read; no "_Classes" search is
                 // made.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
-                    // One task per user, capturing this iteration's tempKey.
+                    // One task per user, capturing this iteration's userSubKey.
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Single search per user, so the batch holds only this hive's items.
-                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
+                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, userSubKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
                         // Handed over as soon as this user's search ends.
                         this.FillListItems(listTmp, listItems);
@@ -582,13 +582,13 @@ namespace DalnoLia.Utils
                 });
 
                 // As with the Policies block, only the plain hive of each user is read here.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Per-user search with the shared pattern list.
-                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
+                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, userSubKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
                         this.FillListItems(listTmp, listItems);
                         listTmp.Clear();
@@ -625,13 +625,13 @@ namespace DalnoLia.Utils
 
                 // Per-user VisualStudio tasks; once this loop ends, ScanAppPaths returns while any
                 // of its tasks may still be running.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Plain user hive only, with the shared patterns.
-                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
+                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, userSubKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
                         this.FillListItems(listTmp, listItems);
                         listTmp.Clear();
@@ -697,7 +697,7 @@ namespace DalnoLia.Utils
             });
 
             // HKEY_USERS\...
-            foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+            foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
             {
                 // Two tasks per selected user, one per view; the "_Classes" hives are not searched
                 // in this category.
@@ -706,7 +706,7 @@ namespace DalnoLia.Utils
                     // Task-local list for this user's SOFTWARE key.
                     List<RegistryGridItem> listTmp = new();
                     this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.Users,
-                    tempKey + "\\SOFTWARE", false, true), listTmp);
+                    userSubKey + "\\SOFTWARE", false, true), listTmp);
                     this.FillEmptyKeyListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
@@ -716,7 +716,7 @@ namespace DalnoLia.Utils
                 {
                     List<RegistryGridItem> listTmp = new();
                     this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.Users,
-                    tempKey + "\\SOFTWARE\\WOW6432Node", false, true), listTmp);
+                    userSubKey + "\\SOFTWARE\\WOW6432Node", false, true), listTmp);
                     this.FillEmptyKeyListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
