@@ -96,9 +96,9 @@ namespace DalnoLia.Utils
                 ScanCategories.escUndefined, null, null, false);
 
             // -->
-            foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+            foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
             {
-                // C# gives each foreach iteration its own tempKey variable, so this lambda keeps
+                // C# gives each foreach iteration its own userSubKey variable, so this lambda keeps
                 // the user key of its own iteration even though the task may run after the loop
                 // has moved on. The task is not awaited, so the method can return before it
                 // finishes.
@@ -106,81 +106,81 @@ namespace DalnoLia.Utils
                 {
                     // listFound belongs to this task alone, so the nine searches write into a list
                     // no other thread touches; the shared listItems is touched only through the
-                    // AddToListBox call at the end of the task.
+                    // FillStartupListItems call at the end of the task.
                     List<RegistryGridItem> listFound = new List<RegistryGridItem>();
 
                     // Run
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
-                    // The user path is built by plain concatenation: a tempKey of "S-1-5-21-X"
+                    // The user path is built by plain concatenation: a userSubKey of "S-1-5-21-X"
                     // gives "S-1-5-21-X\SOFTWARE\Microsoft\Windows\CurrentVersion\Run" relative to
-                    // HKEY_USERS, so tempKey must not end in a backslash.
+                    // HKEY_USERS, so userSubKey must not end in a backslash.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // RunServices
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServices", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServices", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // Same nine-path list as the machine block above, with identical arguments, so
                     // a change to one block usually has to be repeated in the other two.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServicesOnce", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServicesOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // RunOnce
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // The 32-bit view of the user's RunOnce key is read inside the same task as
                     // the native view, so both land in listFound together.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // Policies + RunOnceEx
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\\Run", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // RunOnceEx is read last for the user hive; once it returns, listFound holds
                     // every startup item found for this one user.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // This is the ninth and last search of the first per-user task; the hand-off
                     // below follows it directly.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
+                    Registry.Users, userSubKey + "\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // Each user task hands its own list over as soon as its searches end, so the
                     // items of different users interleave in listItems according to which task
-                    // finishes first. This method uses AddToListBox throughout, while the other
-                    // scans use AddToListBoxMutex or their own helpers.
-                    this.AddToListBox(listFound, listItems);
+                    // finishes first. This method uses FillStartupListItems throughout, while the other
+                    // scans use FillListItems or their own helpers.
+                    this.FillStartupListItems(listFound, listItems);
                     // Clearing after the hand-off empties only the local list, which is dropped
                     // when the task ends.
                     listFound.Clear();
                 });
 
                 // A second task per user reads the same nine startup paths under the hive named by
-                // tempKey with "_Classes" appended, so each selected user costs two tasks running
+                // userSubKey with "_Classes" appended, so each selected user costs two tasks running
                 // side by side.
                 Task.Run(() =>
                 {
@@ -188,7 +188,7 @@ namespace DalnoLia.Utils
 
                     // RUN
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
@@ -196,53 +196,53 @@ namespace DalnoLia.Utils
                     // in the literal, unlike the single separator used in ScanAppPaths, so the
                     // resulting path string differs between the two methods.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     //  RUNSERVICE
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServices", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServices", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // The arguments match the first user task exactly; only the hive prefix
                     // changes, so both tasks tag their items the same way.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServicesOnce", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunServicesOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // RUNONCE
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // Wow6432Node RunOnce under the "_Classes" hive; if the key cannot be opened,
                     // the outcome depends on what VSOpenKey returns and how SearchRecursivePath
                     // treats it.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnce", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // POLICIES + RUNONCEEX
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\\Run", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\\Run", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // RunOnceEx follows the Policies path here just as in the native user block,
                     // keeping the three blocks in the same order.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
                     // Last search of the "_Classes" task; all nine results sit in this task's own
                     // listFound.
                     this.SearchRecursivePath(Utils.VSOpenKey(
-                    Registry.Users, tempKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
+                    Registry.Users, userSubKey + "_Classes\\\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\RunOnceEx", false, true), null,
                     listFound, null, "", 1, false, true, -1, -1, false, false, null, true, "", false,
                     ScanCategories.escUndefined, null, null, false);
 
                     // Hand-off for the "_Classes" hive, independent of the first task of the same
                     // user, so either may reach listItems first.
-                    this.AddToListBox(listFound, listItems);
+                    this.FillStartupListItems(listFound, listItems);
                     // Only the task-local list is emptied; listItems is not touched here.
                     listFound.Clear();
                 });
@@ -250,7 +250,7 @@ namespace DalnoLia.Utils
             // <--
 
             // Add found Items
-            this.AddToListBox(listTmp, listItems);
+            this.FillStartupListItems(listTmp, listItems);
             // The machine-wide items are handed over only after every user task has been started,
             // so they may arrive before, between or after the per-user items.
             listTmp.Clear();
@@ -268,15 +268,15 @@ namespace DalnoLia.Utils
             Task.Run(() =>
             {
                 // Each task in this method creates its own list, so the only data shared between
-                // tasks is listItems, which is reached solely through AddToListBoxMutex.
+                // tasks is listItems, which is reached solely through FillListItems.
                 List<RegistryGridItem> listTmp = new();
                 // SearchAppPaths, not SearchRecursivePath, handles the Applications key; it
                 // receives the key, the target list and fixed values false, -1, null and true.
                 this.SearchAppPaths(Utils.VSOpenKey(
                 Registry.LocalMachine, @"SOFTWARE\Classes\Applications", false, true), listTmp, false, -1, null, true);
-                // AddToListBoxMutex is the hand-off used by every task of this method, in contrast
-                // to AddToListBox in ScanSystemStartup.
-                this.AddToListBoxMutex(listTmp, listItems);
+                // FillListItems is the hand-off used by every task of this method, in contrast
+                // to FillStartupListItems in ScanSystemStartup.
+                this.FillListItems(listTmp, listItems);
                 // The list is cleared after hand-off and then discarded with the task.
                 listTmp.Clear();
             });
@@ -291,7 +291,7 @@ namespace DalnoLia.Utils
                 // differs.
                 this.SearchAppPaths(Utils.VSOpenKey(
                 Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths", false, true), listTmp, false, -1, null, true);
-                this.AddToListBoxMutex(listTmp, listItems);
+                this.FillListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -306,7 +306,7 @@ namespace DalnoLia.Utils
                 1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
                 // HTML Help items are handed over in their own batch, separate from the
                 // application path batches.
-                this.AddToListBoxMutex(listTmp, listItems);
+                this.FillListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -329,7 +329,7 @@ namespace DalnoLia.Utils
                 null, listTmp, null, "", 1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                 // A single hand-off covers both Fonts and Layers results.
-                this.AddToListBoxMutex(listTmp, listItems);
+                this.FillListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -346,34 +346,34 @@ namespace DalnoLia.Utils
                     // The same SearchAppPaths arguments are used as for the machine-wide keys.
                     this.SearchAppPaths(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), listTmp, false, -1, null, true);
                     // Each current-user batch is handed over on its own, one per subKey.
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
                 // This inner loop runs once per application path key, so with two keys and three
                 // users it starts six user tasks plus the two HKCU tasks above.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
-                    // tempKey and subKey are both captured; each task sees the pair from its own
+                    // userSubKey and subKey are both captured; each task sees the pair from its own
                     // iterations.
                     Task.Run(() =>
                     {
                         // One list holds both the plain and the "_Classes" hive results for this
                         // user and key.
                         List<RegistryGridItem> listTmp = new();
-                        // Path built as tempKey, a backslash, then subKey, relative to HKEY_USERS.
+                        // Path built as userSubKey, a backslash, then subKey, relative to HKEY_USERS.
                         this.SearchAppPaths(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "\\" + subKey, false, true), listTmp, false, -1, null, true);
+                        userSubKey + "\\" + subKey, false, true), listTmp, false, -1, null, true);
 
                         // The "_Classes" hive of the same user is read into the same list, so its
                         // items follow the plain hive items in one batch.
                         this.SearchAppPaths(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "_Classes\\" + subKey, false, true), listTmp, false, -1, null, true);
+                        userSubKey + "_Classes\\" + subKey, false, true), listTmp, false, -1, null, true);
 
                         // Add found Items
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         // Local list cleared; the user's combined results have already gone
-                        // through AddToListBoxMutex.
+                        // through FillListItems.
                         listTmp.Clear();
                     });
                 }
@@ -393,14 +393,14 @@ namespace DalnoLia.Utils
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, null, "",
                     1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
                     // Current-user HTML Help items go out as their own batch.
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
                 // One task per selected user reads both that user's hive and its "_Classes" hive.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
-                    // Each task captures this iteration's tempKey and the block-level subKey,
+                    // Each task captures this iteration's userSubKey and the block-level subKey,
                     // which no code changes after it is set.
                     Task.Run(() =>
                     {
@@ -408,16 +408,16 @@ namespace DalnoLia.Utils
                         List<RegistryGridItem> listTmp = new();
                         // Plain user hive first, same arguments as the HKCU call above.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Then the "_Classes" hive, appended to the same list.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         // The two hives of this user have been handed over as one batch.
                         listTmp.Clear();
                     });
@@ -437,30 +437,30 @@ namespace DalnoLia.Utils
                     // Only this subKey under HKEY_CURRENT_USER is searched in this task.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, null, "",
                     1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
                 // The user list is re-read from m_sUserSIDsToScan for every category, so a change
                 // to that field while this method runs can give later categories a different set
                 // of users.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Plain hive of this user.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // "_Classes" hive of this user, same list.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         // This user's Fonts items have already been handed over by now.
                         listTmp.Clear();
                     });
@@ -479,28 +479,28 @@ namespace DalnoLia.Utils
                     // Same arguments as the per-user Layers searches below.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, null, "",
                     1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
                 // One task per user for Layers, covering both of that user's hives.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Plain hive first.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // "_Classes" hive second, into the same list.
                         this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users,
-                        tempKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
+                        userSubKey + "_Classes\\" + subKey, false, true), null, listTmp, null, "",
                         1, true, false, -1, -1, false, false, null, true, "", false, ScanCategories.escUndefined, null, null, false);
 
                         // Add found Items
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         // Local list cleared after the hand-off.
                         listTmp.Clear();
                     });
@@ -521,7 +521,7 @@ namespace DalnoLia.Utils
                     // The false, true pairing returns here, as in the startup scans.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.LocalMachine, subKey, false, true), null, listTmp, null, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
                 // Current-user copy, in a parallel task.
@@ -531,23 +531,23 @@ namespace DalnoLia.Utils
                     // Same arguments as the HKLM call; only the root differs.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, null, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
                 // For this category only the plain user hive is read; no "_Classes" search is
                 // made.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
-                    // One task per user, capturing this iteration's tempKey.
+                    // One task per user, capturing this iteration's userSubKey.
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Single search per user, so the batch holds only this hive's items.
-                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, null, "",
+                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, userSubKey + "\\" + subKey, false, true), null, listTmp, null, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
                         // Handed over as soon as this user's search ends.
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         listTmp.Clear();
                     });
                 }
@@ -568,7 +568,7 @@ namespace DalnoLia.Utils
                     // patterns goes in the fourth argument, where all earlier calls pass null.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.LocalMachine, subKey, false, true), null, listTmp, patterns, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
                 // Current-user .NETFramework search, sharing the same patterns instance.
@@ -577,20 +577,20 @@ namespace DalnoLia.Utils
                     List<RegistryGridItem> listTmp = new();
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, patterns, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
                 // As with the Policies block, only the plain hive of each user is read here.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Per-user search with the shared pattern list.
-                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
+                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, userSubKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         listTmp.Clear();
                     });
                 }
@@ -610,7 +610,7 @@ namespace DalnoLia.Utils
                     // Machine-wide VisualStudio search, tagged as invalid application paths.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.LocalMachine, subKey, false, true), null, listTmp, patterns, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
                 Task.Run(() =>
@@ -619,21 +619,21 @@ namespace DalnoLia.Utils
                     // Current-user VisualStudio search.
                     this.SearchRecursivePath(Utils.VSOpenKey(Registry.CurrentUser, subKey, false, true), null, listTmp, patterns, "",
                     -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                    this.AddToListBoxMutex(listTmp, listItems);
+                    this.FillListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
                 // Per-user VisualStudio tasks; once this loop ends, ScanAppPaths returns while any
                 // of its tasks may still be running.
-                foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+                foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
                 {
                     Task.Run(() =>
                     {
                         List<RegistryGridItem> listTmp = new();
                         // Plain user hive only, with the shared patterns.
-                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, tempKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
+                        this.SearchRecursivePath(Utils.VSOpenKey(Registry.Users, userSubKey + "\\" + subKey, false, true), null, listTmp, patterns, "",
                         -1, false, true, -1, -1, false, false, null, true, "", false, ScanCategories.escInvalid_applications_paths, null, null, false);
-                        this.AddToListBoxMutex(listTmp, listItems);
+                        this.FillListItems(listTmp, listItems);
                         listTmp.Clear();
                     });
                 }
@@ -652,14 +652,14 @@ namespace DalnoLia.Utils
             Task.Run(() =>
             {
                 // Each root gets its own task and list; found items go through
-                // AddEmptyKeysToListBox, a hand-off used only by this category.
+                // FillEmptyKeyListItems, a hand-off used only by this category.
                 List<RegistryGridItem> listTmp = new();
                 // SearchForEmptyKeys takes only the opened key and the list, so nothing here
                 // limits how far it goes.
                 this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.CurrentUser,
                 "SOFTWARE", false, true), listTmp);
                 // Handed over when this root's search ends, independently of the other roots.
-                this.AddEmptyKeysToListBox(listTmp, listItems);
+                this.FillEmptyKeyListItems(listTmp, listItems);
                 listTmp.Clear();
             });
             // HKCU\SOFTWARE\WOW6432Node
@@ -670,7 +670,7 @@ namespace DalnoLia.Utils
                 List<RegistryGridItem> listTmp = new();
                 this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.CurrentUser,
                 "SOFTWARE\\WOW6432Node", false, true), listTmp);
-                this.AddEmptyKeysToListBox(listTmp, listItems);
+                this.FillEmptyKeyListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -681,7 +681,7 @@ namespace DalnoLia.Utils
                 List<RegistryGridItem> listTmp = new();
                 this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.LocalMachine,
                 "SOFTWARE", false, true), listTmp);
-                this.AddEmptyKeysToListBox(listTmp, listItems);
+                this.FillEmptyKeyListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
@@ -692,12 +692,12 @@ namespace DalnoLia.Utils
                 List<RegistryGridItem> listTmp = new();
                 this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.LocalMachine,
                 "SOFTWARE\\WOW6432Node", false, true), listTmp);
-                this.AddEmptyKeysToListBox(listTmp, listItems);
+                this.FillEmptyKeyListItems(listTmp, listItems);
                 listTmp.Clear();
             });
 
             // HKEY_USERS\...
-            foreach (string tempKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
+            foreach (string userSubKey in Utils.ScanTempKeys(Utils.TrimUserIDSeparators(m_sUserSIDsToScan)))
             {
                 // Two tasks per selected user, one per view; the "_Classes" hives are not searched
                 // in this category.
@@ -706,8 +706,8 @@ namespace DalnoLia.Utils
                     // Task-local list for this user's SOFTWARE key.
                     List<RegistryGridItem> listTmp = new();
                     this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.Users,
-                    tempKey + "\\SOFTWARE", false, true), listTmp);
-                    this.AddEmptyKeysToListBox(listTmp, listItems);
+                    userSubKey + "\\SOFTWARE", false, true), listTmp);
+                    this.FillEmptyKeyListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
 
@@ -716,8 +716,8 @@ namespace DalnoLia.Utils
                 {
                     List<RegistryGridItem> listTmp = new();
                     this.SearchForEmptyKeys(Utils.VSOpenKey(Registry.Users,
-                    tempKey + "\\SOFTWARE\\WOW6432Node", false, true), listTmp);
-                    this.AddEmptyKeysToListBox(listTmp, listItems);
+                    userSubKey + "\\SOFTWARE\\WOW6432Node", false, true), listTmp);
+                    this.FillEmptyKeyListItems(listTmp, listItems);
                     listTmp.Clear();
                 });
             } // end foreach
@@ -750,7 +750,7 @@ namespace DalnoLia.Utils
                 // handed to listItems and are dropped by the Clear below.
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 // Runs whether or not the items were handed over.
                 listTmp.Clear();
@@ -766,7 +766,7 @@ namespace DalnoLia.Utils
                 listTmp, 3, true, "", null, true, false, null);
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -783,7 +783,7 @@ namespace DalnoLia.Utils
                 // Same update gate as in every task of this method.
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -798,7 +798,7 @@ namespace DalnoLia.Utils
                 listTmp, 3, true, "", null, true, false, null);
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -812,7 +812,7 @@ namespace DalnoLia.Utils
                 listTmp, 3, true, "", null, true, false, null);
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -827,7 +827,7 @@ namespace DalnoLia.Utils
                 listTmp, 3, true, "", null, false, false, null);
                 if (update)
                 {
-                    this.AddProgressToListBox(listTmp, listItems);
+                    this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
                 listTmp.Clear();
             });
@@ -846,7 +846,7 @@ namespace DalnoLia.Utils
             Task.Run(() =>
             {
                 // Three roots share one task and one list here, so their items reach listItems as
-                // a single batch through AddProgressToListBox.
+                // a single batch through FillMarkedListForCLSIDs.
                 List<RegistryGridItem> listTmp = new();
                 // Every call passes the same this.listCLSIDs field, false, 3, null and 0; only the
                 // root and path change.
@@ -860,7 +860,7 @@ namespace DalnoLia.Utils
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects", false, true), listTmp, this.listCLSIDs, false, 3, null, 0);
 
                 // Add items
-                this.AddProgressToListBox(listTmp, listItems);
+                this.FillMarkedListForCLSIDs(listTmp, listItems);
                 // Cleared after the single hand-off for the three roots.
                 listTmp.Clear();
             });
@@ -882,7 +882,7 @@ namespace DalnoLia.Utils
                     @"SOFTWARE\Microsoft\Internet Explorer\Explorer Bars", false, true), listTmp, this.listCLSIDs, false, 3, null, 0);
 
                 // Add items
-                this.AddProgressToListBox(listTmp, listItems);
+                this.FillMarkedListForCLSIDs(listTmp, listItems);
                 // Both tasks end with a hand-off and Clear; the method itself has already returned
                 // by then.
                 listTmp.Clear();
