@@ -31,7 +31,7 @@ namespace DalnoLia.Tests
         [Fact]
         public void DueAutoCleanDeletesWhatItsScanFindsBacksItUpAndKeepsItsLastRun()
         {
-            PlantAndSaveAutoClean(RegistryScanner.AutoTaskPeriods.Daily, DateTime.Now.AddDays(-1).AddMinutes(-1));
+            PlantAndSaveAutoClean(RegistryScanner.AutoTaskPeriods.atpDaily, DateTime.Now.AddDays(-1).AddMinutes(-1));
             int nBackups = LoadBackups(null).Count;
 
             var (autoClean, listDeleted) = Assert.Single(new AutoCleanWorker().RunDueAutoCleans());
@@ -49,7 +49,7 @@ namespace DalnoLia.Tests
         [Fact]
         public void WeeklyAutoCleanIsLeftAloneBeforeItsWeekHasPassed()
         {
-            PlantAndSaveAutoClean(RegistryScanner.AutoTaskPeriods.Weekly, DateTime.Now.AddDays(-6));
+            PlantAndSaveAutoClean(RegistryScanner.AutoTaskPeriods.atpWeekly, DateTime.Now.AddDays(-6));
 
             Assert.Empty(new AutoCleanWorker().RunDueAutoCleans());
             Assert.Equal(@"C:\RrcNowhere\autogone.exe", Registry.CurrentUser.OpenSubKey(RunKey).GetValue("RrcAutoGone"));

@@ -22,7 +22,6 @@ namespace DalnoLia.Utils
     {
         private bool bStopWork = false;
 
-        private bool bExcpludeWindowsDefaults = false;
 
         private bool bQuickScanChecked = false;
 
@@ -108,7 +107,7 @@ namespace DalnoLia.Utils
 
                     if (Utils.IsItemInList(listExcludeList, item))
                         continue;
-                    if (bExcpludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
+                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                         continue;
 
                     // listItems is shared by several worker threads and is written here without a
@@ -250,7 +249,7 @@ namespace DalnoLia.Utils
 
                         if (Utils.IsItemInList(listExcludeList, item))
                             continue;
-                        if (bExcpludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
+                        if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                             continue;
 
                         listItems.Add(item);
@@ -308,7 +307,7 @@ namespace DalnoLia.Utils
 
                     if (Utils.IsItemInList(listExcludeList, item))
                         continue;
-                    if (bExcpludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
+                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                         continue;
 
 
@@ -394,7 +393,7 @@ namespace DalnoLia.Utils
 
                     if (Utils.IsItemInList(listExcludeList, item))
                         continue;
-                    if (bExcpludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
+                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                         continue;
 
                     listItems.Add(item);
@@ -437,7 +436,7 @@ namespace DalnoLia.Utils
 
                     if (Utils.IsItemInList(listExcludeList, item))
                         continue;
-                    if (bExcpludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
+                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                         continue;
 
                     listItems.Add(item);
@@ -484,7 +483,7 @@ namespace DalnoLia.Utils
 
                     if (Utils.IsItemInList(listExcludeList, item))
                         continue;
-                    if (bExcpludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
+                    if (bExcludeWindowsDefaults && WhiteLists.IsInWhitelist(item))
                         continue;
 
                     listItems.Add(item);

@@ -11,11 +11,7 @@ namespace DalnoLia.Utils
             atpUndefined = 0,
             atpDaily = 1,
             atpWeekly = 2,
-            atpMonthly = 3,
-            // The names the notification dialogs read.
-            Daily = atpDaily,
-            Weekly = atpWeekly,
-            Monthly = atpMonthly
+            atpMonthly = 3
         }
 
 #pragma warning disable CA1416 // Validate platform compatibility

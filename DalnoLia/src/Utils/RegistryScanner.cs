@@ -232,12 +232,10 @@ namespace DalnoLia.Utils
                 if (lVal == 1)
                 {
                     bExcludeWindowsDefaults = true;
-                    bExcpludeWindowsDefaults = true;
                 }
                 else
                 {
                     bExcludeWindowsDefaults = false;
-                    bExcpludeWindowsDefaults = false;
                 }
 
 
