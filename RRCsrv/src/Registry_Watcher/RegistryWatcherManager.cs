@@ -306,9 +306,9 @@ namespace RRCsrv.Registry_Watcher
       /// </summary>
       public void Start()
       {
-         long bValue = 0;
-         VSSettings.VSGetSettings("Watcher\\", "Pause realtime watcher", out bValue, 0);
-         bPausedWatching = bValue > 0;
+         long nPaused = 0;
+         VSSettings.VSGetSettings("Watcher\\", "Pause realtime watcher", out nPaused, 0);
+         bPausedWatching = nPaused > 0;
          // These throw if the lookup, the token open or the adjustment fails, so Start stops
          // there.
          EnableDisablePrivilege("SeDebugPrivilege", true);
@@ -325,9 +325,9 @@ namespace RRCsrv.Registry_Watcher
          }
          else
          {
-            long bStopOnAppClose = 0;
+            long nStopOnAppClose = 0;
             bool bMutexCreated = false;
-            VSSettings.VSGetSettings("Watcher\\", "Stop Watcher on app close", out bStopOnAppClose, 0);
+            VSSettings.VSGetSettings("Watcher\\", "Stop Watcher on app close", out nStopOnAppClose, 0);
             try
             {
                // The mutex is only probed. If this call created it, it is released at once so the
@@ -345,14 +345,14 @@ namespace RRCsrv.Registry_Watcher
                // The driver starts when either "Stop Watcher on app close" is off or the main
                // application's named mutex already existed. bMutexCreated true means this process
                // created the mutex, so no main application holds it.
-               if ((bStopOnAppClose == 0) || (!bMutexCreated))
+               if ((nStopOnAppClose == 0) || (!bMutexCreated))
                {
                   dll_DriverListen();
                   driverListening = true;
                }
             }
          }
-         CreateFileWatcher();
+         StartEventWatcher();
          watcherThread = new Thread(new ThreadStart(this.Run));
          watcherThread.Start();
       }
@@ -459,7 +459,7 @@ namespace RRCsrv.Registry_Watcher
                      {
                         ArrayList matchedIndices = new ArrayList();
                         string strIndex = "";
-                        bool bFlag = false;
+                        bool bMatched = false;
                         // Three passes gather the indices of every enabled watched key that this
                         // change hits: an exact path match, a change below the key, and the "..."
                         // entry that takes every change. matchedIndices holds each index once as a string, so
@@ -471,7 +471,7 @@ namespace RRCsrv.Registry_Watcher
                               string watchedKey = watchedKeys[x];
                               if ((watchedKey.Length > 0) && keyEnabled[x] && (regpath.CompareTo(watchedKey) == 0))
                               {
-                                 bFlag = true;
+                                 bMatched = true;
                                  strIndex = x+"";
                                  if (!matchedIndices.Contains(strIndex))
                                     matchedIndices.Add(strIndex);
@@ -500,7 +500,7 @@ namespace RRCsrv.Registry_Watcher
                                  // "A".
                                  if((regPathPartCount > keyPartCount) && (regpath.StartsWith(watchedKey))  && (regPathParts[keyPartCount-1].CompareTo(keyParts[keyPartCount - 1]) == 0))
                                  {
-                                    bFlag = true;
+                                    bMatched = true;
                                     strIndex = x + "";
                                     if (!matchedIndices.Contains(strIndex))
                                        matchedIndices.Add(strIndex);
@@ -515,14 +515,14 @@ namespace RRCsrv.Registry_Watcher
                               string watchedKey = watchedKeys[x];
                               if ((watchedKey.Length > 0) && keyEnabled[x] && (watchedKey.CompareTo("...") == 0))
                               {
-                                 bFlag = true;
+                                 bMatched = true;
                                  strIndex = x + "";
                                  if (!matchedIndices.Contains(strIndex))
                                     matchedIndices.Add(strIndex);
                               }
                            }
                         }
-                        if (bFlag)
+                        if (bMatched)
                         {
                            string strDataNew = "";
                            string strDataOld = "";
@@ -532,13 +532,13 @@ namespace RRCsrv.Registry_Watcher
                               strProcessPath = "";
 
                            // For event types 0 and 2 the new data is blanked, so those records
-                           // carry only the old value. bFlag is reused here and no longer means a
+                           // carry only the old value. bMatched is reused here and no longer means a
                            // key matched.
                            if ((eventType == 0) || (eventType == 2))
-                              bFlag = true;
+                              bMatched = true;
                            else
-                              bFlag = false;
-                           if (bFlag)
+                              bMatched = false;
+                           if (bMatched)
                            {
                               strDataNew = "";
                               dataNewLen = 0;
@@ -763,7 +763,7 @@ namespace RRCsrv.Registry_Watcher
                               watcherRecord.strDataOld = "";
                            }
 
-                           bool bData = false;
+                           bool bWritten = false;
 
                            foreach (string strMatchedIndex in matchedIndices)
                            {
@@ -813,7 +813,7 @@ namespace RRCsrv.Registry_Watcher
                                  WriteLogData(logFile, pendingRecords[keyIndex]);
                                  pendingRecords[keyIndex].Clear();
                                  lastFlushTimes[keyIndex] = DateTime.Now;
-                                 bData = true;
+                                 bWritten = true;
                               }
                               catch (Exception ex)
                               {                      
@@ -821,7 +821,7 @@ namespace RRCsrv.Registry_Watcher
                            }
                            // Listeners are signalled only when something was written and watching
                            // is not paused.
-                           if (bData && !bPausedWatching)
+                           if (bWritten && !bPausedWatching)
                               VSSettings.evWatchedRegChanged.Set();
                            Thread.Sleep(10);
                         }
@@ -910,8 +910,8 @@ namespace RRCsrv.Registry_Watcher
             // as the list replacing an unreadable log can be shorter than the old content.
             using (FileStream stream = new FileStream(logFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
             {
-               DataContractSerializer formatter = new DataContractSerializer(completeLog.GetType());
-               formatter.WriteObject(stream, completeLog);
+               DataContractSerializer serializer = new DataContractSerializer(completeLog.GetType());
+               serializer.WriteObject(stream, completeLog);
                stream.SetLength(stream.Position);
                stream.Flush();
             }
@@ -924,10 +924,10 @@ namespace RRCsrv.Registry_Watcher
          }
       }
 
-      public void CreateFileWatcher()
+      public void StartEventWatcher()
       {
-         Thread th = new Thread(new ThreadStart(this.OnFileChange));
-         th.Start();
+         Thread thread = new Thread(new ThreadStart(this.WatchEvents));
+         thread.Start();
       }
 
       /// <summary>
@@ -946,11 +946,11 @@ namespace RRCsrv.Registry_Watcher
 
       }
 
-      public static void EnableDisablePrivilege(string PrivilegeName, Boolean EnableDisable)
+      public static void EnableDisablePrivilege(string privilegeName, Boolean bEnable)
       {
-         LUID myLUID;
+         LUID luid;
 
-         if (!LookupPrivilegeValue(null, PrivilegeName, out myLUID))
+         if (!LookupPrivilegeValue(null, privilegeName, out luid))
             throw new Exception(("EnableDisablePrivilege: LookupPrivilegeValue failed: ") + Marshal.GetExceptionForHR(Marshal.GetHRForLastWin32Error())!.Message);
 
          Microsoft.Win32.SafeHandles.SafeAccessTokenHandle hToken;
@@ -959,10 +959,10 @@ namespace RRCsrv.Registry_Watcher
                                   TokenAccessLevels.AdjustPrivileges, out hToken))
             throw new Exception(("EnableDisablePrivilege: OpenProcessToken failed: ") + Marshal.GetExceptionForHR(Marshal.GetHRForLastWin32Error())!.Message);
 
-         LUID_AND_ATTRIBUTES myPrivilege = new LUID_AND_ATTRIBUTES()
+         LUID_AND_ATTRIBUTES privilege = new LUID_AND_ATTRIBUTES()
          {
-            LUID = myLUID,
-            Attributes = (uint)(EnableDisable ?
+            LUID = luid,
+            Attributes = (uint)(bEnable ?
                      2 // SE_PRIVILEGE_ENABLED 
                      :
                      4 // SE_PRIVILEGE_REMOVED
@@ -972,13 +972,13 @@ namespace RRCsrv.Registry_Watcher
          TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES()
          {
             PrivilegeCount = 1,
-            Privileges = new LUID_AND_ATTRIBUTES[] { myPrivilege }
+            Privileges = new LUID_AND_ATTRIBUTES[] { privilege }
          };
          {
-            UInt32 myReturnLength;
+            UInt32 returnLength;
             // A zero buffer length with no previous-state pointer means the old state is not
             // returned.
-            if (!AdjustTokenPrivileges(hToken, false, ref tp, 0, IntPtr.Zero, out myReturnLength))
+            if (!AdjustTokenPrivileges(hToken, false, ref tp, 0, IntPtr.Zero, out returnLength))
             {
                hToken.Dispose();
                throw new Exception(("EnableDisablePrivilege: AdjustTokenPrivileges failed: ") + Marshal.GetExceptionForHR(Marshal.GetHRForLastWin32Error())!.Message);
@@ -991,7 +991,7 @@ namespace RRCsrv.Registry_Watcher
       /// Polls four named events in turn, waiting 300 ms on each, until the WPF application is
       /// gone. Errors in one step are ignored so the others still run.
       /// </summary>
-      private void OnFileChange()
+      private void WatchEvents()
       {
          while (Application.Current != null)
          {
@@ -1029,10 +1029,10 @@ namespace RRCsrv.Registry_Watcher
             {
                if (VSSettings.evWatchedPauseChanged.WaitOne(300))
                {
-                  long bValue = 0;
-                  VSSettings.VSGetSettings("Watcher\\", "Pause realtime watcher", out bValue, 0);
+                  long nPaused = 0;
+                  VSSettings.VSGetSettings("Watcher\\", "Pause realtime watcher", out nPaused, 0);
                   bPausedWatching = false;
-                  if (bValue > 0)
+                  if (nPaused > 0)
                      bPausedWatching = true;
                }
             }
@@ -1060,9 +1060,9 @@ namespace RRCsrv.Registry_Watcher
                // is set.
                if (VSSettings.evAppClosing.WaitOne(300))
                {
-                  long bValue = 0;
-                  VSSettings.VSGetSettings("Watcher\\", "Stop Watcher on app close", out bValue, 0);
-                  if ((bValue > 0) && (driverListening))
+                  long nStopOnAppClose = 0;
+                  VSSettings.VSGetSettings("Watcher\\", "Stop Watcher on app close", out nStopOnAppClose, 0);
+                  if ((nStopOnAppClose > 0) && (driverListening))
                   {
                      dll_DriverUnload();
                      driverListening = false;
