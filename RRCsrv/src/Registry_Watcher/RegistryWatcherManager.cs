@@ -307,7 +307,7 @@ namespace RRCsrv.Registry_Watcher
       public void Start()
       {
          long nPaused = 0;
-         VSSettings.VSGetSettings("Watcher\\", "Pause realtime watcher", out nPaused, 0);
+         VSSettings.VSGetSettings(VSSettings.CAT_WATCHER, VSSettings.VAL_PAUSE_REALTIME_WATCHER, out nPaused, 0);
          bPausedWatching = nPaused > 0;
          // These throw if the lookup, the token open or the adjustment fails, so Start stops
          // there.
@@ -327,7 +327,7 @@ namespace RRCsrv.Registry_Watcher
          {
             long nStopOnAppClose = 0;
             bool bMutexCreated = false;
-            VSSettings.VSGetSettings("Watcher\\", "Stop Watcher on app close", out nStopOnAppClose, 0);
+            VSSettings.VSGetSettings(VSSettings.CAT_WATCHER, VSSettings.VAL_RW_STOP_ON_CLOSE, out nStopOnAppClose, VSSettings.DEF_RW_STOP_ON_CLOSE);
             try
             {
                // The mutex is only probed. If this call created it, it is released at once so the
@@ -429,7 +429,7 @@ namespace RRCsrv.Registry_Watcher
                   if (!regpath.StartsWith("\\REGISTRY\\A"))
                   {
                      // Rrc updt
-                     if ((eventType == 1) && (regvalue.ToString().CompareTo("RRcUpdInPrg") == 0) && (regpath.Contains("\\VS Dorrilix Group\\Dorrilix Registry Cleaner\\General")))
+                     if ((eventType == (uint)DorviTia.CommonDefs.eRW_EventTypes.ValueSet) && (regvalue.ToString().CompareTo("RRcUpdInPrg") == 0) && (regpath.Contains("\\VS Dorrilix Group\\Dorrilix Registry Cleaner\\General")))
                      {
                         byte[] data = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
                         // dataNewLen counts bytes including the two-byte UTF-16 terminator, so 2
@@ -531,10 +531,10 @@ namespace RRCsrv.Registry_Watcher
                            if (processNameLen == 0)
                               strProcessPath = "";
 
-                           // For event types 0 and 2 the new data is blanked, so those records
+                           // For a deleted key or value the new data is blanked, so those records
                            // carry only the old value. bMatched is reused here and no longer means a
                            // key matched.
-                           if ((eventType == 0) || (eventType == 2))
+                           if ((eventType == (uint)DorviTia.CommonDefs.eRW_EventTypes.DeletedKey) || (eventType == (uint)DorviTia.CommonDefs.eRW_EventTypes.DeletedValue))
                               bMatched = true;
                            else
                               bMatched = false;
@@ -1030,7 +1030,7 @@ namespace RRCsrv.Registry_Watcher
                if (VSSettings.evWatchedPauseChanged.WaitOne(300))
                {
                   long nPaused = 0;
-                  VSSettings.VSGetSettings("Watcher\\", "Pause realtime watcher", out nPaused, 0);
+                  VSSettings.VSGetSettings(VSSettings.CAT_WATCHER, VSSettings.VAL_PAUSE_REALTIME_WATCHER, out nPaused, 0);
                   bPausedWatching = false;
                   if (nPaused > 0)
                      bPausedWatching = true;
@@ -1061,7 +1061,7 @@ namespace RRCsrv.Registry_Watcher
                if (VSSettings.evAppClosing.WaitOne(300))
                {
                   long nStopOnAppClose = 0;
-                  VSSettings.VSGetSettings("Watcher\\", "Stop Watcher on app close", out nStopOnAppClose, 0);
+                  VSSettings.VSGetSettings(VSSettings.CAT_WATCHER, VSSettings.VAL_RW_STOP_ON_CLOSE, out nStopOnAppClose, VSSettings.DEF_RW_STOP_ON_CLOSE);
                   if ((nStopOnAppClose > 0) && (driverListening))
                   {
                      dll_DriverUnload();
