@@ -35,7 +35,7 @@ namespace RRCsrv
         /// Fires once, ten seconds after the bubble is shown; AutoReset is set false when it is
         /// started, so it never repeats.
         /// </summary>
-        System.Timers.Timer myTimer = new System.Timers.Timer(10000);
+        System.Timers.Timer timerCountDown = new System.Timers.Timer(10000);
 
         double taskBarHeight = 0;
         System.Drawing.Rectangle screen;
@@ -74,17 +74,17 @@ namespace RRCsrv
         /// </summary>
         private void Notify_Mouse_Enter(object sender, MouseEventArgs e)
         {
-            if (myTimer.Enabled == true)
+            if (timerCountDown.Enabled == true)
             {
-                myTimer.Enabled = false;
+                timerCountDown.Enabled = false;
 
-                DoubleAnimation da = new DoubleAnimation
+                DoubleAnimation fadeAnimation = new DoubleAnimation
                 {
                     From = 0.9,
                     To = 1.0,
                     Duration = TimeSpan.FromSeconds(0.1),
                 };
-                this.BeginAnimation(OpacityProperty, da);
+                this.BeginAnimation(OpacityProperty, fadeAnimation);
             }
         }
 
@@ -112,14 +112,14 @@ namespace RRCsrv
         /// </summary>
         public void CloseWithAnimation()
         {
-            DoubleAnimation da = new DoubleAnimation
+            DoubleAnimation fadeAnimation = new DoubleAnimation
             {
                 From = 0.9,
                 To = 0.0,
                 Duration = TimeSpan.FromSeconds(1.2),
             };
 
-            DoubleAnimation doa = new DoubleAnimation
+            DoubleAnimation slideAnimation = new DoubleAnimation
             {
                 From = screen.Height - this.Height - taskBarHeight,
                 To = screen.Height,
@@ -128,10 +128,10 @@ namespace RRCsrv
 
             // The fade lasts 1.2 s and the slide 1 s, so hooking the longer fade guarantees both
             // are done before Close.
-            da.Completed += OnCloseAnimComplete;
+            fadeAnimation.Completed += OnCloseAnimComplete;
 
-            this.BeginAnimation(TopProperty, doa);
-            this.BeginAnimation(OpacityProperty, da);
+            this.BeginAnimation(TopProperty, slideAnimation);
+            this.BeginAnimation(OpacityProperty, fadeAnimation);
         }
 
 
@@ -142,7 +142,7 @@ namespace RRCsrv
         private void Notify_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
             // The countdown ends with the bubble, so it never fires on the closed window.
-            myTimer.Dispose();
+            timerCountDown.Dispose();
             if (cbNeverShow.IsChecked == true)
                 VSSettings.VSSetSettings("General\\", "Auto Backup Notification", 0);
         }
@@ -168,11 +168,11 @@ namespace RRCsrv
                 }
 
 
-                myTimer.AutoReset = false;
+                timerCountDown.AutoReset = false;
                 // Adding the handler here means each time the window becomes visible the handler
                 // is added again.
-                myTimer.Elapsed += CountDown_Elapsed;
-                myTimer.Start();
+                timerCountDown.Elapsed += CountDown_Elapsed;
+                timerCountDown.Start();
 
              
                 // Only Daily, Weekly and Monthly add a label; any other period leaves just " - "
@@ -214,7 +214,7 @@ namespace RRCsrv
                 }
 
                 // Fades in to 0.9 rather than full opacity; hovering later lifts it to 1.0.
-                DoubleAnimation da = new DoubleAnimation
+                DoubleAnimation fadeAnimation = new DoubleAnimation
                 {
                     From = 0.0,
                     To = 0.9,
@@ -223,15 +223,15 @@ namespace RRCsrv
 
                 // Example: on a 1080-high screen with a 40-high taskbar gap, the 160-high bubble
                 // rises from 1080 to 880.
-                DoubleAnimation doa = new DoubleAnimation
+                DoubleAnimation slideAnimation = new DoubleAnimation
                 {
                     From = screen.Height,
                     To = screen.Height - this.Height - taskBarHeight,
                     Duration = TimeSpan.FromSeconds(1),
                 };
 
-                this.BeginAnimation(TopProperty, doa);
-                this.BeginAnimation(OpacityProperty, da);
+                this.BeginAnimation(TopProperty, slideAnimation);
+                this.BeginAnimation(OpacityProperty, fadeAnimation);
 
             }
         }

@@ -36,7 +36,7 @@ namespace RRCsrv
         public DalnoLia.Utils.Utils.AutoCleanItem autoClean;
         public List<DalnoLia.Utils.Utils.RegistryGridItem> listOperations;
 
-        System.Timers.Timer myTimer = new System.Timers.Timer(10000);
+        System.Timers.Timer timerCountDown = new System.Timers.Timer(10000);
 
         double taskBarHeight = 0;
         System.Drawing.Rectangle screen;
@@ -67,17 +67,17 @@ namespace RRCsrv
 
         private void Notify_Mouse_Enter(object sender, MouseEventArgs e)
         {
-            if (myTimer.Enabled == true)
+            if (timerCountDown.Enabled == true)
             {
-                myTimer.Enabled = false;
+                timerCountDown.Enabled = false;
 
-                DoubleAnimation da = new DoubleAnimation
+                DoubleAnimation fadeAnimation = new DoubleAnimation
                 {
                     From = 0.9,
                     To = 1.0,
                     Duration = TimeSpan.FromSeconds(0.1),
                 };
-                this.BeginAnimation(OpacityProperty, da);
+                this.BeginAnimation(OpacityProperty, fadeAnimation);
             }
         }
 
@@ -105,24 +105,24 @@ namespace RRCsrv
         /// </summary>
         public void CloseWithAnimation()
         {
-            DoubleAnimation da = new DoubleAnimation
+            DoubleAnimation fadeAnimation = new DoubleAnimation
             {
                 From = 0.9,
                 To = 0.0,
                 Duration = TimeSpan.FromSeconds(1.2),
             };
 
-            DoubleAnimation doa = new DoubleAnimation
+            DoubleAnimation slideAnimation = new DoubleAnimation
             {
                 From = screen.Height - this.Height - taskBarHeight,
                 To = screen.Height,
                 Duration = TimeSpan.FromSeconds(1),
             };
 
-            da.Completed += OnCloseAnimComplete;
+            fadeAnimation.Completed += OnCloseAnimComplete;
 
-            this.BeginAnimation(TopProperty, doa);
-            this.BeginAnimation(OpacityProperty, da);
+            this.BeginAnimation(TopProperty, slideAnimation);
+            this.BeginAnimation(OpacityProperty, fadeAnimation);
         }
 
 
@@ -133,7 +133,7 @@ namespace RRCsrv
         private void Notify_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
             // The countdown ends with the bubble, so it never fires on the closed window.
-            myTimer.Dispose();
+            timerCountDown.Dispose();
             if (cbNeverShow.IsChecked == true)
                 VSSettings.VSSetSettings("General\\", "Auto Clean Notification", 0);
         }
@@ -159,11 +159,11 @@ namespace RRCsrv
                 }
 
 
-                myTimer.AutoReset = false;
+                timerCountDown.AutoReset = false;
                 // The Elapsed handler is attached again on each show, so a window shown more than
                 // once adds it more than once.
-                myTimer.Elapsed += CountDown_Elapsed;
-                myTimer.Start();
+                timerCountDown.Elapsed += CountDown_Elapsed;
+                timerCountDown.Start();
 
 
                 txtName.Text = autoClean.strName;
@@ -210,7 +210,7 @@ namespace RRCsrv
                     txtCleanType.Text = (string)Application.Current.Resources["Custom Scan"] + strPeriod;
                 }
 
-                DoubleAnimation da = new DoubleAnimation
+                DoubleAnimation fadeAnimation = new DoubleAnimation
                 {
                     From = 0.0,
                     To = 0.9,
@@ -219,15 +219,15 @@ namespace RRCsrv
 
                 // Rises to screen height minus bubble height minus taskbar gap; with 1080, 180 and
                 // 40 that is 860.
-                DoubleAnimation doa = new DoubleAnimation
+                DoubleAnimation slideAnimation = new DoubleAnimation
                 {
                     From = screen.Height,
                     To = screen.Height - this.Height - taskBarHeight,
                     Duration = TimeSpan.FromSeconds(1),
                 };
 
-                this.BeginAnimation(TopProperty, doa);
-                this.BeginAnimation(OpacityProperty, da);
+                this.BeginAnimation(TopProperty, slideAnimation);
+                this.BeginAnimation(OpacityProperty, fadeAnimation);
 
             }
         }
