@@ -22,7 +22,6 @@ namespace RRCsrv
     /// </summary>
     public partial class Dlg_Export_Task : Window
     {
-        public Utils.BackupAutoItem autoBackup;
         double bottomMargin;
         System.Drawing.Rectangle displayRectangle;
         const int SPACING = 7;
@@ -237,7 +236,7 @@ namespace RRCsrv
                         break;
                     }
                 }
-                if (bExportToFile == true)
+                if (bExportToFile)
                 {
                     // With alerts off, SaveAs overwrites an existing file without a prompt that would
                     // stall the background thread.
@@ -311,7 +310,7 @@ namespace RRCsrv
 
         private void Dlg_Export_Task_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (this.IsVisible == true)
+            if (this.IsVisible)
             {
                 DoubleAnimation doubleAnimation = new DoubleAnimation
                 {

@@ -74,7 +74,7 @@ namespace RRCsrv
         /// </summary>
         private void Notify_Mouse_Enter(object sender, MouseEventArgs e)
         {
-            if (timerCountDown.Enabled == true)
+            if (timerCountDown.Enabled)
             {
                 timerCountDown.Enabled = false;
 
@@ -193,7 +193,7 @@ namespace RRCsrv
                 }
 
 
-                if (autoBackup.bIsFullBackup == true)
+                if (autoBackup.bIsFullBackup)
                 {
                     txtBackupType.Text = (string)Application.Current.Resources["Full"] + strPeriod;
                 }

@@ -67,7 +67,7 @@ namespace RRCsrv
 
         private void Notify_Mouse_Enter(object sender, MouseEventArgs e)
         {
-            if (timerCountDown.Enabled == true)
+            if (timerCountDown.Enabled)
             {
                 timerCountDown.Enabled = false;
 
