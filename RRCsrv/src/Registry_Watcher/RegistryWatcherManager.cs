@@ -336,7 +336,7 @@ namespace RRCsrv.Registry_Watcher
                if (bMutexCreated)
                   mutex.ReleaseMutex();
             }
-            catch (Exception x)
+            catch
             {
             }
 
@@ -815,7 +815,7 @@ namespace RRCsrv.Registry_Watcher
                                  lastFlushTimes[keyIndex] = DateTime.Now;
                                  bWritten = true;
                               }
-                              catch (Exception ex)
+                              catch
                               {                      
                               }
                            }
@@ -871,7 +871,7 @@ namespace RRCsrv.Registry_Watcher
          {
             VSSettings.mutexRWreadingLog.WaitOne();
          }
-         catch (Exception e)
+         catch
          {
 
          }

@@ -440,7 +440,7 @@ namespace DalnoLia.Settings
                     }
                 }
             }
-            catch (Exception ex)
+            catch
             {
                 return;
             }
@@ -522,7 +522,7 @@ namespace DalnoLia.Settings
                     }
                 }
             }
-            catch (Exception ex)
+            catch
             {
                 return retData;
             }
@@ -579,7 +579,7 @@ namespace DalnoLia.Settings
 
                 retData = (string)objValue;
             }
-            catch (Exception ex)
+            catch
             {
             }
         }
@@ -608,7 +608,7 @@ namespace DalnoLia.Settings
                 rk.Close();
 
             }
-            catch (Exception ex)
+            catch
             {
                 return false;
             }
