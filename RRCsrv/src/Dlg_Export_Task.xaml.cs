@@ -34,8 +34,7 @@ namespace RRCsrv
 
             m_exportTaskDatas = exportTaskDatas;
             // Apply theme
-            string strTheme = VSSettings.DEF_THEME;
-            VSSettings.VSGetSettings("General\\", "Theme", out strTheme, VSSettings.DEF_THEME);
+            VSSettings.VSGetSettings("General\\", "Theme", out string strTheme, VSSettings.DEF_THEME);
             Utils.SetTheme(strTheme);
 
             bCompleted = false;

@@ -48,8 +48,7 @@ namespace RRCsrv
         {
             InitializeComponent();
 
-            string strTheme = VSSettings.DEF_THEME;
-            VSSettings.VSGetSettings("General\\", "Theme", out strTheme, VSSettings.DEF_THEME);
+            VSSettings.VSGetSettings("General\\", "Theme", out string strTheme, VSSettings.DEF_THEME);
 
             DalnoLia.Utils.Utils.SetTheme(strTheme);
 

@@ -55,7 +55,6 @@ namespace RRC_Portable_Updater
             DalnoLia.Settings.VSSettings.settingsDirPath = args[1];
             DalnoLia.Settings.VSSettings.InitSettings();
 
-            string strLang = DalnoLia.Settings.VSSettings.DEF_LANGUAGE;
 
             ResourceDictionary dict = new ResourceDictionary();
             // English is merged first so that any key missing from the selected language falls
@@ -63,11 +62,10 @@ namespace RRC_Portable_Updater
             dict.Source = new System.Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
             System.Windows.Application.Current.Resources.MergedDictionaries.Add(dict);
 
-            DalnoLia.Settings.VSSettings.VSGetSettings(DalnoLia.Settings.VSSettings.CAT_GENERAL, DalnoLia.Settings.VSSettings.VAL_LANGUAGE, out strLang, DalnoLia.Settings.VSSettings.DEF_LANGUAGE);
+            DalnoLia.Settings.VSSettings.VSGetSettings(DalnoLia.Settings.VSSettings.CAT_GENERAL, DalnoLia.Settings.VSSettings.VAL_LANGUAGE, out string strLang, DalnoLia.Settings.VSSettings.DEF_LANGUAGE);
             SetLanguageDictionary(strLang);
 
-            string strTheme = DalnoLia.Settings.VSSettings.DEF_THEME;
-            DalnoLia.Settings.VSSettings.VSGetSettings(DalnoLia.Settings.VSSettings.CAT_GENERAL, DalnoLia.Settings.VSSettings.VAL_THEME, out strTheme, DalnoLia.Settings.VSSettings.DEF_THEME);
+            DalnoLia.Settings.VSSettings.VSGetSettings(DalnoLia.Settings.VSSettings.CAT_GENERAL, DalnoLia.Settings.VSSettings.VAL_THEME, out string strTheme, DalnoLia.Settings.VSSettings.DEF_THEME);
             DalnoLia.Utils.Utils.SetTheme(strTheme);
 
             // The switch is only looked for when there is at least one argument after the install
