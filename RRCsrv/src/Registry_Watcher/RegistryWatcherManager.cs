@@ -428,7 +428,7 @@ namespace RRCsrv.Registry_Watcher
                   // never logged or checked for the update marker.
                   if (!regpath.StartsWith("\\REGISTRY\\A"))
                   {
-                     // Rrc updt
+                     // An update in progress (RRcUpdInPrg set to "RRCY") ends the watcher
                      if ((eventType == (uint)DorviTia.CommonDefs.eRW_EventTypes.ValueSet) && (regvalue.ToString().CompareTo("RRcUpdInPrg") == 0) && (regpath.Contains("\\VS Dorrilix Group\\Dorrilix Registry Cleaner\\General")))
                      {
                         byte[] data = (dataNew.SelectMany(BitConverter.GetBytes)).ToArray();
@@ -899,8 +899,7 @@ namespace RRCsrv.Registry_Watcher
 
          for (int i = 0; i < newLog.Count; i++)
          {
-            Utils.CRegWatcherRecord newRec = newLog[i];
-            completeLog.Add(newRec);
+            completeLog.Add(newLog[i]);
 
          }
 
