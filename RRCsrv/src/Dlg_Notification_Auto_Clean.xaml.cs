@@ -168,9 +168,7 @@ namespace RRCsrv
                 txtName.Text = autoClean.strName;
                 // The localized resource must contain a {0} placeholder; it receives the number of
                 // deleted entries, e.g. 12 gives "Deleted 12 Item(s)!".
-                string strDeleteCount = string.Format((string)Application.Current.Resources["Deleted {0} Item(s)!"], listOperations.Count);
-
-                txtDeletedItems.Text = strDeleteCount;
+                txtDeletedItems.Text = string.Format((string)Application.Current.Resources["Deleted {0} Item(s)!"], listOperations.Count);
 
                 // Unmatched periods leave the suffix as just " - ".
                 string strPeriod = " - ";
