@@ -29,7 +29,7 @@ namespace DalnoLia.Helper_Dialogs
         /// ItemsSource needs a collection, so the single machine node is wrapped in a list.
         /// </summary>
         List<TreeNode> treeRoot = new List<TreeNode>();
-        private TreeNode treeFlatRoot;
+        private TreeNode machineNode;
 
         public Dlg_Backup_Details()
         {
@@ -47,63 +47,63 @@ namespace DalnoLia.Helper_Dialogs
 
         private void CreateTree()
         {
-            treeFlatRoot = new TreeNode(false);
-            treeFlatRoot.Name = Environment.MachineName;
-            treeFlatRoot.regRoot = null;
-            treeFlatRoot.strImage = "pack://application:,,,/Res/pc.png";
+            machineNode = new TreeNode(false);
+            machineNode.Name = Environment.MachineName;
+            machineNode.regRoot = null;
+            machineNode.strImage = "pack://application:,,,/Res/pc.png";
 
             TreeNode tn = new TreeNode(true);
             tn.Name = "HKEY_CLASSES_ROOT";
             tn.strRootName = "HKEY_CLASSES_ROOT";
             tn.strFullPath = tn.strRootName;
             tn.regRoot = Registry.ClassesRoot;
-            tn.Parent = treeFlatRoot;
+            tn.Parent = machineNode;
             tn.bIsWithLog = false;
             tn.bCanCreatePartialBackup = false;
-            treeFlatRoot.Children.Add(tn);
+            machineNode.Children.Add(tn);
 
             tn = new TreeNode(true);
             tn.Name = "HKEY_CURRENT_USER";
             tn.strRootName = "HKEY_CURRENT_USER";
             tn.strFullPath = tn.strRootName;
             tn.regRoot = Registry.CurrentUser;
-            tn.Parent = treeFlatRoot;
+            tn.Parent = machineNode;
             tn.bIsWithLog = false;
-            treeFlatRoot.Children.Add(tn);
+            machineNode.Children.Add(tn);
 
             tn = new TreeNode(true);
             tn.Name = "HKEY_LOCAL_MACHINE";
             tn.strRootName = "HKEY_LOCAL_MACHINE";
             tn.strFullPath = tn.strRootName;
             tn.regRoot = Registry.LocalMachine;
-            tn.Parent = treeFlatRoot;
+            tn.Parent = machineNode;
             tn.bIsWithLog = false;
-            treeFlatRoot.Children.Add(tn);
+            machineNode.Children.Add(tn);
 
             tn = new TreeNode(true);
             tn.Name = "HKEY_USERS";
             tn.strRootName = "HKEY_USERS";
             tn.strFullPath = tn.strRootName;
             tn.regRoot = Registry.Users;
-            tn.Parent = treeFlatRoot;
+            tn.Parent = machineNode;
             tn.bIsWithLog = false;
-            treeFlatRoot.Children.Add(tn);
+            machineNode.Children.Add(tn);
 
             tn = new TreeNode(true);
             tn.Name = "HKEY_CURRENT_CONFIG";
             tn.strRootName = "HKEY_CURRENT_CONFIG";
             tn.strFullPath = tn.strRootName;
             tn.regRoot = Registry.CurrentConfig;
-            tn.Parent = treeFlatRoot;
+            tn.Parent = machineNode;
             tn.bIsWithLog = false;
             tn.bCanCreatePartialBackup = false;
-            treeFlatRoot.Children.Add(tn);
+            machineNode.Children.Add(tn);
 
             // The machine node starts expanded so the five hives are visible at once. IsExpanded
             // is bound two-way to the item container.
-            treeFlatRoot.IsExpanded = true;
+            machineNode.IsExpanded = true;
 
-            treeRoot.Add(treeFlatRoot);
+            treeRoot.Add(machineNode);
 
             ctrlTree.ItemsSource = treeRoot;
 
@@ -257,7 +257,7 @@ namespace DalnoLia.Helper_Dialogs
         /// one change as the app's own and is cleared at once, so any later edit counts as the
         /// user's. After the user edits, the note is no longer overwritten by tree selection.
         /// </summary>
-        private void onTxtPathChanged(object sender, TextChangedEventArgs e)
+        private void onTxtNoteChanged(object sender, TextChangedEventArgs e)
         {
             if (!bWasSetByApp)
             {
@@ -301,7 +301,7 @@ namespace DalnoLia.Helper_Dialogs
             this.ctrlTree.Visibility = System.Windows.Visibility.Collapsed;
             // The tree is collapsed while the typed path is searched and selected, then shown
             // again.
-            TreeNode.SearchForPathAndSelect(this.ctrlTree, this.treeFlatRoot, this.txtSelectedPath.Text, this.treeRoot);
+            TreeNode.SearchForPathAndSelect(this.ctrlTree, this.machineNode, this.txtSelectedPath.Text, this.treeRoot);
             this.ctrlTree.Visibility = System.Windows.Visibility.Visible;
         }
 
@@ -429,17 +429,17 @@ namespace DalnoLia.Helper_Dialogs
             System.Drawing.Point posCur = System.Windows.Forms.Control.MousePosition;
             // Offsets are measured from the press position, so the window follows the cursor from
             // where it started rather than accumulating per event.
-            int ix = posCur.X - posStart.X;
-            int iy = posCur.Y - posStart.Y;
+            int offsetX = posCur.X - posStart.X;
+            int offsetY = posCur.Y - posStart.Y;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
-            ix = (int)(ix / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
-            iy = (int)(iy / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
+            offsetX = (int)(offsetX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
+            offsetY = (int)(offsetY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
 
-            this.Left = left + ix;
+            this.Left = left + offsetX;
             // Top is clamped to 10 below the work area height, so the title bar cannot be dragged
             // fully off the bottom.
-            if (top + iy < System.Windows.SystemParameters.WorkArea.Height - 10)
-                this.Top = top + iy;
+            if (top + offsetY < System.Windows.SystemParameters.WorkArea.Height - 10)
+                this.Top = top + offsetY;
             else
                 this.Top = System.Windows.SystemParameters.WorkArea.Height - 10;
 
@@ -447,7 +447,7 @@ namespace DalnoLia.Helper_Dialogs
             // 5 below that edge.
             if ((System.Windows.SystemParameters.WorkArea.Top > 0))
             {
-                if (top + iy < System.Windows.SystemParameters.WorkArea.Top + 5)
+                if (top + offsetY < System.Windows.SystemParameters.WorkArea.Top + 5)
                     this.Top = System.Windows.SystemParameters.WorkArea.Top + 5;
             }
 

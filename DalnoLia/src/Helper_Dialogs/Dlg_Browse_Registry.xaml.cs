@@ -291,15 +291,15 @@ namespace DalnoLia.Helper_Dialogs
                         subKey = node.regRoot;
                     }
 
-                    lsv.Clear();
+                    listValueNames.Clear();
                     // The "(Default)" entry is always listed first, even for a key that has no
                     // values, so the default value can still be chosen.
-                    lsv.Add((string)Application.Current.Resources["(Default)"]);
+                    listValueNames.Add((string)Application.Current.Resources["(Default)"]);
                     foreach (string s in subKey.GetValueNames())
-                        lsv.Add(s);
+                        listValueNames.Add(s);
                     if (subKey != node.regRoot) subKey.Close();
 
-                    ctrlListValues.ItemsSource = lsv;
+                    ctrlListValues.ItemsSource = listValueNames;
                 }
                 catch (Exception)
                 {
@@ -309,13 +309,13 @@ namespace DalnoLia.Helper_Dialogs
                     ctrlListValues.ItemsSource = null;
                 }
 
-                // The same lsv instance is reused as ItemsSource, so WPF sees no new collection.
+                // The same listValueNames instance is reused as ItemsSource, so WPF sees no new collection.
                 // Refresh is needed for the cleared and refilled items to appear.
                 ctrlListValues.Items.Refresh();
             }
         }
 
-        List<string> lsv = new List<string>();
+        List<string> listValueNames = new List<string>();
 
 
 
