@@ -24,7 +24,7 @@ namespace DalnoLia.Helper_Dialogs
         #region Variables
 
         // Keep window position and size.
-        private System.Drawing.Point mouseOffset;
+        private System.Drawing.Point mouseStart;
         private Double titleTop;
         private Double titleLeft;
         private Double oldTop;
@@ -79,7 +79,7 @@ namespace DalnoLia.Helper_Dialogs
             StateChanged += new EventHandler(Window_OnStateChanged);
 
             UpdateInfo();
-            // on very first run the strSizeConstraintsJson is always empty (not yet saved to reg.)
+            // on very first run the uiData is always empty (not yet saved to reg.)
             // and Utils.Utils.uiData.mainPostion is always given initial main window sizes.
             int currentScreenIndex = 0;
             // The screen is chosen from the main window's saved position. A negative result means
@@ -404,7 +404,6 @@ namespace DalnoLia.Helper_Dialogs
                 //This handles this case.
                 if (handle != null){
                     handle.MouseMove -= titleBar_OnMouseMove;
-                    handle.MouseMove -= titleBar_OnMouseMove;
                     handle.ReleaseMouseCapture();
                 }
                 if (oldWindowState == WindowState.Maximized) // after App resizes WindowState is always WindowState.Normal.
@@ -430,7 +429,7 @@ namespace DalnoLia.Helper_Dialogs
 
             // The screen mouse position and the window position are stored as a pair. Each move
             // sets the position as the start point plus the mouse delta.
-            mouseOffset = WF.Control.MousePosition;
+            mouseStart = WF.Control.MousePosition;
             titleTop = this.Top;
             titleLeft = this.Left;
             handle.MouseMove += titleBar_OnMouseMove;  // add event hanadlers for MouseMove so that we can move window around.
@@ -461,8 +460,8 @@ namespace DalnoLia.Helper_Dialogs
             // 1. Get Action start position and current mouse position.
             System.Drawing.Point mousePos = WF.Control.MousePosition;
             // 2. Get difference between current and old point.
-            int diffX = mousePos.X - mouseOffset.X;
-            int diffY = mousePos.Y - mouseOffset.Y;
+            int diffX = mousePos.X - mouseStart.X;
+            int diffY = mousePos.Y - mouseStart.Y;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
             diffX = (int)(diffX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
             diffY = (int)(diffY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
@@ -694,8 +693,8 @@ namespace DalnoLia.Helper_Dialogs
             dlgSaveFile.InitialDirectory = Utils.Utils.appDirPath;
             dlgSaveFile.Filter = (string)Application.Current.Resources["Text File|*.txt"];
 
-            Nullable<Boolean> Result = dlgSaveFile.ShowDialog();
-            if (Result == true)
+            Nullable<Boolean> result = dlgSaveFile.ShowDialog();
+            if (result == true)
             {
                 // Open document 
                 string filename = dlgSaveFile.FileName;
