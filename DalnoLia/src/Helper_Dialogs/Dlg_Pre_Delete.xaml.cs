@@ -306,10 +306,10 @@ namespace DalnoLia.Helper_Dialogs
             threadWork.Start();
         }
 
-        private void OnKeyDownHandler(object sender, KeyEventArgs key)
+        private void OnKeyUpHandler(object sender, KeyEventArgs e)
         {
             // user pressed enter or esc
-            if (key.Key == Key.Escape || key.Key == Key.Enter)
+            if (e.Key == Key.Escape || e.Key == Key.Enter)
             {
                 Close();
             }
@@ -358,11 +358,11 @@ namespace DalnoLia.Helper_Dialogs
         }
 
         /// <summary>
-        /// X fades out and shrinks to 0.3 over 150 ms. Y starts at 150 ms and grows from 0.3 to 1
+        /// elementOut fades out and shrinks to 0.3 over 150 ms. elementIn starts at 150 ms and grows from 0.3 to 1
         /// over 200 ms, with a BackEase overshoot. Both elements need a ScaleTransform as
         /// RenderTransform for the ScaleX and ScaleY paths to resolve.
         /// </summary>
-        private void AnimateImageSwitch(FrameworkElement X, FrameworkElement Y, Button btnDisableAfter)
+        private void AnimateImageSwitch(FrameworkElement elementOut, FrameworkElement elementIn, Button btnDisableAfter)
         {
             Storyboard storyboard = new Storyboard();
 
@@ -371,7 +371,7 @@ namespace DalnoLia.Helper_Dialogs
                 toValue: 0,
                 duration: TimeSpan.FromMilliseconds(150));
 
-            Storyboard.SetTarget(animationPhase1, X);
+            Storyboard.SetTarget(animationPhase1, elementOut);
             Storyboard.SetTargetProperty(animationPhase1, new PropertyPath(UIElement.OpacityProperty));
 
             var animationPhase1ScaleX = new DoubleAnimation(
@@ -379,7 +379,7 @@ namespace DalnoLia.Helper_Dialogs
                 toValue: 0.3,
                 duration: TimeSpan.FromMilliseconds(150));
 
-            Storyboard.SetTarget(animationPhase1ScaleX, X);
+            Storyboard.SetTarget(animationPhase1ScaleX, elementOut);
             Storyboard.SetTargetProperty(animationPhase1ScaleX, new PropertyPath("RenderTransform.ScaleX"));
 
             var animationPhase1ScaleY = new DoubleAnimation(
@@ -387,7 +387,7 @@ namespace DalnoLia.Helper_Dialogs
                 toValue: 0.3,
                 duration: TimeSpan.FromMilliseconds(150));
 
-            Storyboard.SetTarget(animationPhase1ScaleY, X);
+            Storyboard.SetTarget(animationPhase1ScaleY, elementOut);
             Storyboard.SetTargetProperty(animationPhase1ScaleY, new PropertyPath("RenderTransform.ScaleY"));
 
 
@@ -401,7 +401,7 @@ namespace DalnoLia.Helper_Dialogs
                 BeginTime = TimeSpan.FromMilliseconds(150),
             };
 
-            Storyboard.SetTarget(animationPhase2, Y);
+            Storyboard.SetTarget(animationPhase2, elementIn);
             Storyboard.SetTargetProperty(animationPhase2, new PropertyPath(UIElement.OpacityProperty));
 
 
@@ -415,7 +415,7 @@ namespace DalnoLia.Helper_Dialogs
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.6 }
             };
 
-            Storyboard.SetTarget(animationPhase2ScaleX, Y);
+            Storyboard.SetTarget(animationPhase2ScaleX, elementIn);
             Storyboard.SetTargetProperty(animationPhase2ScaleX, new PropertyPath("RenderTransform.ScaleX"));
 
 
@@ -424,7 +424,7 @@ namespace DalnoLia.Helper_Dialogs
             // since an animation is given one target here.
             var animationPhase2ScaleY = animationPhase2ScaleX.Clone();
 
-            Storyboard.SetTarget(animationPhase2ScaleY, Y);
+            Storyboard.SetTarget(animationPhase2ScaleY, elementIn);
             Storyboard.SetTargetProperty(animationPhase2ScaleY, new PropertyPath("RenderTransform.ScaleY"));
 
 
@@ -618,32 +618,32 @@ namespace DalnoLia.Helper_Dialogs
 
                 var dt = DateTime.Now;
 
-                var bm = new BackupGridItem();
+                var backupItem = new BackupGridItem();
 
-                bm.strName = (string)Application.Current.Resources["Full before cleaning"];
-                bm.strTimeCreated = dt.ToString(DateTimeFormatInfo.CurrentInfo.LongTimePattern);
-                bm.strDateCreated = dt.ToString(DateTimeFormatInfo.CurrentInfo.ShortDatePattern);
-                bm.lgDateCreated = dt.ToBinary();
+                backupItem.strName = (string)Application.Current.Resources["Full before cleaning"];
+                backupItem.strTimeCreated = dt.ToString(DateTimeFormatInfo.CurrentInfo.LongTimePattern);
+                backupItem.strDateCreated = dt.ToString(DateTimeFormatInfo.CurrentInfo.ShortDatePattern);
+                backupItem.lgDateCreated = dt.ToBinary();
                 // Removes the time of day to keep only the date. For example, 14:30 on a day
                 // becomes 00:00 of that same day.
-                bm.lgDateOnlyCreated = dt.AddTicks(-(dt.TimeOfDay).Ticks).ToBinary();
-                bm.strUserName = Environment.UserName;
-                bm.strNote = "";
+                backupItem.lgDateOnlyCreated = dt.AddTicks(-(dt.TimeOfDay).Ticks).ToBinary();
+                backupItem.strUserName = Environment.UserName;
+                backupItem.strNote = "";
 
                 string strPath;
                 VSSettings.VSGetSettings("Backup\\", "BackupPath", out strPath, VSSettings.DEF_BACKUP_PATH);
                 // BackupPath is concatenated directly, so the stored setting must already end with
                 // a path separator.
                 strPath = strPath + Environment.MachineName + "\\" + Utils.Utils.UserSID + "\\Backups";
-                bm.strPathRoot = strPath;
+                backupItem.strPathRoot = strPath;
                 strPath = strPath + "\\" + dt.Ticks + ".zip";
                 // Ticks make both the folder name and the zip name, so two backups in the same
                 // second still get distinct names.
-                bm.strFolderName = (dt.Ticks) + "";
-                bm.bIsFullBackup = true;
-                bm.strTypeResName = "Full";
-                bm.strType = (string)Application.Current.Resources[bm.strTypeResName];
-                bm.strPath = strPath;
+                backupItem.strFolderName = (dt.Ticks) + "";
+                backupItem.bIsFullBackup = true;
+                backupItem.strTypeResName = "Full";
+                backupItem.strType = (string)Application.Current.Resources[backupItem.strTypeResName];
+                backupItem.strPath = strPath;
 
 
                 // The backup mutex is held from here while the "Last" folder, the zip and
@@ -657,7 +657,7 @@ namespace DalnoLia.Helper_Dialogs
 
                 if (bCancelThread) { VSSettings.mutexBackup.ReleaseMutex(); return; }
 
-                string strTempLocLast = bm.strPathRoot + "\\Last\\";
+                string strTempLocLast = backupItem.strPathRoot + "\\Last\\";
                 // "Last" is emptied and recreated so the zip holds only the files of this backup.
                 Utils.Utils.VSDeleteDirectory(strTempLocLast, true);
                 Directory.CreateDirectory(strTempLocLast);
@@ -669,13 +669,13 @@ namespace DalnoLia.Helper_Dialogs
                     if (dll_CreateFRB(strTempLocLast))
                     {
                         bResult = true;
-                        // This target is the same string as bm.strPath (root + "\\" + ticks +
+                        // This target is the same string as backupItem.strPath (root + "\\" + ticks +
                         // ".zip"), which is why the FileInfo below can read its size.
-                        ZipFile.CreateFromDirectory(strTempLocLast, bm.strPathRoot + "\\" + bm.strFolderName + ".zip");
+                        ZipFile.CreateFromDirectory(strTempLocLast, backupItem.strPathRoot + "\\" + backupItem.strFolderName + ".zip");
 
-                        var fi = new FileInfo(bm.strPath);
-                        bm.strSize = Utils.Utils.GetSizeFormated(fi.Length);
-                        bm.lgSize = fi.Length;
+                        var fi = new FileInfo(backupItem.strPath);
+                        backupItem.strSize = Utils.Utils.GetSizeFormated(fi.Length);
+                        backupItem.lgSize = fi.Length;
                     }
                 }
                 catch { bResult = false; }
@@ -685,8 +685,8 @@ namespace DalnoLia.Helper_Dialogs
                 if (bResult)
                 {
                     var listFull = Utils.Utils.LoadBackups(null);
-                    bm.VerifyStringsForXML();
-                    listFull.Add(bm);
+                    backupItem.VerifyStringsForXML();
+                    listFull.Add(backupItem);
                     Utils.Utils.SaveBackups(listFull);
                 }
 
@@ -730,13 +730,13 @@ namespace DalnoLia.Helper_Dialogs
             lock (((System.Collections.ICollection)CompletedOperations.CompletedOperationsHelper.listOperations).SyncRoot)
             {
 
-                List<string> users = new List<string>();
+                List<string> listHives = new List<string>();
                 // When scanning for all users, the other users' hives are loaded before the loop
                 // so their items can be reached, and unloaded only after every item has
                 // been tried.
                 if (pageParent.registryScanner.bScanForAllUsers)
                 {
-                    users = Utils.Utils.VSLoadAllUserHives();
+                    listHives = Utils.Utils.VSLoadAllUserHives();
                 }
 
                 var listDeleted = new List<RegistryGridItem>();
@@ -748,10 +748,10 @@ namespace DalnoLia.Helper_Dialogs
                 {
                     if (item is RegistryGridItem)
                     {
-                        var clItem = (RegistryGridItem)item;
+                        var gridItem = (RegistryGridItem)item;
                         // In a quick scan every RegistryGridItem in the grid is deleted, whatever
                         // its checkbox state.
-                        if (clItem.bChecked || bQuickScan)
+                        if (gridItem.bChecked || bQuickScan)
                         {
                             // delete the item
                             bool bSuccess = false;
@@ -760,20 +760,20 @@ namespace DalnoLia.Helper_Dialogs
                             {
                                 // Forced delete takes permissions on keys and subkeys first (see
                                 // the info popup text). The plain delete does not.
-                                bSuccess = Utils.Utils.VSDeleteRegItemForced(clItem, true, true);
+                                bSuccess = Utils.Utils.VSDeleteRegItemForced(gridItem, true, true);
                             }
                             else
                             {
-                                bSuccess = Utils.Utils.VSDeleteRegItem(clItem, makeCO: true);
+                                bSuccess = Utils.Utils.VSDeleteRegItem(gridItem, makeCO: true);
                             }
 
                             if (bSuccess)
                             {
-                                listDeleted.Add(clItem);
+                                listDeleted.Add(gridItem);
                             }
                             else
                             {
-                                itemsFailedToDelete.Add(clItem);
+                                itemsFailedToDelete.Add(gridItem);
                             }
                         }
                     }
@@ -783,7 +783,7 @@ namespace DalnoLia.Helper_Dialogs
 
                 if (pageParent.registryScanner.bScanForAllUsers)
                 {
-                    Utils.Utils.VSUnLoadHives(users);
+                    Utils.Utils.VSUnLoadHives(listHives);
                 }
 
 
@@ -830,7 +830,7 @@ namespace DalnoLia.Helper_Dialogs
 
                     // Enter or Esc close the dialog only after cleaning has finished, because the
                     // handler is attached here.
-                    KeyUp += OnKeyDownHandler;
+                    KeyUp += OnKeyUpHandler;
 
                     // disable clean button
                     pageParent.commandsFrame.btnClean.IsEnabled = false;
