@@ -144,8 +144,8 @@ namespace DalnoLia.Helper_Dialogs
 
                 langDict = (ResourceDictionary)XamlReader.Load(new MemoryStream(Encoding.UTF8.GetBytes(strXaml)), context);
 
-                ResourceDictionary EnglishDictionary = new ResourceDictionary();
-                EnglishDictionary.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
+                ResourceDictionary englishDictionary = new ResourceDictionary();
+                englishDictionary.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
 
                 list = new ObservablePairCollection<string, string>();
                 untranslatedList = new ObservablePairCollection<string, string>();
@@ -157,7 +157,7 @@ namespace DalnoLia.Helper_Dialogs
 
                 currentVersion = (string)langDict["_LangVersion"];
 
-                foreach (string str in EnglishDictionary.Keys)
+                foreach (string str in englishDictionary.Keys)
                 {
                     if (str.CompareTo("_Translator") != 0 && str.CompareTo("_Language") != 0 && str.CompareTo("_LangVersion") != 0)
                     {
@@ -410,7 +410,7 @@ namespace DalnoLia.Helper_Dialogs
             
         }
 
-        private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
+        private void txtTranslator_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (btnSave == null) return;
 
@@ -439,8 +439,8 @@ namespace DalnoLia.Helper_Dialogs
             txtTranslator.Text = "";
 
 
-            ResourceDictionary EnglishDictionary = new ResourceDictionary();
-            EnglishDictionary.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
+            ResourceDictionary englishDictionary = new ResourceDictionary();
+            englishDictionary.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
 
             list = new ObservablePairCollection<string, string>();
 
@@ -449,7 +449,7 @@ namespace DalnoLia.Helper_Dialogs
 
             populateChange = true;
             txtTranslator.Text = "";
-            foreach (string str in EnglishDictionary.Keys)
+            foreach (string str in englishDictionary.Keys)
             {
                 if (str.CompareTo("_Translator") != 0 && str.CompareTo("_Language") != 0 && str.CompareTo("_LangVersion") != 0)
                 {
@@ -472,7 +472,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private Pair<string, string> newLang;
 
-        private void TextBox_TextChanged_1(object sender, TextChangedEventArgs e)
+        private void txtLanguageName_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (btnSave == null) return;
 
@@ -654,7 +654,7 @@ namespace DalnoLia.Helper_Dialogs
             btnSave.IsEnabled = true;
         }
 
-        private void CheckBox_Click(object sender, RoutedEventArgs e)
+        private void cbShowOnlyUntranslated_Click(object sender, RoutedEventArgs e)
         {
             if (cbShowOnlyUntranslated.IsChecked == true)
             {
