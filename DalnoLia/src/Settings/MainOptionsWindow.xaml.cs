@@ -56,29 +56,29 @@ namespace DalnoLia.Settings
 
             m_Pages = new List<object>();
             Title = (string)App.Current.Resources["Options"];
-            List<MainMenuItem> parts = new List<MainMenuItem>();
-            parts.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["General"], strImage = "pack://application:,,,/Res/options_general.png" });
+            List<MainMenuItem> menuItems = new List<MainMenuItem>();
+            menuItems.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["General"], strImage = "pack://application:,,,/Res/options_general.png" });
             // Each page is added to m_Pages right after its menu entry, so keep the two Add calls
             // paired when adding or reordering pages.
             m_OpGeneral = new Page_Options_General();
             m_OpGeneral.mainOptionsWindow = this;
             m_Pages.Add(this.m_OpGeneral);
-            parts.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["Registry Cleaner"], strImage = "pack://application:,,,/Res/registry_cleaner.png" });
+            menuItems.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["Registry Cleaner"], strImage = "pack://application:,,,/Res/registry_cleaner.png" });
             m_OpCleaner = new Page_Options_Cleaner();
             m_Pages.Add(this.m_OpCleaner);
-            parts.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["Registry Watcher"], strImage = "pack://application:,,,/Res/registry_watcher.png" });
+            menuItems.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["Registry Watcher"], strImage = "pack://application:,,,/Res/registry_watcher.png" });
             m_OpWatcher = new Page_Options_Watcher();
             m_Pages.Add(this.m_OpWatcher);
-            parts.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["Backup Center"], strImage = "pack://application:,,,/Res/backup_manager.png" });
+            menuItems.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["Backup Center"], strImage = "pack://application:,,,/Res/backup_manager.png" });
             m_OpBackup = new Page_Options_Backup();
             m_Pages.Add(this.m_OpBackup);
-            parts.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["View"], strImage = "pack://application:,,,/Res/options_view.png" });
+            menuItems.Add(new MainMenuItem { strTitle = (string)App.Current.Resources["View"], strImage = "pack://application:,,,/Res/options_view.png" });
             m_OpView = new Page_Options_View();
             m_Pages.Add(this.m_OpView);
             
             // The first page is shown directly because setting SelectedIndex alone does not put
             // content into the frame.
-            m_listMenu.ItemsSource = parts;
+            m_listMenu.ItemsSource = menuItems;
             m_listMenu.SelectedIndex = 0;
             m_FramePages.Content = m_Pages[0];
         }
@@ -171,9 +171,9 @@ namespace DalnoLia.Settings
         private void CommandBinding_Executed_Minimize(object sender, ExecutedRoutedEventArgs e)
         {
             SystemCommands.MinimizeWindow(this);
-            if (Application.Current.MainWindow is MainWindow mm)
+            if (Application.Current.MainWindow is MainWindow mainWnd)
             {
-                mm.MinimizeAndSaveWindowStatus();
+                mainWnd.MinimizeAndSaveWindowStatus();
             }
         }
 
@@ -197,9 +197,9 @@ namespace DalnoLia.Settings
         /// </summary>
         private void Window_Activated(object sender, EventArgs e)
         {
-            if (Application.Current.MainWindow is MainWindow mm)
+            if (Application.Current.MainWindow is MainWindow mainWnd)
             {
-                mm.RestoreAndLoadWindowStatus();
+                mainWnd.RestoreAndLoadWindowStatus();
             }
         }
 
@@ -371,24 +371,24 @@ namespace DalnoLia.Settings
             // export writes it.
             ZipFile.ExtractToDirectory(strPath, path);
 
-            using (Process myProcess = new Process())
+            using (Process regProcess = new Process())
             {
-                myProcess.StartInfo.FileName = @"reg.exe";
-                myProcess.StartInfo.UseShellExecute = false;
-                myProcess.StartInfo.RedirectStandardOutput = true;
-                myProcess.StartInfo.RedirectStandardError = true;
-                myProcess.StartInfo.CreateNoWindow = true;
+                regProcess.StartInfo.FileName = @"reg.exe";
+                regProcess.StartInfo.UseShellExecute = false;
+                regProcess.StartInfo.RedirectStandardOutput = true;
+                regProcess.StartInfo.RedirectStandardError = true;
+                regProcess.StartInfo.CreateNoWindow = true;
                 // The path is quoted so folders with spaces reach reg.exe as one argument.
-                myProcess.StartInfo.Arguments = "import \"" + path + "rrc_reg\"";
+                regProcess.StartInfo.Arguments = "import \"" + path + "rrc_reg\"";
 
-                myProcess.Start();
+                regProcess.Start();
 
                 // Output is read and discarded; with redirection on, the process is waited for
                 // only after its streams are read.
-                myProcess.StandardOutput.ReadToEnd();
-                myProcess.StandardError.ReadToEnd();
+                regProcess.StandardOutput.ReadToEnd();
+                regProcess.StandardError.ReadToEnd();
 
-                myProcess.WaitForExit();
+                regProcess.WaitForExit();
             }
 
             // A list missing from the archive causes the local list to be deleted, so local lists
