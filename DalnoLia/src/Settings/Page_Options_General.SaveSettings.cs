@@ -26,7 +26,7 @@ namespace DalnoLia.Settings
     /// </summary>
     public partial class Page_Options_General : Page, WindowBase, IOptionsPage
     {
-        string LastCustomFolder = "";
+        string lastCustomFolder = "";
 
         /// <summary>
         /// Writes every option and returns true when the language or the background service setting
@@ -53,14 +53,14 @@ namespace DalnoLia.Settings
             if (cbSkipWarnings.IsChecked == true) VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 1);
             else VSSettings.VSSetSettings("General\\", "Skip Warning Dialog", 0);
 
-            long tmp_val;
+            long nServiceDisabled;
 
             // Compares against the stored value rather than the box's state at load, so service
             // work runs only when the setting actually flips; a stored value other than 0 or 1
             // matches neither branch.
-            VSSettings.VSGetSettings("General\\", "Disable background service", out tmp_val, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
+            VSSettings.VSGetSettings("General\\", "Disable background service", out nServiceDisabled, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
 
-            if (tmp_val == 0)
+            if (nServiceDisabled == 0)
             {
                 if (cbDisableBackgroundService.IsChecked == true)
                 {
@@ -75,7 +75,7 @@ namespace DalnoLia.Settings
                     rkGeneral?.DeleteValue("RRcUpdInPrg", false);
                 }
             }
-            else if(tmp_val == 1)
+            else if(nServiceDisabled == 1)
             {
                 if (cbDisableBackgroundService.IsChecked == false)
                 {
@@ -94,14 +94,14 @@ namespace DalnoLia.Settings
 
             // With the checkbox cleared, the target falls back to the default root, so clearing it
             // moves data back there.
-            string  CustomFolder = DalnoLia.Utils.Utils.portDataRootDef;
+            string  customFolder = DalnoLia.Utils.Utils.portDataRootDef;
             if (cbUseCustomFolder.IsChecked == true)
             {
-                CustomFolder = txtCustomFolder.Text;
+                customFolder = txtCustomFolder.Text;
                 // Paths are built by plain string concatenation below, so a trailing backslash is
                 // required.
-                if (!CustomFolder.EndsWith("\\"))
-                    CustomFolder = CustomFolder + "\\";
+                if (!customFolder.EndsWith("\\"))
+                    customFolder = customFolder + "\\";
                 VSSettings.VSSetSettings("General\\", "Use custom data storage folder", 1);
             }
             else
@@ -110,18 +110,18 @@ namespace DalnoLia.Settings
             }
 
             // Runs only when the resulting root differs from the one read at load time.
-            // LastCustomFolder is never updated here, so a second save in the same session
+            // lastCustomFolder is never updated here, so a second save in the same session
             // compares against the original folder again.
-            if (LastCustomFolder.CompareTo(CustomFolder) != 0)
+            if (lastCustomFolder.CompareTo(customFolder) != 0)
             {
 
                 // A user-chosen folder gets an "RRC Data\" subfolder; e.g. "D:\X" becomes
                 // "D:\X\RRC Data\". The default root is used as is. The comparison above ran
                 // before this suffix was appended.
                 if (cbUseCustomFolder.IsChecked == true)
-                    CustomFolder = CustomFolder + "RRC Data\\";
-                VSSettings.VSSetSettings("General\\", "Custom folder", CustomFolder);
-                VSSettings.VSSetSettings("Backup\\", "BackupPath", CustomFolder);
+                    customFolder = customFolder + "RRC Data\\";
+                VSSettings.VSSetSettings("General\\", "Custom folder", customFolder);
+                VSSettings.VSSetSettings("Backup\\", "BackupPath", customFolder);
 
                 {
                     Helper_Dialogs.Dlg_Please_Wait dlgPleaseWait = new Helper_Dialogs.Dlg_Please_Wait("");
@@ -139,8 +139,8 @@ namespace DalnoLia.Settings
                         // A folder that cannot be created fails the copy below instead.
                         try
                         {
-                            if (!Directory.Exists(CustomFolder))
-                                Directory.CreateDirectory(CustomFolder);
+                            if (!Directory.Exists(customFolder))
+                                Directory.CreateDirectory(customFolder);
                         }
                         catch { }
 
@@ -159,12 +159,12 @@ namespace DalnoLia.Settings
                         catch { }
 
 
-                        // The watcher is paused only if it was running, and dwPauseChangeValue
+                        // The watcher is paused only if it was running, and nPauseBefore
                         // remembers that, so the restore below leaves a watcher the user had
                         // paused still paused.
-                        long dwPauseChangeValue = 0;
-                        VSSettings.VSGetSettings("Watcher\\", "Pause realtime watcher", out dwPauseChangeValue, 0);
-                        if (dwPauseChangeValue == 0)
+                        long nPauseBefore = 0;
+                        VSSettings.VSGetSettings("Watcher\\", "Pause realtime watcher", out nPauseBefore, 0);
+                        if (nPauseBefore == 0)
                         {
                             VSSettings.VSSetSettings("Watcher\\", "Pause realtime watcher", 1);
                             VSSettings.evWatchedPauseChanged.Set();
@@ -184,8 +184,8 @@ namespace DalnoLia.Settings
 
                             // Backups live under <data root><machine name>\<user SID>\Backups\, so
                             // old and new paths differ only in the root prefix.
-                            String strBackupPath_Old = LastCustomFolder + Environment.MachineName + "\\" + Utils.Utils.UserSID + "\\Backups\\";
-                            String strBackupPath_New = (CustomFolder + Environment.MachineName + "\\" + Utils.Utils.UserSID + "\\Backups\\");
+                            String strBackupPath_Old = lastCustomFolder + Environment.MachineName + "\\" + Utils.Utils.UserSID + "\\Backups\\";
+                            String strBackupPath_New = (customFolder + Environment.MachineName + "\\" + Utils.Utils.UserSID + "\\Backups\\");
 
                             var backupList = Utils.Utils.LoadBackups(strBackupPath_Old + "backups.dat");
 
@@ -211,9 +211,9 @@ namespace DalnoLia.Settings
                             // copy.
                             // The default folder is kept too, since the settings, the exclude and
                             // include lists and the languages are read from there.
-                            Utils.Utils.CopyFilesRecursively(LastCustomFolder, CustomFolder);
-                            if (!CustomFolder.StartsWith(LastCustomFolder) && LastCustomFolder.CompareTo(DalnoLia.Utils.Utils.portDataRootDef) != 0)
-                                Utils.Utils.VSDeleteDirectory(LastCustomFolder, true);
+                            Utils.Utils.CopyFilesRecursively(lastCustomFolder, customFolder);
+                            if (!customFolder.StartsWith(lastCustomFolder) && lastCustomFolder.CompareTo(DalnoLia.Utils.Utils.portDataRootDef) != 0)
+                                Utils.Utils.VSDeleteDirectory(lastCustomFolder, true);
 
                             // The rewritten list is saved after the files are moved, so it points
                             // at the new location.
@@ -225,9 +225,9 @@ namespace DalnoLia.Settings
                             // A failed copy, e.g. on a locked file or a folder that cannot be
                             // created, sets the data folder back to the old one, which still holds
                             // the data.
-                            VSSettings.VSSetSettings("General\\", "Custom folder", LastCustomFolder);
-                            VSSettings.VSSetSettings("Backup\\", "BackupPath", LastCustomFolder);
-                            VSSettings.VSSetSettings("General\\", "Use custom data storage folder", LastCustomFolder.CompareTo(DalnoLia.Utils.Utils.portDataRootDef) != 0 ? 1 : 0);
+                            VSSettings.VSSetSettings("General\\", "Custom folder", lastCustomFolder);
+                            VSSettings.VSSetSettings("Backup\\", "BackupPath", lastCustomFolder);
+                            VSSettings.VSSetSettings("General\\", "Use custom data storage folder", lastCustomFolder.CompareTo(DalnoLia.Utils.Utils.portDataRootDef) != 0 ? 1 : 0);
                         }
 
 
@@ -236,7 +236,7 @@ namespace DalnoLia.Settings
                         VSSettings.mutexBackup.ReleaseMutex();
                         VSSettings.mutexRWreadingLog.ReleaseMutex();
 
-                        if (dwPauseChangeValue == 0)
+                        if (nPauseBefore == 0)
                         {
                             VSSettings.VSSetSettings("Watcher\\", "Pause realtime watcher", 0);
                             VSSettings.evWatchedPauseChanged.Set();

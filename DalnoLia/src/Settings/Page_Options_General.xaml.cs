@@ -73,22 +73,22 @@ namespace DalnoLia.Settings
 
             LoadTranslations();
 
-            long tmp_val;
+            long storedValue;
 
             // Each stored flag counts as on only when it equals 1; any other value leaves the
             // checkbox unchecked as declared in XAML.
-            VSSettings.VSGetSettings("General\\", "Check For Update", out tmp_val, VSSettings.DEF_CHECK_FOR_UPDATE);
+            VSSettings.VSGetSettings("General\\", "Check For Update", out storedValue, VSSettings.DEF_CHECK_FOR_UPDATE);
 
-            if (tmp_val == 1)
+            if (storedValue == 1)
             {
                 cbCheckForUpdate.IsChecked = true;
             }
 
-            VSSettings.VSGetSettings("General\\", "Auto update", out tmp_val, VSSettings.DEF_AUTO_UPDATE);
+            VSSettings.VSGetSettings("General\\", "Auto update", out storedValue, VSSettings.DEF_AUTO_UPDATE);
 
             // Auto update implies update checks, so that box is forced on and locked, the same
             // rule cbAutoUpdate_Click applies.
-            if (tmp_val == 1)
+            if (storedValue == 1)
             {
                 cbCheckForUpdate.IsChecked = true;
                 cbCheckForUpdate.IsEnabled = false;
@@ -104,23 +104,23 @@ namespace DalnoLia.Settings
                 imgRWpro.Visibility = Visibility.Visible;
             }
 
-            VSSettings.VSGetSettings("General\\", "Skip Warning Dialog", out tmp_val, VSSettings.DEF_SKIP_WARNING);
+            VSSettings.VSGetSettings("General\\", "Skip Warning Dialog", out storedValue, VSSettings.DEF_SKIP_WARNING);
 
-            if (tmp_val == 1)
+            if (storedValue == 1)
             {
                 cbSkipWarnings.IsChecked = true;
             }
 
             string storedFolder;
             cbUseCustomFolder.Visibility = Visibility.Visible;
-            VSSettings.VSGetSettings("General\\", "Use custom data storage folder", out tmp_val, 0);
-            if (tmp_val == 1) cbUseCustomFolder.IsChecked = true;
+            VSSettings.VSGetSettings("General\\", "Use custom data storage folder", out storedValue, 0);
+            if (storedValue == 1) cbUseCustomFolder.IsChecked = true;
             VSSettings.VSGetSettings("General\\", "Custom folder", out storedFolder, DalnoLia.Utils.Utils.portDataRootDef);
             // Each path box takes the next number from the shared counter so its errors can be
             // told apart in ErrorsInOptions.
             txtCustomFolder.DataContext = new PathTextBoxViewModel(ErrorsInOptions.nCurrentOption++, storedFolder);
             txtCustomFolder.Text = storedFolder;
-            LastCustomFolder = storedFolder;
+            lastCustomFolder = storedFolder;
 
             // The free edition hides the whole background service row and never reads its stored
             // value.
@@ -130,9 +130,9 @@ namespace DalnoLia.Settings
             }
             else
             {
-                VSSettings.VSGetSettings("General\\", "Disable background service", out tmp_val, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
+                VSSettings.VSGetSettings("General\\", "Disable background service", out storedValue, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
 
-                if (tmp_val == 1)
+                if (storedValue == 1)
                 {
                     // Setting IsChecked raises the Checked handler; because the stored value is
                     // already 1 there, it skips the warning dialog and only shows the warning
@@ -163,7 +163,7 @@ namespace DalnoLia.Settings
                     // on a read-only file, so the attribute is cleared first.
                     fileInfo.IsReadOnly = false;
 
-                    FileStream pFile = null;
+                    FileStream fileStream = null;
 
                     var context = new ParserContext();
                     context.XmlnsDictionary.Add("", "http://schemas.microsoft.com/winfx/2006/xaml/presentation");
@@ -171,11 +171,11 @@ namespace DalnoLia.Settings
 
                     try
                     {
-                        pFile = new FileStream(file, FileMode.Open);
+                        fileStream = new FileStream(file, FileMode.Open);
                         string xml = "";
-                        using (StreamReader stRead = new StreamReader(pFile))
+                        using (StreamReader reader = new StreamReader(fileStream))
                         {
-                            xml = stRead.ReadToEnd();
+                            xml = reader.ReadToEnd();
                         }
                         // The root must be a ResourceDictionary holding _Language and _Translator
                         // keys; otherwise the cast or lookup throws and the empty catch skips that
@@ -188,9 +188,9 @@ namespace DalnoLia.Settings
                     }
                     finally
                     {
-                        if (pFile != null)
+                        if (fileStream != null)
                         {
-                            pFile.Close();
+                            fileStream.Close();
                         }
                     }
                 }
@@ -303,7 +303,7 @@ namespace DalnoLia.Settings
 
             var tempDict = new ResourceDictionary();
 
-            FileStream? pFile = null;
+            FileStream? fileStream = null;
 
             // The entry's strName is used as the file name, so it must match a file in the
             // language folder.
@@ -315,11 +315,11 @@ namespace DalnoLia.Settings
 
             try
             {
-                pFile = new FileStream(path, FileMode.Open);
+                fileStream = new FileStream(path, FileMode.Open);
                 string xml = "";
-                using (StreamReader stRead = new StreamReader(pFile))
+                using (StreamReader reader = new StreamReader(fileStream))
                 {
-                    xml = stRead.ReadToEnd();
+                    xml = reader.ReadToEnd();
                 }
                 tempDict = (ResourceDictionary)XamlReader.Load(new MemoryStream(Encoding.UTF8.GetBytes(xml)), context);
                 txtTranslator.Text = (string)Application.Current.Resources["Translator:"] + " " + tempDict["_Translator"].ToString();
@@ -329,9 +329,9 @@ namespace DalnoLia.Settings
             }
             finally
             {
-                if (pFile != null)
+                if (fileStream != null)
                 {
-                    pFile.Close();
+                    fileStream.Close();
                 }
             }
         }
@@ -372,8 +372,8 @@ namespace DalnoLia.Settings
         /// </summary>
         private void cbDisableBackgroundService_Checked(object sender, RoutedEventArgs e)
         {
-            VSSettings.VSGetSettings("General\\", "Disable background service", out long tmp_val, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
-            if (tmp_val == 0)
+            VSSettings.VSGetSettings("General\\", "Disable background service", out long storedValue, VSSettings.DEF_DISABLE_BACKGROUND_SERVICE);
+            if (storedValue == 0)
             {
                 var dlgWarning = new Dlg_MessageBox((string)Application.Current.Resources["While the background service is disabled, the following features will not function: Auto Clean, Auto Backup, Registry Watcher."], System.Drawing.SystemIcons.Warning, true, false, false, true, false);
                 dlgWarning.Owner = mainOptionsWindow;
@@ -424,14 +424,14 @@ namespace DalnoLia.Settings
             titleTxt.TextWrapping = TextWrapping.Wrap;
             titleTxt.FontWeight = FontWeights.Bold;
 
-            TextBlock txt = new TextBlock();
-            txt.Margin = new Thickness(10, 0, 10, 10);
-            txt.Padding = new Thickness(5.0, 2.0, 5.0, 2.0);
-            txt.Text = (string)Application.Current.Resources["While the background service is disabled, the following features will not function: Auto Clean, Auto Backup, Registry Watcher."];
-            txt.Background = null;
-            txt.Foreground = (SolidColorBrush)Application.Current.Resources["colorFG"];
-            txt.MaxWidth = 400;
-            txt.TextWrapping = TextWrapping.Wrap;
+            TextBlock descriptionTxt = new TextBlock();
+            descriptionTxt.Margin = new Thickness(10, 0, 10, 10);
+            descriptionTxt.Padding = new Thickness(5.0, 2.0, 5.0, 2.0);
+            descriptionTxt.Text = (string)Application.Current.Resources["While the background service is disabled, the following features will not function: Auto Clean, Auto Backup, Registry Watcher."];
+            descriptionTxt.Background = null;
+            descriptionTxt.Foreground = (SolidColorBrush)Application.Current.Resources["colorFG"];
+            descriptionTxt.MaxWidth = 400;
+            descriptionTxt.TextWrapping = TextWrapping.Wrap;
 
             // One popup is shared through Utils.popupWindow; any open one is closed before being
             // replaced so only one shows at a time.
@@ -444,7 +444,7 @@ namespace DalnoLia.Settings
             Utils.Utils.popupWindow.AllowsTransparency = true;
 
             panel.Children.Add(titleTxt);
-            panel.Children.Add(txt);
+            panel.Children.Add(descriptionTxt);
 
             Utils.Utils.popupWindow.Child = popupBorder;
             Utils.Utils.popupWindow.PlacementTarget = clickedButton;
