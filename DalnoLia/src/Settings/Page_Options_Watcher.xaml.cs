@@ -180,8 +180,8 @@ namespace DalnoLia.Settings
                                 strListFiles = sr.ReadToEnd().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                             }
 
-                            int dwFilesCount = strListFiles.Length;
-                            for (int nId = 0; nId < dwFilesCount; ++nId)
+                            int nFilesCount = strListFiles.Length;
+                            for (int nId = 0; nId < nFilesCount; ++nId)
                             {
                                 string strOldFileName = "regchanges_" + nId.ToString() + ".dat";
                                 string strLogFilePath = System.IO.Path.Combine(strInitialLogsFolder, strOldFileName);
@@ -244,10 +244,10 @@ namespace DalnoLia.Settings
 
         //---------------------------------------------------------------------
         // ONLY NUMBERS
-        private void TextBoxHelper_OnlyNumber(object sender, TextCompositionEventArgs e)
+        private void MaxSizeTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             // Setting e.Handled to true rejects typed text that contains any non-digit, such as
-            // "5a" or "-"; pasted text does not raise this event and is handled by OnTextChanged
+            // "5a" or "-"; pasted text does not raise this event and is handled by MaxSizeTextBox_TextChanged
             // instead.
             Regex regex = new Regex("[^0-9]+"); //regex that matches disallowed text
 
@@ -255,7 +255,7 @@ namespace DalnoLia.Settings
         }
 
         //---------------------------------------------------------------------
-        private void TextBoxHelper_OnTextChanged(object sender, TextChangedEventArgs e)
+        private void MaxSizeTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             TextBox box = sender as TextBox;
             if (box == null)
