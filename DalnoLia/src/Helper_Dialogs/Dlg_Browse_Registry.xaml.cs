@@ -253,11 +253,11 @@ namespace DalnoLia.Helper_Dialogs
 
 
         /// <summary>
-        /// Handles the SelectedItemChanged event of the ctrlTreeView control.
+        /// Handles the SelectedItemChanged event of the ctrlTree control.
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The <see cref="RoutedPropertyChangedEventArgs<System.Object>" /> instance containing the event data.</param>
-        private void ctrlTreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        private void ctrlTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             TreeNode node = ctrlTree.SelectedItem as TreeNode;
             if (node != null)
@@ -353,11 +353,11 @@ namespace DalnoLia.Helper_Dialogs
 
 
         /// <summary>
-        /// Handles the KeyUp event of the TxtSelectedPath control.
+        /// Handles the KeyUp event of the txtSelectedPath control.
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The <see cref="KeyEventArgs"/> instance containing the event data.</param>
-        private void TxtSelectedPath_KeyUp(object sender, KeyEventArgs e)
+        private void txtSelectedPath_KeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
             {
@@ -432,8 +432,8 @@ namespace DalnoLia.Helper_Dialogs
 
 
         private System.Drawing.Point mousePoint;
-        private double WindowTop;
-        private double WindowLeft;
+        private double windowStartTop;
+        private double windowStartLeft;
 
         private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -444,8 +444,8 @@ namespace DalnoLia.Helper_Dialogs
             // Screen coordinates are taken from Windows Forms rather than WPF, so the drag offset
             // stays correct after the window moves under the cursor.
             mousePoint = System.Windows.Forms.Control.MousePosition;
-            WindowTop = this.Top;
-            WindowLeft = this.Left;
+            windowStartTop = this.Top;
+            windowStartLeft = this.Left;
             // MouseMove is attached only while dragging. It is detached in Header_MouseMove once
             // the left button is seen as released.
             ctrl.MouseMove += Header_MouseMove;
@@ -476,12 +476,12 @@ namespace DalnoLia.Helper_Dialogs
             deltaY = (int)(deltaY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
             // The offset is applied to the window position saved when the drag started. Adding it
             // to the current position would count the movement more than once.
-            this.Left = WindowLeft + deltaX;
+            this.Left = windowStartLeft + deltaX;
 
             // The top edge is kept at least 10 units above the bottom of the work area, so the
             // title bar can't be dragged out of reach.
-            if (WindowTop + deltaY < (SystemParameters.WorkArea.Height - 10))
-                this.Top = WindowTop + deltaY;
+            if (windowStartTop + deltaY < (SystemParameters.WorkArea.Height - 10))
+                this.Top = windowStartTop + deltaY;
             else
                 this.Top = SystemParameters.WorkArea.Height - 10;
 
@@ -490,7 +490,7 @@ namespace DalnoLia.Helper_Dialogs
             {
                 // When the work area starts below the top of the screen, for example with a
                 // taskbar at the top, the window is kept 5 units inside it.
-                if (WindowTop + deltaY < SystemParameters.WorkArea.Top + 5)
+                if (windowStartTop + deltaY < SystemParameters.WorkArea.Top + 5)
                     this.Top = SystemParameters.WorkArea.Top + 5;
             }
         }
