@@ -176,13 +176,12 @@ namespace DalnoLia.Helper_Dialogs
                 return;
 
             // Displays the transfer progress.
-            double bytesIn = e.BytesReceived / 1024f / 1024f;
-            double totalBytes = e.TotalBytesToReceive / 1024f / 1024f;
+            double mbReceived = e.BytesReceived / 1024f / 1024f;
+            double mbTotal = e.TotalBytesToReceive / 1024f / 1024f;
 
-            // downloadedMB
             txtReceived.Text = String.Format((String)App.Current.Resources["Downloaded {0} MB of {1}"],
-                                                bytesIn.ToString("0.##"),
-                                                totalBytes.ToString("0.##"));
+                                                mbReceived.ToString("0.##"),
+                                                mbTotal.ToString("0.##"));
 
             progressBar.Value = e.ProgressPercentage;
         }
