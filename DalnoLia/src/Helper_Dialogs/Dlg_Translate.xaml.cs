@@ -545,7 +545,7 @@ namespace DalnoLia.Helper_Dialogs
             }
         }
 
-        System.Drawing.Point currentScreenposition;
+        System.Drawing.Point mouseStartPosition;
         double top = 0;
         double left = 0;
 
@@ -555,7 +555,7 @@ namespace DalnoLia.Helper_Dialogs
             UIElement header = sender as UIElement;
             if (header == null) return;
 
-            currentScreenposition = System.Windows.Forms.Control.MousePosition; //get mouse position on screen
+            mouseStartPosition = System.Windows.Forms.Control.MousePosition; //get mouse position on screen
             top = this.Top;
             left = this.Left;
             header.MouseMove += Header_MouseMove;
@@ -578,8 +578,8 @@ namespace DalnoLia.Helper_Dialogs
             // get the current cursor position
             var p = System.Windows.Forms.Control.MousePosition;
 
-            var dY = p.Y - currentScreenposition.Y;
-            var dX = p.X - currentScreenposition.X;
+            var dY = p.Y - mouseStartPosition.Y;
+            var dX = p.X - mouseStartPosition.X;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
             dX = (int)(dX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
             dY = (int)(dY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
