@@ -144,8 +144,8 @@ namespace DalnoLia.Helper_Dialogs
 
                 langDict = (ResourceDictionary)XamlReader.Load(new MemoryStream(Encoding.UTF8.GetBytes(strXaml)), context);
 
-                ResourceDictionary EnglishDictionary = new ResourceDictionary();
-                EnglishDictionary.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
+                ResourceDictionary englishDictionary = new ResourceDictionary();
+                englishDictionary.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
 
                 list = new ObservablePairCollection<string, string>();
                 untranslatedList = new ObservablePairCollection<string, string>();
@@ -157,7 +157,7 @@ namespace DalnoLia.Helper_Dialogs
 
                 currentVersion = (string)langDict["_LangVersion"];
 
-                foreach (string str in EnglishDictionary.Keys)
+                foreach (string str in englishDictionary.Keys)
                 {
                     if (str.CompareTo("_Translator") != 0 && str.CompareTo("_Language") != 0 && str.CompareTo("_LangVersion") != 0)
                     {
@@ -410,7 +410,7 @@ namespace DalnoLia.Helper_Dialogs
             
         }
 
-        private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
+        private void txtTranslator_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (btnSave == null) return;
 
@@ -439,8 +439,8 @@ namespace DalnoLia.Helper_Dialogs
             txtTranslator.Text = "";
 
 
-            ResourceDictionary EnglishDictionary = new ResourceDictionary();
-            EnglishDictionary.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
+            ResourceDictionary englishDictionary = new ResourceDictionary();
+            englishDictionary.Source = new Uri("..\\Res\\Langs\\English.xaml", UriKind.Relative);
 
             list = new ObservablePairCollection<string, string>();
 
@@ -449,7 +449,7 @@ namespace DalnoLia.Helper_Dialogs
 
             populateChange = true;
             txtTranslator.Text = "";
-            foreach (string str in EnglishDictionary.Keys)
+            foreach (string str in englishDictionary.Keys)
             {
                 if (str.CompareTo("_Translator") != 0 && str.CompareTo("_Language") != 0 && str.CompareTo("_LangVersion") != 0)
                 {
@@ -472,7 +472,7 @@ namespace DalnoLia.Helper_Dialogs
 
         private Pair<string, string> newLang;
 
-        private void TextBox_TextChanged_1(object sender, TextChangedEventArgs e)
+        private void txtLanguageName_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (btnSave == null) return;
 
@@ -545,7 +545,7 @@ namespace DalnoLia.Helper_Dialogs
             }
         }
 
-        System.Drawing.Point currentScreenposition;
+        System.Drawing.Point mouseStartPosition;
         double top = 0;
         double left = 0;
 
@@ -555,7 +555,7 @@ namespace DalnoLia.Helper_Dialogs
             UIElement header = sender as UIElement;
             if (header == null) return;
 
-            currentScreenposition = System.Windows.Forms.Control.MousePosition; //get mouse position on screen
+            mouseStartPosition = System.Windows.Forms.Control.MousePosition; //get mouse position on screen
             top = this.Top;
             left = this.Left;
             header.MouseMove += Header_MouseMove;
@@ -578,8 +578,8 @@ namespace DalnoLia.Helper_Dialogs
             // get the current cursor position
             var p = System.Windows.Forms.Control.MousePosition;
 
-            var dY = p.Y - currentScreenposition.Y;
-            var dX = p.X - currentScreenposition.X;
+            var dY = p.Y - mouseStartPosition.Y;
+            var dX = p.X - mouseStartPosition.X;
             // The cursor moves in pixels, the window in DIPs: the offsets are scaled by the DPI.
             dX = (int)(dX / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX);
             dY = (int)(dY / System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleY);
@@ -654,7 +654,7 @@ namespace DalnoLia.Helper_Dialogs
             btnSave.IsEnabled = true;
         }
 
-        private void CheckBox_Click(object sender, RoutedEventArgs e)
+        private void cbShowOnlyUntranslated_Click(object sender, RoutedEventArgs e)
         {
             if (cbShowOnlyUntranslated.IsChecked == true)
             {
