@@ -49,8 +49,8 @@ namespace DalnoLia.Utils
             textBox.TextChanged += TextBox_TextChanged;
 
             // Redrawing at once picks up new placeholder text on a textbox that is already shown.
-            if (TryGetAdornerLayer(textBox, out var adornerLayer))
-                adornerLayer.InvalidateVisual();
+            if (TryGetPlaceholderAdorner(textBox, out var adorner))
+                adorner.InvalidateVisual();
         }
 
         private static void TextBox_Loaded(object sender, RoutedEventArgs e)
@@ -61,28 +61,28 @@ namespace DalnoLia.Utils
             // The handler detaches itself, so the adorner is created only on the first load.
             textBox.Loaded -= TextBox_Loaded;
 
-            TryGetAdornerLayer(textBox, out var _);
+            TryGetPlaceholderAdorner(textBox, out var _);
         }
 
         private static void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (sender is not TextBox textBox)
                 return;
-            if (!TryGetAdornerLayer(textBox, out var adornerLayer))
+            if (!TryGetPlaceholderAdorner(textBox, out var adorner))
                 return;
             // The placeholder shows only when the text is empty and the textbox itself is visible.
             if (textBox.Text.Length == 0 && textBox.Visibility == Visibility.Visible)
-                adornerLayer.Visibility = Visibility.Visible;
+                adorner.Visibility = Visibility.Visible;
             else
-                adornerLayer.Visibility = Visibility.Hidden;
+                adorner.Visibility = Visibility.Hidden;
         }
 
-        private static bool TryGetAdornerLayer(TextBox textBox, out PlaceholderAdorner? adornerLayer)
+        private static bool TryGetPlaceholderAdorner(TextBox textBox, out PlaceholderAdorner? adorner)
         {
             var layer = AdornerLayer.GetAdornerLayer(textBox);
             if (layer is null)
             {
-                adornerLayer = null;
+                adorner = null;
                 return false;
             }
 
@@ -90,12 +90,12 @@ namespace DalnoLia.Utils
             // to the textbox.
             layer.IsHitTestVisible = false;
             // An existing PlaceholderAdorner is reused, so each textbox gets at most one.
-            adornerLayer = layer.GetAdorners(textBox)?.OfType<PlaceholderAdorner>()
+            adorner = layer.GetAdorners(textBox)?.OfType<PlaceholderAdorner>()
               .FirstOrDefault();
-            if (adornerLayer is null)
+            if (adorner is null)
             {
-                adornerLayer = new PlaceholderAdorner(textBox)  {IsHitTestVisible = false};
-                layer.Add(adornerLayer);
+                adorner = new PlaceholderAdorner(textBox)  {IsHitTestVisible = false};
+                layer.Add(adorner);
             }
 
             return true;
@@ -142,13 +142,13 @@ namespace DalnoLia.Utils
                     // When the template has a content host, the text is aligned to its horizontal
                     // offset and centred vertically. For example, a height of 30 with text 16 high
                     // adds 7 to the top padding.
-                    if (textBox.Template.FindName("PART_ContentHost", textBox) is FrameworkElement f)
+                    if (textBox.Template.FindName("PART_ContentHost", textBox) is FrameworkElement contentHost)
                     {
-                        var converted = f.TransformToAncestor(textBox).Transform(new Point(0, 0));
-                        point.X += converted.X;
+                        var hostOffset = contentHost.TransformToAncestor(textBox).Transform(new Point(0, 0));
+                        point.X += hostOffset.X;
                         point.Y += (textBox.ActualHeight - formattedText.Height) / 2; //VerticalOffset
-                        formattedText.MaxTextWidth = Math.Max(f.ActualWidth - textBox.Padding.Left, 10);
-                        formattedText.MaxTextHeight = Math.Max(f.ActualHeight, 10);
+                        formattedText.MaxTextWidth = Math.Max(contentHost.ActualWidth - textBox.Padding.Left, 10);
+                        formattedText.MaxTextHeight = Math.Max(contentHost.ActualHeight, 10);
                     }
 
                     drawingContext.DrawText(formattedText, point);
