@@ -15,10 +15,10 @@ namespace DalnoLia.Utils
         public static string logFile = "";
         private static DateTime startTime = DateTime.Now;
         private static Queue<Log> logQueue = new Queue<Log>();
-        public static Utils.LogLevel nLogLevel = Utils.LogLevel.LogOnlyErrors;
+        public static Utils.LogLevel logLevel = Utils.LogLevel.LogOnlyErrors;
 
         public bool bStop;
-        private static Logger mInstance = null;
+        private static Logger instance = null;
         private const int MAX_SIZE = 2097152; // 2 MB
 
         private Logger()
@@ -41,27 +41,26 @@ namespace DalnoLia.Utils
             {
                 // The check and the construction are not locked, so two first callers on different
                 // threads could each start a writer.
-                if (mInstance == null)
+                if (instance == null)
                 {
-                    mInstance = new Logger();
+                    instance = new Logger();
                     if (logQueue == null)
                         logQueue = new Queue<Log>();
                 }
-                return mInstance;
+                return instance;
             }
         }
 
         public void Write(string message, Utils.LogLevel level)
         {
-            // Levels below nLogLevel are dropped before a Log is built, so skipped messages cost
+            // Levels below logLevel are dropped before a Log is built, so skipped messages cost
             // no timestamp.
-            if (level < nLogLevel)
+            if (level < logLevel)
                 return;
             // дадамо записи
             lock (logQueue)
             {
-                Log log = new Log(message);
-                logQueue.Enqueue(log);
+                logQueue.Enqueue(new Log(message));
             }
         }
         /// <summary>
