@@ -49,11 +49,10 @@ public class App : Application
 		//in case the user selected a language, that is no longer available
 		//set the default language English
 		VSSettings.InitSettings();
-		string language;
 		ResourceDictionary dic = new();
 		dic.Source = new Uri(@"..\Res\Langs\English.xaml", UriKind.Relative);
 		Application.Current.Resources.MergedDictionaries.Add(dic);
-		VSSettings.VSGetSettings(@"General\", "Language", out language, VSSettings.DEF_LANGUAGE);
+		VSSettings.VSGetSettings(VSSettings.CAT_GENERAL, VSSettings.VAL_LANGUAGE, out string language, VSSettings.DEF_LANGUAGE);
 		Utils.Utils.SetLanguageDictionary(language);
 
 		//prevent multiple application instances running
@@ -106,7 +105,7 @@ public class App : Application
 		//the thread in this method is the GUI thread, so we need to signal the app is closing
 		if (!closed)
 		{
-			VSSettings.VSSetSettings(@"Watcher\", "Pause realtime watcher", 1);
+			VSSettings.VSSetSettings(VSSettings.CAT_WATCHER, VSSettings.VAL_PAUSE_REALTIME_WATCHER, 1);
 			VSSettings.evWatchedPauseChanged.Set();
 		}
 		if (VSSettings.evAppClosing != null) VSSettings.evAppClosing.Set();

@@ -31,11 +31,11 @@ namespace DalnoLia
         /// </summary>
         private void CheckForUpdate()
         {
-            VSSettings.VSGetSettings("General\\", VSSettings.VAL_CHECK_FOR_UPDATE, out long lCheck, VSSettings.DEF_CHECK_FOR_UPDATE);
-            VSSettings.VSGetSettings("General\\", VSSettings.VAL_UPDATE_CHECK, out string strLastCheck, "");
+            VSSettings.VSGetSettings(VSSettings.CAT_GENERAL, VSSettings.VAL_CHECK_FOR_UPDATE, out long lCheck, VSSettings.DEF_CHECK_FOR_UPDATE);
+            VSSettings.VSGetSettings(VSSettings.CAT_GENERAL, VSSettings.VAL_UPDATE_CHECK, out string strLastCheck, "");
             string strToday = System.DateTime.Today.ToString("yyyy-MM-dd");
             if (lCheck != 1 || strLastCheck == strToday) return;
-            VSSettings.VSSetSettings("General\\", VSSettings.VAL_UPDATE_CHECK, strToday);
+            VSSettings.VSSetSettings(VSSettings.CAT_GENERAL, VSSettings.VAL_UPDATE_CHECK, strToday);
             new Helper_Dialogs.Dlg_Update { Owner = this, bDailyCheck = true };
         }
 
@@ -57,9 +57,9 @@ namespace DalnoLia
         {
             Application.Current.Resources.MergedDictionaries.Add(Utils.Utils.DefaultColors());
             Application.Current.Resources["imageExclude"] = new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Res/exclude.png"));
-            VSSettings.VSGetSettings("General\\", VSSettings.VAL_THEME, out string strTheme, VSSettings.DEF_THEME);
+            VSSettings.VSGetSettings(VSSettings.CAT_GENERAL, VSSettings.VAL_THEME, out string strTheme, VSSettings.DEF_THEME);
             Utils.Utils.SetTheme(strTheme);
-            VSSettings.VSGetSettings("General\\", VSSettings.VAL_FONT_SIZE, out long lFontSize, VSSettings.DEF_FONT_SIZE);
+            VSSettings.VSGetSettings(VSSettings.CAT_GENERAL, VSSettings.VAL_FONT_SIZE, out long lFontSize, VSSettings.DEF_FONT_SIZE);
             Utils.Utils.SetFontSize(lFontSize);
         }
 

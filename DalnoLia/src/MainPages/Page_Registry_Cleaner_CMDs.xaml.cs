@@ -157,7 +157,7 @@ namespace DalnoLia.MainPages
         {
             // Check if backup path is specified ...
             String sBackupPath;
-            VSSettings.VSGetSettings("Backup\\", "BackupPath", out sBackupPath, VSSettings.DEF_BACKUP_PATH);
+            VSSettings.VSGetSettings(VSSettings.CAT_BACKUP, VSSettings.VAL_BACKUP_PATH, out sBackupPath, VSSettings.DEF_BACKUP_PATH);
             // The backup folder is kept per machine and per user SID, so backups from several
             // accounts or machines sharing one root do not mix.
             sBackupPath = sBackupPath + Environment.MachineName + "\\" + Utils.Utils.UserSID + "\\Backups";

@@ -21,8 +21,8 @@ namespace DalnoLia.Utils
         {
             get
             {
-                VSSettings.VSGetSettings("General\\", "Use custom data storage folder", out long lUseCustom, 0);
-                VSSettings.VSGetSettings("General\\", "Custom folder", out string strFolder, portDataRootDef);
+                VSSettings.VSGetSettings(VSSettings.CAT_GENERAL, VSSettings.VAL_USE_CUSTOM_FOLDER_PORT, out long lUseCustom, 0);
+                VSSettings.VSGetSettings(VSSettings.CAT_GENERAL, VSSettings.VAL_CUSTOM_FOLDER_PORT, out string strFolder, portDataRootDef);
                 return lUseCustom == 1 && Directory.Exists(strFolder) ? strFolder : portDataRootDef;
             }
         }
@@ -35,7 +35,7 @@ namespace DalnoLia.Utils
         {
             get
             {
-                VSSettings.VSGetSettings("Watcher\\", VSSettings.VAL_RW_LOGS_PATH, out string strPath, Path.Combine(portDataPath, "RW logs"));
+                VSSettings.VSGetSettings(VSSettings.CAT_WATCHER, VSSettings.VAL_RW_LOGS_PATH, out string strPath, Path.Combine(portDataPath, "RW logs"));
                 return strPath;
             }
         }
