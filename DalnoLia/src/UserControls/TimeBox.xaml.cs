@@ -38,7 +38,7 @@ namespace DalnoLia.UserControls
                 return;
             }
 
-            if (_FirstHoursDigit == true)
+            if (_FirstHoursDigit)
             {
                 _FirstHoursDigit = false;
                 tbHours.Text = e.Text;
@@ -73,7 +73,7 @@ namespace DalnoLia.UserControls
                 return;
             }
 
-            if (_FirstMinutesDigit == true)
+            if (_FirstMinutesDigit)
             {
                 _FirstMinutesDigit = false;
                 tbMinutes.Text = e.Text;
@@ -102,14 +102,14 @@ namespace DalnoLia.UserControls
             {
                 try
                 {
-                    int i = Int32.Parse(tbMinutes.Text);
-                    i += 1;
+                    int minutes = Int32.Parse(tbMinutes.Text);
+                    minutes += 1;
                     // Wraps 59 → 0; hours wrap 23 → 0 below.
-                    if (i > 59)
+                    if (minutes > 59)
                     {
-                        i = 0;
+                        minutes = 0;
                     }
-                    tbMinutes.Text = i.ToString();
+                    tbMinutes.Text = minutes.ToString();
                 }
                 catch
                 {
@@ -121,13 +121,13 @@ namespace DalnoLia.UserControls
             {
                 try
                 {
-                    int i = Int32.Parse(tbHours.Text);
-                    i += 1;
-                    if (i > 23)
+                    int hours = Int32.Parse(tbHours.Text);
+                    hours += 1;
+                    if (hours > 23)
                     {
-                        i = 0;
+                        hours = 0;
                     }
-                    tbHours.Text = i.ToString();
+                    tbHours.Text = hours.ToString();
                 }
                 catch
                 {
@@ -145,13 +145,13 @@ namespace DalnoLia.UserControls
             {
                 try
                 {
-                    int i = Int32.Parse(tbMinutes.Text);
-                    i -= 1;
-                    if (i < 0)
+                    int minutes = Int32.Parse(tbMinutes.Text);
+                    minutes -= 1;
+                    if (minutes < 0)
                     {
-                        i = 59;
+                        minutes = 59;
                     }
-                    tbMinutes.Text = i.ToString();
+                    tbMinutes.Text = minutes.ToString();
                 }
                 catch
                 {
@@ -162,13 +162,13 @@ namespace DalnoLia.UserControls
             {
                 try
                 {
-                    int i = Int32.Parse(tbHours.Text);
-                    i -= 1;
-                    if (i < 0)
+                    int hours = Int32.Parse(tbHours.Text);
+                    hours -= 1;
+                    if (hours < 0)
                     {
-                        i = 23;
+                        hours = 23;
                     }
-                    tbHours.Text = i.ToString();
+                    tbHours.Text = hours.ToString();
                 }
                 catch
                 {
