@@ -227,8 +227,7 @@ namespace DalnoLia.UserControls
         {
             // Re-raise as this control's own bubbling event so parents get one event per row, not
             // the inner ComboBox's.
-            RoutedEventArgs args = new RoutedEventArgs(ComboBoxTuner.SelectionChangedEvent);
-            RaiseEvent(args);
+            RaiseEvent(new RoutedEventArgs(ComboBoxTuner.SelectionChangedEvent));
         }
     }
 }

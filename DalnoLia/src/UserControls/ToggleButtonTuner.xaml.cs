@@ -170,8 +170,7 @@ namespace DalnoLia.UserControls
         /// </summary>
         void OnClick(object sender, RoutedEventArgs e)
         {
-            RoutedEventArgs args = new RoutedEventArgs(ClickEvent);
-            RaiseEvent(args);
+            RaiseEvent(new RoutedEventArgs(ClickEvent));
         }
 
         /// <summary>
@@ -194,7 +193,7 @@ namespace DalnoLia.UserControls
             infoBorder.Child = panel;
             panel.Background = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
 
-            // setup header borders
+            // setup header text
             TextBlock header = new TextBlock();
             header.Margin = new Thickness(10);
             header.Padding = new Thickness(5, 2, 5, 2);
@@ -205,7 +204,7 @@ namespace DalnoLia.UserControls
             header.TextWrapping = TextWrapping.Wrap;
             header.FontWeight = FontWeights.Bold;
 
-            // setup content borders
+            // setup content text
             TextBlock content = new TextBlock();
             content.Margin = new Thickness(10,0,10,10);
             content.Padding = new Thickness(5, 2, 5, 2);
