@@ -173,7 +173,7 @@ namespace DalnoLia
             }
 
             // Read once per Load and reused for every child when deciding its log flag.
-            List<TreeNode> listTreeNodes = Page_Registry_Watcher.ReadWatchedKeys();
+            List<TreeNode> listWatchedKeys = Page_Registry_Watcher.ReadWatchedKeys();
             // Set before enumeration so a reentrant call during the loop returns at once instead
             // of loading twice.
             bIsLoaded = true;
@@ -224,12 +224,12 @@ namespace DalnoLia
                     item.strFullPath = item.strRootName + "\\" + item.strKeyPath;
                 }
 
-                item.bIsWithLog = Page_Registry_Watcher.IsNodeWithLog(item, listTreeNodes);
+                item.bIsWithLog = Page_Registry_Watcher.IsNodeWithLog(item, listWatchedKeys);
                 item.bCanCreatePartialBackup = this.bCanCreatePartialBackup;
                 // Splitting into exactly two parts means a direct child of HKEY_LOCAL_MACHINE,
                 // such as "HKEY_LOCAL_MACHINE\HARDWARE"; every such child except SOFTWARE and
                 // SYSTEM loses partial backup, and deeper keys keep what they inherit.
-                if (bCanCreatePartialBackup == true && item.strRootName.CompareTo("HKEY_LOCAL_MACHINE") == 0
+                if (bCanCreatePartialBackup && item.strRootName.CompareTo("HKEY_LOCAL_MACHINE") == 0
                         && item.strFullPath.Split('\\').Length == 2 && strName.CompareTo("SOFTWARE") != 0 && strName.CompareTo("SYSTEM") != 0)
                 {
                     item.bCanCreatePartialBackup = false;
@@ -298,7 +298,7 @@ namespace DalnoLia
         protected virtual void OnPropertyChanged(string propertyName)
         {
             // Load children if the node expands
-            if (propertyName.CompareTo("IsExpanded") == 0 && bIsLoaded == false)
+            if (propertyName.CompareTo("IsExpanded") == 0 && !bIsLoaded)
             {
                 Load();
             }
@@ -325,7 +325,7 @@ namespace DalnoLia
                 if (container is TreeViewItem treeViewItem)
                 {
                     // At this step, TreeNode has only one element to "make it appear expandable"
-                    if (treeViewItem.IsExpanded == false)
+                    if (!treeViewItem.IsExpanded)
                     {
                         return null;
                     }
@@ -518,7 +518,7 @@ namespace DalnoLia
 
             foreach (TreeNode treeNode in root.Children)
             {
-                if (treeNode.IsExpanded == true)
+                if (treeNode.IsExpanded)
                 {
                     treeNode.IsExpanded = false;
                     if (treeNode.Children != null && treeNode.Children.Count > 0)
@@ -543,7 +543,7 @@ namespace DalnoLia
             TreeNode node = (TreeNode)item.DataContext;
             // Leaf nodes and placeholders count as loaded here, while nodes still waiting on Load
             // fall through to the last-item test below.
-            if (node != null && node.bIsLoaded == true && node.Children != null)
+            if (node != null && node.bIsLoaded && node.Children != null)
             {
                 if (node.Parent != null && node.Parent.Children.Count == 1)
                 {
