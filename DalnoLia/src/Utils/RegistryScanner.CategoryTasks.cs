@@ -3,7 +3,7 @@
  * HKEY_LOCAL_MACHINE, HKEY_CURRENT_USER and each selected user hive under HKEY_USERS, with one
  * public method per scan category. Each search opens a key through Utils.VSOpenKey, hands it to a
  * search helper that fills a list local to that search, then passes the list to the caller's
- * listItems through one of the AddTo helpers and clears it. Most searches are started with
+ * listItems through one of the Fill helpers and clears it. Most searches are started with
  * Task.Run and never awaited, so every method except the synchronous part of ScanSystemStartup
  * returns while searches may still be running, and items reach listItems in no fixed order. The
  * user hives come from m_sUserSIDsToScan, trimmed by Utils.TrimUserIDSeparators and expanded by
@@ -728,7 +728,7 @@ namespace DalnoLia.Utils
         ///
         /// All processes in this category are threaded.
         /// </summary>
-        public void ScanInvalidCLSIDs(bool update, List<RegistryGridItem> listItems)
+        public void ScanInvalidCLSIDs(bool bAddToList, List<RegistryGridItem> listItems)
         {
             // Read once before any task starts, so all six tasks get the same list reference; if
             // pathsToCheck is null, what happens depends on SearchRecursiveForCLSIDs.
@@ -746,9 +746,9 @@ namespace DalnoLia.Utils
                 this.SearchRecursiveForCLSIDs(Utils.VSOpenKey(Registry.LocalMachine,
                 @"SOFTWARE\WOW6432Node\Classes\CLSID", false, true), pathsToCheck,
                 listTmp, 3, true, "", null, true, false, null);
-                // When update is false the search still runs in full, but its items are never
+                // When bAddToList is false the search still runs in full, but its items are never
                 // handed to listItems and are dropped by the Clear below.
-                if (update)
+                if (bAddToList)
                 {
                     this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
@@ -764,7 +764,7 @@ namespace DalnoLia.Utils
                 this.SearchRecursiveForCLSIDs(Utils.VSOpenKey(Registry.LocalMachine,
                 @"SOFTWARE\Classes\WOW6432Node\CLSID", false, true), pathsToCheck,
                 listTmp, 3, true, "", null, true, false, null);
-                if (update)
+                if (bAddToList)
                 {
                     this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
@@ -780,8 +780,8 @@ namespace DalnoLia.Utils
                 this.SearchRecursiveForCLSIDs(Utils.VSOpenKey(Registry.LocalMachine,
                 @"SOFTWARE\Classes\CLSID", false, true), pathsToCheck,
                 listTmp, 3, true, "", null, false, false, null);
-                // Same update gate as in every task of this method.
-                if (update)
+                // Same bAddToList gate as in every task of this method.
+                if (bAddToList)
                 {
                     this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
@@ -796,7 +796,7 @@ namespace DalnoLia.Utils
                 this.SearchRecursiveForCLSIDs(Utils.VSOpenKey(Registry.CurrentUser,
                 @"SOFTWARE\WOW6432Node\Classes\CLSID", false, true), pathsToCheck,
                 listTmp, 3, true, "", null, true, false, null);
-                if (update)
+                if (bAddToList)
                 {
                     this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
@@ -810,7 +810,7 @@ namespace DalnoLia.Utils
                 this.SearchRecursiveForCLSIDs(Utils.VSOpenKey(Registry.CurrentUser,
                 @"SOFTWARE\Classes\WOW6432Node\CLSID", false, true), pathsToCheck,
                 listTmp, 3, true, "", null, true, false, null);
-                if (update)
+                if (bAddToList)
                 {
                     this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }
@@ -825,7 +825,7 @@ namespace DalnoLia.Utils
                 this.SearchRecursiveForCLSIDs(Utils.VSOpenKey(Registry.CurrentUser,
                 @"SOFTWARE\Classes\CLSID", false, true), pathsToCheck,
                 listTmp, 3, true, "", null, false, false, null);
-                if (update)
+                if (bAddToList)
                 {
                     this.FillMarkedListForCLSIDs(listTmp, listItems);
                 }

@@ -211,16 +211,16 @@ public partial class RegistryScanner
     }
 
     /// <summary>
-    /// Findings are added to listItems only when isListMarked is true. Otherwise the search still
+    /// Findings are added to listItems only when bAddToList is true. Otherwise the search still
     /// runs, and its results are discarded when the buffer is cleared.
     /// </summary>
-    private void ScanLocalMachineWow64ClassesClsids(List<string> clsids, bool isListMarked, List<RegistryGridItem> listItems)
+    private void ScanLocalMachineWow64ClassesClsids(List<string> clsids, bool bAddToList, List<RegistryGridItem> listItems)
     {
         List<RegistryGridItem> scanItems = new();
         // The WOW6432Node variants pass true for the eighth argument, while the plain
         // Classes\CLSID scans pass false. Keep that pairing when adding a new location.
         SearchRecursiveForCLSIDs(Registry.LocalMachine.VSOpenKey("SOFTWARE\\WOW6432Node\\Classes\\CLSID", false, true), clsids, scanItems, 3, true, "", null, true, false, null);
-        if (isListMarked)
+        if (bAddToList)
             FillMarkedListForCLSIDs(scanItems, listItems);
 
         scanItems.Clear();
@@ -230,51 +230,51 @@ public partial class RegistryScanner
     /// Classes\WOW6432Node\CLSID and WOW6432Node\Classes\CLSID are distinct paths, and both are
     /// searched.
     /// </summary>
-    private void ScanLocalMachineClassesWow64Clsids(List<string> clsids, bool isListMarked, List<RegistryGridItem> listItems)
+    private void ScanLocalMachineClassesWow64Clsids(List<string> clsids, bool bAddToList, List<RegistryGridItem> listItems)
     {
         List<RegistryGridItem> scanItems = new();
         SearchRecursiveForCLSIDs(Registry.LocalMachine.VSOpenKey("SOFTWARE\\Classes\\WOW6432Node\\CLSID", false, true), clsids, scanItems, 3, true, "", null, true, false, null);
-        if (isListMarked)
+        if (bAddToList)
             FillMarkedListForCLSIDs(scanItems, listItems);
 
         scanItems.Clear();
     }
 
-    private void ScanLocalMachineClsids(List<string> clsids, bool isListMarked, List<RegistryGridItem> listItems)
+    private void ScanLocalMachineClsids(List<string> clsids, bool bAddToList, List<RegistryGridItem> listItems)
     {
         List<RegistryGridItem> scanItems = new();
         SearchRecursiveForCLSIDs(Registry.LocalMachine.VSOpenKey("SOFTWARE\\Classes\\CLSID", false, true), clsids, scanItems, 3, true, "", null, false, false, null);
-        if (isListMarked)
+        if (bAddToList)
             FillMarkedListForCLSIDs(scanItems, listItems);
 
         scanItems.Clear();
     }
 
-    private void ScanCurrentUserWow64ClassesClsids(List<string> clsids, bool isListMarked, List<RegistryGridItem> listItems)
+    private void ScanCurrentUserWow64ClassesClsids(List<string> clsids, bool bAddToList, List<RegistryGridItem> listItems)
     {
         List<RegistryGridItem> scanItems = new();
         SearchRecursiveForCLSIDs(Registry.CurrentUser.VSOpenKey("SOFTWARE\\WOW6432Node\\Classes\\CLSID", false, true), clsids, scanItems, 3, true, "", null, true, false, null);
-        if (isListMarked)
+        if (bAddToList)
             FillMarkedListForCLSIDs(scanItems, listItems);
 
         scanItems.Clear();
     }
 
-    private void ScanCurrentUserClassesWow64Clsids(List<string> clsids, bool isListMarked, List<RegistryGridItem> listItems)
+    private void ScanCurrentUserClassesWow64Clsids(List<string> clsids, bool bAddToList, List<RegistryGridItem> listItems)
     {
         List<RegistryGridItem> scanItems = new();
         SearchRecursiveForCLSIDs(Registry.CurrentUser.VSOpenKey("SOFTWARE\\Classes\\WOW6432Node\\CLSID", false, true), clsids, scanItems, 3, true, "", null, true, false, null);
-        if (isListMarked)
+        if (bAddToList)
             FillMarkedListForCLSIDs(scanItems, listItems);
 
         scanItems.Clear();
     }
 
-    private void ScanCurrentUserClsids(List<string> clsids, bool isListMarked, List<RegistryGridItem> listItems)
+    private void ScanCurrentUserClsids(List<string> clsids, bool bAddToList, List<RegistryGridItem> listItems)
     {
         List<RegistryGridItem> scanItems = new();
         SearchRecursiveForCLSIDs(Registry.CurrentUser.VSOpenKey("SOFTWARE\\Classes\\CLSID", false, true), clsids, scanItems, 3, true, "", null, false, false, null);
-        if (isListMarked)
+        if (bAddToList)
             FillMarkedListForCLSIDs(scanItems, listItems);
 
         scanItems.Clear();
