@@ -469,42 +469,42 @@ namespace DalnoLia.Utils
                         {
                             // A CLSID stored as a non-string type fails this cast and goes
                             // straight to the Extension check.
-                            string sVal = objVal as string;
+                            string sClsid = objVal as string;
 
-                            if (sVal != null)
+                            if (sClsid != null)
                             {
                                 //Check CLSID
-                                if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKLM\SOFTWARE\WOW6432Node\Classes\CLSID\"
+                                if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Classes\\CLSID\\" + sClsid, false) != null)//clsid exists "HKLM\SOFTWARE\WOW6432Node\Classes\CLSID\"
                                 {
                                     bClsidMissing = false;
                                 }
 
-                                if (bClsidMissing && VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\WOW6432Node\\CLSID\\" + sVal, false) != null)//clsid exists "HKLM\SOFTWARE\Classes\WOW6432Node\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\WOW6432Node\\CLSID\\" + sClsid, false) != null)//clsid exists "HKLM\SOFTWARE\Classes\WOW6432Node\CLSID\"
                                 {
                                     bClsidMissing = false;
                                 }
 
-                                if (bClsidMissing && VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKLM\SOFTWARE\Classes\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\CLSID\\" + sClsid, false) != null)//clsid exists "HKLM\SOFTWARE\Classes\CLSID\"
                                 {
                                     bClsidMissing = false;
                                 }
 
-                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\WOW6432Node\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\WOW6432Node\Classes\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\WOW6432Node\\Classes\\CLSID\\" + sClsid, false) != null)//clsid exists "HKCU\SOFTWARE\WOW6432Node\Classes\CLSID\"
                                 {
                                     bClsidMissing = false;
                                 }
 
-                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\WOW6432Node\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\Classes\WOW6432Node\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\WOW6432Node\\CLSID\\" + sClsid, false) != null)//clsid exists "HKCU\SOFTWARE\Classes\WOW6432Node\CLSID\"
                                 {
                                     bClsidMissing = false;
                                 }
 
-                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\CLSID\\" + sVal, false) != null)//clsid exists "HKCU\SOFTWARE\Classes\CLSID\"
+                                if (bClsidMissing && VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\CLSID\\" + sClsid, false) != null)//clsid exists "HKCU\SOFTWARE\Classes\CLSID\"
                                 {
                                     bClsidMissing = false;
                                 }
 
-                                if (bClsidMissing)//sVal doesn't exist when we reach this point
+                                if (bClsidMissing)//sClsid doesn't exist when we reach this point
                                 {
                                     //invalid registrry
                                     RegistryGridItem itemToAdd = new RegistryGridItem();
@@ -531,30 +531,30 @@ namespace DalnoLia.Utils
                         if (objVal == null)
                             continue;
 
-                        string sValExt = objVal as string;
+                        string sExtension = objVal as string;
 
-                        if (sValExt == null)
+                        if (sExtension == null)
                             continue;
 
                         // If any one of these six locations exists, the subkey is kept, with HKLM
                         // tried before HKCU. Example: an Extension ".foo" whose only key is
                         // HKCU\SOFTWARE\Classes\.foo is kept.
-                        if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Classes\\" + sValExt, false) != null)
+                        if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Classes\\" + sExtension, false) != null)
                             continue;
 
-                        if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\WOW6432Node\\" + sValExt, false) != null)
+                        if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\WOW6432Node\\" + sExtension, false) != null)
                             continue;
 
-                        if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\" + sValExt, false) != null)
+                        if (VSOpenKey(Registry.LocalMachine, "SOFTWARE\\Classes\\" + sExtension, false) != null)
                             continue;
 
-                        if (VSOpenKey(Registry.CurrentUser, "SOFTWARE\\WOW6432Node\\Classes\\" + sValExt, false) != null)
+                        if (VSOpenKey(Registry.CurrentUser, "SOFTWARE\\WOW6432Node\\Classes\\" + sExtension, false) != null)
                             continue;
 
-                        if (VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\WOW6432Node\\" + sValExt, false) != null)
+                        if (VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\WOW6432Node\\" + sExtension, false) != null)
                             continue;
 
-                        if (VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\" + sValExt, false) != null)
+                        if (VSOpenKey(Registry.CurrentUser, "SOFTWARE\\Classes\\" + sExtension, false) != null)
                             continue;
 
                         // The whole subkey is reported, with its own name as the value.
@@ -637,28 +637,28 @@ namespace DalnoLia.Utils
                         // subkey name as its value.
                         if (hkcu != null)
                         {
-                            RegistryGridItem itemToAdd2 = new RegistryGridItem();
-                            itemToAdd2.strRegKeyPath = hkcu.Name;
-                            itemToAdd2.Name = hkcu.Name;
-                            itemToAdd2.bIsKey = true;
-                            itemToAdd2.strValueName = "";
-                            itemToAdd2.Value = subKeyName;
-                            itemToAdd2.objValueNative = itemToAdd2.Value;
-                            AddWholeKey(hkcu, itemToAdd2);
-                            arResults.Add(itemToAdd2);
+                            RegistryGridItem hkcuItem = new RegistryGridItem();
+                            hkcuItem.strRegKeyPath = hkcu.Name;
+                            hkcuItem.Name = hkcu.Name;
+                            hkcuItem.bIsKey = true;
+                            hkcuItem.strValueName = "";
+                            hkcuItem.Value = subKeyName;
+                            hkcuItem.objValueNative = hkcuItem.Value;
+                            AddWholeKey(hkcu, hkcuItem);
+                            arResults.Add(hkcuItem);
                         }
 
                         if (hklm != null)
                         {
-                            RegistryGridItem itemToAdd3 = new RegistryGridItem();
-                            itemToAdd3.strRegKeyPath = hklm.Name;
-                            itemToAdd3.Name = hklm.Name;
-                            itemToAdd3.bIsKey = true;
-                            itemToAdd3.strValueName = "";
-                            itemToAdd3.Value = subKeyName;
-                            itemToAdd3.objValueNative = itemToAdd3.Value;
-                            AddWholeKey(hklm, itemToAdd3);
-                            arResults.Add(itemToAdd3);
+                            RegistryGridItem hklmItem = new RegistryGridItem();
+                            hklmItem.strRegKeyPath = hklm.Name;
+                            hklmItem.Name = hklm.Name;
+                            hklmItem.bIsKey = true;
+                            hklmItem.strValueName = "";
+                            hklmItem.Value = subKeyName;
+                            hklmItem.objValueNative = hklmItem.Value;
+                            AddWholeKey(hklm, hklmItem);
+                            arResults.Add(hklmItem);
                         }
                     }
                 }
@@ -942,18 +942,18 @@ namespace DalnoLia.Utils
 
                                             for (int i = 0; i < iCount; i++)
                                             {
-                                                string sVal = (string)enumSubKey.GetValue(i + "");
-                                                RegistryKey deviceKey = VSOpenKey(enumKey, sVal);
+                                                string sDevicePath = (string)enumSubKey.GetValue(i + "");
+                                                RegistryKey deviceKey = VSOpenKey(enumKey, sDevicePath);
 
                                                 if (deviceKey != null)
                                                 {
-                                                    RegistryGridItem itemToAdd2 = new RegistryGridItem();
-                                                    itemToAdd2.strRegKeyPath = deviceKey.Name;
-                                                    itemToAdd2.strValueName = "";
-                                                    itemToAdd2.Value = subKey.Name;
-                                                    itemToAdd2.bIsKey = true;
-                                                    AddWholeKey(deviceKey, itemToAdd2);
-                                                    arResults.Add(itemToAdd2);
+                                                    RegistryGridItem deviceItem = new RegistryGridItem();
+                                                    deviceItem.strRegKeyPath = deviceKey.Name;
+                                                    deviceItem.strValueName = "";
+                                                    deviceItem.Value = subKey.Name;
+                                                    deviceItem.bIsKey = true;
+                                                    AddWholeKey(deviceKey, deviceItem);
+                                                    arResults.Add(deviceItem);
                                                 }
 
                                             }
