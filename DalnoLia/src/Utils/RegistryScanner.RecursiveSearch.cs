@@ -609,11 +609,11 @@ namespace DalnoLia.Utils
                 {
                     string strValue = stripInvalidCharsFromRegistryStr((string)regRootKey.GetValue(strValueName, "", RegistryValueOptions.DoNotExpandEnvironmentNames));
                     string strOnlyPath;
-                    bool bCheckWhiteLists = false;
+                    bool bPathFound = false;
                     // A fresh local receives the out flag here, so this check does not change any
                     // field.
-                    if (!Utils.IsInvalidPath(strValue, out strOnlyPath, this.listLogicalDrives, out bCheckWhiteLists))
-                        if (bCheckWhiteLists)
+                    if (!Utils.IsInvalidPath(strValue, out strOnlyPath, this.listLogicalDrives, out bPathFound))
+                        if (bPathFound)
                             return true;
                 }
             }
@@ -729,9 +729,9 @@ namespace DalnoLia.Utils
 
                         Thread thread = new Thread(delegate ()
                         {
-                            for (int ii = nThreadIndex * 2000; ii < asValues.Length && ii < ((nThreadIndex + 1) * 2000); ii++)
+                            for (int nValueIndex = nThreadIndex * 2000; nValueIndex < asValues.Length && nValueIndex < ((nThreadIndex + 1) * 2000); nValueIndex++)
                             {
-                                string strValueName = asValues[ii];
+                                string strValueName = asValues[nValueIndex];
 
                                 if (this.bCancelScan)
                                     return;
@@ -1053,10 +1053,10 @@ namespace DalnoLia.Utils
                         Thread thread = new Thread(delegate ()
                         {
                             int nDepthTemp = nDepth;
-                            for (int ii = nThreadIndex * nSubkeysPerThread;
-                                ii < asSubKeys.Length && ii < ((nThreadIndex + 1) * nSubkeysPerThread); ii++)
+                            for (int nSubKeyIndex = nThreadIndex * nSubkeysPerThread;
+                                nSubKeyIndex < asSubKeys.Length && nSubKeyIndex < ((nThreadIndex + 1) * nSubkeysPerThread); nSubKeyIndex++)
                             {
-                                string strSubKey = asSubKeys[ii];
+                                string strSubKey = asSubKeys[nSubKeyIndex];
                                 if (this.bCancelScan)
                                     return;
 
