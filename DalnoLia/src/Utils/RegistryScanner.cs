@@ -177,10 +177,10 @@ namespace DalnoLia.Utils
         /// Runs one full scan and returns the items found, or null if CancelScan was called during
         /// the scan. The steps must stay in this order: take the mutex, reset state, read settings
         /// and lists, optionally load hives, launch the category scans, join every thread,
-        /// optionally unload hives, release the mutex. bAutoUnloadHives matters only in an
+        /// optionally unload hives, release the mutex. bKeepHivesLoaded matters only in an
         /// all-users scan.
         /// </summary>
-        public List<RegistryGridItem> ScanRegistry(bool bAutoUnloadHives = true)
+        public List<RegistryGridItem> ScanRegistry(bool bKeepHivesLoaded = true)
         {
             // Serialises scans through a mutex shared via VSSettings; any exception from WaitOne
             // is swallowed and the scan goes ahead anyway.
@@ -501,12 +501,12 @@ namespace DalnoLia.Utils
                     }
                 }
 
-                // Hives are unloaded here only when the caller passes false for bAutoUnloadHives. With
+                // Hives are unloaded here only when the caller passes false for bKeepHivesLoaded. With
                 // the default true they stay loaded, and listLoadedHives keeps them for a later
                 // UnloadHives call.
                 if (bScanForAllUsers)
                 {
-                    if (bAutoUnloadHives == false)
+                    if (!bKeepHivesLoaded)
                     {
                         UnloadHives();
                     }
