@@ -30,7 +30,7 @@ namespace DalnoLia.Utils
         /// Starts one thread for each installer key: 64-bit Uninstall, WOW6432Node Uninstall, and
         /// Installer\Products. Each thread returns at once and is joined in ScanRegistry.
         /// </summary>
-        List<Thread> ScanInvalidMSIpaths(List<RegistryGridItem> listItems)
+        List<Thread> ScanInvalidMSIpathsInProductKeys(List<RegistryGridItem> listItems)
         {
             List<Thread> listThreads = new List<Thread> { new Thread(FormWorkerInvalidMSIpathsUninstall) };
             listThreads[listThreads.Count - 1].Start();
