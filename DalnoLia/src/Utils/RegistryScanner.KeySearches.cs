@@ -243,7 +243,7 @@ namespace DalnoLia.Utils
                         itemToAdd.valueKind = RegistryValueKind.DWord;
                         itemToAdd.objValueNative = root.GetValue(subValueName);
 
-                        if (!IsItemInList(listExcludeList, itemToAdd, true) && (bExcludeWindowsDefaults == false || WhiteLists.IsInWhitelist(itemToAdd) == false))
+                        if (!IsItemInList(listExcludeList, itemToAdd, true) && (!bExcludeWindowsDefaults || !WhiteLists.IsInWhitelist(itemToAdd)))
                         {
                             lock (arResults)
                                 arResults.Add(itemToAdd);
@@ -275,9 +275,9 @@ namespace DalnoLia.Utils
                                 itemToAdd.valueKind = RegistryValueKind.DWord;
                                 itemToAdd.objValueNative = root.GetValue(subValueName);
 
-                                if (IsItemInList(listExcludeList, itemToAdd, true) == false)
+                                if (!IsItemInList(listExcludeList, itemToAdd, true))
                                 {
-                                    if (bExcludeWindowsDefaults == false || WhiteLists.IsInWhitelist(itemToAdd) == false)
+                                    if (!bExcludeWindowsDefaults || !WhiteLists.IsInWhitelist(itemToAdd))
                                         lock (arResults)
                                             arResults.Add(itemToAdd);
                                 }
@@ -425,7 +425,7 @@ namespace DalnoLia.Utils
                 // the whole key count as non-empty.
                 RegistryKey subKey = VSOpenKey(root, subKeyName, false);
 
-                if (IsKeyEmpty(subKey, bIsSubKeyData) == false)
+                if (!IsKeyEmpty(subKey, bIsSubKeyData))
                     return false;
             }
 
@@ -611,7 +611,7 @@ namespace DalnoLia.Utils
                         {
                             // A copy that holds data under HKCU or HKLM keeps the name out of the
                             // results altogether.
-                            if (IsKeyEmpty(hkcu, false) == false)
+                            if (!IsKeyEmpty(hkcu, false))
                                 continue;
                         }
 
@@ -619,7 +619,7 @@ namespace DalnoLia.Utils
 
                         if (hklm != null)
                         {
-                            if (IsKeyEmpty(hklm, false) == false)
+                            if (!IsKeyEmpty(hklm, false))
                                 continue;
                         }
 
