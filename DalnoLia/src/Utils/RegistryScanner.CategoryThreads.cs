@@ -145,7 +145,7 @@ namespace DalnoLia.Utils
             {
                 foreach (string sidUser in listUsersSids)
                 {
-                    Thread threadUser = new Thread(() => SearchUnusedFileExtensions(sidUser));
+                    Thread threadUser = new Thread(() => FormWorkerUserUnusedFileExtensions(sidUser));
                     threadUser.Start();
                     listThreads.Add(threadUser);
                 }
@@ -174,7 +174,7 @@ namespace DalnoLia.Utils
                 FillUnusedFileExtensions(listTemp, listItems);
             }
 
-            void SearchUnusedFileExtensions(string sidUser)
+            void FormWorkerUserUnusedFileExtensions(string sidUser)
             {
                 string strSubKeyName = sidUser + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FileExts";
                 RegistryKey rkFileExtensions = VSOpenKey(Registry.Users, strSubKeyName, false);
